@@ -1,0 +1,25 @@
+using System.Runtime.CompilerServices;
+using Microsoft.Web.WebView2.WinForms;
+using System.Net.NetworkInformation;
+using System.Diagnostics;
+using System.Data.SQLite;
+ 
+using BridgeNet.Database;
+using BridgeNet;
+using System.Windows.Forms;
+
+using Newtonsoft.Json;
+using VelnoLin.BridgeTelg;
+using VelnoLin.BridgeUI;
+
+namespace App { 
+    /// <summary>
+    /// Two-state flag for marking settings enabled or disabled.
+    /// </summary>
+    public enum Switch
+    {
+        /// <summary>
+        /// Off is declared first, so it is value 0 and the default of an unset Switch.
+        /// </summary>
+        Off, On
+    } }

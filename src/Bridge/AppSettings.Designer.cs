@@ -1,0 +1,16 @@
+using System.CodeDom.Compiler;
+using System.Configuration;
+using System.Runtime.CompilerServices;
+namespace Bridge
+{
+	[GeneratedCode("Microsoft.VisualStudio.Editors.SettingsDesigner.SettingsSingleFileGenerator", "11.0.0.0")]
+	internal sealed class AppSettings : ApplicationSettingsBase
+	{
+		[SpecialName]
+		public static AppSettings Default()
+		{
+			return AppSettings.defaultInstance;
+		}
+		private static AppSettings defaultInstance = (AppSettings)global::System.Configuration.SettingsBase.Synchronized(new AppSettings());
+	}
+}

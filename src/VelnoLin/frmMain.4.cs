@@ -1,0 +1,625 @@
+using App;
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using System.IO;
+using System.Text;
+using System.Windows.Forms;
+
+namespace VelnoLin
+{
+    public partial class frmMain : Form
+    {
+        /// <summary>
+        /// A null value here means no session has been started yet.
+        /// </summary>
+        public static DateTime? SessionStart = null;
+        public static int SessionSeconds = 900;
+        public static int BoardsPerRound = 7;
+        public static int BoardOffset = 30;
+        public static bool AutoRun = true;
+        public static string ExportPath = StringTables.StringTable.R();
+        public static bool AutoStartEnabled = true;
+        public static bool IsStopped = false;
+        public static bool IsOvertime = false;
+        public static int ExtensionCount = 5;
+        public static List<string> SelectedFiles = new List<string>();
+        public static bool IsLoaded = true;
+        /// <summary>
+        /// Results are cached per key for the life of the process; because the field is static,
+        /// every instance of the form shares the same cache.
+        /// </summary>
+        private static readonly Dictionary<string, App.ResultSet> fileCache = new Dictionary<string, App.ResultSet>();
+
+        private void OnStartClick(object sender, EventArgs e)
+        {
+            // The button wiring is done elsewhere; this handler only hands off to RunProcessing.
+            RunProcessing();
+        }
+
+        private void OnSaveClick(object sender, EventArgs e)
+        {
+            // The log box name doubles as an argument here, so renaming that table entry also
+            // changes what the backup call receives.
+            global::App.FileBackup.BackupFile(filePathBox.Text, settings.ArchiveFolder2(), StringTables.StringTable.iT(), true);
+        }
+
+        private void OnRefreshClick(object sender, EventArgs e)
+        {
+            // The refresh itself happens in RefreshResults; this handler adds nothing of its own.
+            RefreshResults();
+        }
+
+        private void OnOpenFilesClick(object sender, EventArgs e)
+        {
+            // The dialog is set up before the using block takes it over, so it is disposed on
+            // every path out of the method, including the early return.
+            OpenFileDialog dialog = new OpenFileDialog();
+            dialog.Filter = StringTables.StringTable.IL();
+            dialog.Multiselect = true;
+            dialog.Title = StringTables.StringTable.Il();
+            using (OpenFileDialog openDialog = dialog)
+            {
+                // Pressing Cancel, or somehow ending up with no file names, returns before
+                // anything is written.
+                if (openDialog.ShowDialog() != DialogResult.OK || openDialog.FileNames.Length == 0)
+                    return;
+                StringBuilder report = new StringBuilder();
+                int processed = 0;
+                int total;
+                // Each selected file is handled on its own; a failure in one is caught below and
+                // reported, and the loop moves on to the next file.
+                foreach (string file in openDialog.FileNames)
+                {
+                    try
+                    {
+                        // The extension check picks the parser: files matching this extension go
+                        // through ParseBoardFile, which can also yield an event title, and every
+                        // other file goes through LoadBoards, which leaves the title null.
+                        bool isEventFile = System.IO.Path.GetExtension(file).Equals(StringTables.StringTable.IM(), StringComparison.OrdinalIgnoreCase);
+                        string eventTitle = null;
+                        // eventTitle stays null unless ParseBoardFile sets it, so the title
+                        // fallback further down must keep its null-or-empty test.
+                        List<Bridge.ReportSection> sections = isEventFile ? Bridge.BoardScorer.ParseBoardFile(file, out eventTitle) : Bridge.BoardScorer.LoadBoards(file);
+                        // A file that yields no sections gets a single line in the summary and
+                        // writes no output, and it is not counted in processed.
+                        if (sections.Count == 0)
+                        {
+                            report.AppendLine(System.IO.Path.GetFileName(file) + StringTables.StringTable.Im());
+                        }
+                        else
+                        {
+                            string folder = System.IO.Path.GetDirectoryName(file);
+                            string baseName = System.IO.Path.GetFileNameWithoutExtension(file);
+                            // When the file carries no event title, the file name without its
+                            // extension becomes the title passed to the JSON export.
+                            string title = string.IsNullOrEmpty(eventTitle) ? baseName : eventTitle;
+                            // The log, report and JSON outputs sit next to the source file and
+                            // share its base name, so running the same file again replaces them.
+                            string logPath = System.IO.Path.Combine(folder, baseName + StringTables.StringTable.IN());
+                            string reportPath = System.IO.Path.Combine(folder, baseName + StringTables.StringTable.In());
+                            string jsonPath = System.IO.Path.Combine(folder, baseName + StringTables.StringTable.IO());
+                            // The order matters: the JSON file must exist at jsonPath before the
+                            // File.Copy below reads it for the web copy.
+                            Bridge.BoardScorer.WriteBoardLog(sections, logPath, baseName);
+                            Bridge.BoardScorer.WriteBoardReport(sections, reportPath);
+                            // The count returned here is shown in the summary and can differ from
+                            // sections.Count, which is reported separately on the line above it.
+                            int exportedCount = Bridge.BoardScorer.ExportBoardsJson(sections, jsonPath, title);
+                            // CreateDirectory does nothing when the folder already exists, so it
+                            // is safe to call for every file; without it the copy would fail the
+                            // first time the folder is missing.
+                            Directory.CreateDirectory(settings.GetWebFolder());
+                            string webCopyPath = System.IO.Path.Combine(settings.GetWebFolder(), baseName + StringTables.StringTable.IO());
+                            // The overwrite flag lets a second run replace a web copy published
+                            // earlier for the same base name; without it File.Copy would throw
+                            // once that copy exists.
+                            File.Copy(jsonPath, webCopyPath, true);
+                            // processed only goes up once every write and the web copy have all
+                            // succeeded, so a throw part way through leaves the count unchanged
+                            // but can leave some output files already written.
+                            processed++;
+                            report.AppendLine(System.IO.Path.GetFileName(file) + StringTables.StringTable.Io() + sections.Count.ToString() + StringTables.StringTable.IP());
+                            report.AppendLine(StringTables.StringTable.Ip() + logPath);
+                            report.AppendLine(StringTables.StringTable.IQ() + reportPath);
+                            report.AppendLine(StringTables.StringTable.Iq() + jsonPath);
+                            report.AppendLine(StringTables.StringTable.IR() + exportedCount.ToString() + StringTables.StringTable.Ir());
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // Only the exception message goes into the summary, next to the file name,
+                        // so the batch ends with one dialog and not one error per file.
+                        report.AppendLine(System.IO.Path.GetFileName(file) + StringTables.StringTable.IS() + ex.Message);
+                    }
+                }
+                string message = report.ToString();
+                string processedText = processed.ToString();
+                string separator = StringTables.StringTable.aa();
+                {
+                    // The total counts every selected file, including empty and failed ones, so a
+                    // heading such as 3 of 5 means two files produced no output.
+                    total = openDialog.FileNames.Length;
+                    // The icon is Warning only when no file was processed at all; a partial
+                    // success still shows Information.
+                    MessageBox.Show(message, processedText + separator + total.ToString() + StringTables.StringTable.Is(), MessageBoxButtons.OK, processed > 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+                }
+            }
+        }
+
+        /// <summary>
+        /// components is only disposed when the call comes from Dispose and the container exists;
+        /// base.Dispose must still run in every case.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && components != null)
+                components.Dispose();
+            base.Dispose(disposing);
+        }
+        /// <summary>
+        /// Builds every control, style and event hook of the window; the grid is wrapped in
+        /// BeginInit and EndInit, and layout stays suspended until every control has been added.
+        /// </summary>
+        private void BuildLayout()
+        {
+            DataGridViewCellStyle alternatingRowStyle = new DataGridViewCellStyle();
+            DataGridViewCellStyle headerStyle = new DataGridViewCellStyle();
+            DataGridViewCellStyle cellStyle = new DataGridViewCellStyle();
+            DataGridViewCellStyle rowHeaderStyle = new DataGridViewCellStyle();
+            logBox = new TextBox();
+            openButton = new Button();
+            runButton = new Button();
+            filePathBox = new TextBox();
+            dataGrid = new DataGridView();
+            refreshButton = new Button();
+            addButton = new Button();
+            cancelButton = new Button();
+            clearButton = new Button();
+            clearButton2 = new Button();
+            filterBox = new ComboBox();
+            statusLabel = new Label();
+            browseButton = new Button();
+            closeButton = new Button();
+            deleteButton = new Button();
+            aboutButton = new Button();
+            refreshButton2 = new Button();
+            editButton = new Button();
+            fileNameLabel = new Label();
+            moveUpButton = new Button();
+            moveDownButton = new Button();
+            browseButton2 = new Button();
+            copyButton = new Button();
+            exportButton = new Button();
+            exitButton = new Button();
+            importButton = new Button();
+            exportButton2 = new Button();
+            purgeButton = new Button();
+            reportButton = new Button();
+            ((ISupportInitialize)dataGrid).BeginInit();
+            // Layout is suspended so that setting dozens of sizes and positions does not trigger a
+            // re-layout after each change.
+            SuspendLayout();
+            logBox.BackColor = System.Drawing.Color.FromArgb(30, 41, 59);
+            logBox.BorderStyle = BorderStyle.FixedSingle;
+            logBox.Font = new Font(StringTables.StringTable.DL(), 9f);
+            logBox.ForeColor = System.Drawing.Color.FromArgb(148, 163, 184);
+            logBox.Location = new Point(12, 612);
+            logBox.Multiline = true;
+            logBox.Name = StringTables.StringTable.IT();
+            logBox.ReadOnly = true;
+            logBox.Size = new Size(1282, 40);
+            logBox.TabIndex = 1;
+            openButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            openButton.FlatAppearance.BorderSize = 0;
+            openButton.FlatStyle = FlatStyle.Flat;
+            openButton.Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold);
+            openButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            openButton.Location = new Point(12, 12);
+            openButton.Name = StringTables.StringTable.It();
+            openButton.Size = new Size(155, 26);
+            openButton.TabIndex = 2;
+            openButton.Text = StringTables.StringTable.IU();
+            openButton.UseVisualStyleBackColor = false;
+            // Several button names do not match the handlers wired to them, so follow the Click
+            // assignment rather than the field name to see what a button does.
+            openButton.Click += new EventHandler(OnOpenClick);
+            runButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            runButton.FlatAppearance.BorderSize = 0;
+            runButton.FlatStyle = FlatStyle.Flat;
+            runButton.Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold);
+            runButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            runButton.Location = new Point(743, 4);
+            runButton.Name = StringTables.StringTable.Iu();
+            runButton.Size = new Size(155, 80);
+            runButton.TabIndex = 3;
+            runButton.Text = StringTables.StringTable.IV();
+            runButton.UseVisualStyleBackColor = false;
+            runButton.Click += new EventHandler(this.OnSettingsClick);
+            filePathBox.BackColor = System.Drawing.Color.FromArgb(30, 41, 59);
+            filePathBox.BorderStyle = BorderStyle.FixedSingle;
+            filePathBox.Font = new Font(StringTables.StringTable.DL(), 9f);
+            filePathBox.ForeColor = System.Drawing.Color.FromArgb(148, 163, 184);
+            filePathBox.Location = new Point(173, 14);
+            filePathBox.Name = StringTables.StringTable.dn();
+            filePathBox.Size = new Size(564, 23);
+            filePathBox.TabIndex = 3;
+            alternatingRowStyle.BackColor = System.Drawing.Color.FromArgb(24, 33, 48);
+            dataGrid.AlternatingRowsDefaultCellStyle = alternatingRowStyle;
+            dataGrid.BackgroundColor = System.Drawing.Color.FromArgb(15, 23, 42);
+            headerStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
+            headerStyle.BackColor = System.Drawing.Color.FromArgb(30, 41, 59);
+            headerStyle.Font = new Font(StringTables.StringTable.DL(), 9f);
+            headerStyle.ForeColor = System.Drawing.Color.FromArgb(56, 189, 248);
+            headerStyle.SelectionBackColor = System.Drawing.Color.FromArgb(30, 41, 59);
+            headerStyle.SelectionForeColor = System.Drawing.Color.FromArgb(56, 189, 248);
+            headerStyle.WrapMode = DataGridViewTriState.True;
+            dataGrid.ColumnHeadersDefaultCellStyle = headerStyle;
+            dataGrid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            cellStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
+            cellStyle.BackColor = System.Drawing.Color.FromArgb(30, 41, 59);
+            cellStyle.Font = new Font(StringTables.StringTable.DL(), 9f);
+            cellStyle.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            cellStyle.SelectionBackColor = System.Drawing.Color.FromArgb(56, 189, 248);
+            cellStyle.SelectionForeColor = System.Drawing.Color.FromArgb(15, 23, 42);
+            cellStyle.WrapMode = DataGridViewTriState.False;
+            dataGrid.DefaultCellStyle = cellStyle;
+            dataGrid.EnableHeadersVisualStyles = false;
+            dataGrid.GridColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            dataGrid.Location = new Point(-1, 102);
+            dataGrid.Name = StringTables.StringTable.Iv();
+            rowHeaderStyle.Alignment = DataGridViewContentAlignment.MiddleLeft;
+            rowHeaderStyle.BackColor = System.Drawing.Color.FromArgb(30, 41, 59);
+            rowHeaderStyle.Font = new Font(StringTables.StringTable.DL(), 9f);
+            rowHeaderStyle.ForeColor = System.Drawing.Color.FromArgb(148, 163, 184);
+            rowHeaderStyle.SelectionBackColor = SystemColors.Highlight;
+            rowHeaderStyle.SelectionForeColor = SystemColors.HighlightText;
+            rowHeaderStyle.WrapMode = DataGridViewTriState.True;
+            dataGrid.RowHeadersDefaultCellStyle = rowHeaderStyle;
+            dataGrid.Size = new Size(1154, 472);
+            dataGrid.TabIndex = 5;
+            // This handler runs on CellContentClick, not on a change of selection, so it only
+            // fires when the user clicks the content of a cell.
+            dataGrid.CellContentClick += new DataGridViewCellEventHandler(this.OnGridSelectionChanged);
+            refreshButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            refreshButton.FlatAppearance.BorderSize = 0;
+            refreshButton.FlatStyle = FlatStyle.Flat;
+            refreshButton.Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold);
+            refreshButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            refreshButton.Location = new Point(479, 48);
+            refreshButton.Name = StringTables.StringTable.IW();
+            refreshButton.Size = new Size(130, 36);
+            refreshButton.TabIndex = 6;
+            refreshButton.Text = StringTables.StringTable.Iw();
+            refreshButton.UseVisualStyleBackColor = false;
+            refreshButton.Click += new EventHandler(OpenRecordEditor);
+            addButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            addButton.FlatAppearance.BorderSize = 0;
+            addButton.FlatStyle = FlatStyle.Flat;
+            addButton.Font = new Font(StringTables.StringTable.DL(), 9f);
+            addButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            addButton.Location = new Point(610, 580);
+            addButton.Name = StringTables.StringTable.IX();
+            addButton.Size = new Size(127, 26);
+            addButton.TabIndex = 8;
+            addButton.Text = StringTables.StringTable.Ix();
+            addButton.UseVisualStyleBackColor = false;
+            addButton.Click += new EventHandler(this.RefreshRecords);
+            cancelButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            cancelButton.FlatAppearance.BorderSize = 0;
+            cancelButton.FlatStyle = FlatStyle.Flat;
+            cancelButton.Font = new Font(StringTables.StringTable.DL(), 9f);
+            cancelButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            cancelButton.Location = new Point(743, 579);
+            cancelButton.Name = StringTables.StringTable.IY();
+            cancelButton.Size = new Size(100, 26);
+            cancelButton.TabIndex = 9;
+            cancelButton.Text = StringTables.StringTable.Iy();
+            cancelButton.UseVisualStyleBackColor = false;
+            cancelButton.Click += new EventHandler(ReloadFilter);
+            clearButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            clearButton.FlatAppearance.BorderSize = 0;
+            clearButton.FlatStyle = FlatStyle.Flat;
+            clearButton.Font = new Font(StringTables.StringTable.DL(), 9f);
+            clearButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            clearButton.Location = new Point(859, 580);
+            clearButton.Name = StringTables.StringTable.IZ();
+            clearButton.Size = new Size(109, 26);
+            clearButton.TabIndex = 10;
+            clearButton.Text = StringTables.StringTable.Iz();
+            clearButton.UseVisualStyleBackColor = false;
+            clearButton.Click += new EventHandler(ReloadRecords);
+            clearButton2.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            clearButton2.FlatAppearance.BorderSize = 0;
+            clearButton2.FlatStyle = FlatStyle.Flat;
+            clearButton2.Font = new Font(StringTables.StringTable.DL(), 9f);
+            clearButton2.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            clearButton2.Location = new Point(1159, 316);
+            clearButton2.Name = StringTables.StringTable.iA();
+            clearButton2.Size = new Size(135, 44);
+            clearButton2.TabIndex = 11;
+            clearButton2.Text = StringTables.StringTable.ia();
+            clearButton2.UseVisualStyleBackColor = false;
+            clearButton2.Click += new EventHandler(FillMissingCodes);
+            filterBox.BackColor = System.Drawing.Color.FromArgb(30, 41, 59);
+            filterBox.FlatStyle = FlatStyle.Flat;
+            filterBox.Font = new Font(StringTables.StringTable.DL(), 9f);
+            filterBox.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            filterBox.FormattingEnabled = true;
+            filterBox.Location = new Point(221, 582);
+            filterBox.Name = StringTables.StringTable.iB();
+            filterBox.Size = new Size(243, 23);
+            filterBox.TabIndex = 12;
+            statusLabel.AutoSize = true;
+            statusLabel.Font = new Font(StringTables.StringTable.DL(), 9f);
+            statusLabel.ForeColor = System.Drawing.Color.FromArgb(148, 163, 184);
+            statusLabel.Location = new Point(141, 585);
+            statusLabel.Name = StringTables.StringTable.ib();
+            statusLabel.Size = new Size(74, 15);
+            statusLabel.TabIndex = 13;
+            statusLabel.Text = StringTables.StringTable.iC();
+            statusLabel.Click += new EventHandler(OnFormLoad);
+            browseButton.BackColor = System.Drawing.Color.FromArgb(56, 189, 248);
+            browseButton.FlatAppearance.BorderSize = 0;
+            browseButton.FlatStyle = FlatStyle.Flat;
+            browseButton.Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold);
+            browseButton.ForeColor = System.Drawing.Color.FromArgb(15, 23, 42);
+            browseButton.Location = new Point(974, 579);
+            browseButton.Name = StringTables.StringTable.ic();
+            browseButton.Size = new Size(179, 26);
+            browseButton.TabIndex = 14;
+            browseButton.Text = StringTables.StringTable.iD();
+            browseButton.UseVisualStyleBackColor = false;
+            browseButton.Click += new EventHandler(SaveChanges);
+            closeButton.BackColor = System.Drawing.Color.FromArgb(185, 28, 28);
+            closeButton.FlatAppearance.BorderSize = 0;
+            closeButton.FlatStyle = FlatStyle.Flat;
+            closeButton.Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold);
+            closeButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            closeButton.Location = new Point(1159, 578);
+            closeButton.Name = StringTables.StringTable.id();
+            closeButton.Size = new Size(135, 26);
+            closeButton.TabIndex = 15;
+            closeButton.Text = StringTables.StringTable.iE();
+            closeButton.UseVisualStyleBackColor = false;
+            closeButton.Click += new EventHandler(DeleteSelectedRow);
+            deleteButton.BackColor = System.Drawing.Color.FromArgb(22, 163, 74);
+            deleteButton.FlatAppearance.BorderSize = 0;
+            deleteButton.FlatStyle = FlatStyle.Flat;
+            // The trailing argument sets the font character set; the buttons created without it
+            // use the default set.
+            deleteButton.Font = new Font(StringTables.StringTable.DL(), 15.75f, FontStyle.Bold, GraphicsUnit.Point, (byte)162);
+            deleteButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            deleteButton.Location = new Point(901, 4);
+            deleteButton.Name = StringTables.StringTable.ie();
+            deleteButton.Size = new Size(124, 80);
+            deleteButton.TabIndex = 16;
+            deleteButton.Text = StringTables.StringTable.iF();
+            deleteButton.UseVisualStyleBackColor = false;
+            deleteButton.Click += new EventHandler(BeginSession);
+            aboutButton.BackColor = System.Drawing.Color.FromArgb(217, 119, 6);
+            aboutButton.FlatAppearance.BorderSize = 0;
+            aboutButton.FlatStyle = FlatStyle.Flat;
+            aboutButton.Font = new Font(StringTables.StringTable.DL(), 9.75f, FontStyle.Bold, GraphicsUnit.Point, (byte)162);
+            aboutButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            aboutButton.Location = new Point(1031, 48);
+            aboutButton.Name = StringTables.StringTable.@if();
+            aboutButton.Size = new Size(122, 36);
+            aboutButton.TabIndex = 17;
+            aboutButton.Text = StringTables.StringTable.iG();
+            aboutButton.UseVisualStyleBackColor = false;
+            refreshButton2.BackColor = System.Drawing.Color.FromArgb(217, 119, 6);
+            refreshButton2.FlatAppearance.BorderSize = 0;
+            refreshButton2.FlatStyle = FlatStyle.Flat;
+            refreshButton2.Font = new Font(StringTables.StringTable.DL(), 12f, FontStyle.Bold, GraphicsUnit.Point, (byte)162);
+            refreshButton2.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            refreshButton2.Location = new Point(1031, 6);
+            refreshButton2.Name = StringTables.StringTable.ig();
+            refreshButton2.Size = new Size(122, 36);
+            refreshButton2.TabIndex = 18;
+            refreshButton2.Text = StringTables.StringTable.iH();
+            refreshButton2.UseVisualStyleBackColor = false;
+            refreshButton2.Click += new EventHandler(TogglePause);
+            editButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            editButton.Cursor = Cursors.SizeNS;
+            editButton.FlatAppearance.BorderSize = 0;
+            editButton.FlatStyle = FlatStyle.Flat;
+            editButton.Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold, GraphicsUnit.Point, (byte)162);
+            editButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            editButton.Location = new Point(1159, 90);
+            editButton.Name = StringTables.StringTable.ih();
+            editButton.Size = new Size(135, 35);
+            editButton.TabIndex = 19;
+            editButton.Text = StringTables.StringTable.iI();
+            editButton.UseVisualStyleBackColor = false;
+            editButton.Click += new EventHandler(ImportFromFile);
+            fileNameLabel.AutoSize = true;
+            fileNameLabel.Font = new Font(StringTables.StringTable.DL(), 15.75f, FontStyle.Bold, GraphicsUnit.Point, (byte)162);
+            fileNameLabel.ForeColor = System.Drawing.Color.FromArgb(56, 189, 248);
+            fileNameLabel.Location = new Point(12, 46);
+            fileNameLabel.Name = StringTables.StringTable.ii();
+            fileNameLabel.Size = new Size(73, 30);
+            fileNameLabel.TabIndex = 0;
+            fileNameLabel.Text = StringTables.StringTable.iJ();
+            moveUpButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            moveUpButton.Cursor = Cursors.SizeNS;
+            moveUpButton.FlatAppearance.BorderSize = 0;
+            moveUpButton.FlatStyle = FlatStyle.Flat;
+            moveUpButton.Font = new Font(StringTables.StringTable.DL(), 12f, FontStyle.Bold, GraphicsUnit.Point, (byte)162);
+            moveUpButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            moveUpButton.Location = new Point(1159, 244);
+            moveUpButton.Name = StringTables.StringTable.ij();
+            moveUpButton.Size = new Size(135, 30);
+            moveUpButton.TabIndex = 20;
+            moveUpButton.Text = StringTables.StringTable.iK();
+            moveUpButton.UseVisualStyleBackColor = false;
+            moveUpButton.Click += new EventHandler(OnMoveUpClick);
+            moveDownButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            moveDownButton.FlatAppearance.BorderSize = 0;
+            moveDownButton.FlatStyle = FlatStyle.Flat;
+            moveDownButton.Font = new Font(StringTables.StringTable.DL(), 10f, FontStyle.Bold, GraphicsUnit.Point, (byte)162);
+            moveDownButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            moveDownButton.Location = new Point(1159, 131);
+            moveDownButton.Name = StringTables.StringTable.ik();
+            moveDownButton.Size = new Size(135, 35);
+            moveDownButton.TabIndex = 21;
+            moveDownButton.Text = StringTables.StringTable.iL();
+            moveDownButton.UseVisualStyleBackColor = false;
+            // This button opens the multi-file board processing dialog handled by
+            // OnOpenFilesClick.
+            moveDownButton.Click += new EventHandler(OnOpenFilesClick);
+            browseButton2.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            browseButton2.FlatAppearance.BorderSize = 0;
+            browseButton2.FlatStyle = FlatStyle.Flat;
+            browseButton2.Font = new Font(StringTables.StringTable.DL(), 9f);
+            browseButton2.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            browseButton2.Location = new Point(1159, 172);
+            browseButton2.Name = StringTables.StringTable.il();
+            browseButton2.Size = new Size(135, 30);
+            browseButton2.TabIndex = 22;
+            browseButton2.Text = StringTables.StringTable.iM();
+            browseButton2.UseVisualStyleBackColor = false;
+            browseButton2.Click += new EventHandler(OnBrowseButton2Click);
+            copyButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            copyButton.FlatAppearance.BorderSize = 0;
+            copyButton.FlatStyle = FlatStyle.Flat;
+            copyButton.Font = new Font(StringTables.StringTable.DL(), 9f);
+            copyButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            copyButton.Location = new Point(1159, 208);
+            copyButton.Name = StringTables.StringTable.im();
+            copyButton.Size = new Size(135, 30);
+            copyButton.TabIndex = 28;
+            copyButton.Text = StringTables.StringTable.iN();
+            copyButton.UseVisualStyleBackColor = false;
+            copyButton.Click += new EventHandler(OnCopyClick);
+            exportButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            exportButton.FlatAppearance.BorderSize = 0;
+            exportButton.FlatStyle = FlatStyle.Flat;
+            exportButton.Font = new Font(StringTables.StringTable.DL(), 9f);
+            exportButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            exportButton.Location = new Point(1159, 390);
+            exportButton.Name = StringTables.StringTable.@in();
+            exportButton.Size = new Size(135, 30);
+            exportButton.TabIndex = 29;
+            exportButton.Text = StringTables.StringTable.iO();
+            exportButton.UseVisualStyleBackColor = false;
+            exportButton.Click += new EventHandler(OnExportClick);
+            exitButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            exitButton.FlatAppearance.BorderSize = 0;
+            exitButton.FlatStyle = FlatStyle.Flat;
+            exitButton.Font = new Font(StringTables.StringTable.DL(), 9f);
+            exitButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            exitButton.Location = new Point(1159, 6);
+            exitButton.Name = StringTables.StringTable.io();
+            exitButton.Size = new Size(135, 35);
+            exitButton.TabIndex = 23;
+            exitButton.Text = StringTables.StringTable.IK();
+            exitButton.UseVisualStyleBackColor = false;
+            exitButton.Click += new EventHandler(OnExitClick);
+            importButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            importButton.FlatAppearance.BorderSize = 0;
+            importButton.FlatStyle = FlatStyle.Flat;
+            importButton.Font = new Font(StringTables.StringTable.DL(), 9f);
+            importButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            importButton.Location = new Point(1159, 47);
+            importButton.Name = StringTables.StringTable.iP();
+            importButton.Size = new Size(135, 37);
+            importButton.TabIndex = 24;
+            importButton.Text = StringTables.StringTable.ip();
+            importButton.UseVisualStyleBackColor = false;
+            importButton.Click += new EventHandler(OnImportClick);
+            exportButton2.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            exportButton2.FlatAppearance.BorderSize = 0;
+            exportButton2.FlatStyle = FlatStyle.Flat;
+            exportButton2.Font = new Font(StringTables.StringTable.DL(), 9f);
+            exportButton2.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            exportButton2.Location = new Point(12, 579);
+            exportButton2.Name = StringTables.StringTable.iQ();
+            exportButton2.Size = new Size(123, 26);
+            exportButton2.TabIndex = 25;
+            exportButton2.Text = StringTables.StringTable.IF();
+            exportButton2.UseVisualStyleBackColor = false;
+            exportButton2.Click += new EventHandler(OnExportButton2Click);
+            purgeButton.BackColor = System.Drawing.Color.FromArgb(124, 58, 237);
+            purgeButton.FlatAppearance.BorderSize = 0;
+            purgeButton.FlatStyle = FlatStyle.Flat;
+            purgeButton.Font = new Font(StringTables.StringTable.DL(), 9f);
+            purgeButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            purgeButton.Location = new Point(615, 48);
+            purgeButton.Name = StringTables.StringTable.iq();
+            purgeButton.Size = new Size(122, 36);
+            purgeButton.TabIndex = 26;
+            purgeButton.Text = StringTables.StringTable.iR();
+            purgeButton.UseVisualStyleBackColor = false;
+            purgeButton.Click += new EventHandler(OnPurgeClick);
+            reportButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
+            reportButton.FlatAppearance.BorderSize = 0;
+            reportButton.FlatStyle = FlatStyle.Flat;
+            reportButton.Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold);
+            reportButton.ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            reportButton.Location = new Point(1159, 280);
+            reportButton.Name = StringTables.StringTable.ir();
+            reportButton.Size = new Size(135, 30);
+            reportButton.TabIndex = 27;
+            reportButton.Text = StringTables.StringTable.iS();
+            reportButton.UseVisualStyleBackColor = false;
+            reportButton.Click += new EventHandler(OnReportClick);
+            // AutoScaleDimensions together with Font mode scales every fixed pixel position above
+            // to match the system font, so the coordinates assume this 7 by 15 base.
+            AutoScaleDimensions = new SizeF(7f, 15f);
+            AutoScaleMode = AutoScaleMode.Font;
+            AutoScroll = true;
+            BackColor = System.Drawing.Color.FromArgb(15, 23, 42);
+            ClientSize = new Size(1318, 700);
+            // Controls added earlier sit higher in the z-order, so where controls overlap, the
+            // ones added first are drawn on top.
+            Controls.Add((Control)reportButton);
+            Controls.Add((Control)purgeButton);
+            Controls.Add((Control)exportButton2);
+            Controls.Add((Control)importButton);
+            Controls.Add((Control)exitButton);
+            Controls.Add((Control)browseButton2);
+            Controls.Add((Control)exportButton);
+            Controls.Add((Control)copyButton);
+            Controls.Add((Control)moveDownButton);
+            Controls.Add((Control)moveUpButton);
+            Controls.Add((Control)editButton);
+            Controls.Add((Control)refreshButton2);
+            Controls.Add((Control)aboutButton);
+            Controls.Add((Control)deleteButton);
+            Controls.Add((Control)closeButton);
+            Controls.Add((Control)browseButton);
+            Controls.Add((Control)statusLabel);
+            Controls.Add((Control)filterBox);
+            Controls.Add((Control)clearButton2);
+            Controls.Add((Control)clearButton);
+            Controls.Add((Control)cancelButton);
+            Controls.Add((Control)addButton);
+            Controls.Add((Control)refreshButton);
+            Controls.Add((Control)dataGrid);
+            Controls.Add((Control)filePathBox);
+            Controls.Add((Control)openButton);
+            Controls.Add((Control)runButton);
+            Controls.Add((Control)logBox);
+            Controls.Add((Control)fileNameLabel);
+            Font = new Font(StringTables.StringTable.DL(), 9f);
+            ForeColor = System.Drawing.Color.FromArgb(248, 250, 252);
+            Name = StringTables.StringTable.EQ();
+            Text = StringTables.StringTable.@is();
+            // Load is hooked last, so OnLoad runs only after every control above has been created.
+            Load += new EventHandler(OnLoad);
+            ((ISupportInitialize)dataGrid).EndInit();
+            ResumeLayout(false);
+            PerformLayout();
+        }
+
+        private void HandleFormClosed(object sender, FormClosedEventArgs e)
+        {
+            // The viewer reference is cleared before FillDefaults runs, so nothing done in that
+            // call reaches the closed viewer through this field.
+            activeViewer = null;
+            this.FillDefaults(DataValidator.CurrentReport);
+        }
+    }
+}

@@ -1,0 +1,632 @@
+using System;
+using System.Data.SQLite;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Linq;
+using App;
+using StringTables;
+
+namespace VelnoLin
+{
+    public partial class frmMain : Form
+    {
+        /// <summary>
+        /// Runs as async void, so every failure has to be caught here; an escaping exception would
+        /// reach the UI thread and could end the process.
+        /// </summary>
+        private async void T()
+        {
+            try
+            {
+                // A null result means there is no newer version to announce, and nothing below
+                // runs.
+                UpdateChecker.UpdateInfo vnVar = await UpdateChecker.CheckForUpdateAsync();
+                UpdateChecker.ReportStartupAsync(ExportPath);
+                // The form may have been closed while the check was awaited, so controls are
+                // touched only if it still exists.
+                if (vnVar != null && !IsDisposed)
+                {
+                    // The bar is built once and kept in statusLink. Later calls reuse it and only
+                    // replace its text, so the click handler is attached only once.
+                    if (statusLink == null)
+                    {
+                        statusLink = new LinkLabel
+                        {
+                            Dock = DockStyle.Bottom,
+                            Height = 26,
+
+                            TextAlign = ContentAlignment.MiddleCenter,
+                            BackColor = Color.FromArgb(30, 41, 59),
+                            LinkColor = Color.FromArgb(250, 204, 21),
+                            ActiveLinkColor = Color.White,
+                            Font = new Font(StringTable.DL(), 9f, FontStyle.Bold)
+                        };
+                        statusLink.LinkClicked += delegate (object s, LinkLabelLinkClickedEventArgs e1)
+                        {
+                            // Any failure to start the download link is logged and does not
+                            // propagate out of the click event.
+                            try { Process.Start(vnVar.DownloadUrl); }
+                            catch (Exception ex2) { Logger.LogException(StringTable.Sg(), ex2); }
+                        };
+                        Controls.Add(statusLink);
+                    }
+                    statusLink.Text = StringTable.SL() + vnVar.LatestVersion + (string.IsNullOrWhiteSpace(vnVar.ReleaseNotes) ? StringTable.R() : StringTable.Sl() + vnVar.ReleaseNotes) + StringTable.SM();
+                    // Keeps the bar above other controls in z-order so it stays visible.
+                    statusLink.BringToFront();
+                    AppendLog(StringTable.Sm() + vnVar.LatestVersion);
+                }
+            }
+            catch (Exception ex)
+            {
+                // Only the message is logged; the update bar is simply not shown.
+                Logger.LogMessage(StringTable.SN() + ex.Message);
+            }
+        }
+        /// <summary>
+        /// Plain data holder for one scored board. Section starts with the value of
+        /// StringTable.aE(); the int fields start at 0 and the strings at null.
+        /// </summary>
+        public class BridgeScore
+        {
+            private string section = StringTable.aE();
+            public string Section { get => section; set => section = value; }
+            private int table;
+            public int Table { get => table; set => table = value; }
+            private int round;
+            public int Round { get => round; set => round = value; }
+            private int board;
+            public int Board { get => board; set => board = value; }
+            private int pairNS;
+            public int PairNS { get => pairNS; set => pairNS = value; }
+            private int pairEW;
+            public int PairEW { get => pairEW; set => pairEW = value; }
+            private string declarer;
+            public string Declarer { get => declarer; set => declarer = value; }
+            private string contract;
+            public string Contract { get => contract; set => contract = value; }
+            private string result;
+            public string Result { get => result; set => result = value; }
+            private string leadCard;
+            public string LeadCard { get => leadCard; set => leadCard = value; }
+        }
+        /// <summary>
+        /// Async void entry point for event-style callers. J catches its own validation errors, so
+        /// nothing escapes here.
+        /// </summary>
+        private async void StartValidation()
+        {
+            await J();
+        }
+        /// <summary>
+        /// Validates the file named in filePathBox off the UI thread and shows the report. Only one
+        /// run at a time; a call made while one is running is dropped, not queued.
+        /// </summary>
+        private async Task J()
+        {
+            // isRunning is tested and set before the first await, so a second call on the UI
+            // thread cannot start an overlapping run.
+            if (isRunning)
+            {
+                return;
+            }
+            string text = filePathBox.Text?.Trim() ?? StringTable.R();
+            // A different path starts afresh: the remembered path is replaced, the last logged
+            // summary is cleared so the new file's errors get logged, and the old report is
+            // dropped.
+            if (text != defaultContract)
+            {
+                defaultContract = text;
+                defaultResult = StringTable.R();
+                DataValidator.CurrentReport = null;
+            }
+            // An empty or missing path clears the display instead of validating.
+            if (string.IsNullOrEmpty(text) || !File.Exists(text))
+            {
+                A((ValidationReport)null);
+            }
+            else
+            {
+                isRunning = true;
+                try
+                {
+                    // Validation runs on the thread pool. The await resumes on the UI thread, so
+                    // the controls below can be updated directly.
+                    ValidationReport vu = await Task.Run(() => DataValidator.Validate(text));
+                    // If the path box changed during validation, this report belongs to a file no
+                    // longer selected and is discarded. finally still clears isRunning.
+                    if ((filePathBox.Text?.Trim() ?? StringTable.R()) != text)
+                    {
+                        return;
+                    }
+                    DataValidator.CurrentReport = vu;
+                    A(vu);
+                    // Logs only when the summary differs from the last logged one, so repeated
+                    // checks of an unchanged file do not repeat the same errors.
+                    if (vu.Succeeded && vu.ErrorCount() > 0 && vu.Summary() != defaultResult)
+                    {
+                        defaultResult = vu.Summary();
+                        AppendLog(StringTable.Si() + vu.ErrorCount().ToString() + StringTable.SJ());
+                        // At most five messages from findings whose Severity is Switch.Off are
+                        // joined into one log line.
+                        Logger.LogMessage(StringTable.Sj() + vu.ErrorCount().ToString() + StringTable.SK() + string.Join(StringTable.dU(), vu.Findings.Where((Finding f) => f.Severity == Switch.Off).Take(5).Select((Finding f) => f.Message)));
+                        if (DashboardForm.isFinalRound)
+                        {
+                            j();
+                        }
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Logger.LogException(StringTable.Sk(), ex);
+                }
+                finally
+                {
+                    // Cleared in finally so that a failed or discarded run does not block every
+                    // later validation.
+                    isRunning = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Builds and shows the modal settings dialog. Nothing is stored unless the save button
+        /// runs SaveAndClose. The using block disposes the dialog and its controls after ShowDialog
+        /// returns.
+        /// </summary>
+        private void U()
+        {
+            using (Form aqVar = new Form
+            {
+                Text = StringTable.Sp(),
+                Size = new Size(460, 400),
+                StartPosition = FormStartPosition.CenterParent,
+                FormBorderStyle = FormBorderStyle.FixedDialog,
+                MaximizeBox = false,
+                MinimizeBox = false,
+                BackColor = Color.FromArgb(30, 41, 59)
+            })
+            {
+                if (File.Exists(amf))
+                {
+                    PictureBox pictureBox = new PictureBox
+                    {
+                        Image = Image.FromFile(amf),
+                        SizeMode = PictureBoxSizeMode.Zoom,
+                        Size = new Size(60, 60),
+                        Location = new Point(20, 15),
+                        BackColor = Color.Transparent
+                    };
+                    aqVar.Controls.Add(pictureBox);
+                }
+                Label val = new Label
+                {
+                    Text = StringTable.Sq(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
+                    Location = new Point(90, 30),
+                    Size = new Size(100, 22)
+                };
+                // One colour, one foreground and one Font instance are shared by many of the
+                // controls below.
+                Color color2 = Color.FromArgb(23, 37, 84);
+                Color foreColor2 = Color.White;
+                Font aSCII = new Font(StringTable.DL(), 11f, FontStyle.Regular);
+                Font aSCII2 = aSCII;
+                // First spinner: range 40 to 1000, starting at 40. It feeds BoardsPerRound in the
+                // preview and on save.
+                NumericUpDown numericUpDown = new NumericUpDown
+                {
+                    Minimum = 40,
+                    Maximum = 1000,
+                    Value = 40,
+                    Location = new Point(20, 30),
+                    Size = new Size(60, 28),
+                    BackColor = color2,
+                    ForeColor = foreColor2,
+                    Font = aSCII2
+                };
+                NumericUpDown val2 = numericUpDown;
+                // Second spinner: range 40 to 2000, starting at 320. It feeds BoardOffset in the
+                // preview and on save.
+                NumericUpDown numericUpDown2 = new NumericUpDown
+                {
+                    Minimum = 40,
+                    Maximum = 2000,
+                    Value = 320,
+                    Location = new Point(200, 30),
+                    Size = new Size(60, 28),
+                    BackColor = color2,
+                    ForeColor = foreColor2,
+                    Font = aSCII2
+                };
+                NumericUpDown val3 = numericUpDown2;
+                // Session time preview. It keeps its initial text until either spinner changes,
+                // because UpdateTimeLabel is only wired to ValueChanged.
+                Label control = new Label
+                {
+                    Text = StringTable.dL(),
+                    ForeColor = Color.FromArgb(96, 165, 250),
+                    Font = new Font(StringTable.DL(), 16f, FontStyle.Bold),
+                    Location = new Point(105, 75),
+                    Size = new Size(230, 30),
+                    TextAlign = ContentAlignment.MiddleCenter
+                };
+                Panel val4 = new Panel
+                {
+                    Location = new Point(20, 120),
+                    Size = new Size(410, 110),
+                    BackColor = Color.FromArgb(30, 41, 59)
+                };
+                Label control2 = new Label
+                {
+                    Text = StringTable.Sr(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(10, 8),
+                    Size = new Size(300, 18)
+                };
+                // Three read-only boxes. On screen val6 is at the top, val7 in the middle and val5
+                // at the bottom, which is not the order they are added in.
+                TextBox val5 = new TextBox();
+                TextBox val6 = new TextBox();
+                TextBox val7 = new TextBox();
+                val5.Text = amg;
+                val5.ReadOnly = true;
+                val5.Location = new Point(10, 78);
+                val5.Size = new Size(390, 24);
+                val5.BackColor = color2;
+                val5.ForeColor = Color.FromArgb(96, 165, 250);
+                val5.Font = aSCII2;
+                val6.Text = amh;
+                val6.ReadOnly = true;
+                val6.Location = new Point(10, 18);
+                val6.Size = new Size(390, 24);
+                val6.BackColor = color2;
+                val6.ForeColor = Color.FromArgb(250, 204, 21);
+                val6.Font = aSCII2;
+                val7.Text = ami;
+                val7.ReadOnly = true;
+                val7.Location = new Point(10, 48);
+                val7.Size = new Size(390, 24);
+                val7.BackColor = color2;
+                val7.ForeColor = Color.FromArgb(110, 231, 183);
+                val7.Font = aSCII2;
+                val4.Controls.Add(control2);
+                val4.Controls.Add(val5);
+                val4.Controls.Add(val6);
+                val4.Controls.Add(val7);
+                Label control3 = new Label
+                {
+                    Text = StringTable.Ss(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
+                    Location = new Point(20, 250),
+                    Size = new Size(200, 22)
+                };
+                TextBox val8 = new TextBox
+                {
+                    Text = filePathBox.Text,
+                    Location = new Point(20, 275),
+                    Size = new Size(310, 28),
+                    BackColor = color2,
+                    ForeColor = foreColor2,
+                    Font = aSCII2
+                };
+                TextBox bridgeFilePath = val8;
+                Button val9 = new Button
+                {
+                    Text = StringTable.St(),
+                    Location = new Point(335, 274),
+                    Size = new Size(95, 28),
+                    BackColor = Color.FromArgb(100, 116, 139),
+                    ForeColor = foreColor2,
+                    FlatStyle = FlatStyle.Flat,
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Cursor = Cursors.Hand
+                };
+                val9.FlatAppearance.BorderSize = 0;
+                Label val10 = new Label
+                {
+                    Text = StringTable.Su(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
+                    Location = new Point(20, 325),
+                    Size = new Size(200, 22)
+                };
+                TextBox val11 = new TextBox
+                {
+                    Text = ame,
+                    Location = new Point(20, 350),
+                    Size = new Size(310, 28),
+                    BackColor = color2,
+                    ForeColor = foreColor2,
+                    Font = aSCII2
+                };
+                Button val12 = new Button
+                {
+                    Text = StringTable.St(),
+                    Location = new Point(335, 349),
+                    Size = new Size(95, 28),
+                    BackColor = Color.FromArgb(100, 116, 139),
+                    ForeColor = foreColor2,
+                    FlatStyle = FlatStyle.Flat,
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Cursor = Cursors.Hand
+                };
+                val12.FlatAppearance.BorderSize = 0;
+                Panel panel = new Panel
+                {
+                    Location = new Point(20, 375),
+                    Size = new Size(410, 100),
+                    BackColor = Color.FromArgb(46, 60, 82)
+                };
+                CheckBox val13 = new CheckBox
+                {
+                    Text = StringTable.Sv(),
+                    ForeColor = Color.FromArgb(203, 213, 225),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(15, 12),
+                    Size = new Size(380, 22),
+                    Checked = AEQ
+                };
+                CheckBox enBadge = new CheckBox
+                {
+                    Text = StringTable.Sw(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(40, 35),
+                    Size = new Size(350, 20),
+                    Checked = amo
+                };
+                CheckBox val14 = new CheckBox
+                {
+                    Text = StringTable.Sx(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(40, 57),
+                    Size = new Size(350, 20),
+                    Checked = AsQ
+                };
+                CheckBox val15 = new CheckBox
+                {
+                    Text = StringTable.Sy(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(40, 79),
+                    Size = new Size(350, 20),
+                    Checked = amp
+                };
+                CheckBox val16 = new CheckBox
+                {
+                    Text = StringTable.Sz(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(15, 140),
+                    Size = new Size(380, 22),
+                    Checked = amq
+                };
+                CheckBox val17 = new CheckBox
+                {
+                    Text = StringTable.SA(),
+                    ForeColor = Color.FromArgb(203, 213, 225),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(15, 168),
+                    Size = new Size(380, 22),
+                    Checked = amr
+                };
+                CheckBox sysOnly = new CheckBox
+                {
+                    Text = StringTable.SB(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(40, 190),
+                    Size = new Size(350, 20),
+                    Checked = amt
+                };
+                CheckBox psgOnly = new CheckBox
+                {
+                    Text = StringTable.SC(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(40, 210),
+                    Size = new Size(350, 20),
+                    Checked = amu
+                };
+                Panel val18 = new Panel
+                {
+                    Location = new Point(20, 490),
+                    Size = new Size(410, 35),
+                    BackColor = Color.FromArgb(30, 41, 59)
+                };
+                Label control4 = new Label
+                {
+                    Text = StringTable.SD(),
+                    ForeColor = Color.FromArgb(203, 213, 225),
+                    Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
+                    Location = new Point(10, 8),
+                    AutoSize = true,
+                    Tag = StringTable.SE()
+                };
+                TextBox val19 = new TextBox
+                {
+                    Text = daH ?? StringTable.R(),
+                    Location = new Point(145, 5),
+                    Size = new Size(255, 24),
+                    BackColor = color2,
+                    ForeColor = foreColor2,
+                    Font = new Font(StringTable.DL(), 10f, FontStyle.Regular)
+                };
+                val18.Controls.Add(control4);
+                val18.Controls.Add(val19);
+                Action refreshAction = UpdateTimeLabel;
+                // GetSessionSeconds reads BoardsPerRound and BoardOffset, so the spinner values
+                // are written in temporarily and the saved values are restored afterwards. The
+                // preview does not change the live settings before save.
+                void UpdateTimeLabel()
+                {
+                    int num2 = BoardsPerRound;
+                    int num3 = BoardOffset;
+                    BoardsPerRound = (int)val2.Value;
+                    BoardOffset = (int)val3.Value;
+                    int num4 = GetSessionSeconds(2);
+                    int num5 = GetSessionSeconds(3);
+                    int num6 = GetSessionSeconds(4);
+                    BoardsPerRound = num2;
+                    BoardOffset = num3;
+                    // Each total is split into minutes and seconds for the results of arguments 2,
+                    // 3 and 4. For example, 2725 seconds shows as 45 and 25.
+                    control.Text = string.Format(StringTable.SH(), num4 / 60, num4 % 60, num5 / 60, num5 % 60, num6 / 60, num6 % 60);
+                }
+                // Both spinners use handlers that do the same thing: recompute the preview.
+                void InvokeAction(object o, EventArgs e)
+                {
+                    refreshAction();
+                }
+                void InvokeAlternate(object o, EventArgs e)
+                {
+                    refreshAction();
+                }
+                // Puts the chosen folder into bridgeFilePath, which starts out holding the main
+                // window's results file path.
+                void BrowseInputFolder(object o, EventArgs e)
+                {
+                    using (FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog())
+                    {
+                        if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
+                        {
+                            bridgeFilePath.Text = folderBrowserDialog.SelectedPath;
+                        }
+                    }
+                }
+                void BrowseOutputFolder(object o, EventArgs e)
+                {
+                    using (FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog())
+                    {
+                        if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
+                        {
+                            val11.Text = folderBrowserDialog.SelectedPath;
+                        }
+                    }
+                }
+                // Fills the box that started from daH. That box is passed to SaveSettings as its
+                // second argument.
+                void BrowseFile(object o, EventArgs e)
+                {
+                    using (OpenFileDialog openFileDialog = new OpenFileDialog
+                    {
+                        Filter = StringTable.Sh()
+                    })
+                    {
+                        if (openFileDialog.ShowDialog() == DialogResult.OK)
+                        {
+                            val19.Text = openFileDialog.FileName;
+                        }
+                    }
+                }
+                // The only place the dialog's values are stored. The confirmation box is shown
+                // before the dialog closes.
+                void SaveAndClose(object o, EventArgs e)
+                {
+                    // The spinner values are cast to int. They are whole numbers within the ranges
+                    // set above.
+                    SaveSettings(bridgeFilePath.Text, val19.Text, val11.Text, val5.Text.Trim(), val13.Checked, enBadge.Checked, val14.Checked, val15.Checked, (int)val2.Value, (int)val3.Value, val16.Checked, val17.Checked, val5.Text.Trim());
+                    MessageBox.Show(StringTable.SI(), StringTable.GQ(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    aqVar.Close();
+                }
+                val2.ValueChanged += InvokeAction;
+                val3.ValueChanged += InvokeAlternate;
+                val9.Click += BrowseInputFolder;
+                val12.Click += BrowseOutputFolder;
+                aqVar.Controls.Add(new Label
+                {
+                    Text = StringTable.SS(),
+                    ForeColor = Color.FromArgb(250, 204, 21),
+                    Font = new Font(StringTable.DL(), 14f, FontStyle.Bold),
+                    Location = new Point(85, 20),
+                    Size = new Size(290, 28)
+                });
+                aqVar.Controls.Add(val);
+                aqVar.Controls.Add(val2);
+                aqVar.Controls.Add(new Label
+                {
+                    Text = StringTable.ST(),
+                    ForeColor = Color.FromArgb(148, 163, 184),
+                    Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
+                    Location = new Point(180, 30),
+                    Size = new Size(20, 25)
+                });
+                aqVar.Controls.Add(val3);
+                aqVar.Controls.Add(control);
+                aqVar.Controls.Add(val4);
+                aqVar.Controls.Add(control3);
+                aqVar.Controls.Add(bridgeFilePath);
+                aqVar.Controls.Add(val9);
+                aqVar.Controls.Add(val10);
+                aqVar.Controls.Add(val11);
+                aqVar.Controls.Add(val12);
+                aqVar.Controls.Add(panel);
+                panel.Controls.Add(val13);
+                panel.Controls.Add(enBadge);
+                panel.Controls.Add(val14);
+                panel.Controls.Add(val15);
+                panel.Controls.Add(val16);
+                panel.Controls.Add(val17);
+                panel.Controls.Add(sysOnly);
+                panel.Controls.Add(psgOnly);
+                aqVar.Controls.Add(val18);
+                Button val20 = new Button
+                {
+                    Text = StringTable.SU(),
+                    Location = new Point(20, 540),
+                    Size = new Size(150, 35),
+                    BackColor = Color.FromArgb(79, 70, 229),
+                    ForeColor = foreColor2,
+                    FlatStyle = FlatStyle.Flat,
+                    Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
+                    Cursor = Cursors.Hand
+                };
+                val20.FlatAppearance.BorderSize = 0;
+                val20.Click += BrowseFile;
+                aqVar.Controls.Add(val20);
+                Button control5 = new Button
+                {
+                    Text = StringTable.SV(),
+                    Location = new Point(180, 540),
+                    Size = new Size(120, 35),
+                    BackColor = Color.FromArgb(22, 163, 74),
+                    ForeColor = foreColor2,
+                    FlatStyle = FlatStyle.Flat,
+                    Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
+                    Cursor = Cursors.Hand
+                };
+                control5.FlatAppearance.BorderSize = 0;
+                control5.Click += SaveAndClose;
+                Button val21 = new Button
+                {
+                    Text = StringTable.SW(),
+                    Location = new Point(310, 540),
+                    Size = new Size(120, 35),
+                    BackColor = Color.FromArgb(71, 85, 105),
+                    ForeColor = foreColor2,
+                    FlatStyle = FlatStyle.Flat,
+                    Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
+                    Cursor = Cursors.Hand
+                };
+                val21.FlatAppearance.BorderSize = 0;
+                // Setting DialogResult makes this button close the modal dialog without calling
+                // SaveSettings, so edits are discarded.
+                val21.DialogResult = DialogResult.Cancel;
+                aqVar.Controls.Add(control5);
+                aqVar.Controls.Add(val21);
+                // Blocks until the dialog closes, whether by saving, cancelling or the window's
+                // close box.
+                aqVar.ShowDialog();
+            }
+        }
+    }
+}

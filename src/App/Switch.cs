@@ -1,16 +1,11 @@
 using System.Runtime.CompilerServices;
-using Microsoft.Web.WebView2.WinForms;
 using System.Net.NetworkInformation;
 using System.Diagnostics;
 using System.Data.SQLite;
  
-using BridgeNet.Database;
-using BridgeNet;
 using System.Windows.Forms;
 
 using Newtonsoft.Json;
-using VelnoLin.BridgeTelg;
-using VelnoLin.BridgeUI;
 
 namespace App { 
     /// <summary>

@@ -7,8 +7,9 @@ namespace VelnoLin
 {
     public partial class frmMain
     {
-        public void LoadTable(string orderBy = "[Section] ASC, [Board] ASC, [Round] ASC, [Table] ASC")
+        public void LoadTable(string name, string sectionOrder, string boardOrder, string roundOrder)
         {
+            string orderBy = string.Format("[Section] {0}, [Board] {1}, [Round] {2}, [Table] ASC", sectionOrder, boardOrder, roundOrder);
             // With no database path chosen, the grid is left as it is.
             if (string.IsNullOrEmpty(filePathBox.Text)) return;
 

@@ -15,7 +15,7 @@ namespace VelnoLin
 
             try
             {
-                dynamic connection = Activator.CreateInstance(Type.GetTypeFromProgID("ADODB.Connection"));
+                dynamic connection = Activator.CreateInstance(Type.GetType("ADODB.Connection") ?? Type.GetTypeFromProgID("ADODB.Connection"));
                 string strConnection = "Provider=" + App.OleDbProvider.DiagnosticProviderName() + ";Data Source=" + filePathBox.Text + ";";
                 connection.Open(strConnection);
 

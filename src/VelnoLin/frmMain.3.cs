@@ -303,7 +303,7 @@ namespace VelnoLin
             {
                 // The connection is created by ProgID and driven through late-bound InvokeMember.
                 // If Execute throws, Close is never reached.
-                object connection = Activator.CreateInstance(Type.GetTypeFromProgID(StringTable.AdoConnectionProgId()));
+                object connection = Activator.CreateInstance(Type.GetType(StringTable.AdoConnectionProgId()) ?? Type.GetTypeFromProgID(StringTable.AdoConnectionProgId()));
                 connection.GetType().InvokeMember(StringTable.AdoOpenMethod(), BindingFlags.InvokeMethod, null, connection,
                     new object[] { StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName() + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix() });
                 // The score and id are formatted straight into the SQL text rather than passed as

@@ -596,7 +596,7 @@ namespace VelnoLin
                     contract = contract.Insert(1, StringTable.ContractSeparator());
                 }
 
-                connection = Activator.CreateInstance(Type.GetTypeFromProgID(StringTable.AdoConnectionProgId()));
+                connection = Activator.CreateInstance(Type.GetType(StringTable.AdoConnectionProgId()) ?? Type.GetTypeFromProgID(StringTable.AdoConnectionProgId()));
                 connectionString = StringTable.ProviderPrefix() + OleDbProvider.DiagnosticProviderName + StringTable.DataSourcePrefix() + databasePath + StringTable.ExportConnectionSuffix();
                 InvokeCom(connection, StringTable.OpenMethodName(), connectionString);
 
@@ -625,7 +625,7 @@ namespace VelnoLin
             {
                 FillDefaults(score);
                 bool exists = AccessRepository.HasRow(filePathBox.Text, boardNumber);
-                object connection = Activator.CreateInstance(Type.GetTypeFromProgID(StringTable.AdoConnectionProgId()));
+                object connection = Activator.CreateInstance(Type.GetType(StringTable.AdoConnectionProgId()) ?? Type.GetTypeFromProgID(StringTable.AdoConnectionProgId()));
                 InvokeCom(connection, StringTable.OpenMethodName(), StringTable.ProviderPrefix() + OleDbProvider.DiagnosticProviderName + StringTable.DataSourcePrefix() + filePathBox.Text + StringTable.ExportConnectionSuffix());
 
                 string boardSql = string.Format(StringTable.BoardCommandFormat(), boardNumber);

@@ -174,7 +174,7 @@ namespace System.Data.OleDb
 		}
 	}
 
-	public sealed class OleDbDataReader : IDisposable
+	public sealed class OleDbDataReader : IDataRecord, IDisposable
 	{
 		internal readonly SQLiteDataReader Inner;
 
@@ -216,6 +216,28 @@ namespace System.Data.OleDb
 
 		public DateTime GetDateTime(int i) => Convert.ToDateTime(Inner.GetValue(i));
 
+		public long GetInt64(int i) => Convert.ToInt64(Inner.GetValue(i));
+
+		public decimal GetDecimal(int i) => Convert.ToDecimal(Inner.GetValue(i));
+
+		public float GetFloat(int i) => Convert.ToSingle(Inner.GetValue(i));
+
+		public byte GetByte(int i) => Convert.ToByte(Inner.GetValue(i));
+
+		public char GetChar(int i) => Convert.ToChar(Inner.GetValue(i));
+
+		public Guid GetGuid(int i) => Inner.GetGuid(i);
+
+		public long GetBytes(int i, long offset, byte[] buffer, int bufferOffset, int length) => Inner.GetBytes(i, offset, buffer, bufferOffset, length);
+
+		public long GetChars(int i, long offset, char[] buffer, int bufferOffset, int length) => Inner.GetChars(i, offset, buffer, bufferOffset, length);
+
+		public IDataReader GetData(int i) => Inner.GetData(i);
+
+		public string GetDataTypeName(int i) => Inner.GetDataTypeName(i);
+
+		public Type GetFieldType(int i) => Inner.GetFieldType(i);
+
 		public DataTable GetSchemaTable() => Inner.GetSchemaTable();
 
 		public void Close() => Inner.Close();
@@ -255,6 +277,8 @@ namespace System.Data.OleDb
 		}
 
 		public OleDbDataAdapter DataAdapter { get; }
+
+		public ConflictOption ConflictOption { get; set; }
 	}
 
 	/// <summary>Lists the one provider this stand-in serves under SOURCES_NAME.</summary>

@@ -99,7 +99,7 @@ namespace App
 
             try
             {
-                var environment = await CoreWebView2Environment.CreateAsync(null, AppPaths.TempFolder(), null);
+                var environment = await CoreWebView2Environment.CreateAsync(null, AppPaths.TempFolder, null);
                 await webView.EnsureCoreWebView2Async(environment);
 
                 string html = StringTable.Text1924();
@@ -459,7 +459,7 @@ namespace App
                         EntryCount = sessionData.EntryCount,
                         ProcessedSum = sessionData.ProcessedSum,
                         TotalSize = sessionData.TotalSize,
-                        Remaining = sessionData.Remaining(),
+                        Remaining = sessionData.Remaining,
                         EstimatedFinish = sessionData.EstimatedFinish,
                         LongestWaitName = sessionData.LongestWaitName,
                         LongestWaitText = sessionData.LongestWaitText,
@@ -771,7 +771,7 @@ namespace App
         private List<object> BuildPairRows()
         {
             var pairRows = new List<(string Name, string Members, int Boards, int Imps, double Points)>();
-            using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName() + StringTable.Text155() + CurrentFile + StringTable.Text545()))
+            using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName + StringTable.Text155() + CurrentFile + StringTable.Text545()))
             {
                 connection.Open();
                 string tableSql = StringTable.Text558();
@@ -1005,7 +1005,7 @@ namespace App
         {
             try
             {
-                using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName() + StringTable.Text155() + CurrentFile + StringTable.Text545()))
+                using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName + StringTable.Text155() + CurrentFile + StringTable.Text545()))
                 {
                     connection.Open();
                     using (var command = new OleDbCommand(sql, connection))
@@ -1104,7 +1104,7 @@ namespace App
                 var minCounts = new Dictionary<int, int>();
                 var stamps = new List<(int Tur, string Grup, int Kg, int Db, DateTime Damga)>();
 
-                using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName() + StringTable.Text155() + CurrentFile + StringTable.Text545()))
+                using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName + StringTable.Text155() + CurrentFile + StringTable.Text545()))
                 {
                     connection.Open();
                     using (var command = new OleDbCommand(StringTable.Text587(), connection))
@@ -1226,7 +1226,7 @@ namespace App
             bool hasNew = false;
             try
             {
-                using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName() + StringTable.Text155() + CurrentFile + StringTable.Text545()))
+                using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName + StringTable.Text155() + CurrentFile + StringTable.Text545()))
                 {
                     connection.Open();
                     using (var command = new OleDbCommand(StringTable.Text601(), connection))
@@ -1264,7 +1264,7 @@ namespace App
             try
             {
                 int targetRound = round ?? displayedRank;
-                using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName() + StringTable.Text155() + CurrentFile + StringTable.Text545()))
+                using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName + StringTable.Text155() + CurrentFile + StringTable.Text545()))
                 {
                     connection.Open();
                     var pairNames = new Dictionary<int, string>();

@@ -41,10 +41,10 @@ namespace App
         public int ValidRowCount;
         public int RecordCount;
 
-        public int ErrorCount
+        public int ErrorCount()
         {
             // Switch.Off marks errors and Switch.On warnings throughout this file.
-            get { return Findings.Count(f => f.Severity == Switch.Off); }
+            return Findings.Count(f => f.Severity == Switch.Off);
         }
 
         public int WarningCount
@@ -80,7 +80,7 @@ namespace App
             bool isWorkbook = false;
             try
             {
-                using (OleDbConnection connection = new OleDbConnection(StringTable.aZ() + OleDbProvider.DiagnosticProviderName() + StringTable.az() + filePath + StringTable.BA()))
+                using (OleDbConnection connection = new OleDbConnection(StringTable.aZ() + OleDbProvider.DiagnosticProviderName + StringTable.az() + filePath + StringTable.BA()))
                 {
                     connection.Open();
                     using (OleDbCommand rangeCommand = new OleDbCommand(StringTable.ov(), connection))
@@ -330,7 +330,7 @@ namespace App
                         for (int j = i + 1; j < candidates.Count; j++)
                             if (entryKey(candidates[i]) == entryKey(candidates[j]) && sideOf(candidates[i]) != sideOf(candidates[j]))
                                 add(Switch.On, StringTable.PO(), candidates[i].TableName, candidates[i].Level, candidates[i].Position, candidates[i].Sequence,
-                                   StringTable.Po() + candidates[i].Sequence + StringTable.PP() + candidates[i].Level + StringTable.cj() + sideOf(candidates[i]) + StringTable.Pp() + candidates[j].Level + StringTable.cj() + sideOf(candidates[j]) + StringTable.PQ() + candidates[i].Name + StringTable.r() + candidates[i].Format + StringTable.Pq());
+                                   StringTable.Po() + candidates[i].Sequence + StringTable.PP() + candidates[i].Level + StringTable.TableSideSeparator() + sideOf(candidates[i]) + StringTable.Pp() + candidates[j].Level + StringTable.TableSideSeparator() + sideOf(candidates[j]) + StringTable.PQ() + candidates[i].Name + StringTable.r() + candidates[i].Format + StringTable.Pq());
                 }
             }
 

@@ -141,12 +141,12 @@ namespace App
                     int rating; ratings.TryGetValue(p.Id, out rating);
                     // The status shown has a set priority: inactive first, then reserve, then an
                     // active player with no alias as pending.
-                    string state = !p.IsActive ? Localizer.S("prl_pas") : (p.IsReserve ? Localizer.S("prl_lokal_kapali") : (p.LastAlias() == null ? Localizer.S("prl_pending") : ""));
+                    string state = !p.IsActive ? Localizer.S("prl_pas") : (p.IsReserve ? Localizer.S("prl_lokal_kapali") : (p.LastAlias == null ? Localizer.S("prl_pending") : ""));
                     int ri = grid.Rows.Add(p.FullName, string.Join(Localizer.S("prl_or"), p.Aliases), p.Club ?? "", rating, state);
                     grid.Rows[ri].Tag = p.Id;
                     // Only pending players, meaning active, not reserve and with no alias, get the
                     // highlighted status colour.
-                    if (p.LastAlias() == null && p.IsActive && !p.IsReserve) grid.Rows[ri].Cells["state"].Style.ForeColor = Color.FromArgb(250, 204, 21);
+                    if (p.LastAlias == null && p.IsActive && !p.IsReserve) grid.Rows[ri].Cells["state"].Style.ForeColor = Color.FromArgb(250, 204, 21);
                     // Setting CurrentCell while rows are still being added brings the earlier
                     // selection back. If the player is gone, the grid's own default selection
                     // stays.
@@ -172,7 +172,7 @@ namespace App
             FileInfo file = AppPaths.FindLatestFile(Array.Empty<string>());
             if (file == null)
             {
-                MessageBox.Show(Localizer.S("prl_import_none") + AppPaths.DocumentsArchiveFolder(), Localizer.S("prl_import_title"), MessageBoxButtons.OK, MessageBoxIcon.Information);
+                MessageBox.Show(Localizer.S("prl_import_none") + AppPaths.DocumentsArchiveFolder, Localizer.S("prl_import_title"), MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
             if (MessageBox.Show(Localizer.S("prl_import_q") + file.FullName + Localizer.S("prl_import_q_date") + file.LastWriteTime.ToString(Localizer.S("prl_date_format")) + Localizer.S("prl_import_q_end"), Localizer.S("prl_import_title"), MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return;

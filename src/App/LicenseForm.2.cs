@@ -28,7 +28,7 @@ namespace App
                     sb.AppendLine(string.Format(StringTable.Qx(), ip, 5050, key));
                 }
             }
-            var lic = AppPaths.FindLatestImportedFile(frmMain.GetInstance()?.GetSettings()?.B());
+            var lic = AppPaths.FindLatestImportedFile(frmMain.GetInstance()?.GetSettings()?.DataFolder);
             // Extra line uses the first local address and needs at least one address to exist,
             // otherwise index 0 would throw.
             if (lic != null && oturumlar.Count > 0)

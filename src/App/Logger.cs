@@ -17,7 +17,7 @@ namespace App
         {
             // The file name embeds the current date, so entries written after the date changes go
             // to a new file.
-            return Path.Combine(AppPaths.LocalDataFolder(), StringTable.it() + DateTime.Now.ToString(StringTable.gp()) + StringTable.iU());
+            return Path.Combine(AppPaths.LocalDataFolder, StringTable.it() + DateTime.Now.ToString(StringTable.gp()) + StringTable.iU());
         }
 
         public static void LogInfo(string message)
@@ -87,7 +87,7 @@ namespace App
             cleanupDone = true;
             try
             {
-                foreach (string file in Directory.GetFiles(AppPaths.LocalDataFolder(), StringTable.ix()))
+                foreach (string file in Directory.GetFiles(AppPaths.LocalDataFolder, StringTable.ix()))
                 {
                     // Cutoff is recomputed per file from the current local time; a file last
                     // written exactly thirty days ago is kept.

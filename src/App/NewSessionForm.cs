@@ -355,12 +355,12 @@ namespace App
 
             // The round count comes from the distinct rounds in the generated seating, not from
             // the movement entry.
-            int roundCount = seats.Select(s => s.Round).Distinct().Count();
+            int roundCount = seats.Select(s => s.a).Distinct().Count();
             // Each table seats two pairs; an odd count leaves one pair out, e.g. 5 tables gives 10
             // pairs, or 9 with odd pairs.
             int pairCount = tableCount * 2 - (oddPairs ? 1 : 0);
             int boardCount = roundCount * boardsPerRound;
-            string fixtureLabel = fixture != null ? fixture.Label : "Default movement";
+            string fixtureLabel = fixture != null ? fixture.Label() : "Default movement";
             bool hasInterval = fixture != null && fixture.Interval > 0;
             // Non-short-circuit OR: the warning is dropped when the boards fit in one set or the
             // movement has a positive interval.

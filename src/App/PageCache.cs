@@ -132,7 +132,7 @@ namespace App
             string databaseFile = null;
             try
             {
-                databaseFile = frmMain.GetInstance()?.GetSettings()?.ScoreDatabaseFile();
+                databaseFile = frmMain.GetInstance()?.GetSettings()?.ScoreDatabaseFile;
             }
             catch
             {
@@ -217,7 +217,7 @@ namespace App
         {
             try
             {
-                using (OleDbConnection oleDbConnection = new OleDbConnection(StringTable.aZ() + OleDbProvider.DiagnosticProviderName() + StringTable.az() + databasePath + StringTable.BA()))
+                using (OleDbConnection oleDbConnection = new OleDbConnection(StringTable.aZ() + OleDbProvider.DiagnosticProviderName + StringTable.az() + databasePath + StringTable.BA()))
                 {
                     oleDbConnection.Open();
                     using (OleDbCommand oleDbCommand = new OleDbCommand(StringTable.pB(), oleDbConnection))

@@ -197,7 +197,7 @@ namespace App
 
         private static bool HasImportedFile()
         {
-            return AppPaths.FindLatestImportedFile(frmMain.GetInstance()?.GetSettings()?.DataFolder()) != null;
+            return AppPaths.FindLatestImportedFile(frmMain.GetInstance()?.GetSettings()?.DataFolder) != null;
         }
 
         private static string BuildTableUrl(string bh, string ai, int aj)
@@ -325,7 +325,7 @@ namespace App
             {
                 return list;
             }
-            using OleDbConnection oleDbConnection = new OleDbConnection(StringTable.aZ() + OleDbProvider.ProviderName() + StringTable.qf() + text + StringTable.BA());
+            using OleDbConnection oleDbConnection = new OleDbConnection(StringTable.aZ() + OleDbProvider.ProviderName + StringTable.qf() + text + StringTable.BA());
             oleDbConnection.Open();
             using OleDbCommand oleDbCommand = new OleDbCommand(StringTable.qG(), oleDbConnection);
             using OleDbDataReader oleDbDataReader = oleDbCommand.ExecuteReader();

@@ -193,7 +193,7 @@ namespace App
                 return;
             }
             statusLabel.ForeColor = ((report.ErrorCount() > 0) ? Color.FromArgb(252, 165, 165) : Color.FromArgb(253, 224, 71));
-            statusLabel.Text = ((report.ErrorCount() > 0) ? StringTable.ht() : StringTable.q()) + report.ErrorCount() + StringTable.hU() + report.WarningCount() + StringTable.pJ() + text;
+            statusLabel.Text = ((report.ErrorCount() > 0) ? StringTable.ht() : StringTable.q()) + report.ErrorCount() + StringTable.hU() + report.WarningCount + StringTable.pJ() + text;
         }
     }
 }

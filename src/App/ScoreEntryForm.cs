@@ -441,7 +441,7 @@ namespace App
 
                     if (!string.IsNullOrEmpty(databasePath) && File.Exists(databasePath))
                     {
-                        using (OleDbConnection connection = new OleDbConnection($"{StringTable.aZ()}{OleDbProvider.DiagnosticProviderName()}{StringTable.az()}{databasePath}{StringTable.BA()}"))
+                        using (OleDbConnection connection = new OleDbConnection($"{StringTable.aZ()}{OleDbProvider.DiagnosticProviderName}{StringTable.az()}{databasePath}{StringTable.BA()}"))
                         {
                             connection.Open();
                             using (OleDbCommand command = new OleDbCommand(string.Format(StringTable.dO(), section, table, round, board), connection))

@@ -17,11 +17,11 @@ namespace App
         /// &amp;&amp; binds tighter than ||: a bye is always empty, otherwise status 0 with no
         /// contact counts as empty.
         /// </summary>
-        public bool IsEmpty => Bye || Status == 0 && string.IsNullOrWhiteSpace(Contact);
+        public bool IsEmpty() => Bye || Status == 0 && string.IsNullOrWhiteSpace(Contact);
 
-        public double Percentage => Possible > 0d ? Earned / Possible * 100d : 50d;
+        public double Percentage() => Possible > 0d ? Earned / Possible * 100d : 50d;
 
-        public string DisplayName => !string.IsNullOrEmpty(Label)
+        public string DisplayName() => !string.IsNullOrEmpty(Label)
             ? string.Format("{0}{1}", Label, Number)
             : Number.ToString();
 

@@ -27,7 +27,7 @@ namespace App
         {
             try
             {
-                string json = await client.GetStringAsync(StringTable.Su()).ConfigureAwait(false);
+                string json = await client.GetStringAsync(ManifestUrl).ConfigureAwait(false);
                 JToken c = JObject.Parse(json)[StringTable.SV()];
                 if ((c == null))
                 {
@@ -72,6 +72,12 @@ namespace App
 
         public const string UpdateManifestUrl = "https://updates.example/surum.json";
 
+        /// <summary>
+        /// The manifest address from the application setting in Program.exe.config; without it,
+        /// UpdateManifestUrl. The startup report goes to the same host.
+        /// </summary>
+        private static string ManifestUrl => Bridge.AppSettings.Default().UpdateManifestUrl;
+
         private const int RequestTimeoutSeconds = 8;
 
         public static async System.Threading.Tasks.Task ReportStartupAsync(string kulupKodu)
@@ -96,7 +102,7 @@ namespace App
 
                 // Each value is URL-escaped; a null license value is sent as the empty-table
                 // value.
-                string adres = StringTable.SS() + Uri.EscapeDataString(Application.ProductVersion) + StringTable.Ss() + Uri.EscapeDataString(LicenseStore.a() ?? StringTable.R()) + StringTable.ST() + Uri.EscapeDataString(kod);
+                string adres = new Uri(new Uri(ManifestUrl), StringTable.SS()).ToString() + Uri.EscapeDataString(Application.ProductVersion) + StringTable.Ss() + Uri.EscapeDataString(LicenseStore.a() ?? StringTable.R()) + StringTable.ST() + Uri.EscapeDataString(kod);
                 using (System.Net.Http.HttpResponseMessage cevap = await UpdateChecker.client.GetAsync(adres).ConfigureAwait(false))
                 {
                     Logger.LogInfo(StringTable.St() + ((int)(cevap.StatusCode)).ToString() + StringTable.oz());

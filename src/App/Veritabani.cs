@@ -89,6 +89,8 @@ namespace App
             string fixturesFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.NO(), StringTable.No());
             if (!Directory.Exists(fixturesFolder))
             {
+                // Without the bundled folder the generated tables are still offered.
+                AddGeneratedFixtures(result);
                 return result;
             }
 
@@ -460,7 +462,7 @@ namespace App
             public string Describe()
             {
                 // The interval text is added only when a source count was kept.
-                string string_ = (Interval > 0) ? StringTable.o() + Interval.ToString() + StringTable.Sy() : StringTable.R();
+                string string_ = (Interval > 0) ? StringTable.o() + Interval.ToString() + StringTable.FixtureIntervalSuffix() : StringTable.R();
                 return Category + StringTable.Ct() + this.RoundCount.ToString() + StringTable.SZ() + string_;
             }
 
@@ -477,7 +479,7 @@ namespace App
                 // short label is used. Otherwise the label shows the possible opponent count and
                 // the actual degree range.
                 int num = SlotCount - 1;
-                return ((MinDegree >= num) ? StringTable.sB() : (StringTable.Sz() + num.ToString() + StringTable.sA() + string_ + StringTable.sa())) + StringTable.gm();
+                return ((MinDegree >= num) ? StringTable.sB() : (StringTable.FixtureDegreePrefix() + num.ToString() + StringTable.sA() + string_ + StringTable.sa())) + StringTable.gm();
             }
         }
     }
@@ -489,7 +491,7 @@ namespace App
     {
         public static string GetStoragePath()
         {
-            return Path.Combine(AppPaths.DataRoot(), StringTable.nr());
+            return Path.Combine(AppPaths.DataRoot, StringTable.nr());
         }
 
         public static List<string> LoadRecentFiles()
@@ -561,7 +563,7 @@ namespace App
                 }
 
                 File.Copy(path, filePath);
-                using (OleDbConnection oleDbConnection = new OleDbConnection(StringTable.aZ() + OleDbProvider.ProviderName() + StringTable.az() + filePath + StringTable.BA()))
+                using (OleDbConnection oleDbConnection = new OleDbConnection(StringTable.aZ() + OleDbProvider.ProviderName + StringTable.az() + filePath + StringTable.BA()))
                 {
                     oleDbConnection.Open();
                     // All rows go in under one transaction. The rollback is followed by a rethrow,

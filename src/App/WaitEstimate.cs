@@ -68,7 +68,7 @@ namespace App
             {
                 if (!string.IsNullOrEmpty(databasePath))
                 {
-                    string connectionString = StringTable.aZ() + OleDbProvider.DiagnosticProviderName() + StringTable.az() + databasePath + StringTable.em();
+                    string connectionString = StringTable.aZ() + OleDbProvider.DiagnosticProviderName + StringTable.az() + databasePath + StringTable.em();
                     using (var connection = new System.Data.OleDb.OleDbConnection(connectionString))
                     {
                         connection.Open();

@@ -380,12 +380,12 @@ namespace App
                 initialized = true;
                 try
                 {
-                    AppPaths.EnsureDirectory(AppPaths.DocumentsArchiveFolder());
-                    store = new TournamentStore(AppPaths.ArchiveSubfolder());
+                    AppPaths.EnsureDirectory(AppPaths.DocumentsArchiveFolder);
+                    store = new TournamentStore(AppPaths.ArchiveSubfolder);
                 }
                 catch (Exception ex)
                 {
-                    Logger.LogException(StringTable.KQ() + AppPaths.ArchiveSubfolder(), ex);
+                    Logger.LogException(StringTable.KQ() + AppPaths.ArchiveSubfolder, ex);
                     store = null;
                 }
                 return store;

@@ -37,7 +37,7 @@ namespace App
         /// </summary>
         private static OleDbConnection OpenConnection(string path)
         {
-            OleDbConnection connection = new OleDbConnection(StringTable.aZ() + OleDbProvider.DiagnosticProviderName() + StringTable.az() + path + StringTable.BA());
+            OleDbConnection connection = new OleDbConnection(StringTable.aZ() + OleDbProvider.DiagnosticProviderName + StringTable.az() + path + StringTable.BA());
             connection.Open();
             return connection;
         }

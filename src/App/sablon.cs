@@ -312,7 +312,7 @@ namespace App
 
             // Catches a name clash early so the user gets a clear message here instead of a
             // failure during creation.
-            if (File.Exists(tamYol)) { statusLabel.Text = StringTable.aJ() + dosyaAdi + StringTable.Oh(); return; }
+            if (File.Exists(tamYol)) { statusLabel.Text = StringTable.FileExistsQuote() + dosyaAdi + StringTable.Oh(); return; }
 
             string hata;
             // The size passed here can be any item in the list, such as 24. This goes through

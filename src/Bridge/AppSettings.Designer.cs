@@ -11,6 +11,12 @@ namespace Bridge
 		{
 			return AppSettings.defaultInstance;
 		}
+		[ApplicationScopedSetting]
+		[DefaultSettingValue(App.UpdateChecker.UpdateManifestUrl)]
+		public string UpdateManifestUrl
+		{
+			get { return (string)this["UpdateManifestUrl"]; }
+		}
 		private static AppSettings defaultInstance = (AppSettings)global::System.Configuration.SettingsBase.Synchronized(new AppSettings());
 	}
 }

@@ -29,7 +29,7 @@ namespace Bridge
 					System.Windows.Forms.MessageBox.Show("二重起動できません。", "二重起動", global::System.Windows.Forms.MessageBoxButtons.OK, global::System.Windows.Forms.MessageBoxIcon.Asterisk);
 					return;
 				}
-				Logger.LogInfo("起動しました。バージョン" + Application.ProductVersion + "　OSバージョン " + AppPaths.DataRoot() + "。");
+				Logger.LogInfo("起動しました。バージョン" + Application.ProductVersion + "　OSバージョン " + AppPaths.DataRoot + "。");
 				Application.EnableVisualStyles();
 				Application.SetCompatibleTextRenderingDefault(false);
 				try
@@ -77,7 +77,7 @@ namespace Bridge
 			{
 				try
 				{
-					Process.Start("notepad", AppPaths.LocalDataFolder());
+					Process.Start("notepad", AppPaths.LocalDataFolder);
 				}
 				catch (Exception ex)
 				{

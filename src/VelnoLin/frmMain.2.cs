@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
+using App;
 
 namespace VelnoLin
 {
@@ -16,7 +17,7 @@ namespace VelnoLin
             try
             {
                 dynamic connection = Activator.CreateInstance(Type.GetType("ADODB.Connection") ?? Type.GetTypeFromProgID("ADODB.Connection"));
-                string strConnection = "Provider=" + App.OleDbProvider.DiagnosticProviderName() + ";Data Source=" + filePathBox.Text + ";";
+                string strConnection = "Provider=" + App.OleDbProvider.DiagnosticProviderName + ";Data Source=" + filePathBox.Text + ";";
                 connection.Open(strConnection);
 
                 string sqlRounds = "SELECT * FROM RoundData";
@@ -133,7 +134,7 @@ namespace VelnoLin
                                     // Only the first character of the selected side is passed on.
                                     // A failure in the calculation is swallowed, leaving the score
                                     // text empty after the "Pair" prefix.
-                                    strRecordDate = App.ScoreHttpServer.CalculateBridgeScore(i, strDeclarer, strContract, strSide.Substring(0, 1)).ToString();
+                                    strRecordDate = App.ScoreHttpServer.CalculateBridgeScore(i, strContract, (string)regMatch.Result, strSide.Substring(0, 1)).ToString();
                                 }
                                 catch { }
                                 dr["RecordDate"] = "Pair " + numTableEnd.ToString() + ": " + strRecordDate;

@@ -60,6 +60,38 @@ namespace VelnoLin
             LoadMemoryData(StringTable.RefreshScoreRanking());
         }
 
+        /// <summary>
+        /// Loads the entered scores of the open database into the grid as the in-memory scores view
+        /// and selects its filter entry, so saving is refused and deleting uses the score id.
+        /// </summary>
+        public void LoadMemoryData(string reason)
+        {
+            if (string.IsNullOrEmpty(filePathBox.Text)) return;
+            try
+            {
+                DataTable dt = new DataTable();
+                new OleDbDataAdapter(StringTable.MemoryDataSql(), StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix()).Fill(dt);
+
+                // The entry is selected with OnTableSelected detached, which would otherwise try to
+                // load it as a database table.
+                filterBox.SelectedIndexChanged -= OnTableSelected;
+                if (!filterBox.Items.Contains(StringTable.CaptionSystemJudgement())) filterBox.Items.Add(StringTable.CaptionSystemJudgement());
+                filterBox.SelectedItem = StringTable.CaptionSystemJudgement();
+                filterBox.SelectedIndexChanged += OnTableSelected;
+
+                dataGrid.DataSource = null;
+                dataGrid.Columns.Clear();
+                dataGrid.AutoGenerateColumns = true;
+                dataGrid.DataSource = dt;
+                dataGrid.ReadOnly = true;
+                AppendLog(string.Format(StringTable.MemoryDataLoadedLog(), dt.Rows.Count, reason));
+            }
+            catch (Exception ex)
+            {
+                AppendLog(StringTable.MemoryDataLoadFail() + ex.Message);
+            }
+        }
+
         private void FillMissingCodes(object sender, EventArgs e)
         {
             DataTable dt = (DataTable)dataGrid.DataSource;
@@ -305,7 +337,7 @@ namespace VelnoLin
                 // If Execute throws, Close is never reached.
                 object connection = Activator.CreateInstance(Type.GetType(StringTable.AdoConnectionProgId()) ?? Type.GetTypeFromProgID(StringTable.AdoConnectionProgId()));
                 connection.GetType().InvokeMember(StringTable.AdoOpenMethod(), BindingFlags.InvokeMethod, null, connection,
-                    new object[] { StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName() + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix() });
+                    new object[] { StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix() });
                 // The score and id are formatted straight into the SQL text rather than passed as
                 // parameters.
                 string sql = string.Format(StringTable.UpdateTotalScoreSql(), newScore, memberId);
@@ -355,7 +387,7 @@ namespace VelnoLin
                     return;
                 }
 
-                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName() + StringTable.DataSource() + filePathBox.Text + StringTable.EditConnectionSuffix()))
+                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + filePathBox.Text + StringTable.EditConnectionSuffix()))
                 {
                     conn.Open();
                     // Only Modified rows are written. Added and Deleted rows in the change set are
@@ -479,7 +511,7 @@ namespace VelnoLin
             {
                 try
                 {
-                    using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName() + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix()))
+                    using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix()))
                     {
                         conn.Open();
                         // The table name is concatenated into the SQL text. Only the member id is
@@ -514,7 +546,7 @@ namespace VelnoLin
         {
             try
             {
-                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName() + StringTable.DataSource() + mdbPath + StringTable.ConnectionSuffix()))
+                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + mdbPath + StringTable.ConnectionSuffix()))
                 {
                     conn.Open();
                     using (OleDbCommand cmd = new OleDbCommand(tableName, conn))
@@ -573,7 +605,7 @@ namespace VelnoLin
             {
                 List<int[]> ranges = new List<int[]>();
                 HashSet<string> entered = new HashSet<string>();
-                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName() + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix()))
+                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix()))
                 {
                     conn.Open();
                     using (OleDbCommand cmd = new OleDbCommand(StringTable.TableRangesSqlPrefix() + round.ToString() + StringTable.TableRangesSqlSuffix(), conn))
@@ -673,12 +705,12 @@ namespace VelnoLin
             int round = DashboardForm.displayedRank;
             if (round < 1) round = 1;
 
-            if (DashboardForm.GetInstance() != null && !DashboardForm.GetInstance().IsDisposed)
+            if (DashboardForm.Current != null && !DashboardForm.Current.IsDisposed)
             {
                 int roundCount = QueryScalar(StringTable.RoundCountSql(), filePathBox.Text);
                 // The round is advanced while the dashboard reports rows and the round is below
                 // the database's round count, so the loop stops at the last round.
-                while (round < roundCount && DashboardForm.GetInstance().HasAnyRows())
+                while (round < roundCount && DashboardForm.Current.HasAnyRows())
                 {
                     round++;
                     DashboardForm.displayedRank = round;
@@ -711,7 +743,7 @@ namespace VelnoLin
             error = null;
             try
             {
-                string importFolder = AppPaths.EnsureDirectory(AppPaths.DocumentsArchiveFolder());
+                string importFolder = AppPaths.EnsureDirectory(AppPaths.DocumentsArchiveFolder);
                 if (!Directory.Exists(importFolder))
                 {
                     error = StringTable.ImportFolderMissing() + importFolder;

@@ -32,23 +32,98 @@ namespace VelnoLin
         /// </summary>
         private static readonly Dictionary<string, App.ResultSet> fileCache = new Dictionary<string, App.ResultSet>();
 
-        private void OnStartClick(object sender, EventArgs e)
+        private void OnExportButton2Click(object sender, EventArgs e)
         {
-            // The button wiring is done elsewhere; this handler only hands off to RunProcessing.
-            RunProcessing();
+            // The button wiring is done elsewhere; this handler only hands off to StartValidation.
+            StartValidation();
         }
 
-        private void OnSaveClick(object sender, EventArgs e)
+        private void OnCopyClick(object sender, EventArgs e)
         {
             // The log box name doubles as an argument here, so renaming that table entry also
             // changes what the backup call receives.
-            global::App.FileBackup.BackupFile(filePathBox.Text, settings.ArchiveFolder2(), StringTables.StringTable.iT(), true);
+            global::App.FileBackup.BackupFile(filePathBox.Text, settings.ArchiveFolder2, StringTables.StringTable.iT(), true);
         }
 
-        private void OnRefreshClick(object sender, EventArgs e)
+        private void OnMoveUpClick(object sender, EventArgs e)
         {
             // The refresh itself happens in RefreshResults; this handler adds nothing of its own.
             RefreshResults();
+        }
+
+        /// <summary>
+        /// Drops the cached result files so they are read afresh, then opens the merged results
+        /// window, or refreshes it when it is already open.
+        /// </summary>
+        private void RefreshResults()
+        {
+            ClearCache();
+            if (MainForm2.GetCurrent() == null)
+                new MainForm2().Show(this);
+            else
+                MainForm2.GetCurrent().RefreshRows();
+        }
+
+        /// <summary>
+        /// Adds the chosen session files to SelectedFiles (each once) and shows the merged results.
+        /// </summary>
+        private void OnBrowseButton2Click(object sender, EventArgs e)
+        {
+            using (OpenFileDialog dialog = new OpenFileDialog { Filter = StringTables.StringTable.DatabaseFileFilter(), Multiselect = true, Title = StringTables.StringTable.ResultFilesTitle() })
+            {
+                ApplyDialogFolder(dialog);
+                if (dialog.ShowDialog() != DialogResult.OK)
+                    return;
+                foreach (string file in dialog.FileNames)
+                    if (!SelectedFiles.Contains(file))
+                        SelectedFiles.Add(file);
+                AppendLog(string.Format(StringTables.StringTable.ResultFilesAddedFormat(), dialog.FileNames.Length, SelectedFiles.Count));
+            }
+            RefreshResults();
+        }
+
+        private void OnExitClick(object sender, EventArgs e)
+        {
+            // Closing the main window ends Application.Run, which ends the program.
+            Close();
+        }
+
+        private void OnPurgeClick(object sender, EventArgs e)
+        {
+            U();
+        }
+
+        private void OnReportClick(object sender, EventArgs e)
+        {
+            j();
+        }
+
+        /// <summary>
+        /// Opens the server and licence window, or brings the open one to the front.
+        /// </summary>
+        private void OnExportClick(object sender, EventArgs e)
+        {
+            if (LicenseForm.GetCurrent() == null)
+                new LicenseForm().Show(this);
+            else
+                LicenseForm.GetCurrent().Activate();
+        }
+
+        /// <summary>
+        /// Opens the player registry over the shared store; session files for its import are
+        /// looked for in the data folder and read through ReportBuilder.
+        /// </summary>
+        private void OnImportClick(object sender, EventArgs e)
+        {
+            TournamentStore store = StoreHolder.GetStore();
+            // A store that could not be created has already been logged by StoreHolder.
+            if (store == null)
+            {
+                AppendLog(StringTables.StringTable.RegistryUnavailable());
+                return;
+            }
+            using (MainForm form = new MainForm(store, null, () => new[] { settings.DataFolder }, path => ReportBuilder.BuildReport(path, ReportBuilder.LoadMappings(path, settings.DataFolder), null)))
+                form.ShowDialog(this);
         }
 
         private void OnOpenFilesClick(object sender, EventArgs e)
@@ -282,6 +357,7 @@ namespace VelnoLin
             // This handler runs on CellContentClick, not on a change of selection, so it only
             // fires when the user clicks the content of a cell.
             dataGrid.CellContentClick += new DataGridViewCellEventHandler(this.OnGridSelectionChanged);
+            dataGrid.CellDoubleClick += new DataGridViewCellEventHandler(OnCellDoubleClick);
             refreshButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
             refreshButton.FlatAppearance.BorderSize = 0;
             refreshButton.FlatStyle = FlatStyle.Flat;
@@ -616,10 +692,91 @@ namespace VelnoLin
 
         private void HandleFormClosed(object sender, FormClosedEventArgs e)
         {
-            // The viewer reference is cleared before FillDefaults runs, so nothing done in that
-            // call reaches the closed viewer through this field.
+            // The viewer reference is cleared before A runs, so nothing done in that call
+            // reaches the closed viewer through this field.
             activeViewer = null;
-            this.FillDefaults(DataValidator.CurrentReport);
+            this.A(DataValidator.CurrentReport);
+        }
+
+        /// <summary>
+        /// Builds the status box in the free space of the right-hand column: round and countdown
+        /// (refreshed every second), the last validation result (set by A) and a button to the
+        /// tables' QR codes.
+        /// </summary>
+        private void InitializeOverlay()
+        {
+            overlayPanel = new Panel { Location = new Point(1159, 430), Size = new Size(135, 142), BackColor = System.Drawing.Color.FromArgb(30, 41, 59) };
+            overlayTitleLabel = new Label { Location = new Point(6, 6), Size = new Size(123, 20), Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(56, 189, 248) };
+            boardLabel = new Label { Location = new Point(6, 28), Size = new Size(123, 24), Font = new Font(StringTables.StringTable.DL(), 12f, FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(248, 250, 252) };
+            overlayStatusLabel = new Label { Location = new Point(6, 54), Size = new Size(123, 48), ForeColor = System.Drawing.Color.FromArgb(148, 163, 184) };
+            connectButton = new Button { Text = StringTables.StringTable.OverlayQrButton(), Location = new Point(6, 106), Size = new Size(123, 30), FlatStyle = FlatStyle.Flat, BackColor = System.Drawing.Color.FromArgb(51, 65, 85), ForeColor = System.Drawing.Color.FromArgb(248, 250, 252), UseVisualStyleBackColor = false };
+            connectButton.FlatAppearance.BorderSize = 0;
+            connectButton.Click += delegate
+            {
+                using (QrCatalogForm form = new QrCatalogForm())
+                    form.ShowDialog(this);
+            };
+            overlayPanel.Controls.AddRange(new Control[] { overlayTitleLabel, boardLabel, overlayStatusLabel, connectButton });
+            Controls.Add(overlayPanel);
+            overlayPanel.BringToFront();
+            overlayRefreshTimer = new Timer { Interval = 1000 };
+            overlayRefreshTimer.Tick += delegate { UpdateOverlay(); };
+            overlayRefreshTimer.Start();
+            UpdateOverlay();
+        }
+
+        /// <summary>
+        /// Shows the dashboard's round and the time left as the dashboard counts it: the round's
+        /// SessionSeconds while playing, ExtensionCount minutes while stopped.
+        /// </summary>
+        private void UpdateOverlay()
+        {
+            overlayTitleLabel.Text = string.Format(StringTables.StringTable.OverlayRoundFormat(), DashboardForm.displayedRank);
+            if (!SessionStart.HasValue)
+            {
+                boardLabel.Text = StringTables.StringTable.OverlayNotStarted();
+                return;
+            }
+            int remaining = Math.Max(0, (IsStopped ? ExtensionCount * 60 : SessionSeconds) - (int)(DateTime.Now - SessionStart.Value).TotalSeconds);
+            boardLabel.Text = string.Format(IsStopped ? StringTables.StringTable.OverlayBreakFormat() : (IsOvertime ? StringTables.StringTable.OverlayOvertimeFormat() : StringTables.StringTable.OverlayPlayingFormat()), remaining / 60, remaining % 60);
+        }
+
+        /// <summary>
+        /// Validation of the open file every PollIntervalMs, and a rolling backup copy of it every
+        /// few minutes; the backup skips an unchanged file and runs off the UI thread, one at a
+        /// time (isBusy).
+        /// </summary>
+        private void InitializeTimers()
+        {
+            autoRefreshTimer = new Timer { Interval = PollIntervalMs };
+            autoRefreshTimer.Tick += delegate { StartValidation(); };
+            autoRefreshTimer.Start();
+            autoSaveTimer = new Timer { Interval = 5 * 60 * 1000 };
+            autoSaveTimer.Tick += async delegate
+            {
+                if (isBusy)
+                    return;
+                isBusy = true;
+                try
+                {
+                    string path = filePathBox.Text;
+                    await System.Threading.Tasks.Task.Run(() => FileBackup.BackupFile(path, settings.ArchiveFolder2, StringTables.StringTable.AutoBackupLabel(), true));
+                }
+                finally
+                {
+                    isBusy = false;
+                }
+            };
+            autoSaveTimer.Start();
+        }
+
+        /// <summary>
+        /// Opens the session database named in the settings, when that file exists.
+        /// </summary>
+        private void RunAutoStart()
+        {
+            if (File.Exists(settings.ScoreDatabaseFile))
+                SetFilePath(settings.ScoreDatabaseFile);
         }
     }
 }

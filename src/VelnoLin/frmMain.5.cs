@@ -147,13 +147,13 @@ namespace VelnoLin
                     A(vu);
                     // Logs only when the summary differs from the last logged one, so repeated
                     // checks of an unchanged file do not repeat the same errors.
-                    if (vu.Succeeded && vu.ErrorCount() > 0 && vu.Summary() != defaultResult)
+                    if (vu.Succeeded && vu.ErrorCount() > 0 && vu.Summary != defaultResult)
                     {
-                        defaultResult = vu.Summary();
+                        defaultResult = vu.Summary;
                         AppendLog(StringTable.Si() + vu.ErrorCount().ToString() + StringTable.SJ());
                         // At most five messages from findings whose Severity is Switch.Off are
                         // joined into one log line.
-                        Logger.LogMessage(StringTable.Sj() + vu.ErrorCount().ToString() + StringTable.SK() + string.Join(StringTable.dU(), vu.Findings.Where((Finding f) => f.Severity == Switch.Off).Take(5).Select((Finding f) => f.Message)));
+                        Logger.LogMessage(StringTable.Sj() + vu.ErrorCount().ToString() + StringTable.SK() + string.Join(StringTable.dU(), vu.Findings.Where((Finding f) => f.Severity == App.Switch.Off).Take(5).Select((Finding f) => f.Message)));
                         if (DashboardForm.isFinalRound)
                         {
                             j();
@@ -174,6 +174,47 @@ namespace VelnoLin
         }
 
         /// <summary>
+        /// Shows a validation result in the main window's status box; null clears it.
+        /// </summary>
+        private void A(ValidationReport report)
+        {
+            if (overlayStatusLabel == null)
+            {
+                return;
+            }
+            if (report == null)
+            {
+                overlayStatusLabel.Text = StringTable.R();
+            }
+            else if (!report.Succeeded)
+            {
+                overlayStatusLabel.ForeColor = Color.FromArgb(251, 191, 36);
+                overlayStatusLabel.Text = StringTable.ValidationFailedShort() + report.ErrorMessage;
+            }
+            else
+            {
+                overlayStatusLabel.ForeColor = report.ErrorCount() > 0 ? Color.FromArgb(252, 165, 165) : (report.WarningCount > 0 ? Color.FromArgb(253, 224, 71) : Color.FromArgb(134, 239, 172));
+                overlayStatusLabel.Text = report.Findings.Count == 0 ? StringTable.ValidationClean() : string.Format(StringTable.ValidationCountsFormat(), report.ErrorCount(), report.WarningCount);
+            }
+        }
+
+        /// <summary>
+        /// Opens the validation viewer once, kept in activeViewer until HandleFormClosed; in the
+        /// final round it also offers to finish the session despite the errors.
+        /// </summary>
+        private void j()
+        {
+            if (activeViewer != null)
+            {
+                activeViewer.Activate();
+                return;
+            }
+            activeViewer = new ResultsForm(filePathBox.Text, DashboardForm.isFinalRound ? StringTable.ValidationProceedText() : null);
+            activeViewer.FormClosed += HandleFormClosed;
+            activeViewer.Show(this);
+        }
+
+        /// <summary>
         /// Builds and shows the modal settings dialog. Nothing is stored unless the save button
         /// runs SaveAndClose. The using block disposes the dialog and its controls after ShowDialog
         /// returns.
@@ -191,6 +232,7 @@ namespace VelnoLin
                 BackColor = Color.FromArgb(30, 41, 59)
             })
             {
+                string amf = Path.Combine(settings.DataFolder ?? StringTable.R(), StringTable.ClubLogoFile());
                 if (File.Exists(amf))
                 {
                     PictureBox pictureBox = new PictureBox
@@ -205,7 +247,7 @@ namespace VelnoLin
                 }
                 Label val = new Label
                 {
-                    Text = StringTable.Sq(),
+                    Text = StringTable.SettingsMinutesPerBoard(),
                     ForeColor = Color.FromArgb(148, 163, 184),
                     Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
                     Location = new Point(90, 30),
@@ -249,7 +291,7 @@ namespace VelnoLin
                 // because UpdateTimeLabel is only wired to ValueChanged.
                 Label control = new Label
                 {
-                    Text = StringTable.dL(),
+                    Text = StringTable.SettingsPreviewInitial(),
                     ForeColor = Color.FromArgb(96, 165, 250),
                     Font = new Font(StringTable.DL(), 16f, FontStyle.Bold),
                     Location = new Point(105, 75),
@@ -275,21 +317,21 @@ namespace VelnoLin
                 TextBox val5 = new TextBox();
                 TextBox val6 = new TextBox();
                 TextBox val7 = new TextBox();
-                val5.Text = amg;
+                val5.Text = settings.TemplateFolder2;
                 val5.ReadOnly = true;
                 val5.Location = new Point(10, 78);
                 val5.Size = new Size(390, 24);
                 val5.BackColor = color2;
                 val5.ForeColor = Color.FromArgb(96, 165, 250);
                 val5.Font = aSCII2;
-                val6.Text = amh;
+                val6.Text = LicenseStore.GetDescription();
                 val6.ReadOnly = true;
                 val6.Location = new Point(10, 18);
                 val6.Size = new Size(390, 24);
                 val6.BackColor = color2;
                 val6.ForeColor = Color.FromArgb(250, 204, 21);
                 val6.Font = aSCII2;
-                val7.Text = ami;
+                val7.Text = ExportPath;
                 val7.ReadOnly = true;
                 val7.Location = new Point(10, 48);
                 val7.Size = new Size(390, 24);
@@ -302,7 +344,7 @@ namespace VelnoLin
                 val4.Controls.Add(val7);
                 Label control3 = new Label
                 {
-                    Text = StringTable.Ss(),
+                    Text = StringTable.SettingsDataFolderLabel(),
                     ForeColor = Color.FromArgb(148, 163, 184),
                     Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
                     Location = new Point(20, 250),
@@ -310,7 +352,7 @@ namespace VelnoLin
                 };
                 TextBox val8 = new TextBox
                 {
-                    Text = filePathBox.Text,
+                    Text = settings.DataFolder,
                     Location = new Point(20, 275),
                     Size = new Size(310, 28),
                     BackColor = color2,
@@ -320,7 +362,7 @@ namespace VelnoLin
                 TextBox bridgeFilePath = val8;
                 Button val9 = new Button
                 {
-                    Text = StringTable.St(),
+                    Text = StringTable.SettingsBrowse(),
                     Location = new Point(335, 274),
                     Size = new Size(95, 28),
                     BackColor = Color.FromArgb(100, 116, 139),
@@ -340,7 +382,7 @@ namespace VelnoLin
                 };
                 TextBox val11 = new TextBox
                 {
-                    Text = ame,
+                    Text = settings.ArchiveFolder2,
                     Location = new Point(20, 350),
                     Size = new Size(310, 28),
                     BackColor = color2,
@@ -349,7 +391,7 @@ namespace VelnoLin
                 };
                 Button val12 = new Button
                 {
-                    Text = StringTable.St(),
+                    Text = StringTable.SettingsBrowse(),
                     Location = new Point(335, 349),
                     Size = new Size(95, 28),
                     BackColor = Color.FromArgb(100, 116, 139),
@@ -367,48 +409,48 @@ namespace VelnoLin
                 };
                 CheckBox val13 = new CheckBox
                 {
-                    Text = StringTable.Sv(),
+                    Text = StringTable.SettingsServerSwitch(),
                     ForeColor = Color.FromArgb(203, 213, 225),
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Location = new Point(15, 12),
                     Size = new Size(380, 22),
-                    Checked = AEQ
+                    Checked = settings.IsServerEnabled
                 };
                 CheckBox enBadge = new CheckBox
                 {
-                    Text = StringTable.Sw(),
+                    Text = StringTable.SettingsUpdateSwitch(),
                     ForeColor = Color.FromArgb(148, 163, 184),
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Location = new Point(40, 35),
                     Size = new Size(350, 20),
-                    Checked = amo
+                    Checked = settings.IsAutoUpdateEnabled
                 };
                 CheckBox val14 = new CheckBox
                 {
-                    Text = StringTable.Sx(),
+                    Text = StringTable.SettingsLoggingSwitch(),
                     ForeColor = Color.FromArgb(148, 163, 184),
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Location = new Point(40, 57),
                     Size = new Size(350, 20),
-                    Checked = AsQ
+                    Checked = settings.IsLoggingEnabled
                 };
                 CheckBox val15 = new CheckBox
                 {
-                    Text = StringTable.Sy(),
+                    Text = StringTable.SettingsAutoStartSwitch(),
                     ForeColor = Color.FromArgb(148, 163, 184),
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Location = new Point(40, 79),
                     Size = new Size(350, 20),
-                    Checked = amp
+                    Checked = AutoStartEnabled
                 };
                 CheckBox val16 = new CheckBox
                 {
-                    Text = StringTable.Sz(),
+                    Text = StringTable.SettingsDiagnosticsSwitch(),
                     ForeColor = Color.FromArgb(148, 163, 184),
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Location = new Point(15, 140),
                     Size = new Size(380, 22),
-                    Checked = amq
+                    Checked = OleDbProvider.DiagnosticsEnabled
                 };
                 CheckBox val17 = new CheckBox
                 {
@@ -417,7 +459,7 @@ namespace VelnoLin
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Location = new Point(15, 168),
                     Size = new Size(380, 22),
-                    Checked = amr
+                    Checked = AutoRun
                 };
                 CheckBox sysOnly = new CheckBox
                 {
@@ -426,7 +468,7 @@ namespace VelnoLin
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Location = new Point(40, 190),
                     Size = new Size(350, 20),
-                    Checked = amt
+                    Checked = DashboardForm.useWideLayout
                 };
                 CheckBox psgOnly = new CheckBox
                 {
@@ -435,7 +477,7 @@ namespace VelnoLin
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Location = new Point(40, 210),
                     Size = new Size(350, 20),
-                    Checked = amu
+                    Checked = IsLoaded
                 };
                 Panel val18 = new Panel
                 {
@@ -454,7 +496,7 @@ namespace VelnoLin
                 };
                 TextBox val19 = new TextBox
                 {
-                    Text = daH ?? StringTable.R(),
+                    Text = settings.ScoreDatabaseFile ?? StringTable.R(),
                     Location = new Point(145, 5),
                     Size = new Size(255, 24),
                     BackColor = color2,
@@ -491,8 +533,8 @@ namespace VelnoLin
                 {
                     refreshAction();
                 }
-                // Puts the chosen folder into bridgeFilePath, which starts out holding the main
-                // window's results file path.
+                // Puts the chosen folder into bridgeFilePath, which starts out holding the data
+                // folder from the settings.
                 void BrowseInputFolder(object o, EventArgs e)
                 {
                     using (FolderBrowserDialog folderBrowserDialog = new FolderBrowserDialog())
@@ -534,7 +576,7 @@ namespace VelnoLin
                 {
                     // The spinner values are cast to int. They are whole numbers within the ranges
                     // set above.
-                    SaveSettings(bridgeFilePath.Text, val19.Text, val11.Text, val5.Text.Trim(), val13.Checked, enBadge.Checked, val14.Checked, val15.Checked, (int)val2.Value, (int)val3.Value, val16.Checked, val17.Checked, val5.Text.Trim());
+                    SaveSettings(bridgeFilePath.Text, val19.Text, val11.Text, val5.Text.Trim(), val13.Checked, enBadge.Checked, val14.Checked, val15.Checked, (int)val2.Value, (int)val3.Value, val16.Checked, val17.Checked, val7.Text.Trim());
                     MessageBox.Show(StringTable.SI(), StringTable.GQ(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     aqVar.Close();
                 }
@@ -544,7 +586,7 @@ namespace VelnoLin
                 val12.Click += BrowseOutputFolder;
                 aqVar.Controls.Add(new Label
                 {
-                    Text = StringTable.SS(),
+                    Text = StringTable.SettingsHeading(),
                     ForeColor = Color.FromArgb(250, 204, 21),
                     Font = new Font(StringTable.DL(), 14f, FontStyle.Bold),
                     Location = new Point(85, 20),
@@ -554,7 +596,7 @@ namespace VelnoLin
                 aqVar.Controls.Add(val2);
                 aqVar.Controls.Add(new Label
                 {
-                    Text = StringTable.ST(),
+                    Text = StringTable.SettingsOffsetLabel(),
                     ForeColor = Color.FromArgb(148, 163, 184),
                     Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
                     Location = new Point(180, 30),
@@ -581,7 +623,7 @@ namespace VelnoLin
                 aqVar.Controls.Add(val18);
                 Button val20 = new Button
                 {
-                    Text = StringTable.SU(),
+                    Text = StringTable.SettingsChooseDatabase(),
                     Location = new Point(20, 540),
                     Size = new Size(150, 35),
                     BackColor = Color.FromArgb(79, 70, 229),
@@ -595,7 +637,7 @@ namespace VelnoLin
                 aqVar.Controls.Add(val20);
                 Button control5 = new Button
                 {
-                    Text = StringTable.SV(),
+                    Text = StringTable.SettingsSave(),
                     Location = new Point(180, 540),
                     Size = new Size(120, 35),
                     BackColor = Color.FromArgb(22, 163, 74),
@@ -608,7 +650,7 @@ namespace VelnoLin
                 control5.Click += SaveAndClose;
                 Button val21 = new Button
                 {
-                    Text = StringTable.SW(),
+                    Text = StringTable.SettingsCancel(),
                     Location = new Point(310, 540),
                     Size = new Size(120, 35),
                     BackColor = Color.FromArgb(71, 85, 105),

@@ -126,7 +126,7 @@ namespace VelnoLin
 
         private static Dictionary<string, string> LoadDisplayNames()
         {
-            Dictionary<string, string> names = DashboardForm.GetInstance()?.GetNameLookup();
+            Dictionary<string, string> names = DashboardForm.Current?.GetNameLookup();
             if (names != null && names.Count > 0)
             {
                 return names;
@@ -225,6 +225,7 @@ namespace VelnoLin
                 AppendLog(StringTable.InitErrorPrefix() + ex.Message);
             }
 
+            if (settings.IsAutoUpdateEnabled) T();
             if (AutoRun)
             {
                 RunAutoStart();
@@ -543,6 +544,30 @@ namespace VelnoLin
             return value?.Replace("'", "''");
         }
 
+        /// <summary>
+        /// The gate before a write, next to OleDbProvider.ShowDiagnosticMessage: in diagnostics
+        /// mode the write named by the key is skipped and logged, without a second message.
+        /// </summary>
+        public static bool IsActionBlocked(string key)
+        {
+            if (!OleDbProvider.DiagnosticsEnabled)
+            {
+                return false;
+            }
+            Logger.LogMessage(StringTable.WriteBlockedPrefix() + key);
+            return true;
+        }
+
+        private bool ShouldSkip(string key)
+        {
+            return IsActionBlocked(key);
+        }
+
+        private bool IsFeatureDisabled(string key)
+        {
+            return IsActionBlocked(key);
+        }
+
         public void ExportScore(string databasePath, BridgeScore score)
         {
             if (OleDbProvider.ShowDiagnosticMessage(StringTable.ExportFeatureKey()))
@@ -656,6 +681,49 @@ namespace VelnoLin
             {
                 AppendLog(StringTable.BoardExportErrorPrefix() + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// Sets the manual-edit mark on the stored score of one board, or clears it when it is
+        /// already set; the score dialog reloads the scores view afterwards.
+        /// </summary>
+        public void EditBoardScore(Form owner, int section, int table, int round, int board)
+        {
+            if (string.IsNullOrEmpty(filePathBox.Text))
+            {
+                return;
+            }
+            try
+            {
+                using (OleDbConnection connection = new OleDbConnection(StringTable.ProviderPrefix() + OleDbProvider.DiagnosticProviderName + StringTable.DataSourcePrefix() + filePathBox.Text + StringTable.ConnectionSuffix()))
+                {
+                    connection.Open();
+                    using (OleDbCommand command = new OleDbCommand(StringTable.BoardEditSql(), connection))
+                    {
+                        command.Parameters.AddWithValue(StringTable.MarkParameter(), StringTable.dj());
+                        command.Parameters.AddWithValue(StringTable.MarkParameter(), StringTable.dj());
+                        command.Parameters.AddWithValue(StringTable.SectionParameter(), section);
+                        command.Parameters.AddWithValue(StringTable.TableParameter(), table);
+                        command.Parameters.AddWithValue(StringTable.RoundParameter(), round);
+                        command.Parameters.AddWithValue(StringTable.BoardParameter(), board);
+                        command.ExecuteNonQuery();
+                    }
+                }
+                AppendLog(string.Format(StringTable.BoardEditedFormat(), table, round, board));
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(owner, StringTable.BoardEditErrorPrefix() + ex.Message, StringTable.dl(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        /// <summary>
+        /// Reloads the in-memory scores view and returns its table, or null when it did not load.
+        /// </summary>
+        public DataTable GetScoresTable()
+        {
+            LoadMemoryData(StringTable.RefreshScoreRanking());
+            return dataGrid.DataSource as DataTable;
         }
 
         private void OnOpenClick(object sender, EventArgs e)

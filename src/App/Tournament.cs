@@ -1,0 +1,60 @@
+using System.Collections.Generic;
+
+namespace App
+{
+    /// <summary>
+    /// One session file as ReportBuilder.BuildReport reads it: Index is the number of pairs,
+    /// Level the number of scored results (0 when nothing was played), Seed the number of rows
+    /// marked as not played, and Title the report text.
+    /// </summary>
+    public class Tournament
+    {
+        public int Index;
+        public int Level;
+        public int Seed;
+        public string Title;
+        public List<Match> Matches = new List<Match>();
+    }
+
+    /// <summary>
+    /// One pair of the session: MatchId is the pair number, Round its rank, Seats the number of
+    /// results it played, HomeTeam and AwayTeam the section and the side, Weight its percentage.
+    /// </summary>
+    public class Match
+    {
+        public int MatchId;
+        public int Round;
+        public int Seats;
+        public string HomeTeam;
+        public string AwayTeam;
+        public double Weight;
+        public List<MatchNote> Notes = new List<MatchNote>();
+    }
+
+    /// <summary>
+    /// One player of a pair: Kind is the seat letter, Text the name and Source the player number.
+    /// </summary>
+    public class MatchNote
+    {
+        public string Kind;
+        public string Text;
+        public string Source;
+    }
+
+    /// <summary>
+    /// Sort key of a report row: the board, the order within the board, and the row itself.
+    /// </summary>
+    public class tb<T1, T2, T3>
+    {
+        public T1 Board;
+        public T2 Sira;
+        public T3 S;
+
+        public tb(T1 board, T2 sira, T3 s)
+        {
+            Board = board;
+            Sira = sira;
+            S = s;
+        }
+    }
+}

@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using App;
+using StringTables;
+using VelnoLin;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class MainWindowTests
+    {
+        static T Field<T>(object owner, string name)
+        {
+            for (Type type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+                if (field != null) return (T)field.GetValue(owner);
+            }
+            throw new MissingFieldException(name);
+        }
+
+        static void Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
+
+        static void Click(Control control) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+
+        static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        /// <summary>While a modal dialog runs, hands every open form to the handler.</summary>
+        static System.Windows.Forms.Timer WhileModal(Action<Form> handler)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
+            timer.Start();
+            return timer;
+        }
+
+        static string MessageText(Form form) => form.GetType().Name == "MessageBoxForm" ? Field<string>(form, "msgbox_text") : null;
+
+        /// <summary>Two tables, three boards a round over three rounds, with the given ReceivedData rows.</summary>
+        static string NewDatabase(string receivedRows = null)
+        {
+            string path = Path.Combine(Path.GetTempPath(), "mainwindow_" + Guid.NewGuid().ToString("N") + ".bws");
+            Assert.True(Scoring.CreateDatabase(path, "Main", 2, 3, false, out string error), error);
+            if (receivedRows != null)
+                Rows(path, "INSERT INTO [ReceivedData] ([Section], [Table], [Round], [Board], [PairNS], [PairEW], [Declarer], [NS/EW], [Contract], [Result], [Score_NS], [Select_Status]) VALUES " + receivedRows);
+            return path;
+        }
+
+        static List<string> Rows(string path, string sql)
+        {
+            var values = new List<string>();
+            using (var conn = new SQLiteConnection("Data Source=" + path))
+            {
+                conn.Open();
+                using (var reader = new SQLiteCommand(sql, conn).ExecuteReader())
+                    while (reader.Read()) values.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
+            }
+            return values;
+        }
+
+        // J1: the first start asks for the folders and writes the settings file; the next start
+        // reads it without asking.
+        [Fact]
+        public void FirstStartSetupWritesSettingsNextStartReadsThem()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "mainwindow_" + Guid.NewGuid().ToString("N"));
+            string settingsFile = Path.Combine(folder, "settings.txt"), data = Path.Combine(folder, "data"), logs = Path.Combine(folder, "logs");
+            Directory.CreateDirectory(folder);
+            int asked = 0;
+            Action<Form> answer = form =>
+            {
+                if (!(form is PathSetupForm)) return;
+                asked++;
+                Field<TextBox>(form, "txtDataFolder").Text = data;
+                Field<TextBox>(form, "txtLogFolder").Text = logs;
+                Call(form, "SaveAndClose");
+            };
+            using (WhileModal(answer))
+            {
+                using (var main = new frmMain())
+                {
+                    main.GetType().GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settingsFile);
+                    Call(main, "LoadSettingsFile");
+                }
+                Assert.Equal(1, asked);
+                Assert.True(Directory.Exists(data) && Directory.Exists(logs));
+                Assert.Equal(data, File.ReadAllLines(settingsFile)[0]);
+
+                using (var main = new frmMain())
+                {
+                    main.GetType().GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settingsFile);
+                    Call(main, "LoadSettingsFile");
+                    Assert.Equal(data, main.GetSettings().DataFolder);
+                    Assert.Equal(logs, main.GetSettings().ArchiveFolder2);
+                }
+                Assert.Equal(1, asked);
+            }
+        }
+
+        // J2: opening a session database shows its name, lists its tables after the overview
+        // entry, makes a backup copy in the archive folder and clears the cached result files.
+        [Fact]
+        public void OpeningDatabaseListsTablesAndMakesBackup()
+        {
+            string db = NewDatabase();
+            string archive = Path.Combine(Path.GetTempPath(), "mainwindow_" + Guid.NewGuid().ToString("N"));
+            using (var main = new frmMain())
+            {
+                main.GetSettings().ArchiveFolder2 = archive;
+                frmMain.SelectedFiles.Add(db);
+                main.SetFilePath(db);
+
+                Assert.Equal(StringTable.FileNamePrefix() + Path.GetFileName(db), Field<Label>(main, "fileNameLabel").Text);
+                List<string> items = Field<ComboBox>(main, "filterBox").Items.Cast<object>().Select(o => o.ToString()).ToList();
+                Assert.Equal(StringTable.NoTableItem(), items[0]);
+                Assert.Contains("ReceivedData", items);
+                Assert.Contains("RoundData", items);
+                Assert.Empty(frmMain.SelectedFiles);
+            }
+            Assert.Single(Directory.GetFiles(archive, Path.GetFileNameWithoutExtension(db) + "*", SearchOption.AllDirectories));
+        }
+
+        // J3: a table chosen in the list is edited and saved by its primary key, then the selected
+        // row is deleted.
+        [Fact]
+        public void TableBrowserSavesEditAndDeletesRow()
+        {
+            string db = NewDatabase("(1, 1, 1, 1, 1, 2, 1, 'N', '4S', '=', '420', 'N'), (1, 2, 1, 1, 3, 4, 3, 'N', '2H', '+1', '140', 'N')");
+            var messages = new List<string>();
+            using (var main = new frmMain())
+            using (WhileModal(form => { if (MessageText(form) != null) { messages.Add(MessageText(form)); form.DialogResult = DialogResult.Yes; } }))
+            {
+                main.filePathBox.Text = db;
+                Field<ComboBox>(main, "filterBox").Items.Add("ReceivedData");
+                Field<ComboBox>(main, "filterBox").SelectedItem = "ReceivedData";
+                Call(main, "OnTableSelected", main, EventArgs.Empty);
+                DataTable table = Field<DataTable>(main, "dataTable");
+                Assert.Equal("ID", table.PrimaryKey.Single().ColumnName);
+
+                table.Rows[1]["Contract"] = "3NT";
+                Call(main, "SaveChanges", main, EventArgs.Empty);
+                Assert.Equal(new[] { "4S", "3NT" }, Rows(db, "SELECT [Contract] FROM [ReceivedData] ORDER BY [ID]"));
+
+                DataGridView grid = Field<DataGridView>(main, "dataGrid");
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                Call(main, "DeleteSelectedRow", main, EventArgs.Empty);
+            }
+            Assert.Equal(new[] { "3NT" }, Rows(db, "SELECT [Contract] FROM [ReceivedData]"));
+            Assert.Equal(new[] { StringTable.SaveComplete(), string.Format(StringTable.ConfirmDeleteMemberPrompt(), 1, "ReceivedData"), StringTable.DeleteComplete() }, messages);
+        }
+
+        // J4: the boards overview lists every board of every round, in board order, with the
+        // entered result and score; a score saved through ExportScore joins it, one for a board
+        // outside the table's round is refused.
+        [Fact]
+        public void BoardsOverviewShowsEveryBoardWithItsResult()
+        {
+            // Board 2 is vulnerable for NS; Score_NS holding the EW pair's number is the case the
+            // overview computes the declarer's score for.
+            string db = NewDatabase("(1, 1, 1, 2, 1, 2, 1, 'N', '4S', '=', '2', 'N')");
+            using (var main = new frmMain())
+            {
+                main.filePathBox.Text = db;
+                main.ExportScore(db, new frmMain.BridgeScore { Section = "1", Table = 2, Round = 2, Board = 5, PairNS = 4, PairEW = 2, Declarer = "E", Contract = "3NT", Result = "-1", LeadCard = "SK" });
+                main.ExportScore(db, new frmMain.BridgeScore { Section = "1", Table = 2, Round = 2, Board = 1, PairNS = 4, PairEW = 2, Declarer = "E", Contract = "3NT", Result = "=" });
+                main.LoadTable(StringTable.DefaultTableName(), "ASC", "ASC", "ASC");
+
+                DataTable overview = (DataTable)Field<DataGridView>(main, "dataGrid").DataSource;
+                Assert.Equal(18, overview.Rows.Count);
+                Assert.Equal(Enumerable.Range(1, 9).SelectMany(b => new[] { b, b }), overview.Rows.Cast<DataRow>().Select(r => (int)r["Board"]));
+                DataRow entered = overview.Rows.Cast<DataRow>().Single(r => (int)r["Board"] == 2 && (int)r["Table"] == 1);
+                Assert.Equal("4S|=|2|Pair 2: 620", string.Join("|", entered["Contract"], entered["Result"], entered["Score_NS"], entered["RecordDate"]));
+                DataRow saved = overview.Rows.Cast<DataRow>().Single(r => (int)r["Board"] == 5 && (int)r["Table"] == 2);
+                Assert.Equal("3 NT|-1|2", string.Join("|", saved["Contract"], saved["Result"], saved["Declarer"]));
+                Assert.Equal(16, overview.Rows.Cast<DataRow>().Count(r => (string)r["RecordDate"] == Tools.VarDeleteFlag()));
+            }
+            Assert.Equal(2, Rows(db, "SELECT [ID] FROM [ReceivedData]").Count);
+        }
+
+        // J5: the score dialog on the scores view steps through contract, declarer, result and
+        // lead and saves a corrected score; the next board is saved as a pass and then deleted.
+        [Fact]
+        public void ScoreDialogCorrectsPassesAndDeletes()
+        {
+            string db = NewDatabase("(1, 1, 1, 1, 1, 2, 1, 'N', '4S', '=', '', 'N'), (1, 1, 1, 2, 1, 2, 2, 'E', '3NT', '-1', '', 'E')");
+            var messages = new List<string>();
+            using (var main = new frmMain())
+            using (WhileModal(form => { if (MessageText(form) != null) { messages.Add(MessageText(form)); form.DialogResult = DialogResult.Yes; } }))
+            {
+                main.filePathBox.Text = db;
+                using (var dialog = new ScoreEntryForm(main.GetScoresTable(), 0))
+                {
+                    Call(dialog, "OnRestartClick", dialog, EventArgs.Empty);
+                    Click(All(dialog).OfType<Button>().First(b => b.Text == "5" + StringTable.DP()));
+                    Call(dialog, "OnDoubledClick", dialog, EventArgs.Empty);
+                    Call(dialog, "OnSouthClick", dialog, EventArgs.Empty);
+                    Click(All(dialog).OfType<Button>().First(b => b.Text == string.Format(StringTable.Dw(), 2)));
+                    dialog.LeadCard = StringTable.Dp() + StringTable.Dx();
+                    Call(dialog, "SaveScore");
+                    Assert.Equal(new[] { "1|1|1|S|5 DX|-2|HK|1" }, Rows(db, "SELECT [Table], [Round], [Board], [NS/EW], [Contract], [Result], [LeadCard], [Declarer] FROM [ReceivedData] WHERE [Board] = 1"));
+
+                    Call(dialog, "OnNextBoardClick", dialog, EventArgs.Empty);
+                    Call(dialog, "OnPassClick", dialog, EventArgs.Empty);
+                    Call(dialog, "SaveScore");
+                    Assert.Equal(new[] { "PASS||" }, Rows(db, "SELECT [Contract], [Result], [NS/EW] FROM [ReceivedData] WHERE [Board] = 2"));
+
+                    Call(dialog, "DeleteScore");
+                }
+            }
+            Assert.Empty(Rows(db, "SELECT [ID] FROM [ReceivedData] WHERE [Board] = 2"));
+            Assert.Equal(new[] { StringTable.dm(), StringTable.@do() }, messages);
+        }
+    }
+}

@@ -1,0 +1,313 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using App;
+using StringTables;
+using VelnoLin;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class WindowTests
+    {
+        static T Field<T>(object owner, string name)
+        {
+            for (Type type = owner.GetType(); type != null; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
+                if (field != null) return (T)field.GetValue(owner);
+            }
+            throw new MissingFieldException(name);
+        }
+
+        static object Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
+
+        static void Tick(System.Windows.Forms.Timer timer) => typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(timer, new object[] { EventArgs.Empty });
+
+        /// <summary>Pumps messages until the condition holds (at most 20 seconds).</summary>
+        static bool PumpUntil(Func<bool> condition)
+        {
+            DateTime end = DateTime.Now.AddSeconds(20);
+            while (!condition() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
+            return condition();
+        }
+
+        /// <summary>While a modal dialog runs, hands every open form to the handler.</summary>
+        static System.Windows.Forms.Timer WhileModal(Action<Form> handler)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
+            timer.Start();
+            return timer;
+        }
+
+        static string MessageText(Form form) => form.GetType().Name == "MessageBoxForm" ? Field<string>(form, "msgbox_text") : null;
+
+        static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        /// <summary>Answers an open file dialog with the given files.</summary>
+        static void ChooseFiles(Form form, params string[] files)
+        {
+            object dialog = Field<object>(form, "owner");
+            Field<ComboBox>(dialog, "fileNameComboBox").Text = string.Join(" ", files.Select(f => "\"" + f + "\""));
+            typeof(FileDialog).GetMethod("OnClickOpenSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { dialog, EventArgs.Empty });
+        }
+
+        static string NewFolder()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "windowtests_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        static string NewDatabase(string folder, string name)
+        {
+            string path = Path.Combine(folder, name + ".bws");
+            Assert.True(Scoring.CreateDatabase(path, name, 2, 3, false, out string error), error);
+            return path;
+        }
+
+        // J11: the settings dialog previews the session length from its spinners, and Save writes
+        // the settings file (folder, switches, board time) that the next start reads.
+        [Fact]
+        public void SettingsDialogSavesFileTheNextStartReads()
+        {
+            string folder = NewFolder(), settingsFile = Path.Combine(folder, "settings.txt");
+            int boards = frmMain.BoardsPerRound, offset = frmMain.BoardOffset;
+            bool autoRun = frmMain.AutoRun, autoStart = frmMain.AutoStartEnabled;
+            string preview = null, saved = null;
+            try
+            {
+                using (var main = new frmMain())
+                {
+                    typeof(frmMain).GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settingsFile);
+                    using (WhileModal(form =>
+                    {
+                        if (MessageText(form) != null)
+                        {
+                            saved = MessageText(form);
+                            form.DialogResult = DialogResult.OK;
+                        }
+                        else if (form.Text == StringTable.Sp() && preview == null)
+                        {
+                            List<Control> controls = All(form).ToList();
+                            List<NumericUpDown> spinners = controls.OfType<NumericUpDown>().ToList();
+                            spinners[0].Value = 45;
+                            spinners[1].Value = 60;
+                            preview = controls.OfType<Label>().Single(l => l.Font.Size == 16f).Text;
+                            controls.OfType<TextBox>().Single(t => t.Location.Y == 275).Text = folder;
+                            controls.OfType<CheckBox>().Single(c => c.Text == StringTable.SettingsUpdateSwitch()).Checked = false;
+                            controls.OfType<CheckBox>().Single(c => c.Text == StringTable.SA()).Checked = false;
+                            controls.OfType<Button>().Single(b => b.Text == StringTable.SettingsSave()).PerformClick();
+                        }
+                    }))
+                        Call(main, "U");
+                }
+                // 45 minutes a board less 60 seconds for each board after the second.
+                Assert.Equal(string.Format(StringTable.SH(), 90, 0, 134, 0, 178, 0), preview);
+                Assert.Equal(StringTable.SI(), saved);
+                string[] lines = File.ReadAllLines(settingsFile);
+                Assert.Equal(folder, lines[0]);
+                Assert.Equal(new[] { "45", "60" }, lines.Skip(8).Take(2));
+
+                frmMain.AutoRun = true;
+                using (var next = new frmMain())
+                {
+                    typeof(frmMain).GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(next, settingsFile);
+                    Call(next, "LoadSettingsFile");
+                    Assert.Equal(folder, next.GetSettings().DataFolder);
+                    Assert.False(next.GetSettings().IsAutoUpdateEnabled);
+                    Assert.False(frmMain.AutoRun);
+                    Assert.Equal(45, frmMain.BoardsPerRound);
+                }
+            }
+            finally
+            {
+                frmMain.BoardsPerRound = boards;
+                frmMain.BoardOffset = offset;
+                frmMain.AutoRun = autoRun;
+                frmMain.AutoStartEnabled = autoStart;
+            }
+        }
+
+        // J12: against a manifest served on 127.0.0.1 (the address comes from the application
+        // setting), only a newer version gives an UpdateInfo; an equal version or a malformed
+        // manifest gives null; the startup report goes to the same host.
+        [Fact]
+        public async Task UpdateCheckAgainstLocalManifest()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string manifest = null;
+            var requests = new List<string>();
+            var settings = (ApplicationSettingsBase)typeof(frmMain).Assembly.GetType("Bridge.AppSettings").GetMethod("Default").Invoke(null, null);
+            using (var server = new HttpListener())
+            {
+                server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                server.Start();
+                Task serving = Task.Run(async () =>
+                {
+                    while (server.IsListening)
+                    {
+                        HttpListenerContext context;
+                        try { context = await server.GetContextAsync(); } catch { return; }
+                        lock (requests) requests.Add(context.Request.Url.PathAndQuery);
+                        byte[] body = Encoding.UTF8.GetBytes(context.Request.Url.AbsolutePath == "/surum.json" ? manifest : "OK");
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                });
+                try
+                {
+                    settings["UpdateManifestUrl"] = "http://127.0.0.1:" + port + "/surum.json";
+                    string running = Application.ProductVersion;
+                    int major = int.Parse(Regex.Match(running, "^\\d+").Value);
+
+                    manifest = "{\"update\": {\"version\": \"" + (major + 1) + ".0\", \"url\": \"http://127.0.0.1/get\", \"notes\": \"Faster\", \"mandatory\": true}}";
+                    UpdateChecker.UpdateInfo info = await UpdateChecker.CheckForUpdateAsync();
+                    Assert.NotNull(info);
+                    Assert.Equal((major + 1) + ".0", info.LatestVersion);
+                    Assert.Equal("http://127.0.0.1/get", info.DownloadUrl);
+                    Assert.Equal("Faster", info.ReleaseNotes);
+                    Assert.True(info.IsMandatory);
+
+                    manifest = "{\"update\": {\"version\": \"" + running + "\", \"url\": \"http://127.0.0.1/get\"}}";
+                    Assert.Null(await UpdateChecker.CheckForUpdateAsync());
+                    manifest = "{\"update\": {\"version\": ";
+                    Assert.Null(await UpdateChecker.CheckForUpdateAsync());
+
+                    await UpdateChecker.ReportStartupAsync("ab12");
+                    lock (requests) Assert.Contains(requests, r => r.StartsWith("/startup?version="));
+                }
+                finally
+                {
+                    settings["UpdateManifestUrl"] = UpdateChecker.UpdateManifestUrl;
+                    server.Stop();
+                }
+            }
+        }
+
+        // J15: the status box shows the round's time left, the validation poll shows the open
+        // file's check in it, and the autosave timer makes a rolling backup copy.
+        [Fact]
+        public void OverlayAndTimers()
+        {
+            string folder = NewFolder(), archive = Path.Combine(folder, "archive");
+            string db = NewDatabase(folder, "overlay");
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                using (var main = new frmMain())
+                {
+                    main.filePathBox.Text = db;
+                    main.GetSettings().ArchiveFolder2 = archive;
+                    Call(main, "InitializeOverlay");
+                    Call(main, "InitializeTimers");
+
+                    frmMain.SessionSeconds = 600;
+                    frmMain.SessionStart = DateTime.Now.AddSeconds(-30);
+                    Tick(Field<System.Windows.Forms.Timer>(main, "overlayRefreshTimer"));
+                    Assert.Equal(string.Format(StringTable.OverlayRoundFormat(), DashboardForm.displayedRank), Field<Label>(main, "overlayTitleLabel").Text);
+                    Assert.Contains(Field<Label>(main, "boardLabel").Text, new[] { 570, 569 }.Select(s => string.Format(StringTable.OverlayPlayingFormat(), s / 60, s % 60)));
+
+                    System.Windows.Forms.Timer poll = Field<System.Windows.Forms.Timer>(main, "autoRefreshTimer");
+                    Assert.True(poll.Enabled);
+                    Tick(poll);
+                    Label status = Field<Label>(main, "overlayStatusLabel");
+                    Assert.True(PumpUntil(() => status.Text.Length > 0 && !Field<bool>(main, "isRunning")));
+                    Assert.Equal(StringTable.ValidationClean(), status.Text);
+
+                    Tick(Field<System.Windows.Forms.Timer>(main, "autoSaveTimer"));
+                    Assert.True(PumpUntil(() => !Field<bool>(main, "isBusy") && Directory.Exists(archive) && Directory.GetFiles(archive, "*", SearchOption.AllDirectories).Length == 1));
+                }
+            }
+            finally
+            {
+                frmMain.SessionStart = null;
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        // J20: the backup button copies the open file into the backup folder; the exit button
+        // closes the main window, which ends the program.
+        [Fact]
+        public void BackupButtonAndExitButton()
+        {
+            string folder = NewFolder(), archive = Path.Combine(folder, "archive");
+            string db = NewDatabase(folder, "backup");
+            var main = new frmMain();
+            main.filePathBox.Text = db;
+            main.GetSettings().ArchiveFolder2 = archive;
+            Call(main, "OnCopyClick", main, EventArgs.Empty);
+            string copy = Directory.GetFiles(archive, "*", SearchOption.AllDirectories).Single();
+            Assert.StartsWith("backup", Path.GetFileName(copy));
+            Assert.Equal(File.ReadAllBytes(db), File.ReadAllBytes(copy));
+
+            Call(main, "OnExitClick", main, EventArgs.Empty);
+            Assert.True(main.IsDisposed);
+        }
+
+        // J16 from the main window: two chosen session files are listed in the merged window.
+        [Fact]
+        public void MergedWindowListsChosenFiles()
+        {
+            string folder = NewFolder();
+            string first = NewDatabase(folder, "first"), second = NewDatabase(folder, "second");
+            frmMain.SelectedFiles.Clear();
+            try
+            {
+                using (var main = new frmMain())
+                {
+                    using (WhileModal(form => { if (form.GetType().Name == "DialogForm") ChooseFiles(form, first, second); }))
+                        Call(main, "OnBrowseButton2Click", main, EventArgs.Empty);
+                    Assert.Equal(new[] { first, second }, frmMain.SelectedFiles);
+                    MainForm2 merged = MainForm2.GetCurrent();
+                    Assert.NotNull(merged);
+                    // Three fixed columns, a status and percentage pair per file, count and total.
+                    Assert.Equal(3 + 2 * 2 + 2, Field<DataGridView>(merged, "grid").Columns.Count);
+                    merged.Close();
+                }
+            }
+            finally
+            {
+                frmMain.SelectedFiles.Clear();
+                frmMain.ClearCache();
+            }
+        }
+
+        // J13 from the main window: the report button opens the viewer once (kept while open); closing
+        // it shows its report in the main window's status box.
+        [Fact]
+        public void ReportButtonViewerResultReachesMainWindow()
+        {
+            string db = NewDatabase(NewFolder(), "report");
+            using (var main = new frmMain())
+            {
+                main.filePathBox.Text = db;
+                Call(main, "InitializeOverlay");
+                Call(main, "OnReportClick", main, EventArgs.Empty);
+                ResultsForm viewer = Field<ResultsForm>(main, "activeViewer");
+                Assert.NotNull(viewer);
+                Call(main, "OnReportClick", main, EventArgs.Empty);
+                Assert.Same(viewer, Field<ResultsForm>(main, "activeViewer"));
+                Assert.True(PumpUntil(() => DataValidator.CurrentReport != null && DataValidator.CurrentReport.FilePath == db));
+                viewer.Close();
+                Assert.Null(Field<ResultsForm>(main, "activeViewer"));
+                Assert.Equal(StringTable.ValidationClean(), Field<Label>(main, "overlayStatusLabel").Text);
+            }
+        }
+    }
+}

@@ -57,7 +57,9 @@ namespace Program.Tests
         static System.Windows.Forms.Timer WhileModal(Action<Form> handler)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
+            int ticks = 0;
+            // After 20 s every open dialog is given up, so a test fails instead of hanging.
+            timer.Tick += (s, e) => { bool giveUp = ++ticks > 200; foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) { if (giveUp) form.DialogResult = DialogResult.Abort; else handler(form); } };
             timer.Start();
             return timer;
         }
@@ -79,6 +81,24 @@ namespace Program.Tests
                 Call(main, "FillMissingCodes", main, EventArgs.Empty);
             }
             Assert.Equal(new[] { "420", "50", "999" }, Column(db, "SELECT [Score_NS] FROM [ReceivedData] ORDER BY [ID]"));
+        }
+
+        // The score rules behind "fill missing" and the validator: undertricks doubled and
+        // redoubled by vulnerability, game and slam bonuses, the insult, an absolute trick count,
+        // a pass, and the NS sign for an EW declarer.
+        [Theory]
+        [InlineData("4 SX", "-3", "N", 2, -800)]
+        [InlineData("4 SX", "-5", "N", 1, -1100)]
+        [InlineData("2 HXX", "-2", "E", 3, 1000)]
+        [InlineData("2 HX", "=", "N", 1, 470)]
+        [InlineData("6 NT", "+1", "S", 4, 1470)]
+        [InlineData("7 C", "=", "W", 16, -2140)]
+        [InlineData("3 NT", "9", "N", 1, 400)]
+        [InlineData("PASS", "", "", 5, 0)]
+        public void CalculateChargeFollowsScoringRules(string contract, string result, string side, int board, int expected)
+        {
+            var main = (frmMain)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(frmMain));
+            Assert.Equal(expected, main.CalculateCharge(contract, result, side, board));
         }
 
         // J8: GetSessionSeconds as its comments give it; a started round runs for the most unentered
@@ -140,23 +160,26 @@ namespace Program.Tests
             File.WriteAllText(pbn, "[Event \"Club Pairs\"]\n[Board \"1\"]\n[Dealer \"N\"]\n[Vulnerable \"None\"]\n[Deal \"N:AKQJ.T98.765.432 T98.765.432.AKQJ 765.432.AKQJ.T98 432.AKQJ.T98.765\"]\n\n"
                 + "[Event \"\"]\n[Board \"2\"]\n[Dealer \"E\"]\n[Vulnerable \"NS\"]\n[Deal \"E:AKQJ.T98.765.432 T98.765.432.AKQJ 765.432.AKQJ.T98 432.AKQJ.T98.765\"]\n");
             File.WriteAllText(empty, "Board,Dealer,Vulnerable,North,East,South,West\n");
-            string summary = null;
+            string summary = null, webFolder;
             using (var main = new frmMain())
-            using (WhileModal(form =>
             {
-                if (form.GetType().Name == "DialogForm")
+                webFolder = main.GetSettings().GetWebFolder();
+                using (WhileModal(form =>
                 {
-                    object dialog = Field<object>(form, "owner");
-                    Field<ComboBox>(dialog, "fileNameComboBox").Text = "\"" + pbn + "\" \"" + empty + "\"";
-                    typeof(FileDialog).GetMethod("OnClickOpenSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { dialog, EventArgs.Empty });
-                }
-                else if (MessageText(form) != null)
-                {
-                    summary = MessageText(form);
-                    form.DialogResult = DialogResult.OK;
-                }
-            }))
-                Call(main, "OnOpenFilesClick", main, EventArgs.Empty);
+                    if (form.GetType().Name == "DialogForm")
+                    {
+                        object dialog = Field<object>(form, "owner");
+                        Field<ComboBox>(dialog, "fileNameComboBox").Text = "\"" + pbn + "\" \"" + empty + "\"";
+                        typeof(FileDialog).GetMethod("OnClickOpenSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { dialog, EventArgs.Empty });
+                    }
+                    else if (MessageText(form) != null)
+                    {
+                        summary = MessageText(form);
+                        form.DialogResult = DialogResult.OK;
+                    }
+                }))
+                    Call(main, "OnOpenFilesClick", main, EventArgs.Empty);
+            }
 
             Assert.Contains("empty.csv" + StringTable.Im(), summary);
             Assert.Single(Directory.GetFiles(folder, "empty*"));
@@ -164,6 +187,7 @@ namespace Program.Tests
             Assert.Equal("Club Pairs", (string)json["title"]);
             Assert.Equal(new[] { 1, 2 }, json["boards"].Select(b => (int)b["board"]));
             Assert.Equal("AKQJ.T98.765.432", (string)json["boards"][1]["east"]);
+            Assert.Equal(json.ToString(), JObject.Parse(File.ReadAllText(Path.Combine(webFolder, "club" + StringTable.IO()))).ToString());
         }
 
         // J13: DataValidator on the file finds a board outside its round and a board missing from a
@@ -180,12 +204,18 @@ namespace Program.Tests
             Assert.Equal(2, report.ErrorCount());
 
             string prompt = null;
+            bool clicked = false;
             DialogResult result;
             using (var viewer = new ResultsForm(db, "Proceed"))
             using (WhileModal(form =>
             {
-                if (form == viewer && prompt == null && Field<DataGridView>(viewer, "grid").Rows.Count == 2)
-                    Field<Button>(viewer, "proceedButton").PerformClick();
+                if (form == viewer && !clicked && Field<DataGridView>(viewer, "grid").Rows.Count == 2)
+                {
+                    clicked = true;
+                    // Clicked after the tick returns: the confirm prompt is modal, and the timer
+                    // does not tick again inside its own handler.
+                    viewer.BeginInvoke((Action)Field<Button>(viewer, "proceedButton").PerformClick);
+                }
                 else if (MessageText(form) != null)
                 {
                     prompt = MessageText(form);

@@ -46,7 +46,7 @@ namespace Program.Tests
         static System.Windows.Forms.Timer WhileModal(Action<Form> handler)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
+            timer.Tick += (s, e) => { try { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) { File.AppendAllText("/tmp/wt-debug.txt", form.GetType().Name + " [" + form.Text + "] " + form.Visible + "\n"); if (form.Visible) handler(form); } } catch (Exception ex) { File.AppendAllText("/tmp/wt-debug.txt", ex + "\n"); } };
             timer.Start();
             return timer;
         }

@@ -33,7 +33,7 @@ namespace StringTables
         public static string @if() => "aboutButton";
         public static string iG() => "Round timer";
         public static string ig() => "refreshButton2";
-        public static string iH() => "Overtime / break";
+        public static string iH() => "Extra time";
         public static string ih() => "editButton";
         public static string iI() => "Import players...";
         public static string ii() => "fileNameLabel";
@@ -127,11 +127,11 @@ namespace StringTables
         public static string SettingsDiagnosticsSwitch() => "Diagnostics mode (no writes, say why)";
         public static string SA() => "Open the session database at start";
         public static string SB() => "Wide ranking pages on the dashboard";
-        public static string SC() => "Include the chosen result files in merged results";
+        public static string SC() => "Include chosen files in merged results";
         public static string SD() => "Session database:";
         public static string SE() => "ScoreDatabaseFile";
         public static string Sh() => "Session databases (*.bws)|*.bws|All files (*.*)|*.*";
-        public static string SettingsChooseDatabase() => "Choose database...";
+        public static string SettingsChooseDatabase() => "Database...";
         public static string SettingsSave() => "Save";
         public static string SettingsCancel() => "Cancel";
         public static string ClubLogoFile() => "logo.png";

@@ -705,11 +705,14 @@ namespace VelnoLin
         /// </summary>
         private void InitializeOverlay()
         {
-            overlayPanel = new Panel { Location = new Point(1159, 430), Size = new Size(135, 142), BackColor = System.Drawing.Color.FromArgb(30, 41, 59) };
-            overlayTitleLabel = new Label { Location = new Point(6, 6), Size = new Size(123, 20), Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(56, 189, 248) };
-            boardLabel = new Label { Location = new Point(6, 28), Size = new Size(123, 24), Font = new Font(StringTables.StringTable.DL(), 12f, FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(248, 250, 252) };
-            overlayStatusLabel = new Label { Location = new Point(6, 54), Size = new Size(123, 48), ForeColor = System.Drawing.Color.FromArgb(148, 163, 184) };
-            connectButton = new Button { Text = StringTables.StringTable.OverlayQrButton(), Location = new Point(6, 106), Size = new Size(123, 30), FlatStyle = FlatStyle.Flat, BackColor = System.Drawing.Color.FromArgb(51, 65, 85), ForeColor = System.Drawing.Color.FromArgb(248, 250, 252), UseVisualStyleBackColor = false };
+            // Placed from the (already scaled) right-hand column, between its last button and the
+            // bottom row.
+            int width = exportButton.Width - 12;
+            overlayPanel = new Panel { Location = new Point(exportButton.Left, exportButton.Bottom + 10), Size = new Size(exportButton.Width, closeButton.Top - exportButton.Bottom - 20), BackColor = System.Drawing.Color.FromArgb(30, 41, 59) };
+            overlayTitleLabel = new Label { Location = new Point(6, 6), Size = new Size(width, 20), Font = new Font(StringTables.StringTable.DL(), 9.5f, FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(56, 189, 248) };
+            boardLabel = new Label { Location = new Point(6, 28), Size = new Size(width, 24), Font = new Font(StringTables.StringTable.DL(), 12f, FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(248, 250, 252) };
+            overlayStatusLabel = new Label { Location = new Point(6, 54), Size = new Size(width, overlayPanel.Height - 96), ForeColor = System.Drawing.Color.FromArgb(148, 163, 184) };
+            connectButton = new Button { Text = StringTables.StringTable.OverlayQrButton(), Location = new Point(6, overlayPanel.Height - 36), Size = new Size(width, 30), FlatStyle = FlatStyle.Flat, BackColor = System.Drawing.Color.FromArgb(51, 65, 85), ForeColor = System.Drawing.Color.FromArgb(248, 250, 252), UseVisualStyleBackColor = false };
             connectButton.FlatAppearance.BorderSize = 0;
             connectButton.Click += delegate
             {

@@ -224,7 +224,7 @@ namespace VelnoLin
             using (Form aqVar = new Form
             {
                 Text = StringTable.Sp(),
-                Size = new Size(460, 400),
+                Size = new Size(460, 760),
                 StartPosition = FormStartPosition.CenterParent,
                 FormBorderStyle = FormBorderStyle.FixedDialog,
                 MaximizeBox = false,
@@ -404,7 +404,7 @@ namespace VelnoLin
                 Panel panel = new Panel
                 {
                     Location = new Point(20, 375),
-                    Size = new Size(410, 100),
+                    Size = new Size(410, 240),
                     BackColor = Color.FromArgb(46, 60, 82)
                 };
                 CheckBox val13 = new CheckBox
@@ -481,7 +481,7 @@ namespace VelnoLin
                 };
                 Panel val18 = new Panel
                 {
-                    Location = new Point(20, 490),
+                    Location = new Point(20, 625),
                     Size = new Size(410, 35),
                     BackColor = Color.FromArgb(30, 41, 59)
                 };
@@ -589,7 +589,7 @@ namespace VelnoLin
                     Text = StringTable.SettingsHeading(),
                     ForeColor = Color.FromArgb(250, 204, 21),
                     Font = new Font(StringTable.DL(), 14f, FontStyle.Bold),
-                    Location = new Point(85, 20),
+                    Location = new Point(85, 0),
                     Size = new Size(290, 28)
                 });
                 aqVar.Controls.Add(val);
@@ -624,7 +624,7 @@ namespace VelnoLin
                 Button val20 = new Button
                 {
                     Text = StringTable.SettingsChooseDatabase(),
-                    Location = new Point(20, 540),
+                    Location = new Point(20, 672),
                     Size = new Size(150, 35),
                     BackColor = Color.FromArgb(79, 70, 229),
                     ForeColor = foreColor2,
@@ -638,7 +638,7 @@ namespace VelnoLin
                 Button control5 = new Button
                 {
                     Text = StringTable.SettingsSave(),
-                    Location = new Point(180, 540),
+                    Location = new Point(180, 672),
                     Size = new Size(120, 35),
                     BackColor = Color.FromArgb(22, 163, 74),
                     ForeColor = foreColor2,
@@ -651,7 +651,7 @@ namespace VelnoLin
                 Button val21 = new Button
                 {
                     Text = StringTable.SettingsCancel(),
-                    Location = new Point(310, 540),
+                    Location = new Point(310, 672),
                     Size = new Size(120, 35),
                     BackColor = Color.FromArgb(71, 85, 105),
                     ForeColor = foreColor2,

@@ -34,11 +34,23 @@ namespace Program.Tests
 
         static void Tick(System.Windows.Forms.Timer timer) => typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(timer, new object[] { EventArgs.Empty });
 
-        /// <summary>Pumps messages until the condition holds (at most 20 seconds).</summary>
+        /// <summary>
+        /// Collects the continuations that awaits in the form code post, so the test runs them on
+        /// its own thread (under Mono a WindowsFormsSynchronizationContext may post to another
+        /// test's thread).
+        /// </summary>
+        class QueueContext : SynchronizationContext
+        {
+            readonly System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted = new System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue(Tuple.Create(d, state));
+            public void RunPosted() { while (posted.TryDequeue(out var item)) item.Item1(item.Item2); }
+        }
+
+        /// <summary>Runs posted continuations and pumps messages until the condition holds (at most 20 seconds).</summary>
         static bool PumpUntil(Func<bool> condition)
         {
             DateTime end = DateTime.Now.AddSeconds(20);
-            while (!condition() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
+            while (!condition() && DateTime.Now < end) { (SynchronizationContext.Current as QueueContext)?.RunPosted(); Application.DoEvents(); Thread.Sleep(20); }
             return condition();
         }
 
@@ -46,7 +58,7 @@ namespace Program.Tests
         static System.Windows.Forms.Timer WhileModal(Action<Form> handler)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) => { try { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) { File.AppendAllText("/tmp/wt-debug.txt", form.GetType().Name + " [" + form.Text + "] " + form.Visible + "\n"); if (form.Visible) handler(form); } } catch (Exception ex) { File.AppendAllText("/tmp/wt-debug.txt", ex + "\n"); } };
+            timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
             timer.Start();
             return timer;
         }
@@ -108,7 +120,9 @@ namespace Program.Tests
                             controls.OfType<TextBox>().Single(t => t.Location.Y == 275).Text = folder;
                             controls.OfType<CheckBox>().Single(c => c.Text == StringTable.SettingsUpdateSwitch()).Checked = false;
                             controls.OfType<CheckBox>().Single(c => c.Text == StringTable.SA()).Checked = false;
-                            controls.OfType<Button>().Single(b => b.Text == StringTable.SettingsSave()).PerformClick();
+                            // Clicked after this tick returns, so the timer answers the message box it shows.
+                            Button save = controls.OfType<Button>().Single(b => b.Text == StringTable.SettingsSave());
+                            form.BeginInvoke((Action)save.PerformClick);
                         }
                     }))
                         Call(main, "U");
@@ -207,7 +221,7 @@ namespace Program.Tests
             string folder = NewFolder(), archive = Path.Combine(folder, "archive");
             string db = NewDatabase(folder, "overlay");
             SynchronizationContext previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(new QueueContext());
             try
             {
                 using (var main = new frmMain())
@@ -232,6 +246,8 @@ namespace Program.Tests
 
                     Tick(Field<System.Windows.Forms.Timer>(main, "autoSaveTimer"));
                     Assert.True(PumpUntil(() => !Field<bool>(main, "isBusy") && Directory.Exists(archive) && Directory.GetFiles(archive, "*", SearchOption.AllDirectories).Length == 1));
+                    foreach (string timer in new[] { "overlayRefreshTimer", "autoRefreshTimer", "autoSaveTimer" })
+                        Field<System.Windows.Forms.Timer>(main, timer).Stop();
                 }
             }
             finally
@@ -294,19 +310,29 @@ namespace Program.Tests
         public void ReportButtonViewerResultReachesMainWindow()
         {
             string db = NewDatabase(NewFolder(), "report");
-            using (var main = new frmMain())
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new QueueContext());
+            try
             {
-                main.filePathBox.Text = db;
-                Call(main, "InitializeOverlay");
-                Call(main, "OnReportClick", main, EventArgs.Empty);
-                ResultsForm viewer = Field<ResultsForm>(main, "activeViewer");
-                Assert.NotNull(viewer);
-                Call(main, "OnReportClick", main, EventArgs.Empty);
-                Assert.Same(viewer, Field<ResultsForm>(main, "activeViewer"));
-                Assert.True(PumpUntil(() => DataValidator.CurrentReport != null && DataValidator.CurrentReport.FilePath == db));
-                viewer.Close();
-                Assert.Null(Field<ResultsForm>(main, "activeViewer"));
-                Assert.Equal(StringTable.ValidationClean(), Field<Label>(main, "overlayStatusLabel").Text);
+                using (var main = new frmMain())
+                {
+                    main.filePathBox.Text = db;
+                    Call(main, "InitializeOverlay");
+                    Call(main, "OnReportClick", main, EventArgs.Empty);
+                    ResultsForm viewer = Field<ResultsForm>(main, "activeViewer");
+                    Assert.NotNull(viewer);
+                    Call(main, "OnReportClick", main, EventArgs.Empty);
+                    Assert.Same(viewer, Field<ResultsForm>(main, "activeViewer"));
+                    Assert.True(PumpUntil(() => DataValidator.CurrentReport != null && DataValidator.CurrentReport.FilePath == db));
+                    viewer.Close();
+                    Assert.Null(Field<ResultsForm>(main, "activeViewer"));
+                    Assert.Equal(StringTable.ValidationClean(), Field<Label>(main, "overlayStatusLabel").Text);
+                    Field<System.Windows.Forms.Timer>(main, "overlayRefreshTimer").Stop();
+                }
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
     }

@@ -152,7 +152,7 @@ namespace StringTables
 
         // Session rows (AccessRepository).
         public static string Kq() => "SELECT [ID], [Section], [Table], [Round], [Board], [PairNS], [PairEW], [Declarer], [NS/EW], [Contract], [Result], [Remarks] FROM [ReceivedData] ORDER BY [ID]";
-        public static string Kr() => "SELECT [PairNS], [PairEW], [Declarer], [NS/EW] FROM [ReceivedData] WHERE [Board] = ? ORDER BY [ID] DESC";
+        public static string Kr() => "SELECT [PairNS], [PairEW], [Declarer], [NS/EW] FROM [ReceivedData] WHERE [ID] = ?";
         public static string KT() => "SELECT [ID], [Section], [Table], [Round], [Board], [PairNS], [PairEW], [Declarer], [NS/EW], [Contract], [Result], [Remarks], IFNULL([Erased], 0) FROM [ReceivedData] WHERE [ID] = ?";
         public static string Kv() => "UPDATE [ReceivedData] SET [Declarer] = ?, [Score_NS] = ? WHERE [ID] = ?";
         public static string KR() => "Adjusted";

@@ -122,7 +122,7 @@ namespace VelnoLin
                 AppendLog(StringTables.StringTable.RegistryUnavailable());
                 return;
             }
-            using (MainForm form = new MainForm(store, null, () => new[] { settings.DataFolder }, path => ReportBuilder.BuildReport(path, ReportBuilder.LoadMappings(path, settings.DataFolder), null)))
+            using (MainForm form = new MainForm(store, null, () => new[] { settings.DataFolder }, path => ReportBuilder.BuildReport(path, null, ReportBuilder.LoadMappings(path, settings.DataFolder))))
                 form.ShowDialog(this);
         }
 

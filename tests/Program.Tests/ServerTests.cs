@@ -276,6 +276,8 @@ namespace Program.Tests
 
                     Call(form, "OturumTemizle");
                     Assert.Equal(0, grid.Rows.Count);
+                    // The form was never shown, so FormClosed will not stop its refresh timer.
+                    Field<System.Windows.Forms.Timer>(form, "timer").Stop();
                 }
             }
             finally

@@ -323,7 +323,11 @@ namespace Program.Tests
                     Assert.NotNull(viewer);
                     Call(main, "OnReportClick", main, EventArgs.Empty);
                     Assert.Same(viewer, Field<ResultsForm>(main, "activeViewer"));
-                    Assert.True(PumpUntil(() => DataValidator.CurrentReport != null && DataValidator.CurrentReport.FilePath == db));
+                    // The viewer loads its report when shown; the test runs that load itself, with its
+                    // continuation queued here (making the forms put Mono's own context back in place).
+                    SynchronizationContext.SetSynchronizationContext(new QueueContext());
+                    Task load = (Task)Call(viewer, "LoadReportAsync");
+                    Assert.True(PumpUntil(() => load.IsCompleted && DataValidator.CurrentReport != null && DataValidator.CurrentReport.FilePath == db));
                     viewer.Close();
                     Assert.Null(Field<ResultsForm>(main, "activeViewer"));
                     Assert.Equal(StringTable.ValidationClean(), Field<Label>(main, "overlayStatusLabel").Text);

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
@@ -206,6 +207,8 @@ namespace Program.Tests
             string prompt = null;
             bool clicked = false;
             DialogResult result;
+            // The viewer's report arrives through the UI thread's context, whatever an earlier test left there.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             using (var viewer = new ResultsForm(db, "Proceed"))
             using (WhileModal(form =>
             {

@@ -462,7 +462,7 @@ namespace App
             public string Describe()
             {
                 // The interval text is added only when a source count was kept.
-                string string_ = (Interval > 0) ? StringTable.o() + Interval.ToString() + StringTable.FixtureIntervalSuffix() : StringTable.R();
+                string string_ = (Interval > 0) ? StringTable.o() + Interval.ToString() + StringTable.Sy() : StringTable.R();
                 return Category + StringTable.Ct() + this.RoundCount.ToString() + StringTable.SZ() + string_;
             }
 
@@ -479,7 +479,7 @@ namespace App
                 // short label is used. Otherwise the label shows the possible opponent count and
                 // the actual degree range.
                 int num = SlotCount - 1;
-                return ((MinDegree >= num) ? StringTable.sB() : (StringTable.FixtureDegreePrefix() + num.ToString() + StringTable.sA() + string_ + StringTable.sa())) + StringTable.gm();
+                return ((MinDegree >= num) ? StringTable.sB() : (StringTable.Sz() + num.ToString() + StringTable.sA() + string_ + StringTable.sa())) + StringTable.gm();
             }
         }
     }

@@ -75,13 +75,11 @@ namespace StringTables
         public static string nQ() => "Mitchell, boards shifted";
         public static string nq() => "North-South stay, East-West move up one table, the upper half one board set ahead";
         public static string SZ() => " rounds";
-        public static string FixtureIntervalSuffix() => " boards";
-        public static string FixtureDegreePrefix() => "Out of ";
         public static string sA() => " other pairs, each meets ";
         public static string sa() => "";
         public static string sB() => "Every pair meets every other pair";
-        public static string Sy() => "Start rounds automatically";
-        public static string Sz() => "Diagnostics: show Access provider messages";
+        public static string Sy() => " boards";
+        public static string Sz() => "Out of ";
         public static string nr() => "recent_names.txt";
         public static string nS() => "Recent names could not be saved: ";
         public static string ns() => "Please enter both team names.";

@@ -12,23 +12,12 @@ using Newtonsoft.Json.Linq;
 using StringTables;
 using VelnoLin;
 using Xunit;
+using static Program.Tests.Reflect;
 
 namespace Program.Tests
 {
     public class CoreTests
     {
-        static T Field<T>(object owner, string name)
-        {
-            for (Type type = owner.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
-                if (field != null) return (T)field.GetValue(owner);
-            }
-            throw new MissingFieldException(name);
-        }
-
-        static void Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
-
         /// <summary>Two tables, three boards a round (Scoring's two-table movement), with the given ReceivedData rows.</summary>
         static string NewDatabase(string receivedRows)
         {
@@ -207,25 +196,35 @@ namespace Program.Tests
             string prompt = null;
             bool clicked = false;
             DialogResult result;
-            // The viewer's report arrives through the UI thread's context, whatever an earlier test left there.
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext previous = SynchronizationContext.Current;
             using (var viewer = new ResultsForm(db, "Proceed"))
-            using (WhileModal(form =>
             {
-                if (form == viewer && !clicked && Field<DataGridView>(viewer, "grid").Rows.Count == 2)
+                // The viewer loads its report when shown; the test runs that load itself, with its
+                // continuation queued here, so the rows are there before the dialog opens.
+                var queue = new QueueContext();
+                SynchronizationContext.SetSynchronizationContext(queue);
+                var load = (System.Threading.Tasks.Task)Call(viewer, "LoadReportAsync");
+                for (int i = 0; i < 1000 && !load.IsCompleted; i++) { queue.RunPosted(); Thread.Sleep(20); }
+                queue.RunPosted();
+                SynchronizationContext.SetSynchronizationContext(previous);
+                Assert.Equal(2, Field<DataGridView>(viewer, "grid").Rows.Count);
+                using (WhileModal(form =>
                 {
-                    clicked = true;
-                    // Clicked after the tick returns: the confirm prompt is modal, and the timer
-                    // does not tick again inside its own handler.
-                    viewer.BeginInvoke((Action)Field<Button>(viewer, "proceedButton").PerformClick);
-                }
-                else if (MessageText(form) != null)
-                {
-                    prompt = MessageText(form);
-                    form.DialogResult = DialogResult.Yes;
-                }
-            }))
-                result = viewer.ShowDialog();
+                    if (form == viewer && !clicked)
+                    {
+                        clicked = true;
+                        // Clicked after the tick returns: the confirm prompt is modal, and the timer
+                        // does not tick again inside its own handler.
+                        viewer.BeginInvoke((Action)Field<Button>(viewer, "proceedButton").PerformClick);
+                    }
+                    else if (MessageText(form) != null)
+                    {
+                        prompt = MessageText(form);
+                        form.DialogResult = DialogResult.Yes;
+                    }
+                }))
+                    result = viewer.ShowDialog();
+            }
             Assert.Equal(DialogResult.Yes, result);
             Assert.Equal(StringTable.pj(), prompt);
         }

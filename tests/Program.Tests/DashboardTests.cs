@@ -11,14 +11,13 @@ using Newtonsoft.Json.Linq;
 using StringTables;
 using VelnoLin;
 using Xunit;
+using static Program.Tests.Reflect;
 
 namespace Program.Tests
 {
     public class DashboardTests
     {
         static object Field(object owner, string name) => owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
-
-        static object Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
 
         static object Get(object row, string name) => row.GetType().GetProperty(name).GetValue(row);
 

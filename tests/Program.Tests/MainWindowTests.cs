@@ -10,23 +10,12 @@ using App;
 using StringTables;
 using VelnoLin;
 using Xunit;
+using static Program.Tests.Reflect;
 
 namespace Program.Tests
 {
     public class MainWindowTests
     {
-        static T Field<T>(object owner, string name)
-        {
-            for (Type type = owner.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
-                if (field != null) return (T)field.GetValue(owner);
-            }
-            throw new MissingFieldException(name);
-        }
-
-        static void Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
-
         static void Click(Control control) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
 
         static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));

@@ -26,9 +26,10 @@ namespace Program.Tests
                 // Save ends with a "Saved." message box; the timer closes it from inside its modal loop.
                 using (var closer = new Timer { Interval = 200 })
                 {
-                    closer.Tick += (s, e) => { foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != edit).ToList()) open.Close(); };
+                    closer.Tick += (s, e) => { foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList()) open.Close(); };
                     closer.Start();
                     Call(edit, "Save");
+                    closer.Stop();
                 }
                 // The first save gives the form its player id, which enables the code button.
                 Assert.True(Field<Button>(edit, "btnAssign").Enabled);

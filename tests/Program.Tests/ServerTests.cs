@@ -16,23 +16,12 @@ using App;
 using StringTables;
 using VelnoLin;
 using Xunit;
+using static Program.Tests.Reflect;
 
 namespace Program.Tests
 {
     public class ServerTests
     {
-        static T Field<T>(object owner, string name)
-        {
-            for (Type type = owner.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
-                if (field != null) return (T)field.GetValue(owner);
-            }
-            throw new MissingFieldException(name);
-        }
-
-        static object Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
-
         /// <summary>Two tables, three boards a round (Scoring's two-table movement: round 1 has boards 1-3, pairs 1-2 at table 1).</summary>
         static string NewDatabase()
         {
@@ -261,7 +250,7 @@ namespace Program.Tests
                 File.Delete(LicenseStore.A());
                 LicenseStore.b();
                 ScoreHttpServer.ClearClientCaches();
-                ScoreHttpServer.ClientSessions["192.0.2.9"] = new ScoreHttpServer.ClientSession { ClientAddress = "192.0.2.9", CurrentKey = "A-2", LastSeen = DateTime.Now, ViolationDetails = "x" };
+                ScoreHttpServer.ClientSessions["127.0.0.9"] = new ScoreHttpServer.ClientSession { ClientAddress = "127.0.0.9", CurrentKey = "A-2", LastSeen = DateTime.Now, ViolationDetails = "x" };
                 using (var form = new LicenseForm())
                 {
                     Label label = Field<Label>(form, "lblLic");

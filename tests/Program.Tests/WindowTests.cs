@@ -15,36 +15,13 @@ using App;
 using StringTables;
 using VelnoLin;
 using Xunit;
+using static Program.Tests.Reflect;
 
 namespace Program.Tests
 {
     public class WindowTests
     {
-        static T Field<T>(object owner, string name)
-        {
-            for (Type type = owner.GetType(); type != null; type = type.BaseType)
-            {
-                FieldInfo field = type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance);
-                if (field != null) return (T)field.GetValue(owner);
-            }
-            throw new MissingFieldException(name);
-        }
-
-        static object Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
-
         static void Tick(System.Windows.Forms.Timer timer) => typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(timer, new object[] { EventArgs.Empty });
-
-        /// <summary>
-        /// Collects the continuations that awaits in the form code post, so the test runs them on
-        /// its own thread (under Mono a WindowsFormsSynchronizationContext may post to another
-        /// test's thread).
-        /// </summary>
-        class QueueContext : SynchronizationContext
-        {
-            readonly System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>> posted = new System.Collections.Concurrent.ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
-            public override void Post(SendOrPostCallback d, object state) => posted.Enqueue(Tuple.Create(d, state));
-            public void RunPosted() { while (posted.TryDequeue(out var item)) item.Item1(item.Item2); }
-        }
 
         /// <summary>Runs posted continuations and pumps messages until the condition holds (at most 20 seconds).</summary>
         static bool PumpUntil(Func<bool> condition)

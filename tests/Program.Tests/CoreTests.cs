@@ -194,7 +194,6 @@ namespace Program.Tests
             Assert.Equal(2, report.ErrorCount());
 
             string prompt = null;
-            bool clicked = false;
             DialogResult result;
             SynchronizationContext previous = SynchronizationContext.Current;
             using (var viewer = new ResultsForm(db, "Proceed"))
@@ -208,22 +207,17 @@ namespace Program.Tests
                 queue.RunPosted();
                 SynchronizationContext.SetSynchronizationContext(previous);
                 Assert.Equal(2, Field<DataGridView>(viewer, "grid").Rows.Count);
+                viewer.Show();
                 using (WhileModal(form =>
                 {
-                    if (form == viewer && !clicked)
-                    {
-                        clicked = true;
-                        // Clicked after the tick returns: the confirm prompt is modal, and the timer
-                        // does not tick again inside its own handler.
-                        viewer.BeginInvoke((Action)Field<Button>(viewer, "proceedButton").PerformClick);
-                    }
-                    else if (MessageText(form) != null)
+                    if (MessageText(form) != null)
                     {
                         prompt = MessageText(form);
                         form.DialogResult = DialogResult.Yes;
                     }
                 }))
-                    result = viewer.ShowDialog();
+                    Field<Button>(viewer, "proceedButton").PerformClick();
+                result = viewer.DialogResult;
             }
             Assert.Equal(DialogResult.Yes, result);
             Assert.Equal(StringTable.pj(), prompt);

@@ -54,8 +54,6 @@ namespace Program.Tests
             return timer;
         }
 
-        static string MessageText(Form form) => form.GetType().Name == "MessageBoxForm" ? Field<string>(form, "msgbox_text") : null;
-
         // J6: the scores view of the open database, and "fill missing" writing CalculateCharge's
         // scores (NS side) back to the rows that have none; a stored score stays.
         [Fact]

@@ -44,15 +44,6 @@ namespace Program.Tests
             Sql(path, "INSERT INTO [ReceivedData] ([Section], [Table], [Round], [Board], [PairNS], [PairEW], [NS/EW], [Contract], [Result], [Score_NS], [DateLog], [TimeLog]) SELECT 1, * , date('now'), time('now') FROM (VALUES " + rows + ")");
         }
 
-        /// <summary>While a modal dialog runs, hands every open form to the handler.</summary>
-        static Timer WhileModal(Action<Form> handler)
-        {
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
-            timer.Start();
-            return timer;
-        }
-
         static JObject Payload(DashboardForm dash)
         {
             string script = ((Control)Field(dash, "webView")).Text;

@@ -18,19 +18,6 @@ namespace Program.Tests
     {
         static void Click(Control control) => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
 
-        static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
-        /// <summary>While a modal dialog runs, hands every open form to the handler.</summary>
-        static System.Windows.Forms.Timer WhileModal(Action<Form> handler)
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
-            timer.Start();
-            return timer;
-        }
-
-        static string MessageText(Form form) => form.GetType().Name == "MessageBoxForm" ? Field<string>(form, "msgbox_text") : null;
-
         /// <summary>Two tables, three boards a round over three rounds, with the given ReceivedData rows.</summary>
         static string NewDatabase(string receivedRows = null)
         {
@@ -39,18 +26,6 @@ namespace Program.Tests
             if (receivedRows != null)
                 Rows(path, "INSERT INTO [ReceivedData] ([Section], [Table], [Round], [Board], [PairNS], [PairEW], [Declarer], [NS/EW], [Contract], [Result], [Score_NS], [Select_Status]) VALUES " + receivedRows);
             return path;
-        }
-
-        static List<string> Rows(string path, string sql)
-        {
-            var values = new List<string>();
-            using (var conn = new SQLiteConnection("Data Source=" + path))
-            {
-                conn.Open();
-                using (var reader = new SQLiteCommand(sql, conn).ExecuteReader())
-                    while (reader.Read()) values.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
-            }
-            return values;
         }
 
         // J1: the first start asks for the folders and writes the settings file; the next start

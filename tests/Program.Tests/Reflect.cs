@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Windows.Forms;
 
 namespace Program.Tests
 {
-    /// <summary>Reaches the forms' private fields and handlers, as the tests drive them.</summary>
+    /// <summary>Reaches the forms' private fields and handlers and answers their dialogs, as the tests drive them.</summary>
     static class Reflect
     {
         internal static T Field<T>(object owner, string name)
@@ -18,6 +22,32 @@ namespace Program.Tests
         }
 
         internal static object Call(object owner, string name, params object[] args) => owner.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, args);
+
+        /// <summary>While a modal dialog runs, hands every open form to the handler.</summary>
+        internal static System.Windows.Forms.Timer WhileModal(Action<Form> handler)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
+            timer.Start();
+            return timer;
+        }
+
+        internal static string MessageText(Form form) => form.GetType().Name == "MessageBoxForm" ? Field<string>(form, "msgbox_text") : null;
+
+        internal static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        /// <summary>The rows a query gives on a session database, each as its values joined by "|".</summary>
+        internal static List<string> Rows(string path, string sql)
+        {
+            var values = new List<string>();
+            using (var conn = new SQLiteConnection("Data Source=" + path))
+            {
+                conn.Open();
+                using (var reader = new SQLiteCommand(sql, conn).ExecuteReader())
+                    while (reader.Read()) values.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
+            }
+            return values;
+        }
     }
 
     /// <summary>

@@ -30,18 +30,6 @@ namespace Program.Tests
             return path;
         }
 
-        static List<string> Rows(string path, string sql)
-        {
-            var rows = new List<string>();
-            using (var conn = new SQLiteConnection("Data Source=" + path))
-            {
-                conn.Open();
-                using (var reader = new SQLiteCommand(sql, conn).ExecuteReader())
-                    while (reader.Read()) rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i)))));
-            }
-            return rows;
-        }
-
         /// <summary>While a modal dialog runs: picks the file in a file dialog, and answers a message box Yes (or OK), keeping its text.</summary>
         static System.Windows.Forms.Timer WhileModal(string file, List<string> messages)
         {

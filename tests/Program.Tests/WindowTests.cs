@@ -31,19 +31,6 @@ namespace Program.Tests
             return condition();
         }
 
-        /// <summary>While a modal dialog runs, hands every open form to the handler.</summary>
-        static System.Windows.Forms.Timer WhileModal(Action<Form> handler)
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
-            timer.Start();
-            return timer;
-        }
-
-        static string MessageText(Form form) => form.GetType().Name == "MessageBoxForm" ? Field<string>(form, "msgbox_text") : null;
-
-        static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-
         /// <summary>Answers an open file dialog with the given files.</summary>
         static void ChooseFiles(Form form, params string[] files)
         {

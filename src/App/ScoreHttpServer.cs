@@ -153,29 +153,36 @@ namespace App
 
         /// <summary>
         /// Writes the computed score of every entered result that has none. A result that cannot
-        /// be scored is left as it is.
+        /// be scored is left as it is; a file that cannot be read is logged.
         /// </summary>
         public static void RecalculateScores(string databasePath)
         {
             if (string.IsNullOrEmpty(databasePath) || !File.Exists(databasePath)) return;
-            using (OleDbConnection connection = Open(databasePath))
+            try
             {
-                List<object[]> rows = new List<object[]>();
-                using (OleDbCommand command = Command(connection, StringTable.UnscoredResultsQuery()))
-                using (OleDbDataReader reader = command.ExecuteReader())
-                    while (reader.Read())
-                        rows.Add(new object[] { reader[0], reader[1], reader[2], reader[3], reader[4] });
-                foreach (object[] row in rows)
+                using (OleDbConnection connection = Open(databasePath))
                 {
-                    try
+                    List<object[]> rows = new List<object[]>();
+                    using (OleDbCommand command = Command(connection, StringTable.UnscoredResultsQuery()))
+                    using (OleDbDataReader reader = command.ExecuteReader())
+                        while (reader.Read())
+                            rows.Add(new object[] { reader[0], reader[1], reader[2], reader[3], reader[4] });
+                    foreach (object[] row in rows)
                     {
-                        int score = CalculateBridgeScore(Convert.ToInt32(row[1]), Convert.ToString(row[2]), Convert.ToString(row[3]), Convert.ToString(row[4]));
-                        Execute(connection, StringTable.ScoreUpdate(), score.ToString(), row[0]);
-                    }
-                    catch
-                    {
+                        try
+                        {
+                            int score = CalculateBridgeScore(Convert.ToInt32(row[1]), Convert.ToString(row[2]), Convert.ToString(row[3]), Convert.ToString(row[4]));
+                            Execute(connection, StringTable.ScoreUpdate(), score.ToString(), row[0]);
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                Logger.LogException(StringTable.RecalculateFailed() + databasePath, ex);
             }
         }
     }

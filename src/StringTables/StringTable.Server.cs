@@ -96,6 +96,7 @@ namespace StringTables
         public static string PlayerUpdate() => "UPDATE [PlayerNames] SET [Name] = ? WHERE [strID] = ?";
         public static string PlayerImportFailed() => "Players import failed";
         public static string UnscoredResultsQuery() => "SELECT [ID], [Board], [Contract], [Result], [NS/EW] FROM [ReceivedData] WHERE COALESCE([Score_NS], '') = '' AND COALESCE([Contract], '') <> '' AND COALESCE([Erased], 0) = 0";
+        public static string RecalculateFailed() => "Scores could not be recalculated: ";
         public static string ScoreUpdate() => "UPDATE [ReceivedData] SET [Score_NS] = ? WHERE [ID] = ?";
 
         // Score server (ScoreHttpServer.Server.cs): listener, routes, form fields, SQL, pages.

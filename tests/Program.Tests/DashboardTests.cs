@@ -125,6 +125,17 @@ namespace Program.Tests
                     Assert.Equal(new[] { 10, 0 }, teams.Select(r => (int)Get(r, "Imps")));
                     Assert.Equal(new object[] { 1, 1 }, teams.Select(r => Get(r, "Boards")));
                 }
+
+                // A file that is not a database: the refresh logs it and completes.
+                string broken = Path.Combine(Path.GetTempPath(), "dashtests_" + Guid.NewGuid().ToString("N") + ".bws");
+                File.WriteAllText(broken, "not a database");
+                using (var main = new frmMain())
+                using (var dash = new DashboardForm())
+                {
+                    main.filePathBox.Text = broken;
+                    IntPtr handle = dash.Handle;
+                    dash.Refresh();
+                }
             }
             finally
             {

@@ -84,6 +84,7 @@ namespace App
             Panel panel = new Panel
             {
                 Dock = DockStyle.Bottom,
+                Width = base.ClientSize.Width,
                 Height = 52,
                 BackColor = PanelBack
             };

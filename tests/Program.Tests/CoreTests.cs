@@ -206,6 +206,7 @@ namespace Program.Tests
                 SynchronizationContext.SetSynchronizationContext(previous);
                 Assert.Equal(2, Field<DataGridView>(viewer, "grid").Rows.Count);
                 viewer.Show();
+                Assert.All(new[] { "closeButton", "proceedButton" }, name => Assert.True(viewer.ClientRectangle.Contains(viewer.RectangleToClient(Field<Button>(viewer, name).RectangleToScreen(Field<Button>(viewer, name).ClientRectangle))), name));
                 using (WhileModal(form =>
                 {
                     if (MessageText(form) != null)

@@ -170,7 +170,7 @@ namespace App
 
         /// <summary>
         /// The table page and the two posts made from it. A client belongs to the first table it
-        /// opens; a post for another table blocks it until the sessions are cleared. The current
+        /// opens that exists; a post for another table blocks it until the sessions are cleared. The current
         /// round is the first one not fully entered, else the last.
         /// </summary>
         private void HandleTable(HttpListenerContext context, ClientSession session, string path, NameValueCollection form)
@@ -178,9 +178,7 @@ namespace App
             int section = SectionNumber(form[StringTable.SectionField()]);
             int table = int.Parse(form[StringTable.TableField()]);
             string key = string.Format(StringTable.TableKeyFormat(), SectionLetter(section), table);
-            if (string.IsNullOrEmpty(session.CurrentKey))
-                session.CurrentKey = key;
-            if (path != StringTable.TablePagePath() && session.CurrentKey != key)
+            if (path != StringTable.TablePagePath() && !string.IsNullOrEmpty(session.CurrentKey) && session.CurrentKey != key)
             {
                 session.ViolationDetails = string.Format(StringTable.WrongTableViolation(), key, session.CurrentKey, DateTime.Now);
                 Logger.LogMessage(session.ClientAddress + StringTable.mq() + session.ViolationDetails);
@@ -194,6 +192,8 @@ namespace App
                 Reply(context, 404, string.Format(StringTable.NoTablePage(), key));
                 return;
             }
+            if (string.IsNullOrEmpty(session.CurrentKey))
+                session.CurrentKey = key;
             string message = StringTable.R();
             if (path == StringTable.ScorePostPath())
                 message = SaveScore(databasePath, section, table, rounds, form);

@@ -167,6 +167,9 @@ namespace Program.Tests
             using (var main = StartServer(db))
             using (var client = new HttpClient())
             {
+                // A link for a table not in the session ties the phone to nothing.
+                Assert.Equal(HttpStatusCode.NotFound, Pump(() => client.GetAsync(Server + "/table?t=9&s=A")).StatusCode);
+                Assert.Null(ScoreHttpServer.ClientSessions["127.0.0.1"].CurrentKey);
                 Assert.Equal(HttpStatusCode.OK, Pump(() => client.GetAsync(Server + "/table?t=1&s=A")).StatusCode);
                 Assert.Equal(HttpStatusCode.Forbidden, Post(client, "/score", "s=A&t=2&r=1&b=1&contract=1NT&declarer=S&result=%3D").StatusCode);
                 ScoreHttpServer.ClientSession session = ScoreHttpServer.ClientSessions["127.0.0.1"];

@@ -40,6 +40,7 @@ namespace App
                 {
                     // Overwrite is true so a second import replaces the existing file instead of
                     // throwing.
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(LicenseStore.A()));
                     System.IO.File.Copy(ofd.FileName, LicenseStore.A(), true);
                     // Must run before the state is read on the next line, otherwise the message
                     // would describe the license that was just replaced.

@@ -11,7 +11,7 @@ namespace App
 {
     /// <summary>
     /// The club's licence: a text file of name=value lines closed by a signature line, kept in the
-    /// program's data root next to the settings file. The signature covers the lines above it and
+    /// License folder beside the exe, where AppPaths.FindLatestImportedFile finds it. The signature covers the lines above it and
     /// is checked against the public key below; the matching private key is not part of the
     /// program. Without a valid licence the program runs as before; the status only says why.
     /// </summary>
@@ -41,7 +41,7 @@ namespace App
         /// </summary>
         public static string A()
         {
-            return Path.Combine(AppPaths.DataRoot, StringTable.LicenseFileName());
+            return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.BL(), StringTable.ml());
         }
 
         /// <summary>

@@ -72,8 +72,7 @@ namespace StringTables
         public static string qf() => ";Data Source=";
         public static string qG() => "SELECT [Section], [Table] FROM [Tables] ORDER BY [Section], [Table]";
 
-        // Licence file (LicenseStore.cs): place, fields, reasons.
-        public static string LicenseFileName() => "licence.lic";
+        // Licence file (LicenseStore.cs): fields, reasons.
         public static string LicenseNumberField() => "Licence";
         public static string LicenseClubField() => "Club";
         public static string LicenseClubCodeField() => "ClubCode";

@@ -194,42 +194,43 @@ namespace Program.Tests
             }
         }
 
-        // J18: with no licence file, a tampered one and an expired one the status is invalid, with
-        // its reason; the program's description says so.
+        /// <summary>Removes the licence folder beside the exe and reads the (missing) licence again.</summary>
+        static void RemoveLicence()
+        {
+            string folder = Path.GetDirectoryName(LicenseStore.A());
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            LicenseStore.b();
+        }
+
+        // J18: with no licence file and with an expired one the status is invalid, with its reason;
+        // the program's description says so.
         [Fact]
         public void LicenceWithoutValidFileIsInvalidWithReason()
         {
             try
             {
-                File.Delete(LicenseStore.A());
-                LicenseStore.b();
+                RemoveLicence();
                 Assert.False(LicenseStore.GetStatus().GecerliMi);
                 Assert.Equal(StringTable.LicenseNoFile(), LicenseStore.B().Sebep);
                 Assert.Null(LicenseStore.a());
 
-                WriteLicence(LicenseStore.A(), DateTime.Today.AddYears(1).ToString("yyyy-MM-dd"), true);
-                LicenseStore.b();
-                Assert.False(LicenseStore.B().GecerliMi);
-                Assert.Equal(StringTable.LicenseBadSignature(), LicenseStore.B().Sebep);
-                Assert.Equal(99, LicenseStore.B().MasaLimit);
-                Assert.Equal("T-1", LicenseStore.a());
-
+                Directory.CreateDirectory(Path.GetDirectoryName(LicenseStore.A()));
                 WriteLicence(LicenseStore.A(), "2020-01-31", false);
                 LicenseStore.b();
                 Assert.False(LicenseStore.B().GecerliMi);
                 Assert.Equal(StringTable.LicenseExpired() + "2020-01-31", LicenseStore.B().Sebep);
+                Assert.Equal("T-1", LicenseStore.a());
                 Assert.Equal(StringTable.LicenseInvalidPrefix() + StringTable.LicenseExpired() + "2020-01-31", LicenseStore.GetDescription());
             }
             finally
             {
-                File.Delete(LicenseStore.A());
-                LicenseStore.b();
+                RemoveLicence();
             }
         }
 
         // J18: the server and licence window: choosing a licence file copies it to the licence
-        // place and the status label follows; its sessions grid lists the clients and clearing
-        // empties it.
+        // place, where the overview line finds it, and the status label follows; its sessions grid
+        // lists the clients and clearing empties it.
         [Fact]
         public void LicenceWindowChoosesFileAndClearsSessions()
         {
@@ -238,8 +239,7 @@ namespace Program.Tests
             var messages = new List<string>();
             try
             {
-                File.Delete(LicenseStore.A());
-                LicenseStore.b();
+                RemoveLicence();
                 ScoreHttpServer.ClearClientCaches();
                 ScoreHttpServer.ClientSessions["127.0.0.9"] = new ScoreHttpServer.ClientSession { ClientAddress = "127.0.0.9", CurrentKey = "A-2", LastSeen = DateTime.Now, ViolationDetails = "x" };
                 using (var form = new LicenseForm())
@@ -253,6 +253,8 @@ namespace Program.Tests
                     Assert.Equal(File.ReadAllText(chosen), File.ReadAllText(LicenseStore.A()));
                     Assert.Equal(StringTable.Qq() + StringTable.LicenseBadSignature() + StringTable.oz(), messages.Single());
                     Assert.Equal(StringTable.Qt() + StringTable.LicenseBadSignature(), label.Text);
+                    Call(form, "UpdateLicenseInfo");
+                    Assert.Contains(string.Format(StringTable.QY(), ScoreHttpServer.GetLocalAddresses()[0].Item2, 5050), Field<Label>(form, "lblInfo").Text);
 
                     Call(form, "OturumTemizle");
                     Assert.Equal(0, grid.Rows.Count);
@@ -262,8 +264,7 @@ namespace Program.Tests
             }
             finally
             {
-                File.Delete(LicenseStore.A());
-                LicenseStore.b();
+                RemoveLicence();
             }
         }
 

@@ -198,7 +198,8 @@ namespace Program.Tests
         static void RemoveLicence()
         {
             string folder = Path.GetDirectoryName(LicenseStore.A());
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            File.Delete(LicenseStore.A());
+            if (Directory.Exists(folder)) Directory.Delete(folder);
             LicenseStore.b();
         }
 

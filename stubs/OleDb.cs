@@ -144,7 +144,7 @@ namespace System.Data.OleDb
 
 		public OleDbParameterCollection Parameters { get; } = new OleDbParameterCollection();
 
-		private SQLiteCommand Build()
+		internal SQLiteCommand Build()
 		{
 			var cmd = new SQLiteCommand(CommandText, Connection.Inner, Transaction?.Inner);
 			// OLE DB binds by position: the names are ignored and each value fills the next "?".
@@ -259,12 +259,9 @@ namespace System.Data.OleDb
 			using (OleDbConnection connection = select.Connection)
 			{
 				connection.Open();
-				using (OleDbDataReader reader = select.ExecuteReader())
-				{
-					int before = table.Rows.Count;
-					table.Load(reader.Inner);
-					return table.Rows.Count - before;
-				}
+				// As OLE DB's Fill: the source's keys and constraints are not taken over.
+				using (var adapter = new SQLiteDataAdapter(select.Build()))
+					return adapter.Fill(table);
 			}
 		}
 	}

@@ -8,7 +8,8 @@ namespace StringTables
         public static string StrProvider() => "Provider=";
         public static string DataSource() => ";Data Source=";
         public static string EditConnectionSuffix() => ";Persist Security Info=False;";
-        public static string MemoryDataSql() => "SELECT [ID] AS [ScoreId], [Section], [Table], [Round], [Board], [PairNS], [PairEW], [Declarer], [NS/EW], [Contract], [Result], [LeadCard], [Remarks], [Score_NS] FROM [ReceivedData] ORDER BY [Section], [Round], [Table], [Board]";
+        public static string MemoryDataSql() => "WITH RECURSIVE [Slots] ([Section], [Table], [Round], [Board], [PairNS], [PairEW], [HighBoard]) AS (SELECT [Section], [Table], [Round], [LowBoard], [NSPair], [EWPair], [HighBoard] FROM [RoundData] WHERE [LowBoard] <= [HighBoard] UNION ALL SELECT [Section], [Table], [Round], [Board] + 1, [PairNS], [PairEW], [HighBoard] FROM [Slots] WHERE [Board] < [HighBoard]) "
+            + "SELECT d.[ID] AS [ScoreId], s.[Section], s.[Table], s.[Round], s.[Board], s.[PairNS], s.[PairEW], d.[Declarer], d.[NS/EW], d.[Contract], d.[Result], d.[LeadCard], d.[Remarks], d.[Score_NS] FROM [Slots] AS s LEFT JOIN [ReceivedData] AS d ON d.[Section] = s.[Section] AND d.[Table] = s.[Table] AND d.[Round] = s.[Round] AND d.[Board] = s.[Board] ORDER BY s.[Section], s.[Round], s.[Table], s.[Board]";
         public static string MemoryDataLoadedLog() => "Scores view loaded: {0} rows ({1}).";
         public static string MemoryDataLoadFail() => "Loading the scores view failed: ";
         public static string CaptionSystemJudgement() => "(Scores view)";

@@ -147,37 +147,54 @@ namespace Program.Tests
             Assert.Equal(2, Rows(db, "SELECT [ID] FROM [ReceivedData]").Count);
         }
 
-        // J5: the score dialog on the scores view steps through contract, declarer, result and
-        // lead and saves a corrected score; the next board is saved as a pass and then deleted.
+        // J5: the main window opens the score dialog from the scores view on a board with no
+        // result: a first score is saved as a new row, the next board as a pass; an entered board
+        // is corrected in place of its row and the pass deleted; "fill missing" scores both.
         [Fact]
-        public void ScoreDialogCorrectsPassesAndDeletes()
+        public void ScoreDialogEntersCorrectsPassesAndDeletes()
         {
-            string db = NewDatabase("(1, 1, 1, 1, 1, 2, 1, 'N', '4S', '=', '', 'N'), (1, 1, 1, 2, 1, 2, 2, 'E', '3NT', '-1', '', 'E')");
+            string db = NewDatabase("(1, 1, 1, 1, 1, 2, 1, 'N', '4S', '=', '', 'N')");
             var messages = new List<string>();
+            bool driven = false;
             using (var main = new frmMain())
-            using (WhileModal(form => { if (MessageText(form) != null) { messages.Add(MessageText(form)); form.DialogResult = DialogResult.Yes; } }))
+            using (WhileModal(form =>
             {
-                main.filePathBox.Text = db;
-                using (var dialog = new ScoreEntryForm(main.GetScoresTable(), 0))
+                if (MessageText(form) != null) { messages.Add(MessageText(form)); form.DialogResult = DialogResult.Yes; }
+                else if (form is ScoreEntryForm dialog && !driven)
                 {
+                    driven = true;
+                    Click(All(dialog).OfType<Button>().First(b => b.Text == "4" + StringTable.Dp()));
+                    Call(dialog, "OnSouthClick", dialog, EventArgs.Empty);
+                    Call(dialog, "OnMadeClick", dialog, EventArgs.Empty);
+                    dialog.LeadCard = StringTable.DQ() + StringTable.Dx();
+                    Call(dialog, "OnSaveClick", dialog, EventArgs.Empty);
+                    Call(dialog, "OnPassClick", dialog, EventArgs.Empty);
+                    Call(dialog, "OnSaveClick", dialog, EventArgs.Empty);
+                    for (int i = 0; i < 3; i++) Call(dialog, "OnPreviousBoardClick", dialog, EventArgs.Empty);
                     Call(dialog, "OnRestartClick", dialog, EventArgs.Empty);
                     Click(All(dialog).OfType<Button>().First(b => b.Text == "5" + StringTable.DP()));
                     Call(dialog, "OnDoubledClick", dialog, EventArgs.Empty);
                     Call(dialog, "OnSouthClick", dialog, EventArgs.Empty);
                     Click(All(dialog).OfType<Button>().First(b => b.Text == string.Format(StringTable.Dw(), 2)));
                     dialog.LeadCard = StringTable.Dp() + StringTable.Dx();
-                    Call(dialog, "SaveScore");
-                    Assert.Equal(new[] { "1|1|1|S|5 DX|-2|HK|1" }, Rows(db, "SELECT [Table], [Round], [Board], [NS/EW], [Contract], [Result], [LeadCard], [Declarer] FROM [ReceivedData] WHERE [Board] = 1"));
-
+                    Call(dialog, "OnSaveClick", dialog, EventArgs.Empty);
                     Call(dialog, "OnNextBoardClick", dialog, EventArgs.Empty);
-                    Call(dialog, "OnPassClick", dialog, EventArgs.Empty);
-                    Call(dialog, "SaveScore");
-                    Assert.Equal(new[] { "PASS||" }, Rows(db, "SELECT [Contract], [Result], [NS/EW] FROM [ReceivedData] WHERE [Board] = 2"));
-
-                    Call(dialog, "DeleteScore");
+                    // The delete asks first; it runs after this tick so the next tick answers.
+                    dialog.BeginInvoke(new Action(() => { Call(dialog, "DeleteScore"); dialog.Close(); }));
                 }
+            }))
+            {
+                main.filePathBox.Text = db;
+                Call(main, "RefreshRecords", main, EventArgs.Empty);
+                DataGridView grid = Field<DataGridView>(main, "dataGrid");
+                Assert.Equal(18, ((DataTable)grid.DataSource).Rows.Count);
+                Assert.Equal(DBNull.Value, ((DataTable)grid.DataSource).Rows[1]["ScoreId"]);
+                grid.CurrentCell = grid.Rows[1].Cells[0];
+                Call(main, "OpenRecordEditor", main, EventArgs.Empty);
+                Assert.True(driven);
+                Call(main, "FillMissingCodes", main, EventArgs.Empty);
             }
-            Assert.Empty(Rows(db, "SELECT [ID] FROM [ReceivedData] WHERE [Board] = 2"));
+            Assert.Equal(new[] { "1|2|S|4 H|=|SK|620", "1|1|S|5 DX|-2|HK|-300" }, Rows(db, "SELECT [Table], [Board], [NS/EW], [Contract], [Result], [LeadCard], [Score_NS] FROM [ReceivedData] ORDER BY [ID]"));
             Assert.Equal(new[] { StringTable.dm(), StringTable.@do() }, messages);
         }
     }

@@ -28,10 +28,11 @@ namespace Program.Tests
             return path;
         }
 
-        // J1: the first start asks for the folders and writes the settings file; the next start
-        // reads it without asking.
+        // J1: the first start asks for the folders and writes the settings file; a start with the
+        // file shows the main window as Bridge.Program.Main does without asking: the score server
+        // answers on 5050, the log box has the port, licence and status lines, the dashboard is open.
         [Fact]
-        public void FirstStartSetupWritesSettingsNextStartReadsThem()
+        public void StartServesOnPortLogsStatusAndOpensDashboard()
         {
             string folder = Path.Combine(Path.GetTempPath(), "mainwindow_" + Guid.NewGuid().ToString("N"));
             string settingsFile = Path.Combine(folder, "settings.txt"), data = Path.Combine(folder, "data"), logs = Path.Combine(folder, "logs");
@@ -56,14 +57,23 @@ namespace Program.Tests
                 Assert.True(Directory.Exists(data) && Directory.Exists(logs));
                 Assert.Equal(data, File.ReadAllLines(settingsFile)[0]);
 
-                using (var main = new frmMain())
+                frmMain started = StartMainWindow(settingsFile, data, false);
+                try
                 {
-                    main.GetType().GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settingsFile);
-                    Call(main, "LoadSettingsFile");
-                    Assert.Equal(data, main.GetSettings().DataFolder);
-                    Assert.Equal(logs, main.GetSettings().ArchiveFolder2);
+                    Assert.Equal(1, asked);
+                    Assert.Equal(data, started.GetSettings().DataFolder);
+                    using (var client = new System.Net.Http.HttpClient())
+                        Assert.Equal(System.Net.HttpStatusCode.OK, Pump(() => client.GetAsync("http://127.0.0.1:5050/")).StatusCode);
+                    string log = Field<TextBox>(started, "logBox").Text;
+                    Assert.Contains(string.Format(StringTable.ServerPortMessage(), 5050), log);
+                    Assert.Contains(StringTable.LicenseLabel() + LicenseStore.GetDescription(), log);
+                    Assert.Contains(StringTable.StatusPrefix(), log);
+                    Assert.True(DashboardForm.Current != null && DashboardForm.Current.Visible);
                 }
-                Assert.Equal(1, asked);
+                finally
+                {
+                    CloseMainWindow(started);
+                }
             }
         }
 

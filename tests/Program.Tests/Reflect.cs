@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using App;
+using VelnoLin;
 
 namespace Program.Tests
 {
@@ -30,6 +35,46 @@ namespace Program.Tests
             timer.Tick += (s, e) => { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) if (form.Visible) handler(form); };
             timer.Start();
             return timer;
+        }
+
+        /// <summary>Runs a request on another thread while this thread, the main window's, serves its Invoke calls.</summary>
+        internal static T Pump<T>(Func<Task<T>> request)
+        {
+            Task<T> task = Task.Run(request);
+            while (!task.IsCompleted)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            return task.Result;
+        }
+
+        /// <summary>
+        /// Writes a settings file as the settings dialog does (data folder, no database, server on,
+        /// the update switch as given, no diagnostics, the other switches as they stand), then shows the main window as
+        /// Bridge.Program.Main starts it, with no score server left running from another test.
+        /// </summary>
+        internal static frmMain StartMainWindow(string settingsFile, string dataFolder, bool autoUpdate)
+        {
+            string Flag(bool on) => on ? "1" : "0";
+            File.WriteAllLines(settingsFile, new[] { dataFolder, "", dataFolder, "", "1", Flag(autoUpdate), "1", Flag(frmMain.AutoStartEnabled), frmMain.BoardsPerRound.ToString(), frmMain.BoardOffset.ToString(), "0", Flag(frmMain.AutoRun), "" });
+            FieldInfo listener = typeof(ScoreHttpServer).GetField("listener", BindingFlags.NonPublic | BindingFlags.Static);
+            ((HttpListener)listener.GetValue(null))?.Close();
+            listener.SetValue(null, null);
+            DiscoveryResponder.Stop();
+            var main = new frmMain();
+            typeof(frmMain).GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settingsFile);
+            main.Show();
+            return main;
+        }
+
+        /// <summary>Closes the started main window with the dashboard and stops the window's timers.</summary>
+        internal static void CloseMainWindow(frmMain main)
+        {
+            DashboardForm.Current?.Close();
+            foreach (string timer in new[] { "overlayRefreshTimer", "autoRefreshTimer", "autoSaveTimer" })
+                Field<System.Windows.Forms.Timer>(main, timer)?.Stop();
+            main.Dispose();
         }
 
         internal static string MessageText(Form form) => form.GetType().Name == "MessageBoxForm" ? Field<string>(form, "msgbox_text") : null;

@@ -55,18 +55,6 @@ namespace Program.Tests
             return timer;
         }
 
-        /// <summary>Runs a request on another thread while this thread, the main window's, serves its Invoke calls.</summary>
-        static T Pump<T>(Func<Task<T>> request)
-        {
-            Task<T> task = Task.Run(request);
-            while (!task.IsCompleted)
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-            return task.Result;
-        }
-
         static HttpResponseMessage Post(HttpClient client, string path, string form) =>
             Pump(() => client.PostAsync(Server + path, new StringContent(form, Encoding.UTF8, "application/x-www-form-urlencoded")));
 

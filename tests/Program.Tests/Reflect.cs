@@ -68,10 +68,11 @@ namespace Program.Tests
             return main;
         }
 
-        /// <summary>Closes the started main window with the dashboard and stops the window's timers.</summary>
+        /// <summary>Closes the started main window with the dashboard and stops their timers.</summary>
         internal static void CloseMainWindow(frmMain main)
         {
-            DashboardForm.Current?.Close();
+            Field<System.Windows.Forms.Timer>(DashboardForm.Current, "refreshTimer").Stop();
+            DashboardForm.Current.Close();
             foreach (string timer in new[] { "overlayRefreshTimer", "autoRefreshTimer", "autoSaveTimer" })
                 Field<System.Windows.Forms.Timer>(main, timer)?.Stop();
             main.Dispose();

@@ -1438,6 +1438,7 @@ namespace App
             {
                 components.Dispose();
             }
+            if (disposing) refreshTimer?.Dispose();
             base.Dispose(disposing);
         }
 

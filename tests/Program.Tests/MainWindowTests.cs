@@ -30,7 +30,8 @@ namespace Program.Tests
 
         // J1: the first start asks for the folders and writes the settings file; a start with the
         // file shows the main window as Bridge.Program.Main does without asking: the score server
-        // answers on 5050, the log box has the port, licence and status lines, the dashboard is open.
+        // answers on 5050, the log box has the port, licence and status lines, the dashboard is open
+        // (and closes without its refresh running on).
         [Fact]
         public void StartServesOnPortLogsStatusAndOpensDashboard()
         {
@@ -69,6 +70,10 @@ namespace Program.Tests
                     Assert.Contains(StringTable.LicenseLabel() + LicenseStore.GetDescription(), log);
                     Assert.Contains(StringTable.StatusPrefix(), log);
                     Assert.True(DashboardForm.Current != null && DashboardForm.Current.Visible);
+                    // Closing the dashboard window stops its refresh, which would reach the closed window.
+                    var refresh = Field<System.Windows.Forms.Timer>(DashboardForm.Current, "refreshTimer");
+                    DashboardForm.Current.Close();
+                    Assert.False(refresh.Enabled);
                 }
                 finally
                 {

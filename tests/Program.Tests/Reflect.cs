@@ -68,11 +68,10 @@ namespace Program.Tests
             return main;
         }
 
-        /// <summary>Closes the started main window with the dashboard and stops their timers.</summary>
+        /// <summary>Closes the started main window with the dashboard and stops the window's timers.</summary>
         internal static void CloseMainWindow(frmMain main)
         {
-            Field<System.Windows.Forms.Timer>(DashboardForm.Current, "refreshTimer").Stop();
-            DashboardForm.Current.Close();
+            if (!DashboardForm.Current.IsDisposed) DashboardForm.Current.Close();
             foreach (string timer in new[] { "overlayRefreshTimer", "autoRefreshTimer", "autoSaveTimer" })
                 Field<System.Windows.Forms.Timer>(main, timer)?.Stop();
             main.Dispose();

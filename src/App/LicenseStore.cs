@@ -11,9 +11,9 @@ namespace App
 {
     /// <summary>
     /// The club's licence: a text file of name=value lines closed by a signature line, kept in the
-    /// License folder beside the exe, where AppPaths.FindLatestImportedFile finds it. The signature covers the lines above it and
-    /// is checked against the public key below; the matching private key is not part of the
-    /// program. Without a valid licence the program runs as before; the status only says why.
+    /// License folder beside the exe, where AppPaths.FindLatestImportedFile finds it. The
+    /// signature covers the lines above it and is checked against the public key below; the
+    /// matching private key is not part of the program. Without a valid licence the program runs as before; the status only says why.
     /// </summary>
     public static class LicenseStore
     {

@@ -170,8 +170,8 @@ namespace App
 
         /// <summary>
         /// The table page and the two posts made from it. A client belongs to the first table it
-        /// opens that exists; a post for another table blocks it until the sessions are cleared. The current
-        /// round is the first one not fully entered, else the last.
+        /// opens that exists; a post for another table blocks it until the sessions are cleared.
+        /// The current round is the first one not fully entered, else the last.
         /// </summary>
         private void HandleTable(HttpListenerContext context, ClientSession session, string path, NameValueCollection form)
         {

@@ -51,8 +51,9 @@ namespace Program.Tests
 
         /// <summary>
         /// Writes a settings file as the settings dialog does (data folder, no database, server on,
-        /// the update switch as given, no diagnostics, the other switches as they stand), then shows the main window as
-        /// Bridge.Program.Main starts it, with no score server left running from another test.
+        /// the update switch as given, no diagnostics, the other switches as they stand), then
+        /// shows the main window as Bridge.Program.Main starts it, with no score server left
+        /// running from another test.
         /// </summary>
         internal static frmMain StartMainWindow(string settingsFile, string dataFolder, bool autoUpdate)
         {

@@ -100,6 +100,8 @@ namespace Bridge
 			internal void OnThreadException(object _, ThreadExceptionEventArgs e)
 			{
 				Program.ShowFatalError("UIスレッドで予期しない未知のエラーが発生", e.Exception);
+				// The dialog tells the user the program ends, so it does.
+				Application.Exit();
 			}
 			internal void OnUnhandledException(object __, UnhandledExceptionEventArgs e)
 			{

@@ -60,6 +60,11 @@ namespace StringTables
         public static string WhereClause() => " WHERE ";
         public static string AndSeparator() => " AND ";
         public static string SavedLogSuffix() => "]: changes saved.";
+        public static string InsertSqlPrefix() => "INSERT INTO [";
+        public static string InsertColumnsOpen() => "] (";
+        public static string InsertValuesClause() => ") VALUES (";
+        public static string InsertValuesEnd() => ")";
+        public static string NameSuffix() => "]";
         public static string SaveComplete() => "The changes were saved.";
         public static string SaveFailLog() => "Saving failed: ";
         public static string SaveFailMsg() => "The changes could not be saved: ";

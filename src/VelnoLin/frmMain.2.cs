@@ -14,11 +14,13 @@ namespace VelnoLin
             // With no database path chosen, the grid is left as it is.
             if (string.IsNullOrEmpty(filePathBox.Text)) return;
 
+            dynamic opened = null;
             try
             {
                 dynamic connection = Activator.CreateInstance(Type.GetType("ADODB.Connection") ?? Type.GetTypeFromProgID("ADODB.Connection"));
                 string strConnection = "Provider=" + App.OleDbProvider.DiagnosticProviderName + ";Data Source=" + filePathBox.Text + ";";
                 connection.Open(strConnection);
+                opened = connection;
 
                 string sqlRounds = "SELECT * FROM RoundData";
                 dynamic rsRounds = connection.Execute(sqlRounds);
@@ -164,8 +166,9 @@ namespace VelnoLin
             }
             catch (Exception ex)
             {
-                // Any failure while opening, reading or binding ends the load and shows the full
-                // exception text. The connection is not closed on that path.
+                // Any failure while opening, reading or binding ends the load, closes the
+                // connection if it was opened and shows the full exception text.
+                opened?.Close();
                 MessageBox.Show("Error: " + ex.ToString());
             }
         }

@@ -29,8 +29,8 @@ namespace VelnoLin
                 if (dt == null || dt.Rows.Count == 0) return;
 
                 int targetIndex = dataGrid.CurrentRow.Index;
-                ScoreEntryForm frmEdit = new ScoreEntryForm(dt, targetIndex);
-                frmEdit.ShowDialog();
+                using (ScoreEntryForm frmEdit = new ScoreEntryForm(dt, targetIndex))
+                    frmEdit.ShowDialog();
 
                 LoadMemoryData(StringTable.RefreshScoreRanking());
             }
@@ -334,15 +334,15 @@ namespace VelnoLin
             try
             {
                 // The connection is created by ProgID and driven through late-bound InvokeMember.
-                // If Execute throws, Close is never reached.
+                // It is closed whether or not Execute throws.
                 object connection = Activator.CreateInstance(Type.GetType(StringTable.AdoConnectionProgId()) ?? Type.GetTypeFromProgID(StringTable.AdoConnectionProgId()));
                 connection.GetType().InvokeMember(StringTable.AdoOpenMethod(), BindingFlags.InvokeMethod, null, connection,
                     new object[] { StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix() });
                 // The score and id are formatted straight into the SQL text rather than passed as
                 // parameters.
                 string sql = string.Format(StringTable.UpdateTotalScoreSql(), newScore, memberId);
-                connection.GetType().InvokeMember(StringTable.AdoExecuteMethod(), BindingFlags.InvokeMethod, null, connection, new object[] { sql });
-                connection.GetType().InvokeMember(StringTable.AdoCloseMethod(), BindingFlags.InvokeMethod, null, connection, null);
+                try { connection.GetType().InvokeMember(StringTable.AdoExecuteMethod(), BindingFlags.InvokeMethod, null, connection, new object[] { sql }); }
+                finally { connection.GetType().InvokeMember(StringTable.AdoCloseMethod(), BindingFlags.InvokeMethod, null, connection, null); }
             }
             catch (Exception ex)
             {
@@ -390,10 +390,28 @@ namespace VelnoLin
                 using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + filePathBox.Text + StringTable.EditConnectionSuffix()))
                 {
                     conn.Open();
-                    // Only Modified rows are written. Added and Deleted rows in the change set are
-                    // skipped, yet AcceptChanges below still clears them.
                     foreach (DataRow row in changes.Rows)
                     {
+                        // An added row is inserted with the values it was given (an empty column
+                        // takes the table's default); a deleted row is deleted under its original key.
+                        if (row.RowState == DataRowState.Added)
+                        {
+                            List<DataColumn> given = dataTable.Columns.Cast<DataColumn>().Where(col => row[col.ColumnName] != DBNull.Value).ToList();
+                            using (OleDbCommand cmd = new OleDbCommand(StringTable.InsertSqlPrefix() + tableName + StringTable.InsertColumnsOpen() + string.Join(StringTable.ListSeparator(), given.Select(col => StringTable.NamePrefix() + col.ColumnName + StringTable.NameSuffix()))
+                                + StringTable.InsertValuesClause() + string.Join(StringTable.ListSeparator(), given.Select(col => StringTable.ParamPlaceholder())) + StringTable.InsertValuesEnd(), conn))
+                            {
+                                cmd.Parameters.AddRange(given.Select(col => new OleDbParameter(StringTable.ParamPlaceholder(), row[col.ColumnName])).ToArray());
+                                cmd.ExecuteNonQuery();
+                            }
+                        }
+                        else if (row.RowState == DataRowState.Deleted)
+                        {
+                            using (OleDbCommand cmd = new OleDbCommand(StringTable.DeleteDataSqlPrefix() + tableName + StringTable.NameSuffix() + StringTable.WhereClause() + string.Join(StringTable.AndSeparator(), dataTable.PrimaryKey.Select(keyCol => StringTable.NamePrefix() + keyCol.ColumnName + StringTable.ColumnAssignSuffix())), conn))
+                            {
+                                cmd.Parameters.AddRange(dataTable.PrimaryKey.Select(keyCol => new OleDbParameter(StringTable.ParamPlaceholder(), row[keyCol.ColumnName, DataRowVersion.Original])).ToArray());
+                                cmd.ExecuteNonQuery();
+                            }
+                        }
                         if (row.RowState == DataRowState.Modified)
                         {
                             string sql = StringTable.UpdateSqlPrefix() + tableName + StringTable.UpdateSetClause();
@@ -432,7 +450,7 @@ namespace VelnoLin
                     }
                 }
 
-                // AcceptChanges runs only after every UPDATE succeeded. If any statement throws,
+                // AcceptChanges runs only after every statement succeeded. If any statement throws,
                 // all pending changes stay pending, although the earlier statements have already
                 // been written.
                 dataTable.AcceptChanges();
@@ -539,8 +557,8 @@ namespace VelnoLin
         }
 
         /// <summary>
-        /// The tableName argument is executed as the full SQL text. Any failure, including a null
-        /// result, gives 0, so 0 cannot tell an error apart from a real zero.
+        /// The tableName argument is executed as the full SQL text. A null result gives 0; any
+        /// failure gives -1, so an error is not read as a real zero.
         /// </summary>
         public static int QueryScalar(string tableName, string mdbPath)
         {
@@ -551,11 +569,12 @@ namespace VelnoLin
                     conn.Open();
                     using (OleDbCommand cmd = new OleDbCommand(tableName, conn))
                     {
-                        return Convert.ToInt32(cmd.ExecuteScalar());
+                        object value = cmd.ExecuteScalar();
+                        return value is DBNull ? 0 : Convert.ToInt32(value);
                     }
                 }
             }
-            catch { return 0; }
+            catch { return -1; }
         }
 
         public static int GetSessionSeconds(int headCount)
@@ -572,8 +591,8 @@ namespace VelnoLin
 
         public int GetRemainingCount()
         {
-            // Returns -1 when there is no database path, so callers can tell "unknown" apart from
-            // 0 remaining.
+            // Returns -1 when there is no database path or the count fails, so callers can tell
+            // "unknown" apart from 0 remaining.
             if (string.IsNullOrWhiteSpace(filePathBox.Text)) return -1;
             // The schema probe chooses which remaining-count query to run. A result of 4 selects
             // the Four variant.
@@ -666,7 +685,7 @@ namespace VelnoLin
             try
             {
                 // The round counts as started when at least one score exists. Otherwise it starts
-                // only when nothing remains. A -1 (no path) is already excluded above.
+                // only when nothing remains. A -1 (no path, or a failed count) does not start it.
                 if (QueryScalar(string.Format(StringTable.RoundStartedSql(), round), filePathBox.Text) > 0)
                 {
                     StartSession(round, StringTable.AutoStartReasonEntered());

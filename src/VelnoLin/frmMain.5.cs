@@ -32,7 +32,7 @@ namespace VelnoLin
                 if (vnVar != null && !IsDisposed)
                 {
                     // The bar is built once and kept in statusLink. Later calls reuse it and only
-                    // replace its text, so the click handler is attached only once.
+                    // replace its text and link, so the click handler is attached only once.
                     if (statusLink == null)
                     {
                         statusLink = new LinkLabel
@@ -50,11 +50,12 @@ namespace VelnoLin
                         {
                             // Any failure to start the download link is logged and does not
                             // propagate out of the click event.
-                            try { Process.Start(vnVar.DownloadUrl); }
+                            try { Process.Start((string)statusLink.Tag); }
                             catch (Exception ex2) { Logger.LogException(StringTable.Sg(), ex2); }
                         };
                         Controls.Add(statusLink);
                     }
+                    statusLink.Tag = vnVar.DownloadUrl;
                     statusLink.Text = StringTable.SL() + vnVar.LatestVersion + (string.IsNullOrWhiteSpace(vnVar.ReleaseNotes) ? StringTable.R() : StringTable.Sl() + vnVar.ReleaseNotes) + StringTable.SM();
                     // Keeps the bar above other controls in z-order so it stays visible.
                     statusLink.BringToFront();
@@ -244,6 +245,7 @@ namespace VelnoLin
                         BackColor = Color.Transparent
                     };
                     aqVar.Controls.Add(pictureBox);
+                    aqVar.Disposed += delegate { pictureBox.Image.Dispose(); };
                 }
                 Label val = new Label
                 {
@@ -577,6 +579,8 @@ namespace VelnoLin
                     // The spinner values are cast to int. They are whole numbers within the ranges
                     // set above.
                     SaveSettings(bridgeFilePath.Text, val19.Text, val11.Text, val5.Text.Trim(), val13.Checked, enBadge.Checked, val14.Checked, val15.Checked, (int)val2.Value, (int)val3.Value, val16.Checked, val17.Checked, val7.Text.Trim());
+                    DashboardForm.useWideLayout = sysOnly.Checked;
+                    IsLoaded = psgOnly.Checked;
                     MessageBox.Show(StringTable.SI(), StringTable.GQ(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     aqVar.Close();
                 }

@@ -629,8 +629,8 @@ namespace VelnoLin
                 time = DateTime.Now.ToString(StringTable.TimeFormat());
                 pair = score.Declarer == StringTable.NorthSeat() || score.Declarer == StringTable.SouthSeat() ? score.PairNS : score.PairEW;
                 sql = string.Format(StringTable.ScoreCommandFormat(), new object[] { score.Section, score.Table, score.Round, score.Board, score.PairNS, score.PairEW, pair, EscapeSql(score.Declarer), EscapeSql(contract), EscapeSql(score.Result), EscapeSql(score.LeadCard), date, time });
-                InvokeCom(connection, StringTable.ExecuteMethodName(), sql);
-                InvokeCom(connection, StringTable.CloseMethodName());
+                try { InvokeCom(connection, StringTable.ExecuteMethodName(), sql); }
+                finally { InvokeCom(connection, StringTable.CloseMethodName()); }
 
                 AppendLog(string.Format(StringTable.ScoreExportedFormat(), score.Table, score.Board, contract));
             }
@@ -652,27 +652,32 @@ namespace VelnoLin
                 bool exists = AccessRepository.HasRow(filePathBox.Text, boardNumber);
                 object connection = Activator.CreateInstance(Type.GetType(StringTable.AdoConnectionProgId()) ?? Type.GetTypeFromProgID(StringTable.AdoConnectionProgId()));
                 InvokeCom(connection, StringTable.OpenMethodName(), StringTable.ProviderPrefix() + OleDbProvider.DiagnosticProviderName + StringTable.DataSourcePrefix() + filePathBox.Text + StringTable.ExportConnectionSuffix());
-
-                string boardSql = string.Format(StringTable.BoardCommandFormat(), boardNumber);
-                InvokeCom(connection, StringTable.ExecuteMethodName(), boardSql);
-
-                string time = DateTime.Now.ToString(StringTable.TimeFormat());
-                bool northSouth = score.Declarer == StringTable.NorthSeat() || score.Declarer == StringTable.SouthSeat();
-                int pair = northSouth ? score.PairNS : score.PairEW;
-                if (exists)
+                try
                 {
-                    pair = northSouth ? score.PairEW : score.PairNS;
+                    string boardSql = string.Format(StringTable.BoardCommandFormat(), boardNumber);
+                    InvokeCom(connection, StringTable.ExecuteMethodName(), boardSql);
+
+                    string time = DateTime.Now.ToString(StringTable.TimeFormat());
+                    bool northSouth = score.Declarer == StringTable.NorthSeat() || score.Declarer == StringTable.SouthSeat();
+                    int pair = northSouth ? score.PairNS : score.PairEW;
+                    if (exists)
+                    {
+                        pair = northSouth ? score.PairEW : score.PairNS;
+                    }
+                    string marker = exists ? StringTable.SwappedMarker() : StringTable.DefaultValue();
+                    string note = exists ? StringTable.SwappedNote() : StringTable.DefaultValue();
+                    string contract = score.Contract ?? StringTable.DefaultValue();
+                    if (contract.Length >= 2 && char.IsDigit(contract[0]) && !contract.Contains(StringTable.ContractSeparator()))
+                    {
+                        contract = contract.Insert(1, StringTable.ContractSeparator());
+                    }
+                    string sql = string.Format(StringTable.BoardScoreCommandFormat(), new object[] { marker, score.Section, score.Table, score.Round, score.Board, score.PairNS, score.PairEW, pair, EscapeSql(score.Declarer), EscapeSql(contract), EscapeSql(score.Result), EscapeSql(score.LeadCard), time, time, note });
+                    InvokeCom(connection, StringTable.ExecuteMethodName(), sql);
                 }
-                string marker = exists ? StringTable.SwappedMarker() : StringTable.DefaultValue();
-                string note = exists ? StringTable.SwappedNote() : StringTable.DefaultValue();
-                string contract = score.Contract;
-                if (contract.Length >= 2 && char.IsDigit(contract[0]) && !contract.Contains(StringTable.ContractSeparator()))
+                finally
                 {
-                    contract = contract.Insert(1, StringTable.ContractSeparator());
+                    InvokeCom(connection, StringTable.CloseMethodName());
                 }
-                string sql = string.Format(StringTable.BoardScoreCommandFormat(), new object[] { marker, score.Section, score.Table, score.Round, score.Board, score.PairNS, score.PairEW, pair, EscapeSql(score.Declarer), EscapeSql(contract), EscapeSql(score.Result), EscapeSql(score.LeadCard), time, time, note });
-                InvokeCom(connection, StringTable.ExecuteMethodName(), sql);
-                InvokeCom(connection, StringTable.CloseMethodName());
 
                 AppendLog(string.Format(StringTable.BoardExportedFormat(), boardNumber));
                 LoadTable(StringTable.DefaultTableName(), "ASC", "ASC", "ASC");

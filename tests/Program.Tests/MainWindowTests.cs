@@ -129,9 +129,18 @@ namespace Program.Tests
                 DataGridView grid = Field<DataGridView>(main, "dataGrid");
                 grid.CurrentCell = grid.Rows[0].Cells[0];
                 Call(main, "DeleteSelectedRow", main, EventArgs.Empty);
+
+                // A row added in the grid is inserted and a row deleted there is deleted.
+                table = Field<DataTable>(main, "dataTable");
+                DataRow added = table.NewRow();
+                added["ID"] = 7;
+                added["Contract"] = "1NT";
+                table.Rows.Add(added);
+                table.Rows[0].Delete();
+                Call(main, "SaveChanges", main, EventArgs.Empty);
             }
-            Assert.Equal(new[] { "3NT" }, Rows(db, "SELECT [Contract] FROM [ReceivedData]"));
-            Assert.Equal(new[] { StringTable.SaveComplete(), string.Format(StringTable.ConfirmDeleteMemberPrompt(), 1, "ReceivedData"), StringTable.DeleteComplete() }, messages);
+            Assert.Equal(new[] { "7|1NT" }, Rows(db, "SELECT [ID], [Contract] FROM [ReceivedData]"));
+            Assert.Equal(new[] { StringTable.SaveComplete(), string.Format(StringTable.ConfirmDeleteMemberPrompt(), 1, "ReceivedData"), StringTable.DeleteComplete(), StringTable.SaveComplete() }, messages);
         }
 
         // J4: the boards overview lists every board of every round, in board order, with the
@@ -158,8 +167,11 @@ namespace Program.Tests
                 DataRow saved = overview.Rows.Cast<DataRow>().Single(r => (int)r["Board"] == 5 && (int)r["Table"] == 2);
                 Assert.Equal("3 NT|-1|2", string.Join("|", saved["Contract"], saved["Result"], saved["Declarer"]));
                 Assert.Equal(16, overview.Rows.Cast<DataRow>().Count(r => (string)r["RecordDate"] == Tools.VarDeleteFlag()));
+
+                // A correction that comes with no contract still replaces the score it names.
+                main.ExportBoardScore(1, new frmMain.BridgeScore { Section = "1", Table = 1, Round = 1, Board = 2, PairNS = 1, PairEW = 2, Declarer = "N", Result = "=" });
             }
-            Assert.Equal(2, Rows(db, "SELECT [ID] FROM [ReceivedData]").Count);
+            Assert.Equal(new[] { "2|", "5|3 NT" }, Rows(db, "SELECT [Board], [Contract] FROM [ReceivedData] ORDER BY [Board]"));
         }
 
         // J5: the main window opens the score dialog from the scores view on a board with no

@@ -84,6 +84,7 @@ namespace Program.Tests
                             controls.OfType<TextBox>().Single(t => t.Location.Y == 275).Text = folder;
                             controls.OfType<CheckBox>().Single(c => c.Text == StringTable.SettingsUpdateSwitch()).Checked = false;
                             controls.OfType<CheckBox>().Single(c => c.Text == StringTable.SA()).Checked = false;
+                            controls.OfType<CheckBox>().Single(c => c.Text == StringTable.SB()).Checked = true;
                             // Clicked after this tick returns, so the timer answers the message box it shows.
                             Button save = controls.OfType<Button>().Single(b => b.Text == StringTable.SettingsSave());
                             form.BeginInvoke((Action)save.PerformClick);
@@ -97,6 +98,7 @@ namespace Program.Tests
                 string[] lines = File.ReadAllLines(settingsFile);
                 Assert.Equal(folder, lines[0]);
                 Assert.Equal(new[] { "45", "60" }, lines.Skip(8).Take(2));
+                Assert.True(DashboardForm.useWideLayout);
 
                 frmMain.AutoRun = true;
                 using (var next = new frmMain())
@@ -115,6 +117,7 @@ namespace Program.Tests
                 frmMain.BoardOffset = offset;
                 frmMain.AutoRun = autoRun;
                 frmMain.AutoStartEnabled = autoStart;
+                DashboardForm.useWideLayout = false;
             }
         }
 
@@ -229,7 +232,7 @@ namespace Program.Tests
         }
 
         // J20: the backup button copies the open file into the backup folder; the exit button
-        // closes the main window, which ends the program.
+        // closes the main window, which ends the program, as the crash dialog does.
         [Fact]
         public void BackupButtonAndExitButton()
         {
@@ -245,6 +248,13 @@ namespace Program.Tests
 
             Call(main, "OnExitClick", main, EventArgs.Empty);
             Assert.True(main.IsDisposed);
+
+            var window = new Form();
+            window.Show();
+            object handlers = typeof(frmMain).Assembly.GetType("Bridge.Program+ExceptionHandlers").GetField("Instance").GetValue(null);
+            using (WhileModal(form => { if (MessageText(form) != null) form.DialogResult = DialogResult.No; }))
+                Call(handlers, "OnThreadException", null, new ThreadExceptionEventArgs(new InvalidOperationException("crash")));
+            Assert.True(window.IsDisposed);
         }
 
         // J16 from the main window: two chosen session files are listed in the merged window.

@@ -354,8 +354,7 @@ namespace App
         private void RemoveAlias()
         {
             if (string.IsNullOrWhiteSpace(tbAlias.Text)) return;
-            // The alias list is not refilled here, so a removed alias stays visible until the form
-            // is reopened or saved.
+            // The codes list, which removing a name leaves as it is, is not refilled here.
             db.RemoveAlias(playerId, tbAlias.Text.Trim());
             tbAlias.Clear();
             MessageBox.Show(Localizer.S("prl_alias_removed"), Localizer.S("prl_alias_title"), MessageBoxButtons.OK, MessageBoxIcon.Information);

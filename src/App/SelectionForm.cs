@@ -415,7 +415,9 @@ namespace App
             {
                 return null;
             }
-            return participations[grid.CurrentRow.Index];
+            // Each row carries its participation, so a grid sorted by a column header still gives
+            // the row's own entry.
+            return (TournamentStore.Participation)grid.CurrentRow.Tag;
         }
 
         void LoadParticipations()
@@ -426,7 +428,7 @@ namespace App
             grid.Rows.Clear();
             foreach (TournamentStore.Participation participation in participations)
             {
-                grid.Rows.Add(participation.TournamentDate, participation.TournamentName, participation.PairNumber + (string.IsNullOrEmpty(participation.Side) ? StringTable.R() : StringTable.r() + participation.Side), participation.RawName, participation.RawRating, FormatStatus(participation.MatchStatus));
+                grid.Rows[grid.Rows.Add(participation.TournamentDate, participation.TournamentName, participation.PairNumber + (string.IsNullOrEmpty(participation.Side) ? StringTable.R() : StringTable.r() + participation.Side), participation.RawName, participation.RawRating, FormatStatus(participation.MatchStatus))].Tag = participation;
             }
             if (participations.Count == 0)
             {
@@ -514,6 +516,7 @@ namespace App
                 return;
             }
             TournamentStore.Player player = candidates[candidateList.SelectedIndex];
+            string linkedText;
             try
             {
                 string codeNote = StringTable.R();
@@ -526,7 +529,7 @@ namespace App
                     codeNote = StringTable.mb() + participation.RawRating.Trim() + StringTable.mC();
                 }
                 store.UpdateParticipantName(participation.Id, player.Id, StringTable.mc());
-                messageLabel.Text = StringTable.mD() + participation.RawName + StringTable.jw() + player.FullName + codeNote;
+                linkedText = StringTable.mD() + participation.RawName + StringTable.jw() + player.FullName + codeNote;
             }
             catch (Exception ex)
             {
@@ -534,6 +537,8 @@ namespace App
                 return;
             }
             LoadParticipations();
+            // Shown after the reload, which puts the next row's match message in the label.
+            messageLabel.Text = linkedText;
         }
 
         void CreatePlayer()

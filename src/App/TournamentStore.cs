@@ -378,7 +378,7 @@ namespace App
 
         public void RemoveAlias(long oyuncuId, string ad)
         {
-            using (var conn = Conn()) AdAnahtariEkle(conn, oyuncuId, ad);
+            using (var conn = Conn()) Exec(conn, StringTable.NameVariantDelete(), oyuncuId, SortedTokenKey(ad));
         }
 
         private static void AdAnahtariEkle(SQLiteConnection conn, long oyuncuId, string ad)

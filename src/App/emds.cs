@@ -145,9 +145,9 @@ namespace App
                     if (playerId > 0)
                     {
                         summary.ImportedCount++;
-                        // A NotFound result counts as exact here, and each Fuzzy result adds its
-                        // message to the summary.
-                        if (result.Kind == TournamentStore.MatchKind.NotFound) summary.ExactCount++;
+                        // A note matched to an existing player by code or exact name counts as
+                        // exact, and each Fuzzy result adds its message to the summary.
+                        if (result.Kind == TournamentStore.MatchKind.Matched || result.Kind == TournamentStore.MatchKind.Unique) summary.ExactCount++;
                         if (result.Kind == TournamentStore.MatchKind.Fuzzy) { summary.SuggestedCount++; summary.Messages.Add(result.Message); }
                     }
                     else

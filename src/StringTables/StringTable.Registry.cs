@@ -40,6 +40,7 @@ namespace StringTables
         public static string Text1026() => " was given code ";
         public static string Text1027() => " (source: ";
         public static string Text1028() => "INSERT OR IGNORE INTO ad_anahtari (oyuncu_id, ad, anahtar) VALUES (@p0, @p1, @p2)";
+        public static string NameVariantDelete() => "DELETE FROM ad_anahtari WHERE oyuncu_id = @p0 AND anahtar = @p1 AND birincil = 0";
         public static string Text1029() => "INSERT OR IGNORE INTO oyuncu_bag (oyuncu_id, diger_id) VALUES (@p0, @p1)";
         public static string Text1030() => "INSERT INTO islem_log (tarih, islem, detay) VALUES (@p0, @p1, @p2)";
         public static string Text1031() => "SELECT tarih, islem, COALESCE(detay, '') FROM islem_log ORDER BY id DESC LIMIT @p0";
@@ -121,7 +122,7 @@ namespace StringTables
         // Results import (ImportSummary, ReportImporter, TermExtractor, StoreHolder).
         public static string Kb() => " entries, ";
         public static string KC() => " imported";
-        public static string Kc() => " new players";
+        public static string Kc() => " exact matches";
         public static string KD() => " codes assigned by name";
         public static string Kd() => " not matched";
         public static string KE() => " skipped";

@@ -1,8 +1,11 @@
 using System;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Windows.Forms;
 using App;
+using StringTables;
 using Xunit;
 
 namespace Program.Tests
@@ -33,6 +36,11 @@ namespace Program.Tests
             Assert.Equal(mehmet, store.FindPlayer("0456").Id);
             Assert.Equal(TournamentStore.MatchKind.Unique, store.MatchPlayer("ahmet yilmaz", null).Kind);
             Assert.Equal(TournamentStore.MatchKind.Ambiguous, store.MatchPlayer("A. Yilmaz", null).Kind);
+            // A name variant kept by a code match is removed again.
+            store.MatchPlayer("A. Yilmaz", "123");
+            Assert.Single(store.SearchPlayers("A. Yilmaz"));
+            store.RemoveAlias(ahmet, "A. Yilmaz");
+            Assert.Empty(store.SearchPlayers("A. Yilmaz"));
             Assert.Equal(TournamentStore.MatchKind.NotFound, store.MatchPlayer("Zeki Kaya", "789").Kind);
             // A code is unique in its normalized form.
             Assert.Throws<InvalidOperationException>(() => store.AddPlayer("Can", "Ak", "123"));
@@ -66,6 +74,7 @@ namespace Program.Tests
 
             ImportSummary first = ReportImporter.ImportFile(store, session, ReportBuilder.BuildReport(session, null, null));
             Assert.False(first.Replaced);
+            Assert.Equal(0, first.ExactCount);
             int recorded = store.ListParticipations(first.BatchId).Count;
             Assert.True(first.ImportedCount > 0);
             Assert.Equal(first.ImportedCount + first.FailedCount, recorded);
@@ -76,6 +85,20 @@ namespace Program.Tests
             Assert.True(second.Replaced);
             Assert.Equal(first.BatchId, second.BatchId);
             Assert.Equal(recorded, store.ListParticipations(null).Count);
+            Assert.Equal(second.ImportedCount, second.ExactCount);
+
+            // The participations window links the row chosen in the grid sorted by name, and says so.
+            using (var form = new SearchForm(store))
+            {
+                form.Show();
+                Application.DoEvents();
+                DataGridView grid = Reflect.Field<DataGridView>(form, "grid");
+                grid.Sort(grid.Columns[3], ListSortDirection.Descending);
+                grid.CurrentCell = grid.Rows[0].Cells[0];
+                string name = (string)grid.CurrentRow.Cells[3].Value;
+                Reflect.Call(form, "LinkSelected");
+                Assert.StartsWith(StringTable.mD() + name, Reflect.Field<Label>(form, "messageLabel").Text);
+            }
 
             // Deleting a player takes its participations with it.
             long alpha = store.GetAllPlayers().First(p => p.FullName == "Alpha TEAM").Id;

@@ -52,7 +52,7 @@ namespace App
             }
 
             estimate.EntryCount = rows.Count;
-            estimate.ActiveCount = rows.Count(m => m.Done);
+            estimate.ActiveCount = rows.Count(m => !m.Done);
             estimate.ProcessedSum = rows.Sum(m => m.Processed);
             estimate.TotalSize = rows.Sum(m => m.Size);
 

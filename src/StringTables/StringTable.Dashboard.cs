@@ -99,7 +99,7 @@ function tables(rows) {
 }
 function estimate(a) {
   if (!a) return '';
-  return esc(a.ActiveCount) + ' of ' + esc(a.EntryCount) + ' tables complete, ' + esc(a.ProcessedSum) + ' of ' + esc(a.TotalSize) + ' boards entered, ' + esc(a.Remaining) + ' to go (round ' + esc(a.QueuePosition) + ' of ' + esc(a.Capacity) + ').'
+  return esc(a.ActiveCount) + ' of ' + esc(a.EntryCount) + ' tables still playing, ' + esc(a.ProcessedSum) + ' of ' + esc(a.TotalSize) + ' boards entered, ' + esc(a.Remaining) + ' to go (round ' + esc(a.QueuePosition) + ' of ' + esc(a.Capacity) + ').'
     + (a.EstimatedFinish ? ' Expected finish: ' + esc(a.EstimatedFinish) + '.' : '')
     + (a.LongestWaitName ? ' Slowest: ' + esc(a.LongestWaitName) + ' ' + esc(a.LongestWaitText) + '.' : '')
     + '<ul>' + (a.RankedEntries || []).map(function (e) { return '<li>' + esc(e) + '</li>'; }).join('') + (a.Warnings || []).map(function (w) { return '<li class=""notice"">' + esc(w) + '</li>'; }).join('') + '</ul>';

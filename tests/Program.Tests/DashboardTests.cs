@@ -71,6 +71,8 @@ namespace Program.Tests
                 using (var dash = new DashboardForm())
                 {
                     main.filePathBox.Text = db;
+                    // Before any result both tables are still playing.
+                    Assert.Equal(2, WaitEstimate.Build(null, 1, 1, dash.BuildStandings()).ActiveCount);
                     Enter(db, "(1, 1, 1, 1, 2, 'N', '4S', '=', '420'), (1, 1, 2, 1, 2, 'N', '3NT', '-1', NULL), (2, 1, 1, 3, 4, 'N', '4S', '+1', '450')");
 
                     List<object> tables = dash.BuildStandings();

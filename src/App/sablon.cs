@@ -67,9 +67,8 @@ namespace App
                     list.Add(new LayoutSlot { Group = 2, Row = i, Left = Wrap(i, 4, 10), Top = Wrap(i, 8, 10), Right = Wrap(i, 2, 10), Bottom = Wrap(i, 5, 10), FirstNumber = ilk, LastNumber = son });
                     // Group 3 has the same number range on every row, the block just after all
                     // group 1 and 2 rows. Example: satirSayisi 3, aralik 4 gives 13..16 on each
-                    // row. Top 0, Right 11 and Bottom 12 are fixed and fall outside the 1..10
-                    // rotation.
-                    list.Add(new LayoutSlot { Group = 3, Row = i, Left = Wrap(i, 0, 10), Top = 0, Right = 11, Bottom = 12, FirstNumber = satirSayisi * aralik + 1, LastNumber = (satirSayisi + 1) * aralik });
+                    // row. Right 11 and Bottom 12 are fixed and fall outside the 1..10 rotation.
+                    list.Add(new LayoutSlot { Group = 3, Row = i, Left = Wrap(i, 0, 10), Top = Wrap(i, 3, 10), Right = 11, Bottom = 12, FirstNumber = satirSayisi * aralik + 1, LastNumber = (satirSayisi + 1) * aralik });
                 }
             }
             return list;

@@ -88,6 +88,7 @@ namespace Program.Tests
                 var expected = SheetTemplate.BuildLayout(10, 10, 3).Select(x => string.Join(",", x.Group, x.Row, x.Left, x.Top, x.Right, x.Bottom, x.FirstNumber, x.LastNumber));
                 var stored = Rows(sheet, "SELECT [Table], [Round], [NSPair], [South], [EWPair], [West], [LowBoard], [HighBoard] FROM [RoundData]").Select(r => string.Join(",", r));
                 Assert.Equal(expected.OrderBy(x => x), stored.OrderBy(x => x));
+                Assert.Contains("3,1,1,4,11,12,31,33", stored);
                 Assert.Equal(3, Rows(sheet, "SELECT [Table] FROM [Tables]").Count);
             }
         }

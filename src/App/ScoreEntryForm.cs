@@ -462,7 +462,7 @@ namespace App
             }
         }
 
-        private void SaveScore()
+        private bool SaveScore()
         {
             try
             {
@@ -488,24 +488,27 @@ namespace App
                     PairEW = Convert.ToInt32(row[StringTable.Bc()])
                 };
 
-                if (VelnoLin.frmMain.GetInstance() == null) return;
+                if (VelnoLin.frmMain.GetInstance() == null) return false;
 
                 if (scoreId > 0)
                 {
+                    if (string.IsNullOrEmpty(VelnoLin.frmMain.GetInstance().filePathBox.Text)) return false;
                     VelnoLin.frmMain.GetInstance().ExportBoardScore(scoreId, score);
                 }
                 else
                 {
                     TextBox pathBox = (TextBox)VelnoLin.frmMain.GetInstance().Controls.Find(StringTable.dn(), true).FirstOrDefault();
                     string databasePath = pathBox?.Text;
-                    if (!string.IsNullOrEmpty(databasePath))
-                        VelnoLin.frmMain.GetInstance().ExportScore(databasePath, score);
+                    if (string.IsNullOrEmpty(databasePath)) return false;
+                    VelnoLin.frmMain.GetInstance().ExportScore(databasePath, score);
                 }
             }
             catch (Exception ex)
             {
                 MessageBox.Show(StringTable.dq() + ex.Message, StringTable.dR(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
             }
+            return true;
         }
 
         private void UpdateSummary()
@@ -666,8 +669,9 @@ namespace App
 
         private void OnSaveClick(object sender, EventArgs e)
         {
-            SaveScore();
-            MoveBoard(1);
+            // A score that is not saved keeps its board on screen.
+            if (SaveScore())
+                MoveBoard(1);
         }
 
         private void OnRestartClick(object sender, EventArgs e)

@@ -170,7 +170,7 @@ namespace Program.Tests
         {
             string db = NewDatabase("(1, 1, 1, 1, 1, 2, 1, 'N', '4S', '=', '', 'N')");
             var messages = new List<string>();
-            bool driven = false;
+            bool driven = false, stayed = false;
             using (var main = new frmMain())
             using (WhileModal(form =>
             {
@@ -178,6 +178,12 @@ namespace Program.Tests
                 else if (form is ScoreEntryForm dialog && !driven)
                 {
                     driven = true;
+                    // With no database path the save keeps the board on screen.
+                    int board = Field<int>(dialog, "rowIndex");
+                    main.filePathBox.Text = "";
+                    Call(dialog, "OnSaveClick", dialog, EventArgs.Empty);
+                    stayed = Field<int>(dialog, "rowIndex") == board;
+                    main.filePathBox.Text = db;
                     Click(All(dialog).OfType<Button>().First(b => b.Text == "4" + StringTable.Dp()));
                     Call(dialog, "OnSouthClick", dialog, EventArgs.Empty);
                     Call(dialog, "OnMadeClick", dialog, EventArgs.Empty);
@@ -206,7 +212,7 @@ namespace Program.Tests
                 Assert.Equal(DBNull.Value, ((DataTable)grid.DataSource).Rows[1]["ScoreId"]);
                 grid.CurrentCell = grid.Rows[1].Cells[0];
                 Call(main, "OpenRecordEditor", main, EventArgs.Empty);
-                Assert.True(driven);
+                Assert.True(driven && stayed);
                 Call(main, "FillMissingCodes", main, EventArgs.Empty);
             }
             Assert.Equal(new[] { "1|2|S|4 H|=|SK|620", "1|1|S|5 DX|-2|HK|-300" }, Rows(db, "SELECT [Table], [Board], [NS/EW], [Contract], [Result], [LeadCard], [Score_NS] FROM [ReceivedData] ORDER BY [ID]"));

@@ -321,7 +321,7 @@ namespace App
                 foreach (IGrouping<string, FieldRow> group in rows.GroupBy(f => f.TableName + StringTable.gG() + f.Sequence))
                 {
                     List<FieldRow> candidates = group
-                        .Where(f => f.Name != StringTable.R() && f.Name.ToUpperInvariant() != StringTable.Fy() && f.Name.ToUpperInvariant() != StringTable.CO() && f.Format != StringTable.R() && sideOf(f) != StringTable.R())
+                        .Where(f => f.Name != StringTable.R() && f.Name.ToUpperInvariant() != StringTable.Fy() && f.Name.ToUpperInvariant() != StringTable.CO() && !f.Name.Equals(StringTable.DG(), StringComparison.OrdinalIgnoreCase) && f.Format != StringTable.R() && sideOf(f) != StringTable.R())
                         .ToList();
                     // Every pair of candidates on the same board is compared. Each pair with the
                     // same entry on opposite sides gives one warning, so n identical entries give

@@ -29,7 +29,10 @@ namespace App
             {
                 client = new UdpClient(new IPEndPoint(IPAddress.Any, DiscoveryPort)) { EnableBroadcast = true };
                 running = true;
-                listenerThread = new Thread(() => RunListener(port)) { IsBackground = true, Name = StringTable.Pv() };
+                // Each thread keeps its own socket, so one still unwinding from Stop ends on its
+                // closed socket instead of sharing the one a new Start opened.
+                UdpClient socket = client;
+                listenerThread = new Thread(() => RunListener(socket, port)) { IsBackground = true, Name = StringTable.Pv() };
                 listenerThread.Start();
                 Logger.LogInfo(StringTable.PW() + DiscoveryPort + StringTable.oz());
             }
@@ -50,7 +53,7 @@ namespace App
             client = null;
         }
 
-        private static void RunListener(int port)
+        private static void RunListener(UdpClient socket, int port)
         {
             string machineName = Environment.MachineName;
             string version = typeof(DiscoveryResponder).Assembly.GetName().Version.ToString();
@@ -62,10 +65,10 @@ namespace App
                 try
                 {
                     IPEndPoint sender = new IPEndPoint(IPAddress.Any, 0);
-                    byte[] data = client.Receive(ref sender);
+                    byte[] data = socket.Receive(ref sender);
                     string probe = Encoding.UTF8.GetString(data).Trim();
                     if (probe.StartsWith(StringTable.PY(), StringComparison.Ordinal))
-                        client.Send(reply, reply.Length, sender);
+                        socket.Send(reply, reply.Length, sender);
                 }
                 catch (SocketException)
                 {

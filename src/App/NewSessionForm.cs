@@ -278,7 +278,9 @@ namespace App
             // below.
             _boardsChangedByUser = false;
             UpdateMatchPointValuesForSelection();
-            UpdateSuggestedFileName();
+            // A name the user typed is kept, as on the other switches.
+            if (txtMBFileName.Text == strOTMateFileName)
+                UpdateSuggestedFileName();
             UpdateEquivFormulaLabel();
         }
 

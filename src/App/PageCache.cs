@@ -54,22 +54,22 @@ namespace App
                         entry = new CacheEntry();
                         Entries[databasePath] = entry;
                     }
-                    // Once an export file is known, it is re-parsed only when its UTC write time
-                    // or size changes; otherwise the cached pages are returned without touching
-                    // the database.
-                    if (entry.Path.Length > 0 && File.Exists(entry.Path))
+                    // Once an export file has given pages, it is re-parsed, under the same entry
+                    // count check, only when its UTC write time or size changes; otherwise the
+                    // cached pages are returned without touching the database.
+                    if (entry.Pages != null && File.Exists(entry.Path))
                     {
                         FileInfo fileInfo = new FileInfo(entry.Path);
                         if (fileInfo.LastWriteTimeUtc != entry.LastWriteUtc || fileInfo.Length != entry.Length)
                         {
-                            entry.Pages = ParseIndex(entry.Path);
+                            entry.Pages = HasAtMostOneEntry(databasePath) ? ParseIndex(entry.Path) : null;
                             entry.LastWriteUtc = fileInfo.LastWriteTimeUtc;
                             entry.Length = fileInfo.Length;
                         }
                         return entry.Pages;
                     }
-                    // With no known export file, folder scans are throttled to one every 20
-                    // seconds. Calls in between return the previous result, which may be null.
+                    // Without pages from an export file, folder scans are throttled to one every
+                    // 20 seconds. Calls in between return the previous result, which may be null.
                     if ((DateTime.Now - entry.LastScanTime).TotalSeconds < 20.0)
                     {
                         return entry.Pages;
@@ -91,9 +91,8 @@ namespace App
                     entry.LastWriteUtc = fileInfo2.LastWriteTimeUtc;
                     entry.Length = fileInfo2.Length;
                     // Parsing happens only when the database reports at most one entry. Otherwise
-                    // Pages stays null, but Path, time and size are still recorded. Later calls
-                    // then take the change check at line 51 and parse the file whenever it
-                    // changes, without checking the count again.
+                    // Pages stays null, so later calls go back to the throttled scan and check the
+                    // count again.
                     entry.Pages = (HasAtMostOneEntry(databasePath) ? ParseIndex(text) : null);
                     return entry.Pages;
                 }

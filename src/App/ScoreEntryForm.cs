@@ -490,17 +490,18 @@ namespace App
 
                 if (VelnoLin.frmMain.GetInstance() == null) return false;
 
+                // The main window tells whether the score was written; a refused or failed write
+                // (or no database path) gives false.
                 if (scoreId > 0)
                 {
-                    if (string.IsNullOrEmpty(VelnoLin.frmMain.GetInstance().filePathBox.Text)) return false;
-                    VelnoLin.frmMain.GetInstance().ExportBoardScore(scoreId, score);
+                    return VelnoLin.frmMain.GetInstance().ExportBoardScore(scoreId, score);
                 }
                 else
                 {
                     TextBox pathBox = (TextBox)VelnoLin.frmMain.GetInstance().Controls.Find(StringTable.dn(), true).FirstOrDefault();
                     string databasePath = pathBox?.Text;
                     if (string.IsNullOrEmpty(databasePath)) return false;
-                    VelnoLin.frmMain.GetInstance().ExportScore(databasePath, score);
+                    return VelnoLin.frmMain.GetInstance().ExportScore(databasePath, score);
                 }
             }
             catch (Exception ex)
@@ -508,7 +509,6 @@ namespace App
                 MessageBox.Show(StringTable.dq() + ex.Message, StringTable.dR(), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
-            return true;
         }
 
         private void UpdateSummary()

@@ -568,15 +568,16 @@ namespace VelnoLin
             return IsActionBlocked(key);
         }
 
-        public void ExportScore(string databasePath, BridgeScore score)
+        /// <summary>Writes one entered score; false when it was refused or could not be written.</summary>
+        public bool ExportScore(string databasePath, BridgeScore score)
         {
             if (OleDbProvider.ShowDiagnosticMessage(StringTable.ExportFeatureKey()))
             {
-                return;
+                return false;
             }
             if (ShouldSkip(StringTable.ExportFeatureKey()))
             {
-                return;
+                return false;
             }
             try
             {
@@ -611,7 +612,7 @@ namespace VelnoLin
                 if (!inRange)
                 {
                     AppendLog(string.Format(StringTable.BoardOutOfRangeFormat(), score.Table, score.Round, score.Board));
-                    return;
+                    return false;
                 }
 
                 FillDefaults(score);
@@ -633,18 +634,21 @@ namespace VelnoLin
                 finally { InvokeCom(connection, StringTable.CloseMethodName()); }
 
                 AppendLog(string.Format(StringTable.ScoreExportedFormat(), score.Table, score.Board, contract));
+                return true;
             }
             catch (Exception ex)
             {
                 AppendLog(StringTable.ScoreExportErrorPrefix() + ex.Message);
+                return false;
             }
         }
 
-        public void ExportBoardScore(int boardNumber, BridgeScore score)
+        /// <summary>Replaces the stored score of one board; false when it could not be written.</summary>
+        public bool ExportBoardScore(int boardNumber, BridgeScore score)
         {
             if (string.IsNullOrEmpty(filePathBox.Text))
             {
-                return;
+                return false;
             }
             try
             {
@@ -681,10 +685,12 @@ namespace VelnoLin
 
                 AppendLog(string.Format(StringTable.BoardExportedFormat(), boardNumber));
                 LoadTable(StringTable.DefaultTableName(), "ASC", "ASC", "ASC");
+                return true;
             }
             catch (Exception ex)
             {
                 AppendLog(StringTable.BoardExportErrorPrefix() + ex.Message);
+                return false;
             }
         }
 

@@ -155,8 +155,8 @@ namespace Program.Tests
             using (var main = new frmMain())
             {
                 main.filePathBox.Text = db;
-                main.ExportScore(db, new frmMain.BridgeScore { Section = "1", Table = 2, Round = 2, Board = 5, PairNS = 4, PairEW = 2, Declarer = "E", Contract = "3NT", Result = "-1", LeadCard = "SK" });
-                main.ExportScore(db, new frmMain.BridgeScore { Section = "1", Table = 2, Round = 2, Board = 1, PairNS = 4, PairEW = 2, Declarer = "E", Contract = "3NT", Result = "=" });
+                Assert.True(main.ExportScore(db, new frmMain.BridgeScore { Section = "1", Table = 2, Round = 2, Board = 5, PairNS = 4, PairEW = 2, Declarer = "E", Contract = "3NT", Result = "-1", LeadCard = "SK" }));
+                Assert.False(main.ExportScore(db, new frmMain.BridgeScore { Section = "1", Table = 2, Round = 2, Board = 1, PairNS = 4, PairEW = 2, Declarer = "E", Contract = "3NT", Result = "=" }));
                 main.LoadTable(StringTable.DefaultTableName(), "ASC", "ASC", "ASC");
 
                 DataTable overview = (DataTable)Field<DataGridView>(main, "dataGrid").DataSource;

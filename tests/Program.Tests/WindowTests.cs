@@ -61,12 +61,14 @@ namespace Program.Tests
             string folder = NewFolder(), settingsFile = Path.Combine(folder, "settings.txt");
             int boards = frmMain.BoardsPerRound, offset = frmMain.BoardOffset;
             bool autoRun = frmMain.AutoRun, autoStart = frmMain.AutoStartEnabled;
-            string preview = null, saved = null;
+            string preview = null, saved = null, clubCode = frmMain.ExportPath;
             try
             {
                 using (var main = new frmMain())
                 {
                     typeof(frmMain).GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settingsFile);
+                    frmMain.ExportPath = "CLUB7";
+                    main.GetSettings().TemplateFolder2 = folder;
                     using (WhileModal(form =>
                     {
                         if (MessageText(form) != null)
@@ -98,6 +100,7 @@ namespace Program.Tests
                 string[] lines = File.ReadAllLines(settingsFile);
                 Assert.Equal(folder, lines[0]);
                 Assert.Equal(new[] { "45", "60" }, lines.Skip(8).Take(2));
+                Assert.Equal(new[] { folder, "CLUB7" }, new[] { lines[3], lines[12] });
                 Assert.True(DashboardForm.useWideLayout);
 
                 frmMain.AutoRun = true;
@@ -118,6 +121,7 @@ namespace Program.Tests
                 frmMain.AutoRun = autoRun;
                 frmMain.AutoStartEnabled = autoStart;
                 DashboardForm.useWideLayout = false;
+                frmMain.ExportPath = clubCode;
             }
         }
 

@@ -259,6 +259,8 @@ namespace Program.Tests
             using (WhileModal(form => { if (MessageText(form) != null) form.DialogResult = DialogResult.No; }))
                 Call(handlers, "OnThreadException", null, new ThreadExceptionEventArgs(new InvalidOperationException("crash")));
             Assert.True(window.IsDisposed);
+            // Takes the quit that the exit posted, so the dialogs of later tests still open.
+            Application.DoEvents();
         }
 
         // J16 from the main window: two chosen session files are listed in the merged window.

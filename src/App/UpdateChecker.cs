@@ -76,7 +76,7 @@ namespace App
         /// The manifest address from the application setting in Program.exe.config; without it,
         /// UpdateManifestUrl. The startup report goes to the same host.
         /// </summary>
-        private static string ManifestUrl => Bridge.AppSettings.Default().UpdateManifestUrl;
+        private static string ManifestUrl => Bridge.AppSettings.Default.UpdateManifestUrl;
 
         private const int RequestTimeoutSeconds = 8;
 

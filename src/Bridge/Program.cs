@@ -19,14 +19,14 @@ namespace Bridge
 			// CatchException routes UI-thread exceptions to ThreadException instead of terminating
 			// immediately.
 			Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-			bool flag3;
+			bool createdNew;
 			// The named mutex is held until the using block ends, so a second instance sees
 			// createdNew false and exits; releasing it earlier would let two copies run.
-			using (new Mutex(true, "VelnoLin", out flag3))
+			using (new Mutex(true, "VelnoLin", out createdNew))
 			{
-				if (!flag3)
+				if (!createdNew)
 				{
-					System.Windows.Forms.MessageBox.Show("二重起動できません。", "二重起動", global::System.Windows.Forms.MessageBoxButtons.OK, global::System.Windows.Forms.MessageBoxIcon.Asterisk);
+					MessageBox.Show("二重起動できません。", "二重起動", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 					return;
 				}
 				Logger.LogInfo("起動しました。バージョン" + Application.ProductVersion + "　OSバージョン " + AppPaths.DataRoot + "。");
@@ -44,17 +44,17 @@ namespace Bridge
 				}
 			}
 		}
-		private static void ShowFatalError(string d, Exception e)
+		private static void ShowFatalError(string description, Exception e)
 		{
 			// UnhandledException may carry a non-Exception object, which arrives here as null and
 			// is ignored.
-			bool flag3 = e == null;
-			if (flag3)
+			if (e == null)
 			{
 				return;
 			}
-			Logger.LogException(d, e);
-			bool flag4 = System.Windows.Forms.MessageBox.Show(string.Concat(new string[]
+			Logger.LogException(description, e);
+			// Only the Yes button opens Notepad; No just returns.
+			if (MessageBox.Show(string.Concat(new string[]
 			{
 				"処理中に未知のエラーが発生し、強制的にアプリケーションを終了することになりました。大変申し訳ありませんが、プログラムを改修/修正することで対応が可能となります。プログラム作者に下記の情報を提供して解決の手助けとしていただけると助かります。「OK」ボタンを押すと詳しい情報のメモ帳ファイルを開きます。",
 				Environment.NewLine,
@@ -71,9 +71,7 @@ namespace Bridge
 				Environment.NewLine,
 				Environment.NewLine,
 				"下記ファイルを開いてファイルの保存場所を開くか、 メモ帳をコピーしてご報告（メール等）ください。"
-			}), "予期しないエラー", System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Hand) == System.Windows.Forms.DialogResult.Yes;
-			// Only the Yes button opens Notepad; No just returns.
-			if (flag4)
+			}), "予期しないエラー", MessageBoxButtons.YesNo, MessageBoxIcon.Hand) == DialogResult.Yes)
 			{
 				try
 				{
@@ -97,13 +95,13 @@ namespace Bridge
 			{
 				Instance = new Program.ExceptionHandlers();
 			}
-			internal void OnThreadException(object _, ThreadExceptionEventArgs e)
+			internal void OnThreadException(object sender, ThreadExceptionEventArgs e)
 			{
 				Program.ShowFatalError("UIスレッドで予期しない未知のエラーが発生", e.Exception);
 				// The dialog tells the user the program ends, so it does.
 				Application.Exit();
 			}
-			internal void OnUnhandledException(object __, UnhandledExceptionEventArgs e)
+			internal void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
 			{
 				Program.ShowFatalError("未知のエラーが発生", e.ExceptionObject as Exception);
 			}

@@ -19,8 +19,7 @@ namespace Bridge
 		{
 			get
 			{
-				bool flag = ResourceStrings.resourceMan == null;
-				if (flag)
+				if (ResourceStrings.resourceMan == null)
 				{
 					ResourceStrings.resourceMan = new global::System.Resources.ResourceManager("a.C", typeof(ResourceStrings).Assembly);
 				}

@@ -141,7 +141,7 @@ namespace Program.Tests
             int major = int.Parse(Regex.Match(Application.ProductVersion, "^\\d+").Value);
             string manifest = null, newer = "{\"update\": {\"version\": \"" + (major + 1) + ".0\", \"url\": \"http://127.0.0.1/get\", \"notes\": \"Faster\"}}";
             var requests = new List<string>();
-            var settings = (ApplicationSettingsBase)typeof(frmMain).Assembly.GetType("Bridge.AppSettings").GetMethod("Default").Invoke(null, null);
+            var settings = (ApplicationSettingsBase)typeof(frmMain).Assembly.GetType("Bridge.AppSettings").GetProperty("Default").GetValue(null);
             FieldInfo invoke = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
             object previous = invoke.GetValue(null);
             Control here = null;

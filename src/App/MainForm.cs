@@ -13,19 +13,19 @@ namespace App
         private readonly TournamentStore db;
         private readonly Func<string> runUpdate;
         private readonly Button btnParticipations;
-        private readonly Func<IEnumerable<string>> tournamentTypes;
-        private readonly Func<string, Tournament> tournamentLookup;
+        private readonly Func<IEnumerable<string>> reportFolders;
+        private readonly Func<string, Tournament> reportLoader;
         private readonly TextBox tbSearch = Ui.CreateTextBox(220);
         private readonly DataGridView grid = new DataGridView();
         private readonly Label lblInfo = new Label();
         private Dictionary<long, int> ratings = new Dictionary<long, int>();
 
-        public MainForm(TournamentStore db, Func<string> runUpdate, Func<IEnumerable<string>> tournamentTypes = null, Func<string, Tournament> tournamentLookup = null) : base()
+        public MainForm(TournamentStore db, Func<string> runUpdate, Func<IEnumerable<string>> reportFolders = null, Func<string, Tournament> reportLoader = null) : base()
         {
             this.db = db;
             this.runUpdate = runUpdate;
-            this.tournamentTypes = tournamentTypes;
-            this.tournamentLookup = tournamentLookup;
+            this.reportFolders = reportFolders;
+            this.reportLoader = reportLoader;
             Ui.ApplyFormStyle(this, Localizer.S("prl_title"), 1000, 600);
             var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 124, BackColor = Ui.PanelBackColor, Padding = new Padding(12, 8, 12, 4), WrapContents = true };
             top.Controls.Add(Ui.CreateLabel(Localizer.S("prl_search"), false));
@@ -39,9 +39,9 @@ namespace App
             var btnSummary = Ui.CreateButton(Localizer.S("prl_summary"), 100, false);
             var btnLog = Ui.CreateButton(Localizer.S("prl_log"), 90, false);
             foreach (var b in new[] { btnNew, btnDelete, btnImport, btnSelect, btnUpdate, btnParticipations, btnSummary, btnLog }) top.Controls.Add(b);
-            // Selection needs both the type list and the lookup; either one can be null when the
+            // Selection needs both the folder list and the loader; either one can be null when the
             // optional parameters are left out.
-            btnSelect.Enabled = this.tournamentTypes != null && this.tournamentLookup != null;
+            btnSelect.Enabled = this.reportFolders != null && this.reportLoader != null;
             // The flow break keeps the search box on the first line and moves the buttons onto the
             // following line.
             top.SetFlowBreak(tbSearch, true);
@@ -198,7 +198,7 @@ namespace App
 
         private void OpenSelection()
         {
-            using (var frm = new SelectionForm(db, tournamentTypes(), tournamentLookup)) frm.ShowDialog(this);
+            using (var frm = new SelectionForm(db, reportFolders(), reportLoader)) frm.ShowDialog(this);
             Fill();
         }
 

@@ -14,7 +14,7 @@ namespace App
     public class SelectionForm : Form
     {
         readonly TournamentStore store;
-        readonly IEnumerable<string> filePaths;
+        readonly IEnumerable<string> reportFolders;
         readonly Func<string, Tournament> reportLoader;
         readonly DataGridView grid = new DataGridView();
         readonly Label infoLabel = new Label();
@@ -25,10 +25,10 @@ namespace App
         bool populating;
         List<string> terms = new List<string>();
 
-        public SelectionForm(TournamentStore store, IEnumerable<string> filePaths, Func<string, Tournament> reportLoader)
+        public SelectionForm(TournamentStore store, IEnumerable<string> reportFolders, Func<string, Tournament> reportLoader)
         {
             this.store = store;
-            this.filePaths = filePaths;
+            this.reportFolders = reportFolders;
             this.reportLoader = reportLoader;
             Ui.ApplyFormStyle(this, StringTable.lX(), 960, 560);
 
@@ -121,9 +121,9 @@ namespace App
                 // Pumps pending messages so the wait cursor and the disabled import button are
                 // drawn before the blocking load begins.
                 Application.DoEvents();
-                // The files passed in are limited by a 365 argument to the loader; the progress
+                // The folders passed in are searched for files of the last 365 days; the progress
                 // callback updates the label as each file is read.
-                files = TermExtractor.LoadFiles(filePaths, 365, store, reportLoader, ReportProgress);
+                files = TermExtractor.LoadFiles(reportFolders, 365, store, reportLoader, ReportProgress);
                 PopulateGrid();
             }
             catch (Exception ex)

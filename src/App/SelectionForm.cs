@@ -428,7 +428,7 @@ namespace App
             grid.Rows.Clear();
             foreach (TournamentStore.Participation participation in participations)
             {
-                grid.Rows[grid.Rows.Add(participation.TournamentDate, participation.TournamentName, participation.PairNumber + (string.IsNullOrEmpty(participation.Side) ? StringTable.R() : StringTable.r() + participation.Side), participation.RawName, participation.RawRating, FormatStatus(participation.MatchStatus))].Tag = participation;
+                grid.Rows[grid.Rows.Add(participation.TournamentDate, participation.TournamentName, participation.PairNumber + (string.IsNullOrEmpty(participation.Side) ? StringTable.R() : StringTable.r() + participation.Side), participation.RawName, participation.RawCode, FormatStatus(participation.MatchStatus))].Tag = participation;
             }
             if (participations.Count == 0)
             {
@@ -465,7 +465,7 @@ namespace App
             {
                 return;
             }
-            TournamentStore.MatchResult match = store.MatchPlayer(participation.RawName, participation.RawRating, false);
+            TournamentStore.MatchResult match = store.MatchPlayer(participation.RawName, participation.RawCode, false);
             messageLabel.Text = string.IsNullOrEmpty(match.Message) ? StringTable.ai() + participation.RawName + StringTable.MZ() : match.Message;
             // Candidates from the matcher come first, then name-search results not already
             // present, de-duplicated by player Id.
@@ -521,12 +521,12 @@ namespace App
             {
                 string codeNote = StringTable.R();
                 string assignError;
-                // A rating is stored as the player's code only when it normalizes to a valid code
+                // A raw code is stored as the player's code only when it normalizes to a valid code
                 // and the player has no aliases yet; a failed assignment does not stop the link,
                 // it just leaves the note empty.
-                if (!string.IsNullOrWhiteSpace(participation.RawRating) && TournamentStore.NormalizeCode(participation.RawRating) != null && player.Aliases.Count == 0 && store.TryAssignCode(player.Id, participation.RawRating, StringTable.mB(), out assignError))
+                if (!string.IsNullOrWhiteSpace(participation.RawCode) && TournamentStore.NormalizeCode(participation.RawCode) != null && player.Aliases.Count == 0 && store.TryAssignCode(player.Id, participation.RawCode, StringTable.mB(), out assignError))
                 {
-                    codeNote = StringTable.mb() + participation.RawRating.Trim() + StringTable.mC();
+                    codeNote = StringTable.mb() + participation.RawCode.Trim() + StringTable.mC();
                 }
                 store.UpdateParticipantName(participation.Id, player.Id, StringTable.mc());
                 linkedText = StringTable.mD() + participation.RawName + StringTable.jw() + player.FullName + codeNote;
@@ -556,7 +556,7 @@ namespace App
             }
             try
             {
-                long playerId = store.RegisterParticipant(participation.RawName, participation.RawRating, StringTable.mB());
+                long playerId = store.RegisterParticipant(participation.RawName, participation.RawCode, StringTable.mB());
                 store.UpdateParticipantName(participation.Id, playerId, StringTable.mE());
             }
             catch (Exception ex)

@@ -160,14 +160,14 @@ namespace App
             return sb.ToString().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
-        public static string NormalizeCode(string mp)
+        public static string NormalizeCode(string kod)
         {
             // Null, empty and whitespace-only codes all count as "no code".
-            if (string.IsNullOrWhiteSpace(mp)) return null;
+            if (string.IsNullOrWhiteSpace(kod)) return null;
             // Punctuation and leading zeros are ignored and letters are upper-cased. For example "
             // 0012-3a " gives "123A", so "00123" and "123" are the same code. A code made only of
             // zeros gives null.
-            string digits = new string(mp.Trim().Where(char.IsLetterOrDigit).ToArray()).TrimStart('0');
+            string digits = new string(kod.Trim().Where(char.IsLetterOrDigit).ToArray()).TrimStart('0');
             return digits.Length > 0 ? digits.ToUpperInvariant() : null;
         }
 
@@ -239,9 +239,9 @@ namespace App
             using (var conn = Conn()) return Oyuncular(conn, "WHERE id=@p0", kod).FirstOrDefault();
         }
 
-        public Player FindPlayer(string rawMp)
+        public Player FindPlayer(string hamKod)
         {
-            string anahtar = NormalizeCode(rawMp);
+            string anahtar = NormalizeCode(hamKod);
             // A blank or all-zero code returns null without opening the database.
             if (anahtar == null) return null;
             using (var conn = Conn()) return OyuncuHam(conn, anahtar);
@@ -607,11 +607,11 @@ namespace App
             }
         }
 
-        public void SetParticipation(long turnuvaId, long oyuncuId, int ciftNo, string yon, string hamAd, string hamMp, string takOn)
+        public void SetParticipation(long turnuvaId, long oyuncuId, int ciftNo, string yon, string hamAd, string hamKod, string eslesmeDurumu)
         {
             // A player id of zero or less is stored as NULL: the row keeps the raw name and code,
             // but no player is linked.
-            using (var conn = Conn()) Exec(conn, StringTable.Text1066(), turnuvaId, oyuncuId > 0 ? (object)oyuncuId : null, ciftNo, yon, hamAd, hamMp, takOn);
+            using (var conn = Conn()) Exec(conn, StringTable.Text1066(), turnuvaId, oyuncuId > 0 ? (object)oyuncuId : null, ciftNo, yon, hamAd, hamKod, eslesmeDurumu);
         }
 
         public int CountParticipants(long id)
@@ -673,7 +673,7 @@ namespace App
                         PairNumber = r.GetInt32(3),
                         Side = r.GetString(4),
                         RawName = r.GetString(5),
-                        RawRating = r.GetString(6),
+                        RawCode = r.GetString(6),
                         MatchStatus = r.GetString(7),
                         TournamentName = r.GetString(8),
                         TournamentDate = r.GetString(9),
@@ -893,7 +893,7 @@ namespace App
             public int PairNumber;
             public string Side;
             public string RawName;
-            public string RawRating;
+            public string RawCode;
             public string MatchStatus;
             public string TournamentName;
             public string TournamentDate;

@@ -200,8 +200,7 @@ namespace App
 
         private static Player OyuncuSatiri(SQLiteConnection conn, SQLiteDataReader r)
         {
-            var o = new Player { Id = r.GetInt64(0), FirstName = r.GetString(1), LastName = r.GetString(2), FullName = r.GetString(3), Club = r.IsDBNull(4) ? null : r.GetString(4), IsActive = r.GetInt32(5) != 0, IsReserve = r.GetInt32(6) != 0, Notes = r.IsDBNull(7) ? null : r.GetString(7) };
-            return o;
+            return new Player { Id = r.GetInt64(0), FirstName = r.GetString(1), LastName = r.GetString(2), FullName = r.GetString(3), Club = r.IsDBNull(4) ? null : r.GetString(4), IsActive = r.GetInt32(5) != 0, IsReserve = r.GetInt32(6) != 0, Notes = r.IsDBNull(7) ? null : r.GetString(7) };
         }
 
         private static List<Player> Oyuncular(SQLiteConnection conn, string ek, params object[] p)
@@ -233,10 +232,10 @@ namespace App
             return liste;
         }
 
-        public Player GetPlayer(long kod)
+        public Player GetPlayer(long oyuncuId)
         {
             // Returns null when no row has this id.
-            using (var conn = Conn()) return Oyuncular(conn, "WHERE id=@p0", kod).FirstOrDefault();
+            using (var conn = Conn()) return Oyuncular(conn, "WHERE id=@p0", oyuncuId).FirstOrDefault();
         }
 
         public Player FindPlayer(string hamKod)

@@ -18,15 +18,15 @@ namespace App
         public int ColumnTwo;
         public int ColumnThree;
         public int ColumnFour;
-        public int ColumnFive;
-        public int ColumnSix;
-        public int ColumnSeven;
-        public int ColumnEight;
+        public int Board;
+        public int NsPair;
+        public int EwPair;
+        public int Declarer;
         public bool Reversed;
         public int? ComputedValue;
         public string Direction = StringTable.R();
-        public string Kind = StringTable.R();
-        public string Code = StringTable.R();
+        public string Contract = StringTable.R();
+        public string Result = StringTable.R();
         public string Label = StringTable.R();
     }
 
@@ -44,7 +44,7 @@ namespace App
 
         /// <summary>
         /// The column order of every query used with this reader is fixed: eight integer columns,
-        /// then direction, kind, code and label.
+        /// then direction, contract, result and label.
         /// </summary>
         private static ImportRow ReadRow(IDataRecord record)
         {
@@ -54,14 +54,14 @@ namespace App
                 ColumnTwo = ToInt(record[1]),
                 ColumnThree = ToInt(record[2]),
                 ColumnFour = ToInt(record[3]),
-                ColumnFive = ToInt(record[4]),
-                ColumnSix = ToInt(record[5]),
-                ColumnSeven = ToInt(record[6]),
-                ColumnEight = ToInt(record[7])
+                Board = ToInt(record[4]),
+                NsPair = ToInt(record[5]),
+                EwPair = ToInt(record[6]),
+                Declarer = ToInt(record[7])
             };
             row.Direction = (Convert.ToString(record[8]) ?? StringTable.R()).Trim().ToUpperInvariant();
-            row.Kind = (Convert.ToString(record[9]) ?? StringTable.R()).Trim();
-            row.Code = (Convert.ToString(record[10]) ?? StringTable.R()).Trim();
+            row.Contract = (Convert.ToString(record[9]) ?? StringTable.R()).Trim();
+            row.Result = (Convert.ToString(record[10]) ?? StringTable.R()).Trim();
             row.Label = (Convert.ToString(record[11]) ?? StringTable.R()).Trim();
             return row;
         }
@@ -76,14 +76,14 @@ namespace App
                 while (reader.Read())
                 {
                     ImportRow row = ReadRow(reader);
-                    // Rows with an empty kind, the dT kind, or a label starting with the ca or KR
+                    // Rows with an empty contract, the dT contract, or a label starting with the ca or KR
                     // prefixes are left out.
-                    if (row.Kind.Length != 0
-                        && !row.Kind.Equals(StringTable.dT(), StringComparison.OrdinalIgnoreCase)
+                    if (row.Contract.Length != 0
+                        && !row.Contract.Equals(StringTable.dT(), StringComparison.OrdinalIgnoreCase)
                         && !row.Label.StartsWith(StringTable.ca(), StringComparison.OrdinalIgnoreCase)
                         && !row.Label.StartsWith(StringTable.KR(), StringComparison.OrdinalIgnoreCase))
                     {
-                        row.Reversed = Importer.MatchesSide(row.Direction, row.ColumnEight, row.ColumnSix, row.ColumnSeven);
+                        row.Reversed = Importer.MatchesSide(row.Direction, row.Declarer, row.NsPair, row.EwPair);
                         row.ComputedValue = ComputeValue(row);
                         rows.Add(row);
                     }
@@ -113,24 +113,24 @@ namespace App
         }
 
         /// <summary>
-        /// The Fy, CO and DG kinds score 0 once the r text is removed; otherwise a missing
-        /// direction or code, or a scoring failure, gives null.
+        /// The Fy, CO and DG contracts score 0 once the r text is removed; otherwise a missing
+        /// direction or result, or a scoring failure, gives null.
         /// </summary>
         public static int? ComputeValue(ImportRow row)
         {
-            string kind = row.Kind.ToUpperInvariant().Replace(StringTable.r(), StringTable.R());
-            if (kind == StringTable.Fy() || kind == StringTable.CO() || kind == StringTable.DG())
+            string contract = row.Contract.ToUpperInvariant().Replace(StringTable.r(), StringTable.R());
+            if (contract == StringTable.Fy() || contract == StringTable.CO() || contract == StringTable.DG())
             {
                 return 0;
             }
-            if (row.Direction.Length == 0 || row.Code.Length == 0)
+            if (row.Direction.Length == 0 || row.Result.Length == 0)
             {
                 return null;
             }
             try
             {
                 // Only the first letter of the direction is passed to the scorer.
-                return ScoreHttpServer.CalculateBridgeScore(row.ColumnFive, row.Kind, row.Code, row.Direction.Substring(0, 1));
+                return ScoreHttpServer.CalculateBridgeScore(row.Board, row.Contract, row.Result, row.Direction.Substring(0, 1));
             }
             catch
             {
@@ -139,7 +139,7 @@ namespace App
         }
 
         /// <summary>
-        /// Returns the ColumnSix and ColumnSeven pair, swapped when reversed, with a null computed
+        /// Returns NsPair and EwPair, swapped when reversed, with a null computed
         /// value read as 0.
         /// </summary>
         public static Tuple<int, int, int> GetMeasures(ImportRow row, bool reversed)
@@ -147,9 +147,9 @@ namespace App
             int value = row.ComputedValue.GetValueOrDefault();
             if (!reversed)
             {
-                return Tuple.Create(row.ColumnSix, row.ColumnSeven, value);
+                return Tuple.Create(row.NsPair, row.EwPair, value);
             }
-            return Tuple.Create(row.ColumnSeven, row.ColumnSix, value);
+            return Tuple.Create(row.EwPair, row.NsPair, value);
         }
 
         public static string UpdateRow(string path, int id)
@@ -226,7 +226,7 @@ namespace App
             {
                 throw new InvalidOperationException(StringTable.KU());
             }
-            if (row.ColumnSix <= 0 || row.ColumnSeven <= 0 || row.ColumnSix == row.ColumnSeven)
+            if (row.NsPair <= 0 || row.EwPair <= 0 || row.NsPair == row.EwPair)
             {
                 throw new InvalidOperationException(StringTable.Ku());
             }
@@ -236,10 +236,10 @@ namespace App
             {
                 throw new InvalidOperationException(StringTable.KV());
             }
-            bool reversed = Importer.MatchesSide(row.Direction, row.ColumnEight, row.ColumnSix, row.ColumnSeven);
-            int primary = firstSide ? row.ColumnSix : row.ColumnSeven;
-            int secondary = firstSide ? row.ColumnSeven : row.ColumnSix;
-            // Example: first side with ColumnSix 3 and ColumnSeven 5 writes 3 when reversed, else
+            bool reversed = Importer.MatchesSide(row.Direction, row.Declarer, row.NsPair, row.EwPair);
+            int primary = firstSide ? row.NsPair : row.EwPair;
+            int secondary = firstSide ? row.EwPair : row.NsPair;
+            // Example: first side with NsPair 3 and EwPair 5 writes 3 when reversed, else
             // 5.
             int value = reversed ? primary : secondary;
             string computed;
@@ -262,8 +262,8 @@ namespace App
                 command.Parameters.AddWithValue(StringTable.l(), id);
                 command.ExecuteNonQuery();
             }
-            return StringTable.P() + row.ColumnThree.ToString() + StringTable.o() + row.ColumnFour.ToString() + StringTable.KW() + row.ColumnFive.ToString()
-                + StringTable.Kw() + (reversed ? StringTable.Kx() : StringTable.KX()) + StringTable.KY() + row.ColumnEight.ToString()
+            return StringTable.P() + row.ColumnThree.ToString() + StringTable.o() + row.ColumnFour.ToString() + StringTable.KW() + row.Board.ToString()
+                + StringTable.Kw() + (reversed ? StringTable.Kx() : StringTable.KX()) + StringTable.KY() + row.Declarer.ToString()
                 + StringTable.jw() + value.ToString() + StringTable.bM();
         }
 

@@ -78,9 +78,9 @@ namespace App
             return mappings;
         }
 
-        public static Tournament BuildReport(string databasePath, Dictionary<string, string> categoryMap, Dictionary<string, string> noteMap)
+        public static Tournament BuildReport(string databasePath, Dictionary<string, string> nameMap, Dictionary<string, string> noteMap)
         {
-            categoryMap = categoryMap ?? new Dictionary<string, string>();
+            nameMap = nameMap ?? new Dictionary<string, string>();
             noteMap = noteMap ?? new Dictionary<string, string>();
 
             var groups = new Dictionary<int, ReportGroup>();
@@ -172,7 +172,7 @@ namespace App
                 // Item details must load after the groups exist, because records for unknown
                 // groups are skipped. ApplyReferenceItems then replaces the items of groups listed
                 // in the page index.
-                LoadItemDetails(conn, groups, mapRows, categoryMap, noteMap);
+                LoadItemDetails(conn, groups, mapRows, nameMap, noteMap);
                 ApplyReferenceItems(databasePath, groups);
 
                 using (var cmd = new OleDbCommand(StringTable.oP(), conn))
@@ -224,7 +224,7 @@ namespace App
                             // left out of scoring altogether.
                             if (contract.Length == 0 || contract.Equals(StringTable.dT(), StringComparison.OrdinalIgnoreCase)) continue;
                             var side = (Convert.ToString(rdr[StringTable.cY()]) ?? StringTable.R()).Trim().ToUpperInvariant();
-                            var section = side.Length > 0 ? side.Substring(0, 1) : StringTable.cE();
+                            var declarer = side.Length > 0 ? side.Substring(0, 1) : StringTable.cE();
                             var outcome = (Convert.ToString(rdr[StringTable.CN()]) ?? StringTable.R()).Trim();
                             var category = contract.ToUpperInvariant().Replace(StringTable.r(), StringTable.R());
                             // Blank contracts score a zero offset, so they still take part in the
@@ -238,9 +238,9 @@ namespace App
                             else
                             {
                                 row.Category = category.Replace(StringTable.Dq(), StringTable.cE());
-                                row.Section = section;
-                                row.Offset = ScoreHttpServer.CalculateBridgeScore(row.Ordinal, contract, outcome, section);
-                                row.Tier = ComputeTier(category, outcome);
+                                row.Declarer = declarer;
+                                row.Offset = ScoreHttpServer.CalculateBridgeScore(row.Ordinal, contract, outcome, declarer);
+                                row.Tricks = ComputeTricks(category, outcome);
                                 var remark = (Convert.ToString(rdr[StringTable.cW()]) ?? StringTable.R()).Trim().ToUpperInvariant();
                                 if (remark.Length > 0) row.Remark = remark.Replace(StringTable.DZ(), StringTable.oQ());
                             }
@@ -287,7 +287,7 @@ namespace App
             return result;
         }
 
-        private static void LoadItemDetails(OleDbConnection conn, Dictionary<int, ReportGroup> groups, List<int[]> mapRows, Dictionary<string, string> categoryMap, Dictionary<string, string> noteMap)
+        private static void LoadItemDetails(OleDbConnection conn, Dictionary<int, ReportGroup> groups, List<int[]> mapRows, Dictionary<string, string> nameMap, Dictionary<string, string> noteMap)
         {
             var extended = true;
 
@@ -374,7 +374,7 @@ namespace App
                 if (string.IsNullOrEmpty(label))
                 {
                     var rawName = (Convert.ToString(record[4]) ?? StringTable.R()).Trim();
-                    if (number.Length > 0 && categoryMap.ContainsKey(number)) label = categoryMap[number];
+                    if (number.Length > 0 && nameMap.ContainsKey(number)) label = nameMap[number];
                     else if (rawName.Length > 0 && !rawName.StartsWith(StringTable.eV())) label = CleanLabel(rawName);
                 }
                 else { label = CleanLabel(label); }
@@ -432,13 +432,13 @@ namespace App
         /// <summary>
         /// Works out the number of tricks taken from the contract level. The level plus 6 is the
         /// book target. Example: a level of 4 and an outcome of one extra trick give 11. A number
-        /// in the outcome is used as it is. Anything that cannot be parsed gives the empty tier.
+        /// in the outcome is used as it is. Anything that cannot be parsed gives the empty trick count.
         /// </summary>
-        private static string ComputeTier(string category, string outcome)
+        private static string ComputeTricks(string category, string outcome)
         {
             outcome = (outcome ?? StringTable.R()).Trim().Replace(StringTable.r(), StringTable.R());
             // The level is the first character of the category, and only a digit there gets a
-            // tier.
+            // trick count.
             if (category.Length == 0 || !char.IsDigit(category[0])) return StringTable.Dj();
             var level = category[0] - '0';
             int tricks;
@@ -684,8 +684,8 @@ namespace App
                     .Append(row.FirstId.ToString(Invariant)).Append(',')
                     .Append(row.SecondId.ToString(Invariant)).Append(',')
                     .Append(row.IsRange ? StringTable.Dj() : row.Category).Append(',')
-                    .Append(row.IsRange ? StringTable.Dj() : row.Section).Append(',')
-                    .Append(row.IsRange || row.IsBlank ? StringTable.Dj() : row.Tier).Append(',')
+                    .Append(row.IsRange ? StringTable.Dj() : row.Declarer).Append(',')
+                    .Append(row.IsRange || row.IsBlank ? StringTable.Dj() : row.Tricks).Append(',')
                     .Append(row.IsRange || row.IsBlank ? StringTable.Dj() : row.Remark).Append(',')
                     .Append(plus).Append(',')
                     .Append(minus).Append(',')
@@ -730,8 +730,8 @@ namespace App
             public int Ordinal, Weight, Code, FirstId, SecondId;
             public string ItemName = StringTable.R();
             public string Category = StringTable.Dj();
-            public string Section = StringTable.Dj();
-            public string Tier = StringTable.Dj();
+            public string Declarer = StringTable.Dj();
+            public string Tricks = StringTable.Dj();
             public string Remark = StringTable.Dj();
             public bool IsBlank, IsRange, IsSplit;
             public int Offset;

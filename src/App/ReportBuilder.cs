@@ -151,12 +151,12 @@ namespace App
                         {
                             var start = ParseInt(Convert.ToString(rdr[5]));
                             var end = ParseInt(Convert.ToString(rdr[6]));
-                            for (var ordinal = start; start > 0 && ordinal <= end; ordinal++)
+                            for (var board = start; start > 0 && board <= end; board++)
                             {
                                 splitRows.Add(new ReportRow
                                 {
                                     IsSplit = true,
-                                    Ordinal = ordinal,
+                                    Board = board,
                                     ItemName = title,
                                     Code = level,
                                     Weight = weight,
@@ -203,7 +203,7 @@ namespace App
                             ItemName = titleMap.ContainsKey(key) ? titleMap[key] : key,
                             Code = Convert.ToInt32(rdr[StringTable.BV()]),
                             Weight = Convert.ToInt32(rdr[StringTable.Bb()]),
-                            Ordinal = Convert.ToInt32(rdr[StringTable.bc()]),
+                            Board = Convert.ToInt32(rdr[StringTable.bc()]),
                             FirstId = firstId,
                             SecondId = secondId,
                         };
@@ -227,19 +227,19 @@ namespace App
                             var declarer = side.Length > 0 ? side.Substring(0, 1) : StringTable.cE();
                             var outcome = (Convert.ToString(rdr[StringTable.CN()]) ?? StringTable.R()).Trim();
                             var category = contract.ToUpperInvariant().Replace(StringTable.r(), StringTable.R());
-                            // Blank contracts score a zero offset, so they still take part in the
+                            // Blank contracts get a zero score, so they still take part in the
                             // board comparisons.
                             row.IsBlank = category == StringTable.DG() || category == StringTable.CO() || category == StringTable.Fy();
                             if (row.IsBlank)
                             {
                                 row.Category = StringTable.op();
-                                row.Offset = 0;
+                                row.Score = 0;
                             }
                             else
                             {
                                 row.Category = category.Replace(StringTable.Dq(), StringTable.cE());
                                 row.Declarer = declarer;
-                                row.Offset = ScoreHttpServer.CalculateBridgeScore(row.Ordinal, contract, outcome, declarer);
+                                row.Score = ScoreHttpServer.CalculateBridgeScore(row.Board, contract, outcome, declarer);
                                 row.Tricks = ComputeTricks(category, outcome);
                                 var remark = (Convert.ToString(rdr[StringTable.cW()]) ?? StringTable.R()).Trim().ToUpperInvariant();
                                 if (remark.Length > 0) row.Remark = remark.Replace(StringTable.DZ(), StringTable.oQ());
@@ -457,7 +457,7 @@ namespace App
         /// </summary>
         private static double DistributeShares(List<ReportRow> rows, Dictionary<int, ReportGroup> groups, int minCount)
         {
-            var byBoard = rows.Where(r => !r.IsRange).GroupBy(r => r.Ordinal).ToList();
+            var byBoard = rows.Where(r => !r.IsRange).GroupBy(r => r.Board).ToList();
             // The largest board decides the scale, but minCount can raise it, so a board short of
             // entries is still scaled as if it were full.
             var maxCount = Math.Max(minCount, byBoard.Count == 0 ? 0 : byBoard.Max(g => g.Count()));
@@ -486,10 +486,10 @@ namespace App
                     foreach (var other in boardRows)
                     {
                         if (row == other) continue;
-                        if (row.Offset > other.Offset) first += 2; else if (row.Offset == other.Offset) ++first;
-                        // The second side's score is the negated offset, so the comparison runs
+                        if (row.Score > other.Score) first += 2; else if (row.Score == other.Score) ++first;
+                        // The second side's score is the negated Score, so the comparison runs
                         // the other way for that side.
-                        if (-row.Offset > -other.Offset) second += 2; else if (-row.Offset == -other.Offset) ++second;
+                        if (-row.Score > -other.Score) second += 2; else if (-row.Score == -other.Score) ++second;
                     }
                     // Both shares go through ScaleScore, so a board with fewer rows than maxCount
                     // is lifted to the full scale.
@@ -645,9 +645,9 @@ namespace App
             report.Append(StringTable.ou()).Append(StringTable.hZ());
             // Rows are grouped by board. Within a board, played rows come first in order of their
             // first-side share, and split rows follow.
-            var ordered = rows.OrderBy(r => r.Ordinal).ThenByDescending(r => Math.Round(r.ShareFirst, 9)).ThenBy(r => r.FirstId)
-                .Select(r => new tb<int, int, ReportRow>(r.Ordinal, 0, r))
-                .Concat(splitRows.Select(r => new tb<int, int, ReportRow>(r.Ordinal, 1, r)))
+            var ordered = rows.OrderBy(r => r.Board).ThenByDescending(r => Math.Round(r.ShareFirst, 9)).ThenBy(r => r.FirstId)
+                .Select(r => new tb<int, int, ReportRow>(r.Board, 0, r))
+                .Concat(splitRows.Select(r => new tb<int, int, ReportRow>(r.Board, 1, r)))
                 .OrderBy(t => t.Board).ThenBy(t => t.Sira).ToList();
             foreach (var item in ordered)
             {
@@ -659,7 +659,7 @@ namespace App
                     // against values just below a half.
                     var sharePercent = Math.Round(share / unit * 100d + 1e-9, MidpointRounding.AwayFromZero).ToString(StringTable.CW(), Invariant);
                     var isFirst = row.FirstId > 0;
-                    report.Append(row.Ordinal.ToString(Invariant)).Append(',')
+                    report.Append(row.Board.ToString(Invariant)).Append(',')
                         .Append('"').Append(row.ItemName).Append(StringTable.oU()).Append(row.Code.ToString(Invariant)).Append(',')
                         .Append(row.Weight.ToString(Invariant)).Append(',')
                         .Append(isFirst ? row.FirstId.ToString(Invariant) : StringTable.Dj()).Append(',')
@@ -674,11 +674,11 @@ namespace App
                 var plus = StringTable.Dj(); var minus = StringTable.Dj();
                 if (!row.IsRange)
                 {
-                    // Zero offsets are printed in the plus column.
-                    if (row.Offset >= 0) plus = StringTable.ai() + row.Offset.ToString(Invariant) + StringTable.ai();
-                    else minus = StringTable.ai() + (-row.Offset).ToString(Invariant) + StringTable.ai();
+                    // Zero scores are printed in the plus column.
+                    if (row.Score >= 0) plus = StringTable.ai() + row.Score.ToString(Invariant) + StringTable.ai();
+                    else minus = StringTable.ai() + (-row.Score).ToString(Invariant) + StringTable.ai();
                 }
-                report.Append(row.Ordinal.ToString(Invariant)).Append(',')
+                report.Append(row.Board.ToString(Invariant)).Append(',')
                     .Append('"').Append(row.ItemName).Append(StringTable.oU()).Append(row.Code.ToString(Invariant)).Append(',')
                     .Append(row.Weight.ToString(Invariant)).Append(',')
                     .Append(row.FirstId.ToString(Invariant)).Append(',')
@@ -727,14 +727,14 @@ namespace App
 
         private class ReportRow
         {
-            public int Ordinal, Weight, Code, FirstId, SecondId;
+            public int Board, Weight, Code, FirstId, SecondId;
             public string ItemName = StringTable.R();
             public string Category = StringTable.Dj();
             public string Declarer = StringTable.Dj();
             public string Tricks = StringTable.Dj();
             public string Remark = StringTable.Dj();
             public bool IsBlank, IsRange, IsSplit;
-            public int Offset;
+            public int Score;
             public double RangeStart, RangeEnd, ShareFirst, ShareSecond, Share;
         }
 

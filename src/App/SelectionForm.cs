@@ -144,8 +144,7 @@ namespace App
             populating = true;
             try
             {
-                List<string> extracted = TermExtractor.ExtractTerms(files, (int)termCountInput.Value);
-                terms = extracted;
+                terms = TermExtractor.ExtractTerms(files, (int)termCountInput.Value);
                 grid.Rows.Clear();
                 int likelyCount;
                 foreach (ReportFile file in files)

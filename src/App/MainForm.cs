@@ -18,7 +18,7 @@ namespace App
         private readonly TextBox tbSearch = Ui.CreateTextBox(220);
         private readonly DataGridView grid = new DataGridView();
         private readonly Label lblInfo = new Label();
-        private Dictionary<long, int> ratings = new Dictionary<long, int>();
+        private Dictionary<long, int> playCounts = new Dictionary<long, int>();
 
         public MainForm(TournamentStore db, Func<string> runUpdate, Func<IEnumerable<string>> reportFolders = null, Func<string, Tournament> reportLoader = null) : base()
         {
@@ -132,17 +132,17 @@ namespace App
                 long keepId = grid.CurrentRow != null && grid.CurrentRow.Tag != null ? Convert.ToInt64(grid.CurrentRow.Tag) : 0;
                 // An empty search lists every player, while a search is capped at 200 results.
                 List<TournamentStore.Player> players = string.IsNullOrWhiteSpace(tbSearch.Text) ? db.GetAllPlayers() : db.FindPlayers(tbSearch.Text.Trim(), 200);
-                ratings = db.GetRatings();
+                playCounts = db.GetPlayCounts();
                 grid.Rows.Clear();
                 foreach (var p in players)
                 {
-                    // Players with no rating get 0, because TryGetValue leaves the out value at
+                    // Players with no count get 0, because TryGetValue leaves the out value at
                     // its default.
-                    int rating; ratings.TryGetValue(p.Id, out rating);
+                    int playCount; playCounts.TryGetValue(p.Id, out playCount);
                     // The status shown has a set priority: inactive first, then reserve, then an
                     // active player with no alias as pending.
                     string state = !p.IsActive ? Localizer.S("prl_pas") : (p.IsReserve ? Localizer.S("prl_lokal_kapali") : (p.LastAlias == null ? Localizer.S("prl_pending") : ""));
-                    int ri = grid.Rows.Add(p.FullName, string.Join(Localizer.S("prl_or"), p.Aliases), p.Club ?? "", rating, state);
+                    int ri = grid.Rows.Add(p.FullName, string.Join(Localizer.S("prl_or"), p.Aliases), p.Club ?? "", playCount, state);
                     grid.Rows[ri].Tag = p.Id;
                     // Only pending players, meaning active, not reserve and with no alias, get the
                     // highlighted status colour.

@@ -618,7 +618,7 @@ namespace App
             using (var conn = Conn()) return Convert.ToInt32(Scalar(conn, StringTable.Text1067(), id));
         }
 
-        public Dictionary<long, int> GetRatings()
+        public Dictionary<long, int> GetPlayCounts()
         {
             var sozluk = new Dictionary<long, int>();
             using (var conn = Conn())

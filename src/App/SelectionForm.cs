@@ -14,7 +14,7 @@ namespace App
     public class SelectionForm : Form
     {
         readonly TournamentStore store;
-        readonly IEnumerable<string> filePaths;
+        readonly IEnumerable<string> reportFolders;
         readonly Func<string, Tournament> reportLoader;
         readonly DataGridView grid = new DataGridView();
         readonly Label infoLabel = new Label();
@@ -25,10 +25,10 @@ namespace App
         bool populating;
         List<string> terms = new List<string>();
 
-        public SelectionForm(TournamentStore store, IEnumerable<string> filePaths, Func<string, Tournament> reportLoader)
+        public SelectionForm(TournamentStore store, IEnumerable<string> reportFolders, Func<string, Tournament> reportLoader)
         {
             this.store = store;
-            this.filePaths = filePaths;
+            this.reportFolders = reportFolders;
             this.reportLoader = reportLoader;
             Ui.ApplyFormStyle(this, StringTable.lX(), 960, 560);
 
@@ -121,9 +121,9 @@ namespace App
                 // Pumps pending messages so the wait cursor and the disabled import button are
                 // drawn before the blocking load begins.
                 Application.DoEvents();
-                // The files passed in are limited by a 365 argument to the loader; the progress
+                // The folders passed in are searched for files of the last 365 days; the progress
                 // callback updates the label as each file is read.
-                files = TermExtractor.LoadFiles(filePaths, 365, store, reportLoader, ReportProgress);
+                files = TermExtractor.LoadFiles(reportFolders, 365, store, reportLoader, ReportProgress);
                 PopulateGrid();
             }
             catch (Exception ex)
@@ -144,8 +144,7 @@ namespace App
             populating = true;
             try
             {
-                List<string> extracted = TermExtractor.ExtractTerms(files, (int)termCountInput.Value);
-                terms = extracted;
+                terms = TermExtractor.ExtractTerms(files, (int)termCountInput.Value);
                 grid.Rows.Clear();
                 int likelyCount;
                 foreach (ReportFile file in files)
@@ -428,7 +427,7 @@ namespace App
             grid.Rows.Clear();
             foreach (TournamentStore.Participation participation in participations)
             {
-                grid.Rows[grid.Rows.Add(participation.TournamentDate, participation.TournamentName, participation.PairNumber + (string.IsNullOrEmpty(participation.Side) ? StringTable.R() : StringTable.r() + participation.Side), participation.RawName, participation.RawRating, FormatStatus(participation.MatchStatus))].Tag = participation;
+                grid.Rows[grid.Rows.Add(participation.TournamentDate, participation.TournamentName, participation.PairNumber + (string.IsNullOrEmpty(participation.Side) ? StringTable.R() : StringTable.r() + participation.Side), participation.RawName, participation.RawCode, FormatStatus(participation.MatchStatus))].Tag = participation;
             }
             if (participations.Count == 0)
             {
@@ -465,7 +464,7 @@ namespace App
             {
                 return;
             }
-            TournamentStore.MatchResult match = store.MatchPlayer(participation.RawName, participation.RawRating, false);
+            TournamentStore.MatchResult match = store.MatchPlayer(participation.RawName, participation.RawCode, false);
             messageLabel.Text = string.IsNullOrEmpty(match.Message) ? StringTable.ai() + participation.RawName + StringTable.MZ() : match.Message;
             // Candidates from the matcher come first, then name-search results not already
             // present, de-duplicated by player Id.
@@ -521,12 +520,12 @@ namespace App
             {
                 string codeNote = StringTable.R();
                 string assignError;
-                // A rating is stored as the player's code only when it normalizes to a valid code
+                // A raw code is stored as the player's code only when it normalizes to a valid code
                 // and the player has no aliases yet; a failed assignment does not stop the link,
                 // it just leaves the note empty.
-                if (!string.IsNullOrWhiteSpace(participation.RawRating) && TournamentStore.NormalizeCode(participation.RawRating) != null && player.Aliases.Count == 0 && store.TryAssignCode(player.Id, participation.RawRating, StringTable.mB(), out assignError))
+                if (!string.IsNullOrWhiteSpace(participation.RawCode) && TournamentStore.NormalizeCode(participation.RawCode) != null && player.Aliases.Count == 0 && store.TryAssignCode(player.Id, participation.RawCode, StringTable.mB(), out assignError))
                 {
-                    codeNote = StringTable.mb() + participation.RawRating.Trim() + StringTable.mC();
+                    codeNote = StringTable.mb() + participation.RawCode.Trim() + StringTable.mC();
                 }
                 store.UpdateParticipantName(participation.Id, player.Id, StringTable.mc());
                 linkedText = StringTable.mD() + participation.RawName + StringTable.jw() + player.FullName + codeNote;
@@ -556,7 +555,7 @@ namespace App
             }
             try
             {
-                long playerId = store.RegisterParticipant(participation.RawName, participation.RawRating, StringTable.mB());
+                long playerId = store.RegisterParticipant(participation.RawName, participation.RawCode, StringTable.mB());
                 store.UpdateParticipantName(participation.Id, playerId, StringTable.mE());
             }
             catch (Exception ex)

@@ -25,9 +25,9 @@ namespace App
         /// </summary>
         public string ScoreDatabaseFile { get; set; }
 
-        public string ArchiveFolder2 { get; set; }
+        public string ArchiveFolder { get; set; }
 
-        public string TemplateFolder2 { get; set; }
+        public string TemplateFolder { get; set; }
 
         // On until the settings file says otherwise, so the first start runs the server.
         public bool IsServerEnabled { get; set; } = true;

@@ -854,7 +854,7 @@ namespace VelnoLin
             return StringTable.StatusDataFolder() + dataFolder
                 + StringTable.StatusLatestFile() + latestText
                 + StringTable.StatusDatabase() + databaseText
-                + StringTable.StatusTemplates() + (string.IsNullOrWhiteSpace(settings.TemplateFolder2) ? StringTable.NoTemplateText() : settings.TemplateFolder2)
+                + StringTable.StatusTemplates() + (string.IsNullOrWhiteSpace(settings.TemplateFolder) ? StringTable.NoTemplateText() : settings.TemplateFolder)
                 + warning;
         }
 

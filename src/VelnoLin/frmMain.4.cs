@@ -42,7 +42,7 @@ namespace VelnoLin
         {
             // The log box name doubles as an argument here, so renaming that table entry also
             // changes what the backup call receives.
-            global::App.FileBackup.BackupFile(filePathBox.Text, settings.ArchiveFolder2, StringTables.StringTable.iT(), true);
+            global::App.FileBackup.BackupFile(filePathBox.Text, settings.ArchiveFolder, StringTables.StringTable.iT(), true);
         }
 
         private void OnMoveUpClick(object sender, EventArgs e)
@@ -763,7 +763,7 @@ namespace VelnoLin
                 try
                 {
                     string path = filePathBox.Text;
-                    await System.Threading.Tasks.Task.Run(() => FileBackup.BackupFile(path, settings.ArchiveFolder2, StringTables.StringTable.AutoBackupLabel(), true));
+                    await System.Threading.Tasks.Task.Run(() => FileBackup.BackupFile(path, settings.ArchiveFolder, StringTables.StringTable.AutoBackupLabel(), true));
                 }
                 finally
                 {

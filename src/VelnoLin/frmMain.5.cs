@@ -319,7 +319,7 @@ namespace VelnoLin
                 TextBox val5 = new TextBox();
                 TextBox val6 = new TextBox();
                 TextBox val7 = new TextBox();
-                val5.Text = settings.TemplateFolder2;
+                val5.Text = settings.TemplateFolder;
                 val5.ReadOnly = true;
                 val5.Location = new Point(10, 78);
                 val5.Size = new Size(390, 24);
@@ -384,7 +384,7 @@ namespace VelnoLin
                 };
                 TextBox val11 = new TextBox
                 {
-                    Text = settings.ArchiveFolder2,
+                    Text = settings.ArchiveFolder,
                     Location = new Point(20, 350),
                     Size = new Size(310, 28),
                     BackColor = color2,

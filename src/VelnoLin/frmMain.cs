@@ -276,7 +276,7 @@ namespace VelnoLin
                         Logger.LogMessage(StringTable.SetupCancelledMessage());
                         return;
                     }
-                    SaveSettings(dialog.FirstPath, dialog.SharedKey, dialog.SecondPath, settings.TemplateFolder2, settings.IsServerEnabled, settings.IsAutoUpdateEnabled, settings.IsLoggingEnabled, AutoStartEnabled, BoardsPerRound, BoardOffset, dialog.AcknowledgeRisk, true, StringTable.DefaultValue());
+                    SaveSettings(dialog.FirstPath, dialog.SharedKey, dialog.SecondPath, settings.TemplateFolder, settings.IsServerEnabled, settings.IsAutoUpdateEnabled, settings.IsLoggingEnabled, AutoStartEnabled, BoardsPerRound, BoardOffset, dialog.AcknowledgeRisk, true, StringTable.DefaultValue());
                     Logger.LogInfo(StringTable.SetupSavedPrefix() + dialog.FirstPath);
                 }
             }
@@ -305,11 +305,11 @@ namespace VelnoLin
                 }
                 if (lines.Length >= 3)
                 {
-                    settings.ArchiveFolder2 = lines[2];
+                    settings.ArchiveFolder = lines[2];
                 }
                 if (lines.Length >= 4)
                 {
-                    settings.TemplateFolder2 = lines[3];
+                    settings.TemplateFolder = lines[3];
                 }
                 if (lines.Length >= 7)
                 {
@@ -374,8 +374,8 @@ namespace VelnoLin
             BoardOffset = boardOffset;
             settings.DataFolder = dataFolder;
             settings.ScoreDatabaseFile = databaseFile;
-            settings.ArchiveFolder2 = archiveFolder;
-            settings.TemplateFolder2 = templateFolder;
+            settings.ArchiveFolder = archiveFolder;
+            settings.TemplateFolder = templateFolder;
             settings.IsServerEnabled = serverEnabled;
             settings.IsAutoUpdateEnabled = autoUpdate;
             settings.IsLoggingEnabled = logging;
@@ -792,7 +792,7 @@ namespace VelnoLin
                 ClearCache();
                 AppendLog(StringTable.FileChangedMessage());
             }
-            FileBackup.BackupFile(path, settings.ArchiveFolder2, StringTable.BackupSuffix(), false);
+            FileBackup.BackupFile(path, settings.ArchiveFolder, StringTable.BackupSuffix(), false);
             AppendLog(StringTable.FileLoadedMessage());
         }
     }

@@ -91,7 +91,7 @@ namespace Program.Tests
             string archive = Path.Combine(Path.GetTempPath(), "mainwindow_" + Guid.NewGuid().ToString("N"));
             using (var main = new frmMain())
             {
-                main.GetSettings().ArchiveFolder2 = archive;
+                main.GetSettings().ArchiveFolder = archive;
                 frmMain.SelectedFiles.Add(db);
                 main.SetFilePath(db);
 

@@ -68,7 +68,7 @@ namespace Program.Tests
                 {
                     typeof(frmMain).GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settingsFile);
                     frmMain.ExportPath = "CLUB7";
-                    main.GetSettings().TemplateFolder2 = folder;
+                    main.GetSettings().TemplateFolder = folder;
                     using (WhileModal(form =>
                     {
                         if (MessageText(form) != null)
@@ -206,7 +206,7 @@ namespace Program.Tests
                 using (var main = new frmMain())
                 {
                     main.filePathBox.Text = db;
-                    main.GetSettings().ArchiveFolder2 = archive;
+                    main.GetSettings().ArchiveFolder = archive;
                     Call(main, "InitializeOverlay");
                     Call(main, "InitializeTimers");
 
@@ -244,7 +244,7 @@ namespace Program.Tests
             string db = NewDatabase(folder, "backup");
             var main = new frmMain();
             main.filePathBox.Text = db;
-            main.GetSettings().ArchiveFolder2 = archive;
+            main.GetSettings().ArchiveFolder = archive;
             Call(main, "OnCopyClick", main, EventArgs.Empty);
             string copy = Directory.GetFiles(archive, "*", SearchOption.AllDirectories).Single();
             Assert.StartsWith("backup", Path.GetFileName(copy));

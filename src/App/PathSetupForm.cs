@@ -22,12 +22,12 @@ namespace App
         private readonly TextBox txtSettingsFile = new TextBox();
         private readonly CheckBox chkAcknowledgeRisk = new CheckBox();
 
-        public string FirstPath => txtDataFolder.Text.Trim();
-        public string SecondPath => txtLogFolder.Text.Trim();
+        public string DataFolder => txtDataFolder.Text.Trim();
+        public string LogFolder => txtLogFolder.Text.Trim();
         /// <summary>
         /// Returns the settings file path from the third row.
         /// </summary>
-        public string SharedKey => txtSettingsFile.Text.Trim();
+        public string SettingsFile => txtSettingsFile.Text.Trim();
         public bool AcknowledgeRisk => chkAcknowledgeRisk.Checked;
 
         public PathSetupForm()

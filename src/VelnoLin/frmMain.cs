@@ -276,8 +276,8 @@ namespace VelnoLin
                         Logger.LogMessage(StringTable.SetupCancelledMessage());
                         return;
                     }
-                    SaveSettings(dialog.FirstPath, dialog.SharedKey, dialog.SecondPath, settings.TemplateFolder, settings.IsServerEnabled, settings.IsAutoUpdateEnabled, settings.IsLoggingEnabled, AutoStartEnabled, BoardsPerRound, BoardOffset, dialog.AcknowledgeRisk, true, StringTable.DefaultValue());
-                    Logger.LogInfo(StringTable.SetupSavedPrefix() + dialog.FirstPath);
+                    SaveSettings(dialog.DataFolder, dialog.SettingsFile, dialog.LogFolder, settings.TemplateFolder, settings.IsServerEnabled, settings.IsAutoUpdateEnabled, settings.IsLoggingEnabled, AutoStartEnabled, BoardsPerRound, BoardOffset, dialog.AcknowledgeRisk, true, StringTable.DefaultValue());
+                    Logger.LogInfo(StringTable.SetupSavedPrefix() + dialog.DataFolder);
                 }
             }
             catch (Exception ex)

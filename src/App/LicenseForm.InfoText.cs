@@ -15,26 +15,26 @@ namespace App
         private void UpdateLicenseInfo()
         {
             var sb = new StringBuilder();
-            var oturumlar = ScoreHttpServer.GetLocalAddresses();
-            if (oturumlar.Count == 0)
+            var addresses = ScoreHttpServer.GetLocalAddresses();
+            if (addresses.Count == 0)
             {
                 sb.AppendLine(StringTable.Qw());
             }
             else
             {
                 sb.AppendLine(StringTable.QX());
-                foreach (var (key, ip) in oturumlar)
+                foreach (var (interfaceName, ip) in addresses)
                 {
-                    sb.AppendLine(string.Format(StringTable.Qx(), ip, 5050, key));
+                    sb.AppendLine(string.Format(StringTable.Qx(), ip, frmMain.DefaultPort, interfaceName));
                 }
             }
-            var lic = AppPaths.FindLatestImportedFile(frmMain.GetInstance()?.GetSettings()?.DataFolder);
+            var importedFile = AppPaths.FindLatestImportedFile(frmMain.GetInstance()?.GetSettings()?.DataFolder);
             // Extra line uses the first local address and needs at least one address to exist,
             // otherwise index 0 would throw.
-            if (lic != null && oturumlar.Count > 0)
+            if (importedFile != null && addresses.Count > 0)
             {
-                var son = oturumlar[0];
-                sb.AppendLine(string.Format(StringTable.QY(), son.Item2, 5050));
+                var first = addresses[0];
+                sb.AppendLine(string.Format(StringTable.QY(), first.Item2, frmMain.DefaultPort));
             }
             sb.AppendLine();
             sb.AppendLine(StringTable.fB() + LicenseStore.a());

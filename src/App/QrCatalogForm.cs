@@ -102,14 +102,14 @@ namespace App
         {
             addresses.Clear();
             addressCombo.Items.Clear();
-            foreach (var item2 in ScoreHttpServer.GetLocalAddresses())
+            foreach (var local in ScoreHttpServer.GetLocalAddresses())
             {
-                string item = item2.Item1;
-                string item3 = item2.Item2;
+                string name = local.Item1;
+                string address = local.Item2;
                 // The pair from GetLocalAddresses is stored swapped: its second item is kept as
                 // the address used in links and its first as the name.
-                addresses.Add((item3, item));
-                addressCombo.Items.Add(item3 + StringTable.qA() + item + StringTable.bM());
+                addresses.Add((address, name));
+                addressCombo.Items.Add(address + StringTable.qA() + name + StringTable.bM());
             }
             // Setting SelectedIndex raises SelectedIndexChanged, which already refreshes the
             // cards; callers then refresh a second time.
@@ -123,19 +123,18 @@ namespace App
         {
             // The controls are copied to a list first because removing them while enumerating the
             // live collection would change it mid-loop.
-            foreach (Control item12 in (from Control c in cardPanel.Controls
-                                        select c).ToList())
+            foreach (Control card in cardPanel.Controls.Cast<Control>().ToList())
             {
-                foreach (PictureBox item13 in item12.Controls.OfType<PictureBox>())
+                foreach (PictureBox picture in card.Controls.OfType<PictureBox>())
                 {
                     // Each card's bitmap is disposed before the card is removed, since the QR
                     // images are created per refresh and would otherwise pile up on every address
                     // change or reload.
-                    item13.Image?.Dispose();
-                    item13.Image = null;
+                    picture.Image?.Dispose();
+                    picture.Image = null;
                 }
-                cardPanel.Controls.Remove(item12);
-                item12.Dispose();
+                cardPanel.Controls.Remove(card);
+                card.Dispose();
             }
             // Reached with no selection when no local addresses were found; the old cards are
             // already cleared, so only the message remains.
@@ -144,10 +143,10 @@ namespace App
                 ShowMessage(StringTable.qa());
                 return;
             }
-            List<(string floorNumber, int currNo)> list;
+            List<(string section, int table)> tables;
             try
             {
-                list = LoadTables();
+                tables = LoadTables();
             }
             catch (Exception ex)
             {
@@ -155,40 +154,38 @@ namespace App
                 ShowMessage(StringTable.kn() + ex.Message);
                 return;
             }
-            if (list.Count == 0)
+            if (tables.Count == 0)
             {
                 ShowMessage(StringTable.qb());
                 return;
             }
             // The combo items and the addresses list are filled in the same order, so the selected
             // index also selects the address tuple.
-            string item = addresses[addressCombo.SelectedIndex].address;
-            // Counts distinct floors after the letter mapping; with one floor or none, card titles
-            // show only the table number, otherwise the floor is added.
-            int num = (from x in list.Select(m => m.floorNumber).Distinct()
-                       select x).Count();
+            string address = addresses[addressCombo.SelectedIndex].address;
+            // Counts distinct sections after the letter mapping; with one section or none, card
+            // titles show only the table number, otherwise the section is added.
+            int sectionCount = tables.Select(t => t.section).Distinct().Count();
             // The overview card is added before the table cards so that it sits first in the flow
             // layout, and only when an imported file is found.
             if (HasImportedFile())
             {
-                cardPanel.Controls.Add(CreateCard(StringTable.qC() + item + StringTable.qc() + 5050.ToString() + StringTable.qD(), StringTable.qd()));
+                cardPanel.Controls.Add(CreateCard(StringTable.qC() + address + StringTable.qc() + frmMain.DefaultPort.ToString() + StringTable.qD(), StringTable.qd()));
             }
-            foreach (var item2 in list)
+            foreach (var entry in tables)
             {
-                string text = BuildTableUrl(item, item2.floorNumber, item2.currNo);
-                // The same format is used whether or not the floor is shown, so titles stay
+                string url = BuildTableUrl(address, entry.section, entry.table);
+                // The same format is used whether or not the section is shown, so titles stay
                 // comparable between the two cases.
-                string text2 = ((num <= 1) ? (StringTable.qE() + item2.currNo) : (StringTable.qE() + item2.floorNumber + StringTable.Dj() + item2.currNo));
-                string text3 = text2;
-                cardPanel.Controls.Add(CreateCard(text, text3));
+                string title = ((sectionCount <= 1) ? (StringTable.qE() + entry.table) : (StringTable.qE() + entry.section + StringTable.Dj() + entry.table));
+                cardPanel.Controls.Add(CreateCard(url, title));
             }
         }
 
-        private void ShowMessage(string bh)
+        private void ShowMessage(string message)
         {
             cardPanel.Controls.Add(new Label
             {
-                Text = bh,
+                Text = message,
                 AutoSize = true,
                 Padding = new Padding(10, 10, 10, 10),
                 Font = new Font(StringTable.DL(), 11f)
@@ -200,12 +197,12 @@ namespace App
             return AppPaths.FindLatestImportedFile(frmMain.GetInstance()?.GetSettings()?.DataFolder) != null;
         }
 
-        private static string BuildTableUrl(string bh, string ai, int aj)
+        private static string BuildTableUrl(string address, string section, int table)
         {
-            return StringTable.qC() + bh + StringTable.qc() + 5050.ToString() + StringTable.qe() + aj + StringTable.qF() + ai;
+            return StringTable.qC() + address + StringTable.qc() + frmMain.DefaultPort.ToString() + StringTable.qe() + table + StringTable.qF() + section;
         }
 
-        private Control CreateCard(string bh, string ai)
+        private Control CreateCard(string url, string title)
         {
             Panel panel = new Panel
             {
@@ -223,7 +220,7 @@ namespace App
                 Height = 200,
                 SizeMode = PictureBoxSizeMode.Zoom,
                 BackColor = Color.White,
-                Image = CreateQrImage(bh),
+                Image = CreateQrImage(url),
                 Cursor = Cursors.Hand
             };
             Label label = new Label
@@ -233,15 +230,15 @@ namespace App
                 Width = 230,
                 Height = 40,
                 TextAlign = ContentAlignment.MiddleCenter,
-                Font = new Font(StringTable.DL(), (ai.Length <= 14) ? 16f : 11f, FontStyle.Bold),
-                Text = ai,
+                Font = new Font(StringTable.DL(), (title.Length <= 14) ? 16f : 11f, FontStyle.Bold),
+                Text = title,
                 Cursor = Cursors.Hand
             };
             // One handler is shared by the panel, the picture and the label so a click anywhere on
             // the card opens the enlarged code.
             EventHandler eventHandler = delegate
             {
-                ShowLargeCode(bh, ai);
+                ShowLargeCode(url, title);
             };
             panel.Click += eventHandler;
             pictureBox.Click += eventHandler;
@@ -255,10 +252,10 @@ namespace App
         /// Shows the same link as a modal dialog with a larger code and the link text underneath;
         /// the bitmap is disposed after the dialog closes.
         /// </summary>
-        private void ShowLargeCode(string bh, string ai)
+        private void ShowLargeCode(string url, string title)
         {
             using Form form = new Form();
-            form.Text = ai;
+            form.Text = title;
             form.StartPosition = FormStartPosition.CenterParent;
             form.ClientSize = new Size(620, 720);
             form.BackColor = Color.White;
@@ -269,9 +266,9 @@ namespace App
                 Width = 600,
                 Height = 600,
                 SizeMode = PictureBoxSizeMode.Zoom,
-                Image = CreateQrImage(bh, 12)
+                Image = CreateQrImage(url, 12)
             };
-            Label value = new Label
+            Label titleLabel = new Label
             {
                 Left = 0,
                 Top = 618,
@@ -280,9 +277,9 @@ namespace App
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font(StringTable.DL(), 28f, FontStyle.Bold),
                 ForeColor = Color.Black,
-                Text = ai
+                Text = title
             };
-            Label value2 = new Label
+            Label urlLabel = new Label
             {
                 Left = 0,
                 Top = 680,
@@ -291,11 +288,11 @@ namespace App
                 TextAlign = ContentAlignment.MiddleCenter,
                 Font = new Font(StringTable.hs(), 9f),
                 ForeColor = Color.Gray,
-                Text = bh
+                Text = url
             };
             form.Controls.Add(pictureBox);
-            form.Controls.Add(value);
-            form.Controls.Add(value2);
+            form.Controls.Add(titleLabel);
+            form.Controls.Add(urlLabel);
             form.ShowDialog(this);
             pictureBox.Image?.Dispose();
         }
@@ -304,42 +301,42 @@ namespace App
         /// The size argument is the pixel size of each QR module: 6 for cards and 12 for the
         /// enlarged view, so the larger code is twice as sharp before zooming.
         /// </summary>
-        private static Bitmap CreateQrImage(string bh, int bi = 6)
+        private static Bitmap CreateQrImage(string text, int pixelsPerModule = 6)
         {
             using QRCodeGenerator qRCodeGenerator = new QRCodeGenerator();
-            using QRCodeData qRCodeData = qRCodeGenerator.CreateQrCode(bh, QRCodeGenerator.ECCLevel.M);
+            using QRCodeData qRCodeData = qRCodeGenerator.CreateQrCode(text, QRCodeGenerator.ECCLevel.M);
             using QRCode qRCode = new QRCode(qRCodeData);
             // Quiet zones are drawn so the white margin around the code stays in place, even on
             // the dark card background.
-            return qRCode.GetGraphic(bi, Color.Black, Color.White, drawQuietZones: true);
+            return qRCode.GetGraphic(pixelsPerModule, Color.Black, Color.White, drawQuietZones: true);
         }
 
-        private static List<(string floorNumber, int currNo)> LoadTables()
+        private static List<(string section, int table)> LoadTables()
         {
-            List<(string, int)> list = new List<(string, int)>();
+            List<(string, int)> tables = new List<(string, int)>();
             // The database path is taken from the main window's path box when that window exists.
-            string text = ((frmMain.GetInstance() != null) ? frmMain.GetInstance().filePathBox.Text : StringTable.R());
+            string databasePath = ((frmMain.GetInstance() != null) ? frmMain.GetInstance().filePathBox.Text : StringTable.R());
             // A missing or blank path yields an empty list, which the caller reports as no tables
             // instead of an error.
-            if (string.IsNullOrWhiteSpace(text) || !File.Exists(text))
+            if (string.IsNullOrWhiteSpace(databasePath) || !File.Exists(databasePath))
             {
-                return list;
+                return tables;
             }
-            using OleDbConnection oleDbConnection = new OleDbConnection(StringTable.aZ() + OleDbProvider.ProviderName + StringTable.qf() + text + StringTable.BA());
+            using OleDbConnection oleDbConnection = new OleDbConnection(StringTable.aZ() + OleDbProvider.ProviderName + StringTable.qf() + databasePath + StringTable.BA());
             oleDbConnection.Open();
             using OleDbCommand oleDbCommand = new OleDbCommand(StringTable.qG(), oleDbConnection);
             using OleDbDataReader oleDbDataReader = oleDbCommand.ExecuteReader();
             while (oleDbDataReader.Read())
             {
-                string text2 = Convert.ToString(oleDbDataReader[StringTable.Bu()]).Trim();
-                int result;
-                // Numeric floor values 1..26 become letters, so 1 gives "A" and 26 gives "Z"; 0,
+                string section = Convert.ToString(oleDbDataReader[StringTable.Bu()]).Trim();
+                int number;
+                // Numeric section values 1..26 become letters, so 1 gives "A" and 26 gives "Z"; 0,
                 // negatives, values above 26 and non-numeric text are kept as trimmed upper-case
                 // text, so "3" and "c" both label as "C".
-                string item = ((int.TryParse(text2, out result) && result >= 1 && result <= 26) ? ((char)(65 + result - 1)).ToString() : text2.ToUpperInvariant());
-                list.Add((item, Convert.ToInt32(oleDbDataReader[StringTable.BV()])));
+                string letter = ((int.TryParse(section, out number) && number >= 1 && number <= 26) ? ((char)(65 + number - 1)).ToString() : section.ToUpperInvariant());
+                tables.Add((letter, Convert.ToInt32(oleDbDataReader[StringTable.BV()])));
             }
-            return list;
+            return tables;
         }
     }
 }

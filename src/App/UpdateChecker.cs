@@ -15,7 +15,7 @@ namespace App
         /// <summary>
         /// One shared client for all calls; each request gives up after 8 seconds.
         /// </summary>
-        private static readonly System.Net.Http.HttpClient client = new System.Net.Http.HttpClient{Timeout = System.TimeSpan.FromSeconds(8)};
+        private static readonly System.Net.Http.HttpClient client = new System.Net.Http.HttpClient{Timeout = System.TimeSpan.FromSeconds(RequestTimeoutSeconds)};
 
         private static readonly System.Text.RegularExpressions.Regex codePattern = new System.Text.RegularExpressions.Regex(StringTable.ND());
 

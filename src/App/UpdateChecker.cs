@@ -28,39 +28,39 @@ namespace App
             try
             {
                 string json = await client.GetStringAsync(ManifestUrl).ConfigureAwait(false);
-                JToken c = JObject.Parse(json)[StringTable.SV()];
-                if ((c == null))
+                JToken update = JObject.Parse(json)[StringTable.SV()];
+                if ((update == null))
                 {
                     return null;
                 }
 
-                string Surum = (string)c[StringTable.QJ()];
-                if ((string.IsNullOrWhiteSpace(Surum) == true))
+                string latest = (string)update[StringTable.QJ()];
+                if ((string.IsNullOrWhiteSpace(latest) == true))
                 {
                     return null;
                 }
 
-                System.Version version = UpdateChecker.ParseVersion(Surum);
-                System.Version version2 = UpdateChecker.ParseVersion(Application.ProductVersion);
-                if (((version == null) || (version2 == null)))
+                System.Version latestVersion = UpdateChecker.ParseVersion(latest);
+                System.Version currentVersion = UpdateChecker.ParseVersion(Application.ProductVersion);
+                if (((latestVersion == null) || (currentVersion == null)))
                 {
                     return null;
                 }
 
-                if (((version <= version2)))
+                if (((latestVersion <= currentVersion)))
                 {
-                    Logger.LogInfo((string.Format(StringTable.Sv(), version2, version)));
+                    Logger.LogInfo((string.Format(StringTable.Sv(), currentVersion, latestVersion)));
                     return null;
                 }
 
-                Logger.LogInfo((string.Format(StringTable.SW(), Surum, version2)));
+                Logger.LogInfo((string.Format(StringTable.SW(), latest, currentVersion)));
                 UpdateChecker.UpdateInfo info = new UpdateChecker.UpdateInfo();
-                info.LatestVersion = Surum;
-                info.DownloadUrl = (string)c[StringTable.Sw()];
-                info.ReleaseNotes = (string)c[StringTable.SX()];
+                info.LatestVersion = latest;
+                info.DownloadUrl = (string)update[StringTable.Sw()];
+                info.ReleaseNotes = (string)update[StringTable.SX()];
                 // A missing flag means not mandatory; a value that cannot be read as bool throws
                 // and the result is null.
-                info.IsMandatory = ((c[StringTable.Sx()] != null) && (bool)c[StringTable.Sx()]);
+                info.IsMandatory = ((update[StringTable.Sx()] != null) && (bool)update[StringTable.Sx()]);
                 return info;
             }
             catch (System.Exception ex)

@@ -124,7 +124,7 @@ namespace App
             {
                 // Newest by creation time are kept; everything after the first 20 is deleted, e.g.
                 // 23 files means the 3 oldest go.
-                System.Collections.Generic.List<System.IO.FileInfo> silinecekler = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(System.Linq.Enumerable.OrderByDescending(new System.IO.DirectoryInfo(yedekKlasoru).GetFiles(dosyaAdi + StringTable.ms()), (System.IO.FileInfo bilgi) => bilgi.CreationTimeUtc), 20));
+                System.Collections.Generic.List<System.IO.FileInfo> silinecekler = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Skip(System.Linq.Enumerable.OrderByDescending(new System.IO.DirectoryInfo(yedekKlasoru).GetFiles(dosyaAdi + StringTable.ms()), (System.IO.FileInfo bilgi) => bilgi.CreationTimeUtc), KeptBackupCount));
                 foreach (System.IO.FileInfo eski in silinecekler)
                 {
                     eski.Delete();

@@ -282,7 +282,6 @@ namespace App
             return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OrderByDescending(adaylar, (System.IO.FileInfo bilgi) => bilgi.LastWriteTime));
         }
         
-        // ── Aşama yolları ──
         public static bool PersonalAppFolderExists
         {
             get

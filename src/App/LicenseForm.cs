@@ -235,24 +235,24 @@ namespace App
             var oturumlar = ScoreHttpServer.ClientSessions.Values
                 .OrderBy(o => !string.IsNullOrEmpty(o.CurrentKey) ? o.CurrentKey : StringTable.sF())
                 .ThenBy(o => o.ClientAddress).ToList();
-            foreach (var o in oturumlar)
+            foreach (var session in oturumlar)
             {
                 // Time since last contact. Under 60 s it shows seconds, under 3600 s whole minutes
                 // (150 s gives 2), and beyond that the last-seen time itself.
-                var sn = (DateTime.Now - o.LastSeen).TotalSeconds;
+                var sn = (DateTime.Now - session.LastSeen).TotalSeconds;
                 var zamanMetni = sn < 60
                     ? string.Format(StringTable.Qu(), (int)sn)
                     : sn < 3600
                         ? string.Format(StringTable.QU(), (int)(sn / 60))
-                        : o.LastSeen.ToString(StringTable.pR());
-                var idx = grid.Rows.Add((string.IsNullOrEmpty(o.CurrentKey) ? StringTable.Dj() : o.CurrentKey) + (o.IsBlocked() ? StringTable.QV() : StringTable.R()), o.ClientAddress,
-                    string.IsNullOrEmpty(o.ClientLabel) ? StringTable.Dj() : o.ClientLabel, zamanMetni, o.RequestCount.ToString(), o.LastPath);
+                        : session.LastSeen.ToString(StringTable.pR());
+                var idx = grid.Rows.Add((string.IsNullOrEmpty(session.CurrentKey) ? StringTable.Dj() : session.CurrentKey) + (session.IsBlocked() ? StringTable.QV() : StringTable.R()), session.ClientAddress,
+                    string.IsNullOrEmpty(session.ClientLabel) ? StringTable.Dj() : session.ClientLabel, zamanMetni, session.RequestCount.ToString(), session.LastPath);
                 // Blocked sessions take colour priority over the idle (over 120 s) and recent
                 // (under 10 s) colouring.
-                if (o.IsBlocked())
+                if (session.IsBlocked())
                 {
                     grid.Rows[idx].DefaultCellStyle.ForeColor = Color.FromArgb(253, 224, 71);
-                    grid.Rows[idx].Cells[StringTable.m()].ToolTipText = StringTable.Qv() + o.ViolationDetails + StringTable.QW();
+                    grid.Rows[idx].Cells[StringTable.m()].ToolTipText = StringTable.Qv() + session.ViolationDetails + StringTable.QW();
                 }
                 else if (sn > 120)
                     grid.Rows[idx].DefaultCellStyle.ForeColor = Color.FromArgb(100, 116, 139);

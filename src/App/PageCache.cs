@@ -77,8 +77,8 @@ namespace App
                     // The scan time is stamped before searching, so a scan that finds nothing or
                     // throws still counts toward the 20-second wait.
                     entry.LastScanTime = DateTime.Now;
-                    string text = FindExportFile(databasePath);
-                    if (text == null)
+                    string exportPath = FindExportFile(databasePath);
+                    if (exportPath == null)
                     {
                         // Clearing Path sends the next call back to the throttled scan rather than
                         // the change check.
@@ -86,14 +86,14 @@ namespace App
                         entry.Pages = null;
                         return null;
                     }
-                    FileInfo fileInfo2 = new FileInfo(text);
-                    entry.Path = text;
-                    entry.LastWriteUtc = fileInfo2.LastWriteTimeUtc;
-                    entry.Length = fileInfo2.Length;
+                    FileInfo exportFile = new FileInfo(exportPath);
+                    entry.Path = exportPath;
+                    entry.LastWriteUtc = exportFile.LastWriteTimeUtc;
+                    entry.Length = exportFile.Length;
                     // Parsing happens only when the database reports at most one entry. Otherwise
                     // Pages stays null, so later calls go back to the throttled scan and check the
                     // count again.
-                    entry.Pages = (HasAtMostOneEntry(databasePath) ? ParseIndex(text) : null);
+                    entry.Pages = (HasAtMostOneEntry(databasePath) ? ParseIndex(exportPath) : null);
                     return entry.Pages;
                 }
             }
@@ -112,11 +112,11 @@ namespace App
         /// </summary>
         public static List<ReferenceItem> GetPages(string databasePath, int board)
         {
-            Dictionary<int, List<ReferenceItem>> dictionary = LoadIndex(databasePath);
-            List<ReferenceItem> value;
-            if (dictionary != null && dictionary.TryGetValue(board, out value) && value.Count >= 2)
+            Dictionary<int, List<ReferenceItem>> index = LoadIndex(databasePath);
+            List<ReferenceItem> pages;
+            if (index != null && index.TryGetValue(board, out pages) && pages.Count >= 2)
             {
-                return value;
+                return pages;
             }
             return null;
         }
@@ -138,17 +138,17 @@ namespace App
             }
             if (!string.IsNullOrWhiteSpace(databaseFile))
             {
-                string value = null;
+                string folder = null;
                 try
                 {
-                    value = Path.Combine(Path.GetDirectoryName(databaseFile), StringTable.sd());
+                    folder = Path.Combine(Path.GetDirectoryName(databaseFile), StringTable.sd());
                 }
                 catch
                 {
                 }
-                if (value != null)
+                if (folder != null)
                 {
-                    yield return value;
+                    yield return folder;
                 }
             }
             yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), StringTable.mN(), StringTable.sd());
@@ -162,18 +162,18 @@ namespace App
         private static string FindExportFile(string databasePath)
         {
             string fileName = Path.GetFileName(databasePath);
-            foreach (string item in GetSearchFolders().Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (string folder in GetSearchFolders().Distinct(StringComparer.OrdinalIgnoreCase))
             {
-                if (!Directory.Exists(item))
+                if (!Directory.Exists(folder))
                 {
                     continue;
                 }
-                foreach (string item2 in Directory.GetFiles(item, StringTable.Pz()).OrderByDescending((string file) => File.GetLastWriteTimeUtc(file)))
+                foreach (string exportFile in Directory.GetFiles(folder, StringTable.Pz()).OrderByDescending((string file) => File.GetLastWriteTimeUtc(file)))
                 {
-                    string sourcePath = ReadSourcePath(item2);
+                    string sourcePath = ReadSourcePath(exportFile);
                     if (sourcePath != null && string.Equals(Path.GetFileName(sourcePath), fileName, StringComparison.OrdinalIgnoreCase))
                     {
-                        return item2;
+                        return exportFile;
                     }
                 }
             }
@@ -191,15 +191,15 @@ namespace App
             {
                 using (StreamReader streamReader = new StreamReader(stream, Encoding.GetEncoding(StringTable.pA())))
                 {
-                    string text;
-                    while ((text = streamReader.ReadLine()) != null)
+                    string line;
+                    while ((line = streamReader.ReadLine()) != null)
                     {
-                        if (text.StartsWith(StringTable.pa(), StringComparison.Ordinal))
+                        if (line.StartsWith(StringTable.pa(), StringComparison.Ordinal))
                         {
-                            int num = text.LastIndexOf(',');
-                            if (num >= 0)
+                            int commaIndex = line.LastIndexOf(',');
+                            if (commaIndex >= 0)
                             {
-                                return text.Substring(num + 1).Trim();
+                                return line.Substring(commaIndex + 1).Trim();
                             }
                             return null;
                         }
@@ -238,7 +238,7 @@ namespace App
         /// </summary>
         private static Dictionary<int, List<ReferenceItem>> ParseIndex(string exportPath)
         {
-            Dictionary<int, List<ReferenceItem>> dictionary = new Dictionary<int, List<ReferenceItem>>();
+            Dictionary<int, List<ReferenceItem>> index = new Dictionary<int, List<ReferenceItem>>();
             using (FileStream stream = new FileStream(exportPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 using (StreamReader streamReader = new StreamReader(stream, Encoding.GetEncoding(StringTable.pA())))
@@ -247,70 +247,70 @@ namespace App
                     {
                         return null;
                     }
-                    int num = 0;
+                    int board = 0;
                     ReferenceItem current = null;
-                    string value;
-                    while ((value = streamReader.ReadLine()) != null)
+                    string line;
+                    while ((line = streamReader.ReadLine()) != null)
                     {
-                        if (value.StartsWith(StringTable.pC(), StringComparison.Ordinal))
+                        if (line.StartsWith(StringTable.pC(), StringComparison.Ordinal))
                         {
-                            string[] array = value.Split(new char[1] { ',' });
+                            string[] fields = line.Split(new char[1] { ',' });
                             // The board number comes from the third comma field. A missing or
                             // unparsable field gives 0, which makes the lines that follow be
                             // ignored until the next board line.
-                            num = ((!int.TryParse((array.Length > 2) ? array[2] : StringTable.R(), out var result)) ? 0 : result);
+                            board = ((!int.TryParse((fields.Length > 2) ? fields[2] : StringTable.R(), out var number)) ? 0 : number);
                             // A repeated board number adds to its existing list instead of
                             // replacing it.
-                            if (num > 0 && !dictionary.ContainsKey(num))
+                            if (board > 0 && !index.ContainsKey(board))
                             {
-                                dictionary[num] = new List<ReferenceItem>();
+                                index[board] = new List<ReferenceItem>();
                             }
                             continue;
                         }
-                        if (value.StartsWith(StringTable.pc(), StringComparison.Ordinal))
+                        if (line.StartsWith(StringTable.pc(), StringComparison.Ordinal))
                         {
                             // A section-end line drops the current board and any half-built entry.
-                            num = 0;
+                            board = 0;
                             current = null;
                             continue;
                         }
-                        if (num > 0 && value.StartsWith(StringTable.pD(), StringComparison.Ordinal))
+                        if (board > 0 && line.StartsWith(StringTable.pD(), StringComparison.Ordinal))
                         {
-                            string[] array2 = value.Split(new char[1] { ',' });
+                            string[] fields = line.Split(new char[1] { ',' });
                             current = new ReferenceItem
                             {
-                                Detail = ((array2.Length > 5) ? array2[5].Trim() : StringTable.R())
+                                Detail = ((fields.Length > 5) ? fields[5].Trim() : StringTable.R())
                             };
                             continue;
                         }
-                        if (num > 0 && current != null && value.StartsWith(StringTable.pd(), StringComparison.Ordinal))
+                        if (board > 0 && current != null && line.StartsWith(StringTable.pd(), StringComparison.Ordinal))
                         {
                             // The fixed offsets 5 here and 9 below assume the matched prefixes are
                             // that long. Shorter marker text would cut into the value or throw.
-                            current.Label = value.Substring(5).Trim();
+                            current.Label = line.Substring(5).Trim();
                             continue;
                         }
-                        if (num > 0 && current != null && value.StartsWith(StringTable.pE(), StringComparison.Ordinal))
+                        if (board > 0 && current != null && line.StartsWith(StringTable.pE(), StringComparison.Ordinal))
                         {
                             // An unparsable ordinal is stored as 0.
-                            int.TryParse(value.Substring(9).Trim(), out var result2);
-                            current.Ordinal = result2;
+                            int.TryParse(line.Substring(9).Trim(), out var ordinal);
+                            current.Ordinal = ordinal;
                             continue;
                         }
-                        if (num > 0 && current != null && value.StartsWith(StringTable.pe(), StringComparison.Ordinal))
+                        if (board > 0 && current != null && line.StartsWith(StringTable.pe(), StringComparison.Ordinal))
                         {
                             // An entry is kept only when it closes with a non-empty label that
                             // lacks the excluded text. Label must already be non-null here.
                             if (current.Label.Length > 0 && !current.Label.Contains(StringTable.dt()))
                             {
-                                dictionary[num].Add(current);
+                                index[board].Add(current);
                             }
                             current = null;
                         }
                     }
                 }
             }
-            return dictionary;
+            return index;
         }
     }
 }

@@ -24,9 +24,9 @@ namespace App
 
         public int QueuePosition;
         public int Capacity;
-        public static WaitEstimate Build(string databasePath, int queuePosition, int capacity, List<object> entries)
+        public static WaitEstimate Build(string databasePath, int round, int roundCount, List<object> entries)
         {
-            WaitEstimate estimate = new WaitEstimate { QueuePosition = queuePosition, Capacity = capacity };
+            WaitEstimate estimate = new WaitEstimate { QueuePosition = round, Capacity = roundCount };
             if (entries == null)
             {
                 return estimate;
@@ -73,7 +73,7 @@ namespace App
                     {
                         connection.Open();
                         string query = StringTable.pn()
-                                  + string.Format(StringTable.pO(), queuePosition);
+                                  + string.Format(StringTable.pO(), round);
                         using (var command = new System.Data.OleDb.OleDbCommand(query, connection))
                         using (var reader = command.ExecuteReader())
                         {

@@ -911,15 +911,15 @@ namespace App
                     Name = row.Name.ToUpper(culture),
                     Detail = members,
                     RowClass = row.Boards > 0 ? StringTable.Text575() : StringTable.Text574(),
-                    Boards = (object)row.Boards,
-                    Imps = (object)row.Imps,
+                    Boards = row.Boards,
+                    Imps = row.Imps,
                     Points = row.Points.ToString(StringTable.Text578()),
                     ImpsText = string.Format(StringTable.Text579(), row.Imps),
-                    PointsText = (object)(row.Points.ToString(StringTable.Text578()) + StringTable.Text581()),
+                    PointsText = row.Points.ToString(StringTable.Text578()) + StringTable.Text581(),
                     TrendIcon = StringTable.Text34(),
                     TrendClass = StringTable.Text34(),
                     IsAlternate = false,
-                    IsEmpty = (object)(row.Boards == 0)
+                    IsEmpty = row.Boards == 0
                 });
                 rank++;
             }

@@ -662,7 +662,7 @@ namespace App
                         Rank = group.Rank.ToString(),
                         Name = StringTable.Text163() + group.DisplayName() + StringTable.Text165(),
                         Detail = string.IsNullOrEmpty(group.Label) ? StringTable.Text550() : group.Label,
-                        Count = group.MatchCount.ToString(),
+                        Count = group.BoardsPlayed.ToString(),
                         Percent = StringTable.Text551() + group.Percentage().ToString(StringTable.Text552()),
                         TrendIcon = StringTable.Text34(),
                         TrendClass = StringTable.Text34(),
@@ -743,15 +743,15 @@ namespace App
                         }
                     }
                     string contact = string.IsNullOrEmpty(team.Contact) ? StringTable.Text550() : team.Contact;
-                    // A status of 0 is shown as empty, with no percentage, trend or pace.
-                    bool isEmpty = team.Status == 0;
+                    // No boards played is shown as empty, with no percentage, trend or pace.
+                    bool isEmpty = team.BoardsPlayed == 0;
                     var pace = GetPace(team.Number);
                     rows.Add(new
                     {
                         Rank = rank.ToString(),
                         Name = StringTable.Text163() + team.DisplayName() + StringTable.Text165(),
                         Detail = contact,
-                        Count = team.Status.ToString(),
+                        Count = team.BoardsPlayed.ToString(),
                         Percent = isEmpty ? StringTable.Text552() : StringTable.Text551() + team.Percentage().ToString(StringTable.Text552()),
                         TrendIcon = isEmpty ? StringTable.Text34() : trendIcon,
                         TrendClass = isEmpty ? StringTable.Text34() : trendClass,

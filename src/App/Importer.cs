@@ -19,7 +19,7 @@ namespace App
         /// The standings of one session database, scored by matchpoints from its entered results:
         /// on every board each result is compared with the others of its section, 2 for a better
         /// NS score, 1 for an equal one, and East-West get the rest of the top. Entries are keyed
-        /// by pair number; Status is the number of boards a pair has played. Member names come
+        /// by pair number; BoardsPlayed is the number of boards a pair has played. Member names come
         /// from the map by player code, else from the names entered at the table. Notes changes
         /// whenever an entered result changes.
         /// </summary>
@@ -119,7 +119,7 @@ namespace App
                 result.Entries[number] = team = new TeamScore { Number = number };
             team.Earned += earned;
             team.Possible += possible;
-            team.Status++;
+            team.BoardsPlayed++;
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace App
         /// <summary>
         /// Boards played over all files.
         /// </summary>
-        public int MatchCount => Entries.Where(e => e != null).Sum(e => e.Status);
+        public int BoardsPlayed => Entries.Where(e => e != null).Sum(e => e.BoardsPlayed);
 
         public string DisplayName()
         {

@@ -139,16 +139,16 @@ namespace App
                 grid.Rows.Clear();
                 foreach (var group in groups)
                 {
-                    // Cell order must match BuildColumns: three fixed columns, then a status and
+                    // Cell order must match BuildColumns: three fixed columns, then a boards and
                     // percentage pair per table, then count and total. A null entry (participant
                     // absent from that table) fills both cells with a placeholder.
                     var values = new List<object> { group.Rank, group.DisplayName(), group.Label };
                     foreach (var entry in group.Entries)
                     {
-                        values.Add(entry == null ? StringTable.Dj() : entry.Status.ToString());
+                        values.Add(entry == null ? StringTable.Dj() : entry.BoardsPlayed.ToString());
                         values.Add(entry == null ? StringTable.Dj() : entry.Percentage().ToString(StringTable.FD()));
                     }
-                    values.Add(group.MatchCount.ToString());
+                    values.Add(group.BoardsPlayed.ToString());
                     values.Add(group.Percentage().ToString(StringTable.FD()));
                     grid.Rows.Add(values.ToArray());
                 }

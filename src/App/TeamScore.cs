@@ -10,14 +10,14 @@ namespace App
         public int Number;
         public double Earned;
         public double Possible;
-        public int Status;
+        public int BoardsPlayed;
         public bool Bye;
 
         /// <summary>
-        /// &amp;&amp; binds tighter than ||: a bye is always empty, otherwise status 0 with no
+        /// &amp;&amp; binds tighter than ||: a bye is always empty, otherwise no boards played with no
         /// contact counts as empty.
         /// </summary>
-        public bool IsEmpty() => Bye || Status == 0 && string.IsNullOrWhiteSpace(Contact);
+        public bool IsEmpty() => Bye || BoardsPlayed == 0 && string.IsNullOrWhiteSpace(Contact);
 
         public double Percentage() => Possible > 0d ? Earned / Possible * 100d : 50d;
 

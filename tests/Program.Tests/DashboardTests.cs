@@ -299,7 +299,7 @@ namespace Program.Tests
             Assert.Equal(Tuple.Create(0.6, 0.4), Importer.ParseRatio("Adjusted 60-40"));
             Assert.Equal(-1d, Importer.ParseRatio("Adjusted").Item1);
 
-            Assert.True(new TeamScore { Bye = true, Status = 3, Contact = "x" }.IsEmpty());
+            Assert.True(new TeamScore { Bye = true, BoardsPlayed = 3, Contact = "x" }.IsEmpty());
             Assert.True(new TeamScore().IsEmpty());
             Assert.False(new TeamScore { Contact = "x" }.IsEmpty());
             Assert.Equal(50d, new TeamScore().Percentage());

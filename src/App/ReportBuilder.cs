@@ -646,12 +646,12 @@ namespace App
             // Rows are grouped by board. Within a board, played rows come first in order of their
             // first-side share, and split rows follow.
             var ordered = rows.OrderBy(r => r.Ordinal).ThenByDescending(r => Math.Round(r.ShareFirst, 9)).ThenBy(r => r.FirstId)
-                .Select(r => new tb<int, int, ReportRow>(r.Ordinal, 0, r))
-                .Concat(splitRows.Select(r => new tb<int, int, ReportRow>(r.Ordinal, 1, r)))
+                .Select(r => new SortKey<int, int, ReportRow>(r.Ordinal, 0, r))
+                .Concat(splitRows.Select(r => new SortKey<int, int, ReportRow>(r.Ordinal, 1, r)))
                 .OrderBy(t => t.Board).ThenBy(t => t.Sira).ToList();
             foreach (var item in ordered)
             {
-                var row = item.S;
+                var row = item.Row;
                 if (row.IsSplit)
                 {
                     var share = row.Share;

@@ -44,17 +44,17 @@ namespace App
     /// <summary>
     /// Sort key of a report row: the board, the order within the board, and the row itself.
     /// </summary>
-    public class tb<T1, T2, T3>
+    public class SortKey<T1, T2, T3>
     {
         public T1 Board;
         public T2 Sira;
-        public T3 S;
+        public T3 Row;
 
-        public tb(T1 board, T2 sira, T3 s)
+        public SortKey(T1 board, T2 sira, T3 row)
         {
             Board = board;
             Sira = sira;
-            S = s;
+            Row = row;
         }
     }
 }

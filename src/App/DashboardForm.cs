@@ -1251,7 +1251,7 @@ namespace App
             manualEditSummary = edits.Count == 0 ? StringTable.Text34() : StringTable.Text604() + string.Join(StringTable.Text605(), edits) + StringTable.Text606();
         }
 
-        public bool HasAnyRows()
+        public bool IsRoundComplete()
         {
             return AllTablesComplete(BuildStandings());
         }

@@ -727,9 +727,9 @@ namespace VelnoLin
             if (DashboardForm.Current != null && !DashboardForm.Current.IsDisposed)
             {
                 int roundCount = QueryScalar(StringTable.RoundCountSql(), filePathBox.Text);
-                // The round is advanced while the dashboard reports rows and the round is below
-                // the database's round count, so the loop stops at the last round.
-                while (round < roundCount && DashboardForm.Current.HasAnyRows())
+                // The round is advanced while the dashboard reports its round complete and the round
+                // is below the database's round count, so the loop stops at the last round.
+                while (round < roundCount && DashboardForm.Current.IsRoundComplete())
                 {
                     round++;
                     DashboardForm.displayedRank = round;

@@ -41,7 +41,7 @@ namespace App
             get { return frmMain.GetInstance().filePathBox.Text; }
         }
         private Timer refreshTimer;
-        public static int displayedRank = 1;
+        public static int displayedRound = 1;
         private int tickCount;
         public static int LimitSeconds = 15;
         private const int RefreshInterval = 5000; // 5 seconds auto-refresh
@@ -257,10 +257,10 @@ namespace App
             // returns 0), the second clamp still drops it to 0.
             if (currentRound < 1) currentRound = 1;
             if (currentRound > roundCount) currentRound = roundCount;
-            // displayedRank only ever moves forward here, so a lower round read from the database
+            // displayedRound only ever moves forward here, so a lower round read from the database
             // never rewinds the board. ResetState is what sets it back to 1.
-            if (currentRound > displayedRank) displayedRank = currentRound;
-            frmMain.GetInstance()?.TryAutoStart(displayedRank);
+            if (currentRound > displayedRound) displayedRound = currentRound;
+            frmMain.GetInstance()?.TryAutoStart(displayedRound);
             List<object> standings = this.BuildStandings();
             bool roundComplete = this.AllTablesComplete(standings);
             // The raw completion result is kept separately because roundComplete gets cleared
@@ -269,10 +269,10 @@ namespace App
             bool tablesComplete = roundComplete;
             // When the board is already showing a later round than the database reports, that
             // later round can't be complete yet.
-            if (displayedRank > currentRound) roundComplete = false;
+            if (displayedRound > currentRound) roundComplete = false;
 
             isFinalRound = false;
-            if (displayedRank >= roundCount && roundComplete)
+            if (displayedRound >= roundCount && roundComplete)
             {
                 isFinalRound = true;
             }
@@ -356,39 +356,39 @@ namespace App
                     nextSeconds = remaining;
                     if (frmMain.IsStopped)
                     {
-                        nextNote = tablesComplete && displayedRank < roundCount ? BreakStepText(displayedRank, roundCount) : StringTable.Text511() + displayedRank.ToString() + (roundCount > 0 ? StringTable.Text512() + roundCount.ToString() : StringTable.Text34()) + StringTable.Text513();
+                        nextNote = tablesComplete && displayedRound < roundCount ? BreakStepText(displayedRound, roundCount) : StringTable.Text511() + displayedRound.ToString() + (roundCount > 0 ? StringTable.Text512() + roundCount.ToString() : StringTable.Text34()) + StringTable.Text513();
                         nextTitle = StringTable.Text514();
                     }
                     else
                     {
-                        nextNote = PlayingStepText(displayedRank, roundCount);
+                        nextNote = PlayingStepText(displayedRound, roundCount);
                         nextTitle = StringTable.Text515();
                     }
                 }
-                else if (frmMain.IsStopped && displayedRank < roundCount)
+                else if (frmMain.IsStopped && displayedRound < roundCount)
                 {
                     frmMain.IsStopped = false;
-                    if (tablesComplete && displayedRank < roundCount) displayedRank++;
+                    if (tablesComplete && displayedRound < roundCount) displayedRound++;
                     // The new round's time limit is read from the database for the updated
-                    // displayedRank and converted to seconds before the new start is set.
-                    frmMain.SessionSeconds = frmMain.GetSessionSeconds(this.QueryInt(string.Format(StringTable.Text516(), displayedRank)));
+                    // displayedRound and converted to seconds before the new start is set.
+                    frmMain.SessionSeconds = frmMain.GetSessionSeconds(this.QueryInt(string.Format(StringTable.Text516(), displayedRound)));
                     frmMain.SessionStart = DateTime.Now;
                     countdown = string.Format(StringTable.Text510(), frmMain.SessionSeconds / 60, frmMain.SessionSeconds % 60);
                     nextSeconds = frmMain.SessionSeconds;
-                    nextNote = PlayingStepText(displayedRank, roundCount);
+                    nextNote = PlayingStepText(displayedRound, roundCount);
                     nextTitle = StringTable.Text515();
                 }
-                else if (!frmMain.IsStopped && displayedRank < roundCount)
+                else if (!frmMain.IsStopped && displayedRound < roundCount)
                 {
                     frmMain.IsStopped = true;
                     frmMain.IsOvertime = false;
                     frmMain.SessionStart = DateTime.Now;
                     countdown = string.Format(StringTable.Text517(), frmMain.ExtensionCount);
                     nextSeconds = frmMain.ExtensionCount * 60;
-                    nextNote = BreakStepText(displayedRank, roundCount);
+                    nextNote = BreakStepText(displayedRound, roundCount);
                     nextTitle = StringTable.Text514();
                     frmMain main = (frmMain)System.Windows.Forms.Application.OpenForms[StringTable.Text500()];
-                    if (main != null) main.AppendLog(string.Format(StringTable.Text518(), displayedRank));
+                    if (main != null) main.AppendLog(string.Format(StringTable.Text518(), displayedRound));
                 }
                 else
                 {
@@ -401,7 +401,7 @@ namespace App
             {
                 // With no session started, the countdown shows the configured limit for the shown
                 // round without running. A limit of 0 or less falls back to the default text.
-                int limit = this.QueryInt(string.Format(StringTable.Text516(), displayedRank));
+                int limit = this.QueryInt(string.Format(StringTable.Text516(), displayedRound));
                 if (limit <= 0)
                 {
                     countdown = StringTable.Text502();
@@ -411,7 +411,7 @@ namespace App
                     int seconds = frmMain.GetSessionSeconds(limit);
                     countdown = string.Format(StringTable.Text510(), seconds / 60, seconds % 60);
                 }
-                nextNote = displayedRank == 1 ? StringTable.Text522() : string.Format(StringTable.Text521(), displayedRank);
+                nextNote = displayedRound == 1 ? StringTable.Text522() : string.Format(StringTable.Text521(), displayedRound);
                 nextTitle = StringTable.Text523();
             }
 
@@ -426,17 +426,17 @@ namespace App
                 List<object> reportRows = this.BuildReportRows();
                 List<object> tablesPage = this.TakeTablesPage(reportRows, out string tablesPageInfo, 24);
                 List<object> nextRows = standings;
-                int nextRank = displayedRank;
+                int nextRound = displayedRound;
                 // Once the shown round is fully entered and more rounds remain, the table view and
                 // wait estimate move ahead to the next round's rows.
-                if (displayedRank < roundCount && this.AllTablesComplete(standings))
+                if (displayedRound < roundCount && this.AllTablesComplete(standings))
                 {
-                    nextRows = this.BuildStandings(displayedRank + 1);
-                    nextRank = displayedRank + 1;
+                    nextRows = this.BuildStandings(displayedRound + 1);
+                    nextRound = displayedRound + 1;
                 }
-                string pageInfo = StringTable.Text524() + nextRank.ToString() + (roundCount > 0 ? StringTable.Text512() + roundCount.ToString() : StringTable.Text34()) + StringTable.Text525() + (nextRank > displayedRank ? StringTable.Text526() : StringTable.Text34());
+                string pageInfo = StringTable.Text524() + nextRound.ToString() + (roundCount > 0 ? StringTable.Text512() + roundCount.ToString() : StringTable.Text34()) + StringTable.Text525() + (nextRound > displayedRound ? StringTable.Text526() : StringTable.Text34());
 
-                sessionData = WaitEstimate.Build(CurrentFile, displayedRank, roundCount, nextRows);
+                sessionData = WaitEstimate.Build(CurrentFile, displayedRound, roundCount, nextRows);
                 List<object> rankingRows = nextRows;
                 // The wide layout only switches to 35 rows per page when there are more than 15
                 // rows.
@@ -1045,7 +1045,7 @@ namespace App
         /// </summary>
         public static void ResetState()
         {
-            displayedRank = 1;
+            displayedRound = 1;
             isFinalRound = false;
             frmMain.SessionStart = null;
             frmMain.IsStopped = false;
@@ -1263,7 +1263,7 @@ namespace App
 
             try
             {
-                int targetRound = round ?? displayedRank;
+                int targetRound = round ?? displayedRound;
                 using (var connection = new OleDbConnection(StringTable.Text154() + OleDbProvider.DiagnosticProviderName + StringTable.Text155() + CurrentFile + StringTable.Text545()))
                 {
                     connection.Open();

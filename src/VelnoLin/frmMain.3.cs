@@ -721,7 +721,7 @@ namespace VelnoLin
 
             IsStopped = false;
             IsOvertime = false;
-            int round = DashboardForm.displayedRank;
+            int round = DashboardForm.displayedRound;
             if (round < 1) round = 1;
 
             if (DashboardForm.Current != null && !DashboardForm.Current.IsDisposed)
@@ -732,7 +732,7 @@ namespace VelnoLin
                 while (round < roundCount && DashboardForm.Current.IsRoundComplete())
                 {
                     round++;
-                    DashboardForm.displayedRank = round;
+                    DashboardForm.displayedRound = round;
                     AppendLog(string.Format(StringTable.RoundAdvancedLog(), round - 1, round));
                 }
             }

@@ -734,7 +734,7 @@ namespace VelnoLin
         /// </summary>
         private void UpdateOverlay()
         {
-            overlayTitleLabel.Text = string.Format(StringTables.StringTable.OverlayRoundFormat(), DashboardForm.displayedRank);
+            overlayTitleLabel.Text = string.Format(StringTables.StringTable.OverlayRoundFormat(), DashboardForm.displayedRound);
             if (!SessionStart.HasValue)
             {
                 boardLabel.Text = StringTables.StringTable.OverlayNotStarted();

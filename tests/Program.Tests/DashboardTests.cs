@@ -173,7 +173,7 @@ namespace Program.Tests
                     Enter(db, "(1, 1, 2, 1, 2, 'N', '4S', '=', '420'), (2, 1, 1, 3, 4, 'N', '4S', '=', '420'), (2, 1, 2, 3, 4, 'N', '4S', '=', '420')");
                     frmMain.SessionStart = DateTime.Now.AddSeconds(-frmMain.ExtensionCount * 60 - 1);
                     dash.Refresh();
-                    Assert.Equal(2, DashboardForm.displayedRank);
+                    Assert.Equal(2, DashboardForm.displayedRound);
                     Assert.False(frmMain.IsStopped);
                     Assert.Equal(frmMain.GetSessionSeconds(2), frmMain.SessionSeconds);
                     Assert.Equal(string.Format(StringTable.Text510(), frmMain.SessionSeconds / 60, frmMain.SessionSeconds % 60), (string)Payload(dash)["geriSayim"]);

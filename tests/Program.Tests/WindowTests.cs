@@ -213,7 +213,7 @@ namespace Program.Tests
                     frmMain.SessionSeconds = 600;
                     frmMain.SessionStart = DateTime.Now.AddSeconds(-30);
                     Tick(Field<System.Windows.Forms.Timer>(main, "overlayRefreshTimer"));
-                    Assert.Equal(string.Format(StringTable.OverlayRoundFormat(), DashboardForm.displayedRank), Field<Label>(main, "overlayTitleLabel").Text);
+                    Assert.Equal(string.Format(StringTable.OverlayRoundFormat(), DashboardForm.displayedRound), Field<Label>(main, "overlayTitleLabel").Text);
                     Assert.Contains(Field<Label>(main, "boardLabel").Text, new[] { 570, 569 }.Select(s => string.Format(StringTable.OverlayPlayingFormat(), s / 60, s % 60)));
 
                     System.Windows.Forms.Timer poll = Field<System.Windows.Forms.Timer>(main, "autoRefreshTimer");

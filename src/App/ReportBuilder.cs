@@ -279,9 +279,9 @@ namespace App
             }
 
             result = new Tournament();
-            result.Index = groups.Count;
-            result.Level = rows.Count;
-            result.Seed = missingCount;
+            result.PairCount = groups.Count;
+            result.ResultCount = rows.Count;
+            result.NotPlayedCount = missingCount;
             result.Title = WriteReport(groups.Values.ToList(), rows, splitRows, unit, result);
 
             return result;

@@ -3,15 +3,15 @@ using System.Collections.Generic;
 namespace App
 {
     /// <summary>
-    /// One session file as ReportBuilder.BuildReport reads it: Index is the number of pairs,
-    /// Level the number of scored results (0 when nothing was played), Seed the number of rows
-    /// marked as not played, and Title the report text.
+    /// One session file as ReportBuilder.BuildReport reads it: PairCount is the number of pairs,
+    /// ResultCount the number of scored results (0 when nothing was played), NotPlayedCount the
+    /// number of rows marked as not played, and Title the report text.
     /// </summary>
     public class Tournament
     {
-        public int Index;
-        public int Level;
-        public int Seed;
+        public int PairCount;
+        public int ResultCount;
+        public int NotPlayedCount;
         public string Title;
         public List<Match> Matches = new List<Match>();
     }

@@ -319,9 +319,9 @@ namespace App
                     {
                         file.SheetCount = file.Report.Matches.Count;
                         file.TotalItems = file.Report.Matches.Sum(match => match.Notes.Count(note => ReportImporter.IsImportable(note.Text) || !string.IsNullOrWhiteSpace(note.Source)));
-                        // Level 0 and a count of zero usable notes both leave Parsed false, which
+                        // ResultCount 0 and a count of zero usable notes both leave Parsed false, which
                         // keeps the file out of term extraction.
-                        if (file.Report.Level == 0) file.Status = StringTable.Kl();
+                        if (file.Report.ResultCount == 0) file.Status = StringTable.Kl();
                         else if (file.TotalItems == 0) file.Status = StringTable.KM();
                         else
                         {

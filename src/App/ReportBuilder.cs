@@ -618,12 +618,12 @@ namespace App
                 var labels = string.Join(StringTable.Ct(), group.Items.Select(s => s.Label).Where(s => s.Length > 0));
                 tournament.Matches.Add(new Match()
                 {
-                    MatchId = group.GroupId,
-                    Round = entry.Item2,
+                    PairNumber = group.GroupId,
+                    Rank = entry.Item2,
                     Seats = group.Count,
-                    HomeTeam = group.Title,
-                    AwayTeam = group.Subtitle,
-                    Weight = group.Percent,
+                    Section = group.Title,
+                    Side = group.Subtitle,
+                    Percent = group.Percent,
                     Notes = group.Items.Select(s => new MatchNote { Kind = s.Code, Text = s.Label, Source = s.Number }).ToList(),
                 });
 

@@ -17,17 +17,17 @@ namespace App
     }
 
     /// <summary>
-    /// One pair of the session: MatchId is the pair number, Round its rank, Seats the number of
-    /// results it played, HomeTeam and AwayTeam the section and the side, Weight its percentage.
+    /// One pair of the session: PairNumber is the pair number, Rank its rank, Seats the number of
+    /// results it played, Section and Side the section and the side, Percent its percentage.
     /// </summary>
     public class Match
     {
-        public int MatchId;
-        public int Round;
+        public int PairNumber;
+        public int Rank;
         public int Seats;
-        public string HomeTeam;
-        public string AwayTeam;
-        public double Weight;
+        public string Section;
+        public string Side;
+        public double Percent;
         public List<MatchNote> Notes = new List<MatchNote>();
     }
 

@@ -133,7 +133,7 @@ namespace App
                             summary.SkippedCount++;
                             continue;
                         }
-                        store.SetParticipation(batchId, player.Id, match.MatchId, note.Kind, StringTable.R(), note.Source, TournamentStore.MatchKind.Matched.ToString());
+                        store.SetParticipation(batchId, player.Id, match.PairNumber, note.Kind, StringTable.R(), note.Source, TournamentStore.MatchKind.Matched.ToString());
                         summary.ImportedCount++;
                         continue;
                     }
@@ -141,7 +141,7 @@ namespace App
                     // Resolves or creates a player from the text; the participation is stored even
                     // when playerId is not positive, so failures stay recorded against the batch.
                     long playerId = store.ResolveOrCreate(text, note.Source, StringTable.KH() + fileName, out result);
-                    store.SetParticipation(batchId, playerId, match.MatchId, note.Kind, text, note.Source, result.Kind.ToString());
+                    store.SetParticipation(batchId, playerId, match.PairNumber, note.Kind, text, note.Source, result.Kind.ToString());
                     if (playerId > 0)
                     {
                         summary.ImportedCount++;
@@ -153,7 +153,7 @@ namespace App
                     else
                     {
                         summary.FailedCount++;
-                        summary.Messages.Add(StringTable.Kh() + match.MatchId.ToString() + StringTable.v() + (string.IsNullOrEmpty(result.Message) ? text : result.Message));
+                        summary.Messages.Add(StringTable.Kh() + match.PairNumber.ToString() + StringTable.v() + (string.IsNullOrEmpty(result.Message) ? text : result.Message));
                     }
                 }
             }

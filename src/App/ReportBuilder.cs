@@ -279,9 +279,9 @@ namespace App
             }
 
             result = new Tournament();
-            result.Index = groups.Count;
-            result.Level = rows.Count;
-            result.Seed = missingCount;
+            result.PairCount = groups.Count;
+            result.ResultCount = rows.Count;
+            result.NotPlayedCount = missingCount;
             result.Title = WriteReport(groups.Values.ToList(), rows, splitRows, unit, result);
 
             return result;
@@ -618,12 +618,12 @@ namespace App
                 var labels = string.Join(StringTable.Ct(), group.Items.Select(s => s.Label).Where(s => s.Length > 0));
                 tournament.Matches.Add(new Match()
                 {
-                    MatchId = group.GroupId,
-                    Round = entry.Item2,
+                    PairNumber = group.GroupId,
+                    Rank = entry.Item2,
                     Seats = group.Count,
-                    HomeTeam = group.Title,
-                    AwayTeam = group.Subtitle,
-                    Weight = group.Percent,
+                    Section = group.Title,
+                    Side = group.Subtitle,
+                    Percent = group.Percent,
                     Notes = group.Items.Select(s => new MatchNote { Kind = s.Code, Text = s.Label, Source = s.Number }).ToList(),
                 });
 
@@ -646,12 +646,12 @@ namespace App
             // Rows are grouped by board. Within a board, played rows come first in order of their
             // first-side share, and split rows follow.
             var ordered = rows.OrderBy(r => r.Board).ThenByDescending(r => Math.Round(r.ShareFirst, 9)).ThenBy(r => r.FirstId)
-                .Select(r => new tb<int, int, ReportRow>(r.Board, 0, r))
-                .Concat(splitRows.Select(r => new tb<int, int, ReportRow>(r.Board, 1, r)))
+                .Select(r => new SortKey<int, int, ReportRow>(r.Board, 0, r))
+                .Concat(splitRows.Select(r => new SortKey<int, int, ReportRow>(r.Board, 1, r)))
                 .OrderBy(t => t.Board).ThenBy(t => t.Sira).ToList();
             foreach (var item in ordered)
             {
-                var row = item.S;
+                var row = item.Row;
                 if (row.IsSplit)
                 {
                     var share = row.Share;

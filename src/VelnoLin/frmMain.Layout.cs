@@ -90,12 +90,12 @@ namespace VelnoLin
 
         private void OnPurgeClick(object sender, EventArgs e)
         {
-            U();
+            ShowSettingsDialog();
         }
 
         private void OnReportClick(object sender, EventArgs e)
         {
-            j();
+            ShowValidationViewer();
         }
 
         /// <summary>
@@ -692,15 +692,15 @@ namespace VelnoLin
 
         private void HandleFormClosed(object sender, FormClosedEventArgs e)
         {
-            // The viewer reference is cleared before A runs, so nothing done in that call
+            // The viewer reference is cleared before ShowValidationStatus runs, so nothing done in that call
             // reaches the closed viewer through this field.
             activeViewer = null;
-            this.A(DataValidator.CurrentReport);
+            ShowValidationStatus(DataValidator.CurrentReport);
         }
 
         /// <summary>
         /// Builds the status box in the free space of the right-hand column: round and countdown
-        /// (refreshed every second), the last validation result (set by A) and a button to the
+        /// (refreshed every second), the last validation result (set by ShowValidationStatus) and a button to the
         /// tables' QR codes.
         /// </summary>
         private void InitializeOverlay()

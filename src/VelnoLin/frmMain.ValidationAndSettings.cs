@@ -19,7 +19,7 @@ namespace VelnoLin
         /// Runs as async void, so every failure has to be caught here; an escaping exception would
         /// reach the UI thread and could end the process.
         /// </summary>
-        private async void T()
+        private async void CheckForUpdate()
         {
             try
             {
@@ -96,18 +96,18 @@ namespace VelnoLin
             public string LeadCard { get => leadCard; set => leadCard = value; }
         }
         /// <summary>
-        /// Async void entry point for event-style callers. J catches its own validation errors, so
+        /// Async void entry point for event-style callers. ValidateFileAsync catches its own validation errors, so
         /// nothing escapes here.
         /// </summary>
         private async void StartValidation()
         {
-            await J();
+            await ValidateFileAsync();
         }
         /// <summary>
         /// Validates the file named in filePathBox off the UI thread and shows the report. Only one
         /// run at a time; a call made while one is running is dropped, not queued.
         /// </summary>
-        private async Task J()
+        private async Task ValidateFileAsync()
         {
             // isRunning is tested and set before the first await, so a second call on the UI
             // thread cannot start an overlapping run.
@@ -128,7 +128,7 @@ namespace VelnoLin
             // An empty or missing path clears the display instead of validating.
             if (string.IsNullOrEmpty(text) || !File.Exists(text))
             {
-                A((ValidationReport)null);
+                ShowValidationStatus(null);
             }
             else
             {
@@ -145,7 +145,7 @@ namespace VelnoLin
                         return;
                     }
                     DataValidator.CurrentReport = vu;
-                    A(vu);
+                    ShowValidationStatus(vu);
                     // Logs only when the summary differs from the last logged one, so repeated
                     // checks of an unchanged file do not repeat the same errors.
                     if (vu.Succeeded && vu.ErrorCount() > 0 && vu.Summary != defaultResult)
@@ -157,7 +157,7 @@ namespace VelnoLin
                         Logger.LogMessage(StringTable.Sj() + vu.ErrorCount().ToString() + StringTable.SK() + string.Join(StringTable.dU(), vu.Findings.Where((Finding f) => f.Severity == App.Switch.Off).Take(5).Select((Finding f) => f.Message)));
                         if (DashboardForm.isFinalRound)
                         {
-                            j();
+                            ShowValidationViewer();
                         }
                     }
                 }
@@ -177,7 +177,7 @@ namespace VelnoLin
         /// <summary>
         /// Shows a validation result in the main window's status box; null clears it.
         /// </summary>
-        private void A(ValidationReport report)
+        private void ShowValidationStatus(ValidationReport report)
         {
             if (overlayStatusLabel == null)
             {
@@ -203,7 +203,7 @@ namespace VelnoLin
         /// Opens the validation viewer once, kept in activeViewer until HandleFormClosed; in the
         /// final round it also offers to finish the session despite the errors.
         /// </summary>
-        private void j()
+        private void ShowValidationViewer()
         {
             if (activeViewer != null)
             {
@@ -220,7 +220,7 @@ namespace VelnoLin
         /// runs SaveAndClose. The using block disposes the dialog and its controls after ShowDialog
         /// returns.
         /// </summary>
-        private void U()
+        private void ShowSettingsDialog()
         {
             using (Form aqVar = new Form
             {

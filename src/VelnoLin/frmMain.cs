@@ -225,7 +225,7 @@ namespace VelnoLin
                 AppendLog(StringTable.InitErrorPrefix() + ex.Message);
             }
 
-            if (settings.IsAutoUpdateEnabled) T();
+            if (settings.IsAutoUpdateEnabled) CheckForUpdate();
             if (AutoRun)
             {
                 RunAutoStart();

@@ -92,7 +92,7 @@ namespace Program.Tests
                             form.BeginInvoke((Action)save.PerformClick);
                         }
                     }))
-                        Call(main, "U");
+                        Call(main, "ShowSettingsDialog");
                 }
                 // 45 minutes a board less 60 seconds for each board after the second.
                 Assert.Equal(string.Format(StringTable.SH(), 90, 0, 134, 0, 178, 0), preview);

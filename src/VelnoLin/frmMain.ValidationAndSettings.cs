@@ -25,11 +25,11 @@ namespace VelnoLin
             {
                 // A null result means there is no newer version to announce, and nothing below
                 // runs.
-                UpdateChecker.UpdateInfo vnVar = await UpdateChecker.CheckForUpdateAsync();
+                UpdateChecker.UpdateInfo update = await UpdateChecker.CheckForUpdateAsync();
                 UpdateChecker.ReportStartupAsync(ExportPath);
                 // The form may have been closed while the check was awaited, so controls are
                 // touched only if it still exists.
-                if (vnVar != null && !IsDisposed)
+                if (update != null && !IsDisposed)
                 {
                     // The bar is built once and kept in statusLink. Later calls reuse it and only
                     // replace its text and link, so the click handler is attached only once.
@@ -55,11 +55,11 @@ namespace VelnoLin
                         };
                         Controls.Add(statusLink);
                     }
-                    statusLink.Tag = vnVar.DownloadUrl;
-                    statusLink.Text = StringTable.SL() + vnVar.LatestVersion + (string.IsNullOrWhiteSpace(vnVar.ReleaseNotes) ? StringTable.R() : StringTable.Sl() + vnVar.ReleaseNotes) + StringTable.SM();
+                    statusLink.Tag = update.DownloadUrl;
+                    statusLink.Text = StringTable.SL() + update.LatestVersion + (string.IsNullOrWhiteSpace(update.ReleaseNotes) ? StringTable.R() : StringTable.Sl() + update.ReleaseNotes) + StringTable.SM();
                     // Keeps the bar above other controls in z-order so it stays visible.
                     statusLink.BringToFront();
-                    AppendLog(StringTable.Sm() + vnVar.LatestVersion);
+                    AppendLog(StringTable.Sm() + update.LatestVersion);
                 }
             }
             catch (Exception ex)
@@ -115,18 +115,18 @@ namespace VelnoLin
             {
                 return;
             }
-            string text = filePathBox.Text?.Trim() ?? StringTable.R();
+            string path = filePathBox.Text?.Trim() ?? StringTable.R();
             // A different path starts afresh: the remembered path is replaced, the last logged
             // summary is cleared so the new file's errors get logged, and the old report is
             // dropped.
-            if (text != defaultContract)
+            if (path != lastValidatedPath)
             {
-                defaultContract = text;
-                defaultResult = StringTable.R();
+                lastValidatedPath = path;
+                lastLoggedSummary = StringTable.R();
                 DataValidator.CurrentReport = null;
             }
             // An empty or missing path clears the display instead of validating.
-            if (string.IsNullOrEmpty(text) || !File.Exists(text))
+            if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {
                 ShowValidationStatus(null);
             }
@@ -137,24 +137,24 @@ namespace VelnoLin
                 {
                     // Validation runs on the thread pool. The await resumes on the UI thread, so
                     // the controls below can be updated directly.
-                    ValidationReport vu = await Task.Run(() => DataValidator.Validate(text));
+                    ValidationReport report = await Task.Run(() => DataValidator.Validate(path));
                     // If the path box changed during validation, this report belongs to a file no
                     // longer selected and is discarded. finally still clears isRunning.
-                    if ((filePathBox.Text?.Trim() ?? StringTable.R()) != text)
+                    if ((filePathBox.Text?.Trim() ?? StringTable.R()) != path)
                     {
                         return;
                     }
-                    DataValidator.CurrentReport = vu;
-                    ShowValidationStatus(vu);
+                    DataValidator.CurrentReport = report;
+                    ShowValidationStatus(report);
                     // Logs only when the summary differs from the last logged one, so repeated
                     // checks of an unchanged file do not repeat the same errors.
-                    if (vu.Succeeded && vu.ErrorCount() > 0 && vu.Summary != defaultResult)
+                    if (report.Succeeded && report.ErrorCount() > 0 && report.Summary != lastLoggedSummary)
                     {
-                        defaultResult = vu.Summary;
-                        AppendLog(StringTable.Si() + vu.ErrorCount().ToString() + StringTable.SJ());
+                        lastLoggedSummary = report.Summary;
+                        AppendLog(StringTable.Si() + report.ErrorCount().ToString() + StringTable.SJ());
                         // At most five messages from findings whose Severity is Switch.Off are
                         // joined into one log line.
-                        Logger.LogMessage(StringTable.Sj() + vu.ErrorCount().ToString() + StringTable.SK() + string.Join(StringTable.dU(), vu.Findings.Where((Finding f) => f.Severity == App.Switch.Off).Take(5).Select((Finding f) => f.Message)));
+                        Logger.LogMessage(StringTable.Sj() + report.ErrorCount().ToString() + StringTable.SK() + string.Join(StringTable.dU(), report.Findings.Where((Finding f) => f.Severity == App.Switch.Off).Take(5).Select((Finding f) => f.Message)));
                         if (DashboardForm.isFinalRound)
                         {
                             ShowValidationViewer();

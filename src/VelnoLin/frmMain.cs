@@ -78,8 +78,8 @@ namespace VelnoLin
 
         private ScoreHttpServer settings = new ScoreHttpServer();
         private string settingsPath = AppPaths.SettingsFolder;
-        private string defaultContract = StringTable.DefaultValue();
-        private string defaultResult = StringTable.DefaultValue();
+        private string lastValidatedPath = StringTable.DefaultValue();
+        private string lastLoggedSummary = StringTable.DefaultValue();
 
         /// <summary>
         /// Gets the main form instance.

@@ -222,7 +222,7 @@ namespace VelnoLin
         /// </summary>
         private void ShowSettingsDialog()
         {
-            using (Form aqVar = new Form
+            using (Form dialog = new Form
             {
                 Text = StringTable.Sp(),
                 Size = new Size(460, 760),
@@ -233,21 +233,21 @@ namespace VelnoLin
                 BackColor = Color.FromArgb(30, 41, 59)
             })
             {
-                string amf = Path.Combine(settings.DataFolder ?? StringTable.R(), StringTable.ClubLogoFile());
-                if (File.Exists(amf))
+                string logoPath = Path.Combine(settings.DataFolder ?? StringTable.R(), StringTable.ClubLogoFile());
+                if (File.Exists(logoPath))
                 {
                     PictureBox pictureBox = new PictureBox
                     {
-                        Image = Image.FromFile(amf),
+                        Image = Image.FromFile(logoPath),
                         SizeMode = PictureBoxSizeMode.Zoom,
                         Size = new Size(60, 60),
                         Location = new Point(20, 15),
                         BackColor = Color.Transparent
                     };
-                    aqVar.Controls.Add(pictureBox);
-                    aqVar.Disposed += delegate { pictureBox.Image.Dispose(); };
+                    dialog.Controls.Add(pictureBox);
+                    dialog.Disposed += delegate { pictureBox.Image.Dispose(); };
                 }
-                Label val = new Label
+                Label minutesLabel = new Label
                 {
                     Text = StringTable.SettingsMinutesPerBoard(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -257,41 +257,38 @@ namespace VelnoLin
                 };
                 // One colour, one foreground and one Font instance are shared by many of the
                 // controls below.
-                Color color2 = Color.FromArgb(23, 37, 84);
-                Color foreColor2 = Color.White;
-                Font aSCII = new Font(StringTable.DL(), 11f, FontStyle.Regular);
-                Font aSCII2 = aSCII;
+                Color inputBackColor = Color.FromArgb(23, 37, 84);
+                Color inputForeColor = Color.White;
+                Font inputFont = new Font(StringTable.DL(), 11f, FontStyle.Regular);
                 // First spinner: range 40 to 1000, starting at 40. It feeds BoardsPerRound in the
                 // preview and on save.
-                NumericUpDown numericUpDown = new NumericUpDown
+                NumericUpDown minutesSpinner = new NumericUpDown
                 {
                     Minimum = 40,
                     Maximum = 1000,
                     Value = 40,
                     Location = new Point(20, 30),
                     Size = new Size(60, 28),
-                    BackColor = color2,
-                    ForeColor = foreColor2,
-                    Font = aSCII2
+                    BackColor = inputBackColor,
+                    ForeColor = inputForeColor,
+                    Font = inputFont
                 };
-                NumericUpDown val2 = numericUpDown;
                 // Second spinner: range 40 to 2000, starting at 320. It feeds BoardOffset in the
                 // preview and on save.
-                NumericUpDown numericUpDown2 = new NumericUpDown
+                NumericUpDown offsetSpinner = new NumericUpDown
                 {
                     Minimum = 40,
                     Maximum = 2000,
                     Value = 320,
                     Location = new Point(200, 30),
                     Size = new Size(60, 28),
-                    BackColor = color2,
-                    ForeColor = foreColor2,
-                    Font = aSCII2
+                    BackColor = inputBackColor,
+                    ForeColor = inputForeColor,
+                    Font = inputFont
                 };
-                NumericUpDown val3 = numericUpDown2;
                 // Session time preview. It keeps its initial text until either spinner changes,
                 // because UpdateTimeLabel is only wired to ValueChanged.
-                Label control = new Label
+                Label previewLabel = new Label
                 {
                     Text = StringTable.SettingsPreviewInitial(),
                     ForeColor = Color.FromArgb(96, 165, 250),
@@ -300,13 +297,13 @@ namespace VelnoLin
                     Size = new Size(230, 30),
                     TextAlign = ContentAlignment.MiddleCenter
                 };
-                Panel val4 = new Panel
+                Panel infoPanel = new Panel
                 {
                     Location = new Point(20, 120),
                     Size = new Size(410, 110),
                     BackColor = Color.FromArgb(30, 41, 59)
                 };
-                Label control2 = new Label
+                Label infoLabel = new Label
                 {
                     Text = StringTable.Sr(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -314,37 +311,37 @@ namespace VelnoLin
                     Location = new Point(10, 8),
                     Size = new Size(300, 18)
                 };
-                // Three read-only boxes. On screen val6 is at the top, val7 in the middle and val5
-                // at the bottom, which is not the order they are added in.
-                TextBox val5 = new TextBox();
-                TextBox val6 = new TextBox();
-                TextBox val7 = new TextBox();
-                val5.Text = settings.TemplateFolder2;
-                val5.ReadOnly = true;
-                val5.Location = new Point(10, 78);
-                val5.Size = new Size(390, 24);
-                val5.BackColor = color2;
-                val5.ForeColor = Color.FromArgb(96, 165, 250);
-                val5.Font = aSCII2;
-                val6.Text = LicenseStore.GetDescription();
-                val6.ReadOnly = true;
-                val6.Location = new Point(10, 18);
-                val6.Size = new Size(390, 24);
-                val6.BackColor = color2;
-                val6.ForeColor = Color.FromArgb(250, 204, 21);
-                val6.Font = aSCII2;
-                val7.Text = ExportPath;
-                val7.ReadOnly = true;
-                val7.Location = new Point(10, 48);
-                val7.Size = new Size(390, 24);
-                val7.BackColor = color2;
-                val7.ForeColor = Color.FromArgb(110, 231, 183);
-                val7.Font = aSCII2;
-                val4.Controls.Add(control2);
-                val4.Controls.Add(val5);
-                val4.Controls.Add(val6);
-                val4.Controls.Add(val7);
-                Label control3 = new Label
+                // Three read-only boxes. On screen licenceBox is at the top, clubCodeBox in the middle and
+                // templateFolderBox at the bottom, which is not the order they are added in.
+                TextBox templateFolderBox = new TextBox();
+                TextBox licenceBox = new TextBox();
+                TextBox clubCodeBox = new TextBox();
+                templateFolderBox.Text = settings.TemplateFolder2;
+                templateFolderBox.ReadOnly = true;
+                templateFolderBox.Location = new Point(10, 78);
+                templateFolderBox.Size = new Size(390, 24);
+                templateFolderBox.BackColor = inputBackColor;
+                templateFolderBox.ForeColor = Color.FromArgb(96, 165, 250);
+                templateFolderBox.Font = inputFont;
+                licenceBox.Text = LicenseStore.GetDescription();
+                licenceBox.ReadOnly = true;
+                licenceBox.Location = new Point(10, 18);
+                licenceBox.Size = new Size(390, 24);
+                licenceBox.BackColor = inputBackColor;
+                licenceBox.ForeColor = Color.FromArgb(250, 204, 21);
+                licenceBox.Font = inputFont;
+                clubCodeBox.Text = ExportPath;
+                clubCodeBox.ReadOnly = true;
+                clubCodeBox.Location = new Point(10, 48);
+                clubCodeBox.Size = new Size(390, 24);
+                clubCodeBox.BackColor = inputBackColor;
+                clubCodeBox.ForeColor = Color.FromArgb(110, 231, 183);
+                clubCodeBox.Font = inputFont;
+                infoPanel.Controls.Add(infoLabel);
+                infoPanel.Controls.Add(templateFolderBox);
+                infoPanel.Controls.Add(licenceBox);
+                infoPanel.Controls.Add(clubCodeBox);
+                Label dataFolderLabel = new Label
                 {
                     Text = StringTable.SettingsDataFolderLabel(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -352,29 +349,28 @@ namespace VelnoLin
                     Location = new Point(20, 250),
                     Size = new Size(200, 22)
                 };
-                TextBox val8 = new TextBox
+                TextBox dataFolderBox = new TextBox
                 {
                     Text = settings.DataFolder,
                     Location = new Point(20, 275),
                     Size = new Size(310, 28),
-                    BackColor = color2,
-                    ForeColor = foreColor2,
-                    Font = aSCII2
+                    BackColor = inputBackColor,
+                    ForeColor = inputForeColor,
+                    Font = inputFont
                 };
-                TextBox bridgeFilePath = val8;
-                Button val9 = new Button
+                Button dataFolderBrowseButton = new Button
                 {
                     Text = StringTable.SettingsBrowse(),
                     Location = new Point(335, 274),
                     Size = new Size(95, 28),
                     BackColor = Color.FromArgb(100, 116, 139),
-                    ForeColor = foreColor2,
+                    ForeColor = inputForeColor,
                     FlatStyle = FlatStyle.Flat,
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Cursor = Cursors.Hand
                 };
-                val9.FlatAppearance.BorderSize = 0;
-                Label val10 = new Label
+                dataFolderBrowseButton.FlatAppearance.BorderSize = 0;
+                Label archiveFolderLabel = new Label
                 {
                     Text = StringTable.Su(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -382,34 +378,34 @@ namespace VelnoLin
                     Location = new Point(20, 325),
                     Size = new Size(200, 22)
                 };
-                TextBox val11 = new TextBox
+                TextBox archiveFolderBox = new TextBox
                 {
                     Text = settings.ArchiveFolder2,
                     Location = new Point(20, 350),
                     Size = new Size(310, 28),
-                    BackColor = color2,
-                    ForeColor = foreColor2,
-                    Font = aSCII2
+                    BackColor = inputBackColor,
+                    ForeColor = inputForeColor,
+                    Font = inputFont
                 };
-                Button val12 = new Button
+                Button archiveFolderBrowseButton = new Button
                 {
                     Text = StringTable.SettingsBrowse(),
                     Location = new Point(335, 349),
                     Size = new Size(95, 28),
                     BackColor = Color.FromArgb(100, 116, 139),
-                    ForeColor = foreColor2,
+                    ForeColor = inputForeColor,
                     FlatStyle = FlatStyle.Flat,
                     Font = new Font(StringTable.DL(), 9f, FontStyle.Bold),
                     Cursor = Cursors.Hand
                 };
-                val12.FlatAppearance.BorderSize = 0;
-                Panel panel = new Panel
+                archiveFolderBrowseButton.FlatAppearance.BorderSize = 0;
+                Panel switchPanel = new Panel
                 {
                     Location = new Point(20, 375),
                     Size = new Size(410, 240),
                     BackColor = Color.FromArgb(46, 60, 82)
                 };
-                CheckBox val13 = new CheckBox
+                CheckBox serverSwitch = new CheckBox
                 {
                     Text = StringTable.SettingsServerSwitch(),
                     ForeColor = Color.FromArgb(203, 213, 225),
@@ -418,7 +414,7 @@ namespace VelnoLin
                     Size = new Size(380, 22),
                     Checked = settings.IsServerEnabled
                 };
-                CheckBox enBadge = new CheckBox
+                CheckBox updateSwitch = new CheckBox
                 {
                     Text = StringTable.SettingsUpdateSwitch(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -427,7 +423,7 @@ namespace VelnoLin
                     Size = new Size(350, 20),
                     Checked = settings.IsAutoUpdateEnabled
                 };
-                CheckBox val14 = new CheckBox
+                CheckBox loggingSwitch = new CheckBox
                 {
                     Text = StringTable.SettingsLoggingSwitch(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -436,7 +432,7 @@ namespace VelnoLin
                     Size = new Size(350, 20),
                     Checked = settings.IsLoggingEnabled
                 };
-                CheckBox val15 = new CheckBox
+                CheckBox autoStartSwitch = new CheckBox
                 {
                     Text = StringTable.SettingsAutoStartSwitch(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -445,7 +441,7 @@ namespace VelnoLin
                     Size = new Size(350, 20),
                     Checked = AutoStartEnabled
                 };
-                CheckBox val16 = new CheckBox
+                CheckBox diagnosticsSwitch = new CheckBox
                 {
                     Text = StringTable.SettingsDiagnosticsSwitch(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -454,7 +450,7 @@ namespace VelnoLin
                     Size = new Size(380, 22),
                     Checked = OleDbProvider.DiagnosticsEnabled
                 };
-                CheckBox val17 = new CheckBox
+                CheckBox autoRunSwitch = new CheckBox
                 {
                     Text = StringTable.SA(),
                     ForeColor = Color.FromArgb(203, 213, 225),
@@ -463,7 +459,7 @@ namespace VelnoLin
                     Size = new Size(380, 22),
                     Checked = AutoRun
                 };
-                CheckBox sysOnly = new CheckBox
+                CheckBox wideLayoutSwitch = new CheckBox
                 {
                     Text = StringTable.SB(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -472,7 +468,7 @@ namespace VelnoLin
                     Size = new Size(350, 20),
                     Checked = DashboardForm.useWideLayout
                 };
-                CheckBox psgOnly = new CheckBox
+                CheckBox mergeFilesSwitch = new CheckBox
                 {
                     Text = StringTable.SC(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -481,13 +477,13 @@ namespace VelnoLin
                     Size = new Size(350, 20),
                     Checked = IsLoaded
                 };
-                Panel val18 = new Panel
+                Panel databasePanel = new Panel
                 {
                     Location = new Point(20, 625),
                     Size = new Size(410, 35),
                     BackColor = Color.FromArgb(30, 41, 59)
                 };
-                Label control4 = new Label
+                Label databaseLabel = new Label
                 {
                     Text = StringTable.SD(),
                     ForeColor = Color.FromArgb(203, 213, 225),
@@ -496,35 +492,35 @@ namespace VelnoLin
                     AutoSize = true,
                     Tag = StringTable.SE()
                 };
-                TextBox val19 = new TextBox
+                TextBox databaseBox = new TextBox
                 {
                     Text = settings.ScoreDatabaseFile ?? StringTable.R(),
                     Location = new Point(145, 5),
                     Size = new Size(255, 24),
-                    BackColor = color2,
-                    ForeColor = foreColor2,
+                    BackColor = inputBackColor,
+                    ForeColor = inputForeColor,
                     Font = new Font(StringTable.DL(), 10f, FontStyle.Regular)
                 };
-                val18.Controls.Add(control4);
-                val18.Controls.Add(val19);
+                databasePanel.Controls.Add(databaseLabel);
+                databasePanel.Controls.Add(databaseBox);
                 Action refreshAction = UpdateTimeLabel;
                 // GetSessionSeconds reads BoardsPerRound and BoardOffset, so the spinner values
                 // are written in temporarily and the saved values are restored afterwards. The
                 // preview does not change the live settings before save.
                 void UpdateTimeLabel()
                 {
-                    int num2 = BoardsPerRound;
-                    int num3 = BoardOffset;
-                    BoardsPerRound = (int)val2.Value;
-                    BoardOffset = (int)val3.Value;
-                    int num4 = GetSessionSeconds(2);
-                    int num5 = GetSessionSeconds(3);
-                    int num6 = GetSessionSeconds(4);
-                    BoardsPerRound = num2;
-                    BoardOffset = num3;
+                    int savedBoardsPerRound = BoardsPerRound;
+                    int savedBoardOffset = BoardOffset;
+                    BoardsPerRound = (int)minutesSpinner.Value;
+                    BoardOffset = (int)offsetSpinner.Value;
+                    int twoBoardSeconds = GetSessionSeconds(2);
+                    int threeBoardSeconds = GetSessionSeconds(3);
+                    int fourBoardSeconds = GetSessionSeconds(4);
+                    BoardsPerRound = savedBoardsPerRound;
+                    BoardOffset = savedBoardOffset;
                     // Each total is split into minutes and seconds for the results of arguments 2,
                     // 3 and 4. For example, 2725 seconds shows as 45 and 25.
-                    control.Text = string.Format(StringTable.SH(), num4 / 60, num4 % 60, num5 / 60, num5 % 60, num6 / 60, num6 % 60);
+                    previewLabel.Text = string.Format(StringTable.SH(), twoBoardSeconds / 60, twoBoardSeconds % 60, threeBoardSeconds / 60, threeBoardSeconds % 60, fourBoardSeconds / 60, fourBoardSeconds % 60);
                 }
                 // Both spinners use handlers that do the same thing: recompute the preview.
                 void InvokeAction(object o, EventArgs e)
@@ -535,7 +531,7 @@ namespace VelnoLin
                 {
                     refreshAction();
                 }
-                // Puts the chosen folder into bridgeFilePath, which starts out holding the data
+                // Puts the chosen folder into dataFolderBox, which starts out holding the data
                 // folder from the settings.
                 void BrowseInputFolder(object o, EventArgs e)
                 {
@@ -543,7 +539,7 @@ namespace VelnoLin
                     {
                         if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
                         {
-                            bridgeFilePath.Text = folderBrowserDialog.SelectedPath;
+                            dataFolderBox.Text = folderBrowserDialog.SelectedPath;
                         }
                     }
                 }
@@ -553,7 +549,7 @@ namespace VelnoLin
                     {
                         if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
                         {
-                            val11.Text = folderBrowserDialog.SelectedPath;
+                            archiveFolderBox.Text = folderBrowserDialog.SelectedPath;
                         }
                     }
                 }
@@ -568,7 +564,7 @@ namespace VelnoLin
                     {
                         if (openFileDialog.ShowDialog() == DialogResult.OK)
                         {
-                            val19.Text = openFileDialog.FileName;
+                            databaseBox.Text = openFileDialog.FileName;
                         }
                     }
                 }
@@ -578,17 +574,17 @@ namespace VelnoLin
                 {
                     // The spinner values are cast to int. They are whole numbers within the ranges
                     // set above.
-                    SaveSettings(bridgeFilePath.Text, val19.Text, val11.Text, val5.Text.Trim(), val13.Checked, enBadge.Checked, val14.Checked, val15.Checked, (int)val2.Value, (int)val3.Value, val16.Checked, val17.Checked, val7.Text.Trim());
-                    DashboardForm.useWideLayout = sysOnly.Checked;
-                    IsLoaded = psgOnly.Checked;
+                    SaveSettings(dataFolderBox.Text, databaseBox.Text, archiveFolderBox.Text, templateFolderBox.Text.Trim(), serverSwitch.Checked, updateSwitch.Checked, loggingSwitch.Checked, autoStartSwitch.Checked, (int)minutesSpinner.Value, (int)offsetSpinner.Value, diagnosticsSwitch.Checked, autoRunSwitch.Checked, clubCodeBox.Text.Trim());
+                    DashboardForm.useWideLayout = wideLayoutSwitch.Checked;
+                    IsLoaded = mergeFilesSwitch.Checked;
                     MessageBox.Show(StringTable.SI(), StringTable.GQ(), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
-                    aqVar.Close();
+                    dialog.Close();
                 }
-                val2.ValueChanged += InvokeAction;
-                val3.ValueChanged += InvokeAlternate;
-                val9.Click += BrowseInputFolder;
-                val12.Click += BrowseOutputFolder;
-                aqVar.Controls.Add(new Label
+                minutesSpinner.ValueChanged += InvokeAction;
+                offsetSpinner.ValueChanged += InvokeAlternate;
+                dataFolderBrowseButton.Click += BrowseInputFolder;
+                archiveFolderBrowseButton.Click += BrowseOutputFolder;
+                dialog.Controls.Add(new Label
                 {
                     Text = StringTable.SettingsHeading(),
                     ForeColor = Color.FromArgb(250, 204, 21),
@@ -596,9 +592,9 @@ namespace VelnoLin
                     Location = new Point(85, 0),
                     Size = new Size(290, 28)
                 });
-                aqVar.Controls.Add(val);
-                aqVar.Controls.Add(val2);
-                aqVar.Controls.Add(new Label
+                dialog.Controls.Add(minutesLabel);
+                dialog.Controls.Add(minutesSpinner);
+                dialog.Controls.Add(new Label
                 {
                     Text = StringTable.SettingsOffsetLabel(),
                     ForeColor = Color.FromArgb(148, 163, 184),
@@ -606,72 +602,72 @@ namespace VelnoLin
                     Location = new Point(180, 30),
                     Size = new Size(20, 25)
                 });
-                aqVar.Controls.Add(val3);
-                aqVar.Controls.Add(control);
-                aqVar.Controls.Add(val4);
-                aqVar.Controls.Add(control3);
-                aqVar.Controls.Add(bridgeFilePath);
-                aqVar.Controls.Add(val9);
-                aqVar.Controls.Add(val10);
-                aqVar.Controls.Add(val11);
-                aqVar.Controls.Add(val12);
-                aqVar.Controls.Add(panel);
-                panel.Controls.Add(val13);
-                panel.Controls.Add(enBadge);
-                panel.Controls.Add(val14);
-                panel.Controls.Add(val15);
-                panel.Controls.Add(val16);
-                panel.Controls.Add(val17);
-                panel.Controls.Add(sysOnly);
-                panel.Controls.Add(psgOnly);
-                aqVar.Controls.Add(val18);
-                Button val20 = new Button
+                dialog.Controls.Add(offsetSpinner);
+                dialog.Controls.Add(previewLabel);
+                dialog.Controls.Add(infoPanel);
+                dialog.Controls.Add(dataFolderLabel);
+                dialog.Controls.Add(dataFolderBox);
+                dialog.Controls.Add(dataFolderBrowseButton);
+                dialog.Controls.Add(archiveFolderLabel);
+                dialog.Controls.Add(archiveFolderBox);
+                dialog.Controls.Add(archiveFolderBrowseButton);
+                dialog.Controls.Add(switchPanel);
+                switchPanel.Controls.Add(serverSwitch);
+                switchPanel.Controls.Add(updateSwitch);
+                switchPanel.Controls.Add(loggingSwitch);
+                switchPanel.Controls.Add(autoStartSwitch);
+                switchPanel.Controls.Add(diagnosticsSwitch);
+                switchPanel.Controls.Add(autoRunSwitch);
+                switchPanel.Controls.Add(wideLayoutSwitch);
+                switchPanel.Controls.Add(mergeFilesSwitch);
+                dialog.Controls.Add(databasePanel);
+                Button chooseDatabaseButton = new Button
                 {
                     Text = StringTable.SettingsChooseDatabase(),
                     Location = new Point(20, 672),
                     Size = new Size(150, 35),
                     BackColor = Color.FromArgb(79, 70, 229),
-                    ForeColor = foreColor2,
+                    ForeColor = inputForeColor,
                     FlatStyle = FlatStyle.Flat,
                     Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
                     Cursor = Cursors.Hand
                 };
-                val20.FlatAppearance.BorderSize = 0;
-                val20.Click += BrowseFile;
-                aqVar.Controls.Add(val20);
-                Button control5 = new Button
+                chooseDatabaseButton.FlatAppearance.BorderSize = 0;
+                chooseDatabaseButton.Click += BrowseFile;
+                dialog.Controls.Add(chooseDatabaseButton);
+                Button saveButton = new Button
                 {
                     Text = StringTable.SettingsSave(),
                     Location = new Point(180, 672),
                     Size = new Size(120, 35),
                     BackColor = Color.FromArgb(22, 163, 74),
-                    ForeColor = foreColor2,
+                    ForeColor = inputForeColor,
                     FlatStyle = FlatStyle.Flat,
                     Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
                     Cursor = Cursors.Hand
                 };
-                control5.FlatAppearance.BorderSize = 0;
-                control5.Click += SaveAndClose;
-                Button val21 = new Button
+                saveButton.FlatAppearance.BorderSize = 0;
+                saveButton.Click += SaveAndClose;
+                Button cancelDialogButton = new Button
                 {
                     Text = StringTable.SettingsCancel(),
                     Location = new Point(310, 672),
                     Size = new Size(120, 35),
                     BackColor = Color.FromArgb(71, 85, 105),
-                    ForeColor = foreColor2,
+                    ForeColor = inputForeColor,
                     FlatStyle = FlatStyle.Flat,
                     Font = new Font(StringTable.DL(), 10f, FontStyle.Bold),
                     Cursor = Cursors.Hand
                 };
-                val21.FlatAppearance.BorderSize = 0;
+                cancelDialogButton.FlatAppearance.BorderSize = 0;
                 // Setting DialogResult makes this button close the modal dialog without calling
                 // SaveSettings, so edits are discarded.
-                val21.DialogResult = DialogResult.Cancel;
-                aqVar.Controls.Add(control5);
-                aqVar.Controls.Add(val21);
+                cancelDialogButton.DialogResult = DialogResult.Cancel;
+                dialog.Controls.Add(saveButton);
+                dialog.Controls.Add(cancelDialogButton);
                 // Blocks until the dialog closes, whether by saving, cancelling or the window's
                 // close box.
-                aqVar.ShowDialog();
+                dialog.ShowDialog();
             }
         }
     }

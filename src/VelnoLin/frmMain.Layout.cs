@@ -32,20 +32,20 @@ namespace VelnoLin
         /// </summary>
         private static readonly Dictionary<string, App.ResultSet> fileCache = new Dictionary<string, App.ResultSet>();
 
-        private void OnExportButton2Click(object sender, EventArgs e)
+        private void OnValidateClick(object sender, EventArgs e)
         {
             // The button wiring is done elsewhere; this handler only hands off to StartValidation.
             StartValidation();
         }
 
-        private void OnCopyClick(object sender, EventArgs e)
+        private void OnBackupClick(object sender, EventArgs e)
         {
             // The log box name doubles as an argument here, so renaming that table entry also
             // changes what the backup call receives.
             global::App.FileBackup.BackupFile(filePathBox.Text, settings.ArchiveFolder2, StringTables.StringTable.iT(), true);
         }
 
-        private void OnMoveUpClick(object sender, EventArgs e)
+        private void OnShowResultsClick(object sender, EventArgs e)
         {
             // The refresh itself happens in RefreshResults; this handler adds nothing of its own.
             RefreshResults();
@@ -67,7 +67,7 @@ namespace VelnoLin
         /// <summary>
         /// Adds the chosen session files to SelectedFiles (each once) and shows the merged results.
         /// </summary>
-        private void OnBrowseButton2Click(object sender, EventArgs e)
+        private void OnAddResultFilesClick(object sender, EventArgs e)
         {
             using (OpenFileDialog dialog = new OpenFileDialog { Filter = StringTables.StringTable.DatabaseFileFilter(), Multiselect = true, Title = StringTables.StringTable.ResultFilesTitle() })
             {
@@ -88,7 +88,7 @@ namespace VelnoLin
             Close();
         }
 
-        private void OnPurgeClick(object sender, EventArgs e)
+        private void OnSettingsDialogClick(object sender, EventArgs e)
         {
             ShowSettingsDialog();
         }
@@ -101,7 +101,7 @@ namespace VelnoLin
         /// <summary>
         /// Opens the server and licence window, or brings the open one to the front.
         /// </summary>
-        private void OnExportClick(object sender, EventArgs e)
+        private void OnLicenseFormClick(object sender, EventArgs e)
         {
             if (LicenseForm.GetCurrent() == null)
                 new LicenseForm().Show(this);
@@ -113,7 +113,7 @@ namespace VelnoLin
         /// Opens the player registry over the shared store; session files for its import are
         /// looked for in the data folder and read through ReportBuilder.
         /// </summary>
-        private void OnImportClick(object sender, EventArgs e)
+        private void OnPlayerRegistryClick(object sender, EventArgs e)
         {
             TournamentStore store = StoreHolder.GetStore();
             // A store that could not be created has already been logged by StoreHolder.
@@ -311,7 +311,7 @@ namespace VelnoLin
             runButton.TabIndex = 3;
             runButton.Text = StringTables.StringTable.IV();
             runButton.UseVisualStyleBackColor = false;
-            runButton.Click += new EventHandler(this.OnSettingsClick);
+            runButton.Click += new EventHandler(this.OnNewSessionClick);
             filePathBox.BackColor = System.Drawing.Color.FromArgb(30, 41, 59);
             filePathBox.BorderStyle = BorderStyle.FixedSingle;
             filePathBox.Font = new Font(StringTables.StringTable.DL(), 9f);
@@ -356,7 +356,7 @@ namespace VelnoLin
             dataGrid.TabIndex = 5;
             // This handler runs on CellContentClick, not on a change of selection, so it only
             // fires when the user clicks the content of a cell.
-            dataGrid.CellContentClick += new DataGridViewCellEventHandler(this.OnGridSelectionChanged);
+            dataGrid.CellContentClick += new DataGridViewCellEventHandler(this.OnCellContentClick);
             dataGrid.CellDoubleClick += new DataGridViewCellEventHandler(OnCellDoubleClick);
             refreshButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
             refreshButton.FlatAppearance.BorderSize = 0;
@@ -435,7 +435,7 @@ namespace VelnoLin
             statusLabel.Size = new Size(74, 15);
             statusLabel.TabIndex = 13;
             statusLabel.Text = StringTables.StringTable.iC();
-            statusLabel.Click += new EventHandler(OnFormLoad);
+            statusLabel.Click += new EventHandler(OnStatusLabelClick);
             browseButton.BackColor = System.Drawing.Color.FromArgb(56, 189, 248);
             browseButton.FlatAppearance.BorderSize = 0;
             browseButton.FlatStyle = FlatStyle.Flat;
@@ -530,7 +530,7 @@ namespace VelnoLin
             moveUpButton.TabIndex = 20;
             moveUpButton.Text = StringTables.StringTable.iK();
             moveUpButton.UseVisualStyleBackColor = false;
-            moveUpButton.Click += new EventHandler(OnMoveUpClick);
+            moveUpButton.Click += new EventHandler(OnShowResultsClick);
             moveDownButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
             moveDownButton.FlatAppearance.BorderSize = 0;
             moveDownButton.FlatStyle = FlatStyle.Flat;
@@ -556,7 +556,7 @@ namespace VelnoLin
             browseButton2.TabIndex = 22;
             browseButton2.Text = StringTables.StringTable.iM();
             browseButton2.UseVisualStyleBackColor = false;
-            browseButton2.Click += new EventHandler(OnBrowseButton2Click);
+            browseButton2.Click += new EventHandler(OnAddResultFilesClick);
             copyButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
             copyButton.FlatAppearance.BorderSize = 0;
             copyButton.FlatStyle = FlatStyle.Flat;
@@ -568,7 +568,7 @@ namespace VelnoLin
             copyButton.TabIndex = 28;
             copyButton.Text = StringTables.StringTable.iN();
             copyButton.UseVisualStyleBackColor = false;
-            copyButton.Click += new EventHandler(OnCopyClick);
+            copyButton.Click += new EventHandler(OnBackupClick);
             exportButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
             exportButton.FlatAppearance.BorderSize = 0;
             exportButton.FlatStyle = FlatStyle.Flat;
@@ -580,7 +580,7 @@ namespace VelnoLin
             exportButton.TabIndex = 29;
             exportButton.Text = StringTables.StringTable.iO();
             exportButton.UseVisualStyleBackColor = false;
-            exportButton.Click += new EventHandler(OnExportClick);
+            exportButton.Click += new EventHandler(OnLicenseFormClick);
             exitButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
             exitButton.FlatAppearance.BorderSize = 0;
             exitButton.FlatStyle = FlatStyle.Flat;
@@ -604,7 +604,7 @@ namespace VelnoLin
             importButton.TabIndex = 24;
             importButton.Text = StringTables.StringTable.ip();
             importButton.UseVisualStyleBackColor = false;
-            importButton.Click += new EventHandler(OnImportClick);
+            importButton.Click += new EventHandler(OnPlayerRegistryClick);
             exportButton2.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
             exportButton2.FlatAppearance.BorderSize = 0;
             exportButton2.FlatStyle = FlatStyle.Flat;
@@ -616,7 +616,7 @@ namespace VelnoLin
             exportButton2.TabIndex = 25;
             exportButton2.Text = StringTables.StringTable.IF();
             exportButton2.UseVisualStyleBackColor = false;
-            exportButton2.Click += new EventHandler(OnExportButton2Click);
+            exportButton2.Click += new EventHandler(OnValidateClick);
             purgeButton.BackColor = System.Drawing.Color.FromArgb(124, 58, 237);
             purgeButton.FlatAppearance.BorderSize = 0;
             purgeButton.FlatStyle = FlatStyle.Flat;
@@ -628,7 +628,7 @@ namespace VelnoLin
             purgeButton.TabIndex = 26;
             purgeButton.Text = StringTables.StringTable.iR();
             purgeButton.UseVisualStyleBackColor = false;
-            purgeButton.Click += new EventHandler(OnPurgeClick);
+            purgeButton.Click += new EventHandler(OnSettingsDialogClick);
             reportButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
             reportButton.FlatAppearance.BorderSize = 0;
             reportButton.FlatStyle = FlatStyle.Flat;

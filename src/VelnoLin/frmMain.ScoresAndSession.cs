@@ -353,11 +353,11 @@ namespace VelnoLin
             }
         }
 
-        private void OnGridSelectionChanged(object sender, DataGridViewCellEventArgs e)
+        private void OnCellContentClick(object sender, DataGridViewCellEventArgs e)
         {
         }
 
-        private void OnFormLoad(object sender, EventArgs e)
+        private void OnStatusLabelClick(object sender, EventArgs e)
         {
         }
 

@@ -760,7 +760,7 @@ namespace VelnoLin
             }
         }
 
-        private void OnSettingsClick(object sender, EventArgs e)
+        private void OnNewSessionClick(object sender, EventArgs e)
         {
             bool saved;
             using (NewSessionForm sessionForm = new NewSessionForm())

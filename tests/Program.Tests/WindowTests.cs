@@ -245,7 +245,7 @@ namespace Program.Tests
             var main = new frmMain();
             main.filePathBox.Text = db;
             main.GetSettings().ArchiveFolder2 = archive;
-            Call(main, "OnCopyClick", main, EventArgs.Empty);
+            Call(main, "OnBackupClick", main, EventArgs.Empty);
             string copy = Directory.GetFiles(archive, "*", SearchOption.AllDirectories).Single();
             Assert.StartsWith("backup", Path.GetFileName(copy));
             Assert.Equal(File.ReadAllBytes(db), File.ReadAllBytes(copy));
@@ -275,7 +275,7 @@ namespace Program.Tests
                 using (var main = new frmMain())
                 {
                     using (WhileModal(form => { if (form.GetType().Name == "DialogForm") ChooseFiles(form, first, second); }))
-                        Call(main, "OnBrowseButton2Click", main, EventArgs.Empty);
+                        Call(main, "OnAddResultFilesClick", main, EventArgs.Empty);
                     Assert.Equal(new[] { first, second }, frmMain.SelectedFiles);
                     MainForm2 merged = MainForm2.GetCurrent();
                     Assert.NotNull(merged);

@@ -945,7 +945,7 @@ namespace App
                         // A recorded contract is scored from contract, result and declarer. Only
                         // rows without a contract fall back to a numeric score column.
                         if (!string.IsNullOrEmpty(contract))
-                            return frmMain.GetInstance().CalculateCharge(contract, result, declarer, board);
+                            return frmMain.GetInstance().CalculateScore(contract, result, declarer, board);
                         if (int.TryParse(reader[StringTable.Text204()]?.ToString(), out int score))
                             return score;
                     }

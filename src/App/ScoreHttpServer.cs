@@ -144,11 +144,11 @@ namespace App
 
         /// <summary>
         /// The duplicate score of a contract, from North-South's side, as the main window works it
-        /// out (CalculateCharge): vulnerability from the board number, side N/S/E/W.
+        /// out (CalculateScore): vulnerability from the board number, side N/S/E/W.
         /// </summary>
         public static int CalculateBridgeScore(int board, string contract, string result, string side)
         {
-            return frmMain.GetInstance().CalculateCharge(contract, result, side, board);
+            return frmMain.GetInstance().CalculateScore(contract, result, side, board);
         }
 
         /// <summary>

@@ -152,7 +152,7 @@ namespace VelnoLin
         /// side, for a form id. A result of zero means the contract is empty, a dash, a nil marker
         /// or a null marker, or it does not start with a digit.
         /// </summary>
-        public int CalculateCharge(string correctAnswer, string userAnswer, string lockData, int formId)
+        public int CalculateScore(string correctAnswer, string userAnswer, string lockData, int formId)
         {
             if (string.IsNullOrEmpty(correctAnswer) ||
                 correctAnswer.ToUpper() == StringTable.CodeDash() ||
@@ -320,7 +320,7 @@ namespace VelnoLin
 
         public string FormatCharge(string correctAnswer, string userAnswer, string lockData, int formId)
         {
-            return CalculateCharge(correctAnswer, userAnswer, lockData, formId).ToString();
+            return CalculateScore(correctAnswer, userAnswer, lockData, formId).ToString();
         }
 
         private void SendToExternalApp(int memberId, string newScore)

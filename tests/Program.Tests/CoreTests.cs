@@ -54,7 +54,7 @@ namespace Program.Tests
             return timer;
         }
 
-        // J6: the scores view of the open database, and "fill missing" writing CalculateCharge's
+        // J6: the scores view of the open database, and "fill missing" writing CalculateScore's
         // scores (NS side) back to the rows that have none; a stored score stays.
         [Fact]
         public void ScoresViewFillMissingWritesComputedScores()
@@ -83,10 +83,10 @@ namespace Program.Tests
         [InlineData("7 C", "=", "W", 16, -2140)]
         [InlineData("3 NT", "9", "N", 1, 400)]
         [InlineData("PASS", "", "", 5, 0)]
-        public void CalculateChargeFollowsScoringRules(string contract, string result, string side, int board, int expected)
+        public void CalculateScoreFollowsScoringRules(string contract, string result, string side, int board, int expected)
         {
             var main = (frmMain)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(frmMain));
-            Assert.Equal(expected, main.CalculateCharge(contract, result, side, board));
+            Assert.Equal(expected, main.CalculateScore(contract, result, side, board));
         }
 
         // J8: GetSessionSeconds as its comments give it; a started round runs for the most unentered

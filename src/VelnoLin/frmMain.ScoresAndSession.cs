@@ -109,7 +109,7 @@ namespace VelnoLin
 
                     if (!string.IsNullOrEmpty(correctAnswer))
                     {
-                        string newScore = FormatCharge(correctAnswer, userAnswer, originalLock, fId);
+                        string newScore = FormatScore(correctAnswer, userAnswer, originalLock, fId);
 
                         r[StringTable.MemColTotalScore()] = newScore;
                         int memUserId = Convert.ToInt32(r[StringTable.MemColGetMemberId()]);
@@ -148,39 +148,39 @@ namespace VelnoLin
         }
 
         /// <summary>
-        /// Returns a signed integer built from the contract text, the result text and the lockData
-        /// side, for a form id. A result of zero means the contract is empty, a dash, a nil marker
+        /// Returns a signed integer built from the contract text, the result text and the declaring
+        /// side, for a board number. A result of zero means the contract is empty, a dash, a nil marker
         /// or a null marker, or it does not start with a digit.
         /// </summary>
-        public int CalculateScore(string correctAnswer, string userAnswer, string lockData, int formId)
+        public int CalculateScore(string contract, string result, string side, int board)
         {
-            if (string.IsNullOrEmpty(correctAnswer) ||
-                correctAnswer.ToUpper() == StringTable.CodeDash() ||
-                correctAnswer.ToUpper() == StringTable.StrNilLower() ||
-                correctAnswer.ToUpper() == StringTable.CorrectNull())
+            if (string.IsNullOrEmpty(contract) ||
+                contract.ToUpper() == StringTable.CodeDash() ||
+                contract.ToUpper() == StringTable.StrNilLower() ||
+                contract.ToUpper() == StringTable.CorrectNull())
                 return 0;
 
-            // XMark is replaced in both answers before any matching. userAnswer is dereferenced
-            // here without a null check, so a null userAnswer throws. A null lockData throws on
+            // XMark is replaced in both answers before any matching. result is dereferenced
+            // here without a null check, so a null result throws. A null side throws on
             // the line below.
-            correctAnswer = correctAnswer.ToUpper().Replace(StringTable.XMark(), StringTable.DefaultText());
-            userAnswer = userAnswer.ToUpper().Replace(StringTable.XMark(), StringTable.DefaultText());
-            lockData = lockData.ToUpper().Trim();
+            contract = contract.ToUpper().Replace(StringTable.XMark(), StringTable.DefaultText());
+            result = result.ToUpper().Replace(StringTable.XMark(), StringTable.DefaultText());
+            side = side.ToUpper().Trim();
 
             char typeKey = 'N';
             // The checks run in a fixed order and the first match wins, so S is tested before H, H
             // before the CutCodeHdbl check, and that before C. No match leaves 'N'.
-            if (correctAnswer.Contains(StringTable.CutCodeS())) typeKey = 'S';
-            else if (correctAnswer.Contains(StringTable.CutCodeH())) typeKey = 'H';
-            else if (correctAnswer.Contains(StringTable.CutCodeHdbl())) typeKey = 'D';
-            else if (correctAnswer.Contains(StringTable.CutCodeC())) typeKey = 'C';
+            if (contract.Contains(StringTable.CutCodeS())) typeKey = 'S';
+            else if (contract.Contains(StringTable.CutCodeH())) typeKey = 'H';
+            else if (contract.Contains(StringTable.CutCodeHdbl())) typeKey = 'D';
+            else if (contract.Contains(StringTable.CutCodeC())) typeKey = 'C';
 
             int level = 0;
             // Only the first character is read as the level, so a multi-digit prefix yields just
             // its first digit.
-            if (correctAnswer.Length > 0 && char.IsDigit(correctAnswer[0]))
+            if (contract.Length > 0 && char.IsDigit(contract[0]))
             {
-                level = int.Parse(correctAnswer[0].ToString());
+                level = int.Parse(contract[0].ToString());
             }
             else
             {
@@ -188,12 +188,12 @@ namespace VelnoLin
             }
             // DH is tested first, and isD is forced false whenever DH matches. This keeps the two
             // flags exclusive even if the CutCodeD text also appears inside a DH string.
-            bool isDH = correctAnswer.Contains(StringTable.CutCodeDH());
-            bool isD = !isDH && correctAnswer.Contains(StringTable.CutCodeD());
+            bool isDH = contract.Contains(StringTable.CutCodeDH());
+            bool isD = !isDH && contract.Contains(StringTable.CutCodeD());
             // Only the StrForm1 or CutCodeS sides select the first position table below. Every
-            // other lockData value selects the second table.
-            bool isM = (lockData == StringTable.StrForm1() || lockData == StringTable.CutCodeS());
-            int ph = ((formId - 1) % 16) + 1;
+            // other side value selects the second table.
+            bool isM = (side == StringTable.StrForm1() || side == StringTable.CutCodeS());
+            int ph = ((board - 1) % 16) + 1;
             bool isRed = false;
             if (isM)
             {
@@ -211,10 +211,10 @@ namespace VelnoLin
             int targetMoveLine = level + 6;
             // The K form adds its numeric suffix and the M form subtracts it. A bare integer is
             // taken as the absolute target. int.Parse throws on a non-numeric suffix.
-            if (userAnswer == StringTable.StrF()) targetMoveLine = level + 6;
-            else if (userAnswer.StartsWith(StringTable.StrK())) targetMoveLine = level + 6 + int.Parse(userAnswer.Substring(1));
-            else if (userAnswer.StartsWith(StringTable.StrM())) targetMoveLine = level + 6 - int.Parse(userAnswer.Substring(1));
-            else if (int.TryParse(userAnswer, out int parsedVal)) targetMoveLine = parsedVal;
+            if (result == StringTable.StrF()) targetMoveLine = level + 6;
+            else if (result.StartsWith(StringTable.StrK())) targetMoveLine = level + 6 + int.Parse(result.Substring(1));
+            else if (result.StartsWith(StringTable.StrM())) targetMoveLine = level + 6 - int.Parse(result.Substring(1));
+            else if (int.TryParse(result, out int parsedVal)) targetMoveLine = parsedVal;
 
             // xDiff is the shortfall or surplus against level + 6. For example, level 4 with "M2"
             // gives 10 - 2 = 8, so xDiff is -2.
@@ -313,14 +313,14 @@ namespace VelnoLin
 
             // The sign flip is applied last, after both branches, so a StrForm2 or StrForm3 side
             // turns a negative shortfall into a positive value.
-            if ((lockData == StringTable.StrForm2() || lockData == StringTable.StrForm3())) currentPenalty = -currentPenalty;
+            if ((side == StringTable.StrForm2() || side == StringTable.StrForm3())) currentPenalty = -currentPenalty;
 
             return currentPenalty;
         }
 
-        public string FormatCharge(string correctAnswer, string userAnswer, string lockData, int formId)
+        public string FormatScore(string contract, string result, string side, int board)
         {
-            return CalculateScore(correctAnswer, userAnswer, lockData, formId).ToString();
+            return CalculateScore(contract, result, side, board).ToString();
         }
 
         private void SendToExternalApp(int memberId, string newScore)

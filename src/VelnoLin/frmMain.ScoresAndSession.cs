@@ -557,17 +557,17 @@ namespace VelnoLin
         }
 
         /// <summary>
-        /// The tableName argument is executed as the full SQL text. A null result gives 0; any
+        /// The sql argument is executed as the full SQL text. A null result gives 0; any
         /// failure gives -1, so an error is not read as a real zero.
         /// </summary>
-        public static int QueryScalar(string tableName, string mdbPath)
+        public static int QueryScalar(string sql, string databasePath)
         {
             try
             {
-                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + mdbPath + StringTable.ConnectionSuffix()))
+                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + databasePath + StringTable.ConnectionSuffix()))
                 {
                     conn.Open();
-                    using (OleDbCommand cmd = new OleDbCommand(tableName, conn))
+                    using (OleDbCommand cmd = new OleDbCommand(sql, conn))
                     {
                         object value = cmd.ExecuteScalar();
                         return value is DBNull ? 0 : Convert.ToInt32(value);
@@ -577,14 +577,14 @@ namespace VelnoLin
             catch { return -1; }
         }
 
-        public static int GetSessionSeconds(int headCount)
+        public static int GetSessionSeconds(int boardCount)
         {
             // Zero or negative boards fall back to 2100 seconds (35 minutes).
-            if (headCount <= 0) return 2100;
-            // For headCount above 2, BoardOffset is subtracted for every board beyond the second.
+            if (boardCount <= 0) return 2100;
+            // For boardCount above 2, BoardOffset is subtracted for every board beyond the second.
             // The result never drops below 60 seconds.
-            int baseTime = headCount * BoardsPerRound * 60;
-            if (headCount > 2) baseTime -= (headCount - 2) * BoardOffset;
+            int baseTime = boardCount * BoardsPerRound * 60;
+            if (boardCount > 2) baseTime -= (boardCount - 2) * BoardOffset;
 
             return (baseTime <= 60) ? 60 : baseTime;
         }

@@ -417,7 +417,7 @@ namespace VelnoLin
             clearButton2.TabIndex = 11;
             clearButton2.Text = StringTables.StringTable.ia();
             clearButton2.UseVisualStyleBackColor = false;
-            clearButton2.Click += new EventHandler(FillMissingCodes);
+            clearButton2.Click += new EventHandler(FillMissingScores);
             filterBox.BackColor = System.Drawing.Color.FromArgb(30, 41, 59);
             filterBox.FlatStyle = FlatStyle.Flat;
             filterBox.Font = new Font(StringTables.StringTable.DL(), 9f);

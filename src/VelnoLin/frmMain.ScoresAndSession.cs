@@ -92,7 +92,7 @@ namespace VelnoLin
             }
         }
 
-        private void FillMissingCodes(object sender, EventArgs e)
+        private void FillMissingScores(object sender, EventArgs e)
         {
             DataTable dt = (DataTable)dataGrid.DataSource;
             if (dt == null) return;
@@ -102,18 +102,18 @@ namespace VelnoLin
                 string currentScore = r[StringTable.MemColTotalScore()]?.ToString();
                 if (string.IsNullOrEmpty(currentScore) || currentScore == StringTable.EmptyScoreMark())
                 {
-                    string correctAnswer = r[StringTable.MemColCorrectAns()]?.ToString();
-                    string userAnswer = r[StringTable.MemColUserAns()]?.ToString();
-                    string originalLock = r[StringTable.MemColLockData()]?.ToString();
-                    int fId = Convert.ToInt32(r[StringTable.MemColFormId()]);
+                    string contract = r[StringTable.MemColCorrectAns()]?.ToString();
+                    string result = r[StringTable.MemColUserAns()]?.ToString();
+                    string side = r[StringTable.MemColLockData()]?.ToString();
+                    int board = Convert.ToInt32(r[StringTable.MemColFormId()]);
 
-                    if (!string.IsNullOrEmpty(correctAnswer))
+                    if (!string.IsNullOrEmpty(contract))
                     {
-                        string newScore = FormatScore(correctAnswer, userAnswer, originalLock, fId);
+                        string newScore = FormatScore(contract, result, side, board);
 
                         r[StringTable.MemColTotalScore()] = newScore;
-                        int memUserId = Convert.ToInt32(r[StringTable.MemColGetMemberId()]);
-                        SendToExternalApp(memUserId, newScore);
+                        int scoreId = Convert.ToInt32(r[StringTable.MemColGetMemberId()]);
+                        WriteScore(scoreId, newScore);
                     }
                 }
             }
@@ -323,14 +323,14 @@ namespace VelnoLin
             return CalculateScore(contract, result, side, board).ToString();
         }
 
-        private void SendToExternalApp(int memberId, string newScore)
+        private void WriteScore(int scoreId, string newScore)
         {
-            // Both gates are checked before memberId, so a disabled key skips the write even for
+            // Both gates are checked before scoreId, so a disabled key skips the write even for
             // valid rows.
             if (OleDbProvider.ShowDiagnosticMessage(StringTable.ExternalUpdateKey())) return;
             if (IsFeatureDisabled(StringTable.ExternalUpdateKey())) return;
-            // A memberId of 0 or an empty path returns without writing or logging.
-            if (memberId == 0 || string.IsNullOrEmpty(filePathBox.Text)) return;
+            // A scoreId of 0 or an empty path returns without writing or logging.
+            if (scoreId == 0 || string.IsNullOrEmpty(filePathBox.Text)) return;
             try
             {
                 // The connection is created by ProgID and driven through late-bound InvokeMember.
@@ -340,7 +340,7 @@ namespace VelnoLin
                     new object[] { StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix() });
                 // The score and id are formatted straight into the SQL text rather than passed as
                 // parameters.
-                string sql = string.Format(StringTable.UpdateTotalScoreSql(), newScore, memberId);
+                string sql = string.Format(StringTable.UpdateTotalScoreSql(), newScore, scoreId);
                 try { connection.GetType().InvokeMember(StringTable.AdoExecuteMethod(), BindingFlags.InvokeMethod, null, connection, new object[] { sql }); }
                 finally { connection.GetType().InvokeMember(StringTable.AdoCloseMethod(), BindingFlags.InvokeMethod, null, connection, null); }
             }

@@ -66,7 +66,7 @@ namespace Program.Tests
                 main.LoadMemoryData("test");
                 Assert.Equal(StringTable.CaptionSystemJudgement(), Field<ComboBox>(main, "filterBox").SelectedItem);
                 Assert.Equal(18, ((DataTable)Field<DataGridView>(main, "dataGrid").DataSource).Rows.Count);
-                Call(main, "FillMissingCodes", main, EventArgs.Empty);
+                Call(main, "FillMissingScores", main, EventArgs.Empty);
             }
             Assert.Equal(new[] { "420", "50", "999" }, Column(db, "SELECT [Score_NS] FROM [ReceivedData] ORDER BY [ID]"));
         }

@@ -225,7 +225,7 @@ namespace Program.Tests
                 grid.CurrentCell = grid.Rows[1].Cells[0];
                 Call(main, "OpenRecordEditor", main, EventArgs.Empty);
                 Assert.True(driven && stayed);
-                Call(main, "FillMissingCodes", main, EventArgs.Empty);
+                Call(main, "FillMissingScores", main, EventArgs.Empty);
             }
             Assert.Equal(new[] { "1|2|S|4 H|=|SK|620", "1|1|S|5 DX|-2|HK|-300" }, Rows(db, "SELECT [Table], [Board], [NS/EW], [Contract], [Result], [LeadCard], [Score_NS] FROM [ReceivedData] ORDER BY [ID]"));
             Assert.Equal(new[] { StringTable.dm(), StringTable.@do() }, messages);

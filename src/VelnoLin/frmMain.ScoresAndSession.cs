@@ -121,29 +121,29 @@ namespace VelnoLin
             LoadMemoryData(StringTable.RefreshScoreRanking());
         }
 
-        public bool IsSlotEligible(int fId, string formType)
+        public bool IsVulnerable(int board, string side)
         {
-            // Maps the form id onto a position 1..16 that repeats every 16, so 1 and 17 both give
-            // 1 and 16 gives 16. A form id of 0 or below gives 0 or a negative value, which lands
+            // Maps the board number onto a position 1..16 that repeats every 16, so 1 and 17 both give
+            // 1 and 16 gives 16. A board number of 0 or below gives 0 or a negative value, which lands
             // in the default branch.
-            int ph = ((fId - 1) % 16) + 1;
+            int ph = ((board - 1) % 16) + 1;
             switch (ph)
             {
-                // These four positions return false whatever the form type is.
+                // These four positions return false whatever the side is.
                 case 1: case 8: case 11: case 14:
                     return false;
 
-                // These four positions return true for every form type.
+                // These four positions return true for every side.
                 case 4: case 7: case 10: case 13:
                     return true;
 
                 case 2: case 5: case 12: case 15:
-                    // On these positions only the StrForm1 or CutCodeS form types qualify. Every
+                    // On these positions only the StrForm1 or CutCodeS sides qualify. Every
                     // remaining position, 3, 6, 9 and 16, accepts only StrForm2 or StrForm3.
-                    return formType == StringTable.StrForm1() || formType == StringTable.CutCodeS();
+                    return side == StringTable.StrForm1() || side == StringTable.CutCodeS();
 
                 default:
-                    return formType == StringTable.StrForm2() || formType == StringTable.StrForm3();
+                    return side == StringTable.StrForm2() || side == StringTable.StrForm3();
             }
         }
 

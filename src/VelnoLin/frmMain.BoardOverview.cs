@@ -74,25 +74,25 @@ namespace VelnoLin
 
                 while (!rsRounds.EOF)
                 {
-                    string strFolder  = rsRounds.Fields["Section"].Value?.ToString() ?? string.Empty;
+                    string strSection = rsRounds.Fields["Section"].Value?.ToString() ?? string.Empty;
                     int nTableBase    = Convert.ToInt32(rsRounds.Fields["Table"].Value);
                     int nRoundBase    = Convert.ToInt32(rsRounds.Fields["Round"].Value);
                     int numBoardBegin = Convert.ToInt32(rsRounds.Fields["LowBoard"].Value);
                     int numBoardEnd   = Convert.ToInt32(rsRounds.Fields["HighBoard"].Value);
-                    int numTableBegin = Convert.ToInt32(rsRounds.Fields["NSPair"].Value);
-                    int numTableEnd   = Convert.ToInt32(rsRounds.Fields["EWPair"].Value);
+                    int numPairNS     = Convert.ToInt32(rsRounds.Fields["NSPair"].Value);
+                    int numPairEW     = Convert.ToInt32(rsRounds.Fields["EWPair"].Value);
 
                     // One grid row is added per board in the LowBoard to HighBoard range, both
                     // ends included. If LowBoard is above HighBoard, that round adds no rows.
                     for (int i = numBoardBegin; i <= numBoardEnd; i++)
                     {
                         DataRow dr = dtResult.NewRow();
-                        dr["Section"]      = strFolder;
+                        dr["Section"]      = strSection;
                         dr["Table"]        = nTableBase;
                         dr["Round"]        = nRoundBase;
                         dr["Board"]        = i;
-                        dr["DealerIndex"]  = numTableBegin;
-                        dr["VulIndex"]     = numTableEnd;
+                        dr["DealerIndex"]  = numPairNS;
+                        dr["VulIndex"]     = numPairEW;
                         // These defaults stay on boards that have no entered result, so those rows
                         // still appear in the grid with empty result fields.
                         dr["Status"]       = 0;
@@ -106,7 +106,7 @@ namespace VelnoLin
                         // section, table, round and board joined by "_", or entered results never
                         // reach their rows. For example, section A, table 3, round 2, board 7
                         // gives "A_3_2_7".
-                        string key = string.Format("{0}_{1}_{2}_{3}", strFolder, nTableBase, nRoundBase, i);
+                        string key = string.Format("{0}_{1}_{2}_{3}", strSection, nTableBase, nRoundBase, i);
                         if (dictResult.ContainsKey(key))
                         {
                             dynamic regMatch = dictResult[key];
@@ -128,7 +128,7 @@ namespace VelnoLin
                             // as an integer and the importer accepts that side for this NS and EW
                             // pair. Otherwise RecordDate keeps the Board_Status text.
                             if (!string.IsNullOrEmpty(strSide) && int.TryParse(strScore, out numScore) &&
-                                App.Importer.MatchesSide(strSide, numScore, numTableBegin, numTableEnd))
+                                App.Importer.MatchesSide(strSide, numScore, numPairNS, numPairEW))
                             {
                                 string strRecordDate = string.Empty;
                                 try
@@ -139,7 +139,7 @@ namespace VelnoLin
                                     strRecordDate = App.ScoreHttpServer.CalculateBridgeScore(i, strContract, (string)regMatch.Result, strSide.Substring(0, 1)).ToString();
                                 }
                                 catch { }
-                                dr["RecordDate"] = "Pair " + numTableEnd.ToString() + ": " + strRecordDate;
+                                dr["RecordDate"] = "Pair " + numPairEW.ToString() + ": " + strRecordDate;
                             }
                         }
                         dtResult.Rows.Add(dr);

@@ -78,8 +78,8 @@ namespace VelnoLin
 
         private ScoreHttpServer settings = new ScoreHttpServer();
         private string settingsPath = AppPaths.SettingsFolder;
-        private string defaultContract = StringTable.DefaultValue();
-        private string defaultResult = StringTable.DefaultValue();
+        private string lastValidatedPath = StringTable.DefaultValue();
+        private string lastLoggedSummary = StringTable.DefaultValue();
 
         /// <summary>
         /// Gets the main form instance.
@@ -225,7 +225,7 @@ namespace VelnoLin
                 AppendLog(StringTable.InitErrorPrefix() + ex.Message);
             }
 
-            if (settings.IsAutoUpdateEnabled) T();
+            if (settings.IsAutoUpdateEnabled) CheckForUpdate();
             if (AutoRun)
             {
                 RunAutoStart();
@@ -760,7 +760,7 @@ namespace VelnoLin
             }
         }
 
-        private void OnSettingsClick(object sender, EventArgs e)
+        private void OnNewSessionClick(object sender, EventArgs e)
         {
             bool saved;
             using (NewSessionForm sessionForm = new NewSessionForm())

@@ -92,7 +92,7 @@ namespace VelnoLin
             }
         }
 
-        private void FillMissingCodes(object sender, EventArgs e)
+        private void FillMissingScores(object sender, EventArgs e)
         {
             DataTable dt = (DataTable)dataGrid.DataSource;
             if (dt == null) return;
@@ -102,18 +102,18 @@ namespace VelnoLin
                 string currentScore = r[StringTable.MemColTotalScore()]?.ToString();
                 if (string.IsNullOrEmpty(currentScore) || currentScore == StringTable.EmptyScoreMark())
                 {
-                    string correctAnswer = r[StringTable.MemColCorrectAns()]?.ToString();
-                    string userAnswer = r[StringTable.MemColUserAns()]?.ToString();
-                    string originalLock = r[StringTable.MemColLockData()]?.ToString();
-                    int fId = Convert.ToInt32(r[StringTable.MemColFormId()]);
+                    string contract = r[StringTable.MemColCorrectAns()]?.ToString();
+                    string result = r[StringTable.MemColUserAns()]?.ToString();
+                    string side = r[StringTable.MemColLockData()]?.ToString();
+                    int board = Convert.ToInt32(r[StringTable.MemColFormId()]);
 
-                    if (!string.IsNullOrEmpty(correctAnswer))
+                    if (!string.IsNullOrEmpty(contract))
                     {
-                        string newScore = FormatCharge(correctAnswer, userAnswer, originalLock, fId);
+                        string newScore = FormatScore(contract, result, side, board);
 
                         r[StringTable.MemColTotalScore()] = newScore;
-                        int memUserId = Convert.ToInt32(r[StringTable.MemColGetMemberId()]);
-                        SendToExternalApp(memUserId, newScore);
+                        int scoreId = Convert.ToInt32(r[StringTable.MemColGetMemberId()]);
+                        WriteScore(scoreId, newScore);
                     }
                 }
             }
@@ -121,66 +121,66 @@ namespace VelnoLin
             LoadMemoryData(StringTable.RefreshScoreRanking());
         }
 
-        public bool IsSlotEligible(int fId, string formType)
+        public bool IsVulnerable(int board, string side)
         {
-            // Maps the form id onto a position 1..16 that repeats every 16, so 1 and 17 both give
-            // 1 and 16 gives 16. A form id of 0 or below gives 0 or a negative value, which lands
+            // Maps the board number onto a position 1..16 that repeats every 16, so 1 and 17 both give
+            // 1 and 16 gives 16. A board number of 0 or below gives 0 or a negative value, which lands
             // in the default branch.
-            int ph = ((fId - 1) % 16) + 1;
+            int ph = ((board - 1) % 16) + 1;
             switch (ph)
             {
-                // These four positions return false whatever the form type is.
+                // These four positions return false whatever the side is.
                 case 1: case 8: case 11: case 14:
                     return false;
 
-                // These four positions return true for every form type.
+                // These four positions return true for every side.
                 case 4: case 7: case 10: case 13:
                     return true;
 
                 case 2: case 5: case 12: case 15:
-                    // On these positions only the StrForm1 or CutCodeS form types qualify. Every
+                    // On these positions only the StrForm1 or CutCodeS sides qualify. Every
                     // remaining position, 3, 6, 9 and 16, accepts only StrForm2 or StrForm3.
-                    return formType == StringTable.StrForm1() || formType == StringTable.CutCodeS();
+                    return side == StringTable.StrForm1() || side == StringTable.CutCodeS();
 
                 default:
-                    return formType == StringTable.StrForm2() || formType == StringTable.StrForm3();
+                    return side == StringTable.StrForm2() || side == StringTable.StrForm3();
             }
         }
 
         /// <summary>
-        /// Returns a signed integer built from the contract text, the result text and the lockData
-        /// side, for a form id. A result of zero means the contract is empty, a dash, a nil marker
+        /// Returns a signed integer built from the contract text, the result text and the declaring
+        /// side, for a board number. A result of zero means the contract is empty, a dash, a nil marker
         /// or a null marker, or it does not start with a digit.
         /// </summary>
-        public int CalculateCharge(string correctAnswer, string userAnswer, string lockData, int formId)
+        public int CalculateScore(string contract, string result, string side, int board)
         {
-            if (string.IsNullOrEmpty(correctAnswer) ||
-                correctAnswer.ToUpper() == StringTable.CodeDash() ||
-                correctAnswer.ToUpper() == StringTable.StrNilLower() ||
-                correctAnswer.ToUpper() == StringTable.CorrectNull())
+            if (string.IsNullOrEmpty(contract) ||
+                contract.ToUpper() == StringTable.CodeDash() ||
+                contract.ToUpper() == StringTable.StrNilLower() ||
+                contract.ToUpper() == StringTable.CorrectNull())
                 return 0;
 
-            // XMark is replaced in both answers before any matching. userAnswer is dereferenced
-            // here without a null check, so a null userAnswer throws. A null lockData throws on
+            // XMark is replaced in both answers before any matching. result is dereferenced
+            // here without a null check, so a null result throws. A null side throws on
             // the line below.
-            correctAnswer = correctAnswer.ToUpper().Replace(StringTable.XMark(), StringTable.DefaultText());
-            userAnswer = userAnswer.ToUpper().Replace(StringTable.XMark(), StringTable.DefaultText());
-            lockData = lockData.ToUpper().Trim();
+            contract = contract.ToUpper().Replace(StringTable.XMark(), StringTable.DefaultText());
+            result = result.ToUpper().Replace(StringTable.XMark(), StringTable.DefaultText());
+            side = side.ToUpper().Trim();
 
             char typeKey = 'N';
             // The checks run in a fixed order and the first match wins, so S is tested before H, H
             // before the CutCodeHdbl check, and that before C. No match leaves 'N'.
-            if (correctAnswer.Contains(StringTable.CutCodeS())) typeKey = 'S';
-            else if (correctAnswer.Contains(StringTable.CutCodeH())) typeKey = 'H';
-            else if (correctAnswer.Contains(StringTable.CutCodeHdbl())) typeKey = 'D';
-            else if (correctAnswer.Contains(StringTable.CutCodeC())) typeKey = 'C';
+            if (contract.Contains(StringTable.CutCodeS())) typeKey = 'S';
+            else if (contract.Contains(StringTable.CutCodeH())) typeKey = 'H';
+            else if (contract.Contains(StringTable.CutCodeHdbl())) typeKey = 'D';
+            else if (contract.Contains(StringTable.CutCodeC())) typeKey = 'C';
 
             int level = 0;
             // Only the first character is read as the level, so a multi-digit prefix yields just
             // its first digit.
-            if (correctAnswer.Length > 0 && char.IsDigit(correctAnswer[0]))
+            if (contract.Length > 0 && char.IsDigit(contract[0]))
             {
-                level = int.Parse(correctAnswer[0].ToString());
+                level = int.Parse(contract[0].ToString());
             }
             else
             {
@@ -188,12 +188,12 @@ namespace VelnoLin
             }
             // DH is tested first, and isD is forced false whenever DH matches. This keeps the two
             // flags exclusive even if the CutCodeD text also appears inside a DH string.
-            bool isDH = correctAnswer.Contains(StringTable.CutCodeDH());
-            bool isD = !isDH && correctAnswer.Contains(StringTable.CutCodeD());
+            bool isDH = contract.Contains(StringTable.CutCodeDH());
+            bool isD = !isDH && contract.Contains(StringTable.CutCodeD());
             // Only the StrForm1 or CutCodeS sides select the first position table below. Every
-            // other lockData value selects the second table.
-            bool isM = (lockData == StringTable.StrForm1() || lockData == StringTable.CutCodeS());
-            int ph = ((formId - 1) % 16) + 1;
+            // other side value selects the second table.
+            bool isM = (side == StringTable.StrForm1() || side == StringTable.CutCodeS());
+            int ph = ((board - 1) % 16) + 1;
             bool isRed = false;
             if (isM)
             {
@@ -211,10 +211,10 @@ namespace VelnoLin
             int targetMoveLine = level + 6;
             // The K form adds its numeric suffix and the M form subtracts it. A bare integer is
             // taken as the absolute target. int.Parse throws on a non-numeric suffix.
-            if (userAnswer == StringTable.StrF()) targetMoveLine = level + 6;
-            else if (userAnswer.StartsWith(StringTable.StrK())) targetMoveLine = level + 6 + int.Parse(userAnswer.Substring(1));
-            else if (userAnswer.StartsWith(StringTable.StrM())) targetMoveLine = level + 6 - int.Parse(userAnswer.Substring(1));
-            else if (int.TryParse(userAnswer, out int parsedVal)) targetMoveLine = parsedVal;
+            if (result == StringTable.StrF()) targetMoveLine = level + 6;
+            else if (result.StartsWith(StringTable.StrK())) targetMoveLine = level + 6 + int.Parse(result.Substring(1));
+            else if (result.StartsWith(StringTable.StrM())) targetMoveLine = level + 6 - int.Parse(result.Substring(1));
+            else if (int.TryParse(result, out int parsedVal)) targetMoveLine = parsedVal;
 
             // xDiff is the shortfall or surplus against level + 6. For example, level 4 with "M2"
             // gives 10 - 2 = 8, so xDiff is -2.
@@ -313,24 +313,24 @@ namespace VelnoLin
 
             // The sign flip is applied last, after both branches, so a StrForm2 or StrForm3 side
             // turns a negative shortfall into a positive value.
-            if ((lockData == StringTable.StrForm2() || lockData == StringTable.StrForm3())) currentPenalty = -currentPenalty;
+            if ((side == StringTable.StrForm2() || side == StringTable.StrForm3())) currentPenalty = -currentPenalty;
 
             return currentPenalty;
         }
 
-        public string FormatCharge(string correctAnswer, string userAnswer, string lockData, int formId)
+        public string FormatScore(string contract, string result, string side, int board)
         {
-            return CalculateCharge(correctAnswer, userAnswer, lockData, formId).ToString();
+            return CalculateScore(contract, result, side, board).ToString();
         }
 
-        private void SendToExternalApp(int memberId, string newScore)
+        private void WriteScore(int scoreId, string newScore)
         {
-            // Both gates are checked before memberId, so a disabled key skips the write even for
+            // Both gates are checked before scoreId, so a disabled key skips the write even for
             // valid rows.
             if (OleDbProvider.ShowDiagnosticMessage(StringTable.ExternalUpdateKey())) return;
             if (IsFeatureDisabled(StringTable.ExternalUpdateKey())) return;
-            // A memberId of 0 or an empty path returns without writing or logging.
-            if (memberId == 0 || string.IsNullOrEmpty(filePathBox.Text)) return;
+            // A scoreId of 0 or an empty path returns without writing or logging.
+            if (scoreId == 0 || string.IsNullOrEmpty(filePathBox.Text)) return;
             try
             {
                 // The connection is created by ProgID and driven through late-bound InvokeMember.
@@ -340,7 +340,7 @@ namespace VelnoLin
                     new object[] { StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + filePathBox.Text + StringTable.ConnectionSuffix() });
                 // The score and id are formatted straight into the SQL text rather than passed as
                 // parameters.
-                string sql = string.Format(StringTable.UpdateTotalScoreSql(), newScore, memberId);
+                string sql = string.Format(StringTable.UpdateTotalScoreSql(), newScore, scoreId);
                 try { connection.GetType().InvokeMember(StringTable.AdoExecuteMethod(), BindingFlags.InvokeMethod, null, connection, new object[] { sql }); }
                 finally { connection.GetType().InvokeMember(StringTable.AdoCloseMethod(), BindingFlags.InvokeMethod, null, connection, null); }
             }
@@ -353,11 +353,11 @@ namespace VelnoLin
             }
         }
 
-        private void OnGridSelectionChanged(object sender, DataGridViewCellEventArgs e)
+        private void OnCellContentClick(object sender, DataGridViewCellEventArgs e)
         {
         }
 
-        private void OnFormLoad(object sender, EventArgs e)
+        private void OnStatusLabelClick(object sender, EventArgs e)
         {
         }
 
@@ -557,17 +557,17 @@ namespace VelnoLin
         }
 
         /// <summary>
-        /// The tableName argument is executed as the full SQL text. A null result gives 0; any
+        /// The sql argument is executed as the full SQL text. A null result gives 0; any
         /// failure gives -1, so an error is not read as a real zero.
         /// </summary>
-        public static int QueryScalar(string tableName, string mdbPath)
+        public static int QueryScalar(string sql, string databasePath)
         {
             try
             {
-                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + mdbPath + StringTable.ConnectionSuffix()))
+                using (OleDbConnection conn = new OleDbConnection(StringTable.StrProvider() + OleDbProvider.DiagnosticProviderName + StringTable.DataSource() + databasePath + StringTable.ConnectionSuffix()))
                 {
                     conn.Open();
-                    using (OleDbCommand cmd = new OleDbCommand(tableName, conn))
+                    using (OleDbCommand cmd = new OleDbCommand(sql, conn))
                     {
                         object value = cmd.ExecuteScalar();
                         return value is DBNull ? 0 : Convert.ToInt32(value);
@@ -577,14 +577,14 @@ namespace VelnoLin
             catch { return -1; }
         }
 
-        public static int GetSessionSeconds(int headCount)
+        public static int GetSessionSeconds(int boardCount)
         {
             // Zero or negative boards fall back to 2100 seconds (35 minutes).
-            if (headCount <= 0) return 2100;
-            // For headCount above 2, BoardOffset is subtracted for every board beyond the second.
+            if (boardCount <= 0) return 2100;
+            // For boardCount above 2, BoardOffset is subtracted for every board beyond the second.
             // The result never drops below 60 seconds.
-            int baseTime = headCount * BoardsPerRound * 60;
-            if (headCount > 2) baseTime -= (headCount - 2) * BoardOffset;
+            int baseTime = boardCount * BoardsPerRound * 60;
+            if (boardCount > 2) baseTime -= (boardCount - 2) * BoardOffset;
 
             return (baseTime <= 60) ? 60 : baseTime;
         }

@@ -11,7 +11,7 @@ namespace StringTables
         public static string Px() => "SCORESERVER|";
         public static string Py() => "Discovery responder error: ";
 
-        // Server and licence window (LicenseForm.cs, LicenseForm.2.cs).
+        // Server and licence window (LicenseForm.cs, LicenseForm.InfoText.cs).
         public static string QG() => "Score server and licence";
         public static string Qg() => "Looking for network addresses...";
         public static string hs() => "Consolas";

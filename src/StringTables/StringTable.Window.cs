@@ -2,7 +2,7 @@ namespace StringTables
 {
     public static partial class StringTable
     {
-        // Main window (frmMain.4.cs): control names, button texts, board file processing.
+        // Main window (frmMain.Layout.cs): control names, button texts, board file processing.
         public static string EQ() => "frmMain";
         public static string @is() => "Session scoring";
         public static string IT() => "logBox";
@@ -87,7 +87,7 @@ namespace StringTables
         public static string OverlayBreakFormat() => "Break {0}:{1:00}";
         public static string AutoBackupLabel() => "automatic";
 
-        // Validation (frmMain.5.cs).
+        // Validation (frmMain.ValidationAndSettings.cs).
         public static string Si() => "Validation found ";
         public static string SJ() => " error(s).";
         public static string Sj() => "Validation errors (";
@@ -99,7 +99,7 @@ namespace StringTables
         public static string ValidationCountsFormat() => "Check: {0} error(s), {1} warning(s)";
         public static string ValidationProceedText() => "Finish the session despite the errors";
 
-        // Update bar (frmMain.5.cs T).
+        // Update bar (frmMain.ValidationAndSettings.cs CheckForUpdate).
         public static string Sg() => "Could not open the download link";
         public static string SL() => "Version ";
         public static string Sl() => " - ";
@@ -107,7 +107,7 @@ namespace StringTables
         public static string Sm() => "Update available: ";
         public static string SN() => "Update check failed: ";
 
-        // Settings dialog (frmMain.5.cs U).
+        // Settings dialog (frmMain.ValidationAndSettings.cs ShowSettingsDialog).
         public static string Sp() => "Settings";
         public static string GQ() => "Settings";
         public static string SI() => "Settings saved. They are used from now on and at the next start.";
@@ -154,7 +154,7 @@ namespace StringTables
         public static string oz() => ")";
         public static string SU() => "Startup report failed: ";
 
-        // Shared with the registry archive copy (plugins_emds_1_1_196.cs): the column it leaves out.
+        // Shared with the registry archive copy (AccessRepository.cs): the column it leaves out.
         public static string Sq() => "ID";
     }
 }

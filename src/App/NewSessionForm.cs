@@ -357,7 +357,7 @@ namespace App
 
             // The round count comes from the distinct rounds in the generated seating, not from
             // the movement entry.
-            int roundCount = seats.Select(s => s.a).Distinct().Count();
+            int roundCount = seats.Select(s => s.Round).Distinct().Count();
             // Each table seats two pairs; an odd count leaves one pair out, e.g. 5 tables gives 10
             // pairs, or 9 with odd pairs.
             int pairCount = tableCount * 2 - (oddPairs ? 1 : 0);

@@ -25,17 +25,17 @@ namespace App
         public static readonly int[] TableCounts = { 2, 4, 5, 6, 7, 8, 9, 10, 11 };
 
         /// <summary>
-        /// One table in one round: table A, round a, pairs B (North-South) and b (East-West), boards
-        /// C to c. A pair number 0 is an empty seat.
+        /// One table in one round: its Table and Round, pairs PairNS (North-South) and PairEW
+        /// (East-West), boards LowBoard to HighBoard. A pair number 0 is an empty seat.
         /// </summary>
         public class Seat
         {
-            public int A;
-            public int a;
-            public int B;
-            public int b;
-            public int C;
-            public int c;
+            public int Table;
+            public int Round;
+            public int PairNS;
+            public int PairEW;
+            public int LowBoard;
+            public int HighBoard;
         }
 
         /// <summary>
@@ -72,7 +72,7 @@ namespace App
                     continue;
                 }
 
-                seats.Add(new Seat { A = values[0], a = values[1], B = values[2], b = values[3], C = ((values[4] - 1) * boardsPerRound) + 1, c = values[4] * boardsPerRound });
+                seats.Add(new Seat { Table = values[0], Round = values[1], PairNS = values[2], PairEW = values[3], LowBoard = ((values[4] - 1) * boardsPerRound) + 1, HighBoard = values[4] * boardsPerRound });
             }
             return seats;
         }
@@ -103,11 +103,11 @@ namespace App
 
             if (oddPairs)
             {
-                int missing = seats.Max(s => Math.Max(s.B, s.b));
+                int missing = seats.Max(s => Math.Max(s.PairNS, s.PairEW));
                 foreach (Seat s in seats)
                 {
-                    if (s.B == missing) s.B = 0;
-                    if (s.b == missing) s.b = 0;
+                    if (s.PairNS == missing) s.PairNS = 0;
+                    if (s.PairEW == missing) s.PairEW = 0;
                 }
             }
             return seats;
@@ -125,7 +125,7 @@ namespace App
             {
                 for (int table = 1; table <= 2; table++)
                 {
-                    seats.Add(new Seat { A = table, a = round, B = pairs[round - 1, (table - 1) * 2], b = pairs[round - 1, ((table - 1) * 2) + 1], C = ((round - 1) * boardsPerRound) + 1, c = round * boardsPerRound });
+                    seats.Add(new Seat { Table = table, Round = round, PairNS = pairs[round - 1, (table - 1) * 2], PairEW = pairs[round - 1, ((table - 1) * 2) + 1], LowBoard = ((round - 1) * boardsPerRound) + 1, HighBoard = round * boardsPerRound });
                 }
             }
             return seats;
@@ -177,7 +177,7 @@ namespace App
 
                             foreach (Seat s in seats)
                             {
-                                Execute(conn, tr, StringTable.Nt(), 1, s.A, s.a, s.B, s.b, s.C, s.c);
+                                Execute(conn, tr, StringTable.Nt(), 1, s.Table, s.Round, s.PairNS, s.PairEW, s.LowBoard, s.HighBoard);
                             }
 
                             tr.Commit();

@@ -237,7 +237,7 @@ namespace App
                 for (int table = 1; table <= teamCount; table++)
                 {
                     int gameIdx = (((((table - 1) + (round - 1)) % teamCount) + 1));
-                    result.Add(new Scoring.Seat { A = table, a = round, B = table, b = rotation[table], C = (((gameIdx - 1) * boardsPerRound) + 1), c = gameIdx * boardsPerRound });
+                    result.Add(new Scoring.Seat { Table = table, Round = round, PairNS = table, PairEW = rotation[table], LowBoard = (((gameIdx - 1) * boardsPerRound) + 1), HighBoard = gameIdx * boardsPerRound });
                 }
             }
             return result;
@@ -261,7 +261,7 @@ namespace App
                 for (int table = 1; table <= teamCount; table++)
                 {
                     int gameIdx = (((((table - 1) + (round - 1)) + ((table > (teamCount / 2)) ? 1 : 0)) % teamCount) + 1);
-                    result.Add(new Scoring.Seat { A = table, a = round, B = table, b = rotation[table], C = (((gameIdx - 1) * boardsPerRound) + 1), c = gameIdx * boardsPerRound });
+                    result.Add(new Scoring.Seat { Table = table, Round = round, PairNS = table, PairEW = rotation[table], LowBoard = (((gameIdx - 1) * boardsPerRound) + 1), HighBoard = gameIdx * boardsPerRound });
                 }
             }
             return result;
@@ -327,13 +327,13 @@ namespace App
                 return null;
             }
 
-            int dataCount = seats.Max(x => x.A);
-            List<int> tabLinks = seats.Select(x => x.a).Distinct().OrderBy(x => x).ToList();
+            int dataCount = seats.Max(x => x.Table);
+            List<int> tabLinks = seats.Select(x => x.Round).Distinct().OrderBy(x => x).ToList();
             HashSet<int> roundlar = new HashSet<int>();
             foreach (Scoring.Seat oo in seats)
             {
-                roundlar.Add(oo.B);
-                roundlar.Add(oo.b);
+                roundlar.Add(oo.PairNS);
+                roundlar.Add(oo.PairEW);
             }
 
             // Zero is treated as an empty seat, not an id.
@@ -352,7 +352,7 @@ namespace App
 
             foreach (int day in tabLinks)
             {
-                List<Scoring.Seat> dayGames = seats.Where(x => x.a == day).ToList();
+                List<Scoring.Seat> dayGames = seats.Where(x => x.Round == day).ToList();
                 // Every round must fill every table exactly once.
                 if (dayGames.Count != dataCount)
                 {
@@ -362,13 +362,13 @@ namespace App
                 HashSet<int> seenInDay = new HashSet<int>();
                 foreach (var oo in dayGames)
                 {
-                    if (oo.B == oo.b)
+                    if (oo.PairNS == oo.PairEW)
                     {
                         return null;
                     }
 
                     // No id may appear twice within a round, and no id may face itself.
-                    if (!seenInDay.Add(oo.B) || !seenInDay.Add(oo.b))
+                    if (!seenInDay.Add(oo.PairNS) || !seenInDay.Add(oo.PairEW))
                     {
                         return null;
                     }
@@ -379,22 +379,22 @@ namespace App
             var m = new HashSet<string>();
             foreach (Scoring.Seat oo in seats)
             {
-                if (!roundPartners.ContainsKey(oo.B))
+                if (!roundPartners.ContainsKey(oo.PairNS))
                 {
-                    roundPartners[oo.B] = new HashSet<int>();
+                    roundPartners[oo.PairNS] = new HashSet<int>();
                 }
 
-                if (!roundPartners.ContainsKey(oo.b))
+                if (!roundPartners.ContainsKey(oo.PairEW))
                 {
-                    roundPartners[oo.b] = new HashSet<int>();
+                    roundPartners[oo.PairEW] = new HashSet<int>();
                 }
 
-                roundPartners[oo.B].Add(oo.b);
-                roundPartners[oo.b].Add(oo.B);
-                foreach (int num in new int[2] { oo.B, oo.b })
+                roundPartners[oo.PairNS].Add(oo.PairEW);
+                roundPartners[oo.PairEW].Add(oo.PairNS);
+                foreach (int num in new int[2] { oo.PairNS, oo.PairEW })
                 {
                     // Each id may play a given board block only once across the whole schedule.
-                    if (!m.Add(num.ToString() + StringTable.Js() + oo.C.ToString()))
+                    if (!m.Add(num.ToString() + StringTable.Js() + oo.LowBoard.ToString()))
                     {
                         return null;
                     }
@@ -405,7 +405,7 @@ namespace App
             {
                 TeamCount = dataCount,
                 RoundCount = tabLinks.Count,
-                DistinctSlotCount = seats.Select(x => x.C).Distinct().Count(),
+                DistinctSlotCount = seats.Select(x => x.LowBoard).Distinct().Count(),
                 SlotCount = roundlar.Count,
                 MaxSlot = roundlar.Max(),
                 MinDegree = roundPartners.Values.Min(x => x.Count),

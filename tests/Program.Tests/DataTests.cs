@@ -130,12 +130,12 @@ namespace Program.Tests
         {
             List<Scoring.Seat> two = Scoring.BuildMovement(2, 2, false, null);
             Assert.NotNull(FixtureCatalog.AnalyzeSchedule(two));
-            Assert.Equal(6, two.Select(s => Math.Min(s.B, s.b) + "-" + Math.Max(s.B, s.b)).Distinct().Count());
+            Assert.Equal(6, two.Select(s => Math.Min(s.PairNS, s.PairEW) + "-" + Math.Max(s.PairNS, s.PairEW)).Distinct().Count());
 
             List<Scoring.Seat> odd = Scoring.BuildMovement(5, 3, true, null);
-            foreach (var round in odd.GroupBy(s => s.a))
-                Assert.Equal(1, round.Count(s => s.B == 0 || s.b == 0));
-            Assert.Equal(9, odd.SelectMany(s => new[] { s.B, s.b }).Where(p => p != 0).Distinct().Count());
+            foreach (var round in odd.GroupBy(s => s.Round))
+                Assert.Equal(1, round.Count(s => s.PairNS == 0 || s.PairEW == 0));
+            Assert.Equal(9, odd.SelectMany(s => new[] { s.PairNS, s.PairEW }).Where(p => p != 0).Distinct().Count());
 
             Assert.Null(Scoring.BuildMovement(3, 2, false, null));
 

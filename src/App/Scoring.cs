@@ -60,7 +60,7 @@ namespace App
         /// spaces, tabs, commas or semicolons; set n covers boards (n-1)*boardsPerRound+1 to
         /// n*boardsPerRound. Lines that are not five numbers (titles, comments) are skipped.
         /// </summary>
-        public static List<Seat> A(string file, int boardsPerRound)
+        public static List<Seat> ReadMovementFile(string file, int boardsPerRound)
         {
             List<Seat> seats = new List<Seat>();
             foreach (string line in File.ReadAllLines(file))
@@ -98,7 +98,7 @@ namespace App
                     return null;
                 }
 
-                seats = fixture.Generator != null ? fixture.Generator(boardsPerRound) : A(fixture.FilePath, boardsPerRound);
+                seats = fixture.Generator != null ? fixture.Generator(boardsPerRound) : ReadMovementFile(fixture.FilePath, boardsPerRound);
             }
 
             if (oddPairs)

@@ -168,7 +168,7 @@ namespace App
 
                     // A file whose table fails the consistency checks gives null and is left out
                     // without logging.
-                    FixtureEntry f = AnalyzeSchedule(Scoring.A(file, 1));
+                    FixtureEntry f = AnalyzeSchedule(Scoring.ReadMovementFile(file, 1));
                     if (f == null)
                     {
                         continue;

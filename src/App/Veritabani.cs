@@ -327,48 +327,48 @@ namespace App
                 return null;
             }
 
-            int dataCount = seats.Max(x => x.Table);
-            List<int> tabLinks = seats.Select(x => x.Round).Distinct().OrderBy(x => x).ToList();
-            HashSet<int> roundlar = new HashSet<int>();
-            foreach (Scoring.Seat oo in seats)
+            int teamCount = seats.Max(x => x.Table);
+            List<int> rounds = seats.Select(x => x.Round).Distinct().OrderBy(x => x).ToList();
+            HashSet<int> ids = new HashSet<int>();
+            foreach (Scoring.Seat seat in seats)
             {
-                roundlar.Add(oo.PairNS);
-                roundlar.Add(oo.PairEW);
+                ids.Add(seat.PairNS);
+                ids.Add(seat.PairEW);
             }
 
             // Zero is treated as an empty seat, not an id.
-            roundlar.Remove(0);
+            ids.Remove(0);
             // Each table contributes two distinct ids, so the total must be exactly twice the
             // table count. The lowest id must be 1.
-            if (roundlar.Count != 2 * dataCount)
+            if (ids.Count != 2 * teamCount)
             {
                 return null;
             }
 
-            if (roundlar.Min() != 1)
+            if (ids.Min() != 1)
             {
                 return null;
             }
 
-            foreach (int day in tabLinks)
+            foreach (int round in rounds)
             {
-                List<Scoring.Seat> dayGames = seats.Where(x => x.Round == day).ToList();
+                List<Scoring.Seat> roundSeats = seats.Where(x => x.Round == round).ToList();
                 // Every round must fill every table exactly once.
-                if (dayGames.Count != dataCount)
+                if (roundSeats.Count != teamCount)
                 {
                     return null;
                 }
 
-                HashSet<int> seenInDay = new HashSet<int>();
-                foreach (var oo in dayGames)
+                HashSet<int> seenInRound = new HashSet<int>();
+                foreach (var seat in roundSeats)
                 {
-                    if (oo.PairNS == oo.PairEW)
+                    if (seat.PairNS == seat.PairEW)
                     {
                         return null;
                     }
 
                     // No id may appear twice within a round, and no id may face itself.
-                    if (!seenInDay.Add(oo.PairNS) || !seenInDay.Add(oo.PairEW))
+                    if (!seenInRound.Add(seat.PairNS) || !seenInRound.Add(seat.PairEW))
                     {
                         return null;
                     }
@@ -376,25 +376,25 @@ namespace App
             }
 
             var roundPartners = new Dictionary<int, HashSet<int>>();
-            var m = new HashSet<string>();
-            foreach (Scoring.Seat oo in seats)
+            var playedBlocks = new HashSet<string>();
+            foreach (Scoring.Seat seat in seats)
             {
-                if (!roundPartners.ContainsKey(oo.PairNS))
+                if (!roundPartners.ContainsKey(seat.PairNS))
                 {
-                    roundPartners[oo.PairNS] = new HashSet<int>();
+                    roundPartners[seat.PairNS] = new HashSet<int>();
                 }
 
-                if (!roundPartners.ContainsKey(oo.PairEW))
+                if (!roundPartners.ContainsKey(seat.PairEW))
                 {
-                    roundPartners[oo.PairEW] = new HashSet<int>();
+                    roundPartners[seat.PairEW] = new HashSet<int>();
                 }
 
-                roundPartners[oo.PairNS].Add(oo.PairEW);
-                roundPartners[oo.PairEW].Add(oo.PairNS);
-                foreach (int num in new int[2] { oo.PairNS, oo.PairEW })
+                roundPartners[seat.PairNS].Add(seat.PairEW);
+                roundPartners[seat.PairEW].Add(seat.PairNS);
+                foreach (int id in new int[2] { seat.PairNS, seat.PairEW })
                 {
                     // Each id may play a given board block only once across the whole schedule.
-                    if (!m.Add(num.ToString() + StringTable.Js() + oo.LowBoard.ToString()))
+                    if (!playedBlocks.Add(id.ToString() + StringTable.Js() + seat.LowBoard.ToString()))
                     {
                         return null;
                     }
@@ -403,11 +403,11 @@ namespace App
 
             return new FixtureEntry
             {
-                TeamCount = dataCount,
-                RoundCount = tabLinks.Count,
+                TeamCount = teamCount,
+                RoundCount = rounds.Count,
                 DistinctSlotCount = seats.Select(x => x.LowBoard).Distinct().Count(),
-                SlotCount = roundlar.Count,
-                MaxSlot = roundlar.Max(),
+                SlotCount = ids.Count,
+                MaxSlot = ids.Max(),
                 MinDegree = roundPartners.Values.Min(x => x.Count),
                 MaxDegree = roundPartners.Values.Max(x => x.Count)
             };

@@ -218,10 +218,9 @@ namespace App
         public static List<Scoring.Seat> BuildCircleSchedule(int teamCount, int boardsPerRound)
         {
             bool isEven = (teamCount % 2 == 0);
-            int m = teamCount;
             int dummyStart = ComputeSlotBase(teamCount);
             List<Scoring.Seat> result = new List<Scoring.Seat>();
-            for (int round = 1; round <= m; round++)
+            for (int round = 1; round <= teamCount; round++)
             {
                 // With an even team count, the rotation skips one extra step in the second half of
                 // the rounds.
@@ -419,19 +418,19 @@ namespace App
         /// </summary>
         private static int ParseSourceCount(string name)
         {
-            int num = name.IndexOf(StringTable.nR(), StringComparison.Ordinal);
-            if (num <= 0)
+            int markerIndex = name.IndexOf(StringTable.nR(), StringComparison.Ordinal);
+            if (markerIndex <= 0)
             {
                 return 0;
             }
 
-            int num2 = num;
-            while (num2 > 0 && char.IsDigit(name[num2 - 1]))
+            int digitStart = markerIndex;
+            while (digitStart > 0 && char.IsDigit(name[digitStart - 1]))
             {
-                num2--;
+                digitStart--;
             }
 
-            if (!int.TryParse(name.Substring(num2, num - num2), out var result))
+            if (!int.TryParse(name.Substring(digitStart, markerIndex - digitStart), out var result))
             {
                 return 0;
             }
@@ -462,8 +461,8 @@ namespace App
             public string Describe()
             {
                 // The interval text is added only when a source count was kept.
-                string string_ = (Interval > 0) ? StringTable.o() + Interval.ToString() + StringTable.Sy() : StringTable.R();
-                return Category + StringTable.Ct() + this.RoundCount.ToString() + StringTable.SZ() + string_;
+                string intervalText = (Interval > 0) ? StringTable.o() + Interval.ToString() + StringTable.Sy() : StringTable.R();
+                return Category + StringTable.Ct() + this.RoundCount.ToString() + StringTable.SZ() + intervalText;
             }
 
             public override string ToString()
@@ -474,12 +473,12 @@ namespace App
             public string Label()
             {
                 if (!string.IsNullOrEmpty(CustomLabel)) return CustomLabel;
-                string string_ = (MinDegree == MaxDegree) ? MinDegree.ToString() : (MinDegree.ToString() + StringTable.Dj() + MaxDegree.ToString());
+                string degreeText = (MinDegree == MaxDegree) ? MinDegree.ToString() : (MinDegree.ToString() + StringTable.Dj() + MaxDegree.ToString());
                 // When every id meets all the others (MinDegree is at least SlotCount-1), the
                 // short label is used. Otherwise the label shows the possible opponent count and
                 // the actual degree range.
-                int num = SlotCount - 1;
-                return ((MinDegree >= num) ? StringTable.sB() : (StringTable.Sz() + num.ToString() + StringTable.sA() + string_ + StringTable.sa())) + StringTable.gm();
+                int opponentCount = SlotCount - 1;
+                return ((MinDegree >= opponentCount) ? StringTable.sB() : (StringTable.Sz() + opponentCount.ToString() + StringTable.sA() + degreeText + StringTable.sa())) + StringTable.gm();
             }
         }
     }

@@ -515,10 +515,10 @@ namespace App
             }
             catch (Exception ex) { Logger.LogMessage(StringTable.nS() + ex.Message); }
         }
-        public const int ProfileKey = 1;
-        public const int TitleKey = 201;
-        public const int MinKey = 101;
-        public const int MaxKey = 301;
+        public const int Section1NSPair = 1;
+        public const int Section1EWPair = 201;
+        public const int Section2NSPair = 101;
+        public const int Section2EWPair = 301;
 
         public static bool TryCreateDatabase(string filePath, string title, string firstName, string secondName, int boardCount, out string error)
         {
@@ -581,16 +581,16 @@ namespace App
                             // The two rows define key ranges per side: side 1 uses 1 and 201, and
                             // side 2 uses 101 and 301. The labels below must use keys from their
                             // own side's range.
-                            Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 1, 1, 1, 1, 201, 1, boardCount);
-                            Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 2, 1, 1, MinKey, MaxKey, 1, boardCount);
-                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cE(), 1, StringTable.nu());
-                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.ce(), 1, firstName);
-                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cF(), 201, StringTable.nV());
-                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cT(), 201, secondName);
-                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cE(), 101, StringTable.nV());
-                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.ce(), 101, secondName);
-                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cF(), 301, StringTable.nu());
-                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cT(), 301, firstName);
+                            Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 1, 1, 1, Section1NSPair, Section1EWPair, 1, boardCount);
+                            Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 2, 1, 1, Section2NSPair, Section2EWPair, 1, boardCount);
+                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cE(), Section1NSPair, StringTable.nu());
+                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.ce(), Section1NSPair, firstName);
+                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cF(), Section1EWPair, StringTable.nV());
+                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cT(), Section1EWPair, secondName);
+                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cE(), Section2NSPair, StringTable.nV());
+                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.ce(), Section2NSPair, secondName);
+                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cF(), Section2EWPair, StringTable.nu());
+                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cT(), Section2EWPair, firstName);
                             oleDbTransaction.Commit();
                         }
                         catch

@@ -488,19 +488,19 @@ namespace App
     // ------------------------------------------------------------------
     public static class StorageManager
     {
-        public static string GetStoragePath()
+        public static string GetRecentNamesPath()
         {
             return Path.Combine(AppPaths.DataRoot, StringTable.nr());
         }
 
-        public static List<string> LoadRecentFiles()
+        public static List<string> LoadRecentNames()
         {
             // Blank lines and duplicates are dropped and at most 30 entries are kept. Any read
             // error gives an empty list.
-            try { if (File.Exists(GetStoragePath())) return File.ReadAllLines(GetStoragePath(), Encoding.UTF8).Select(x => x.Trim()).Where(x => x.Length > 0).Distinct().Take(30).ToList(); } catch { }
+            try { if (File.Exists(GetRecentNamesPath())) return File.ReadAllLines(GetRecentNamesPath(), Encoding.UTF8).Select(x => x.Trim()).Where(x => x.Length > 0).Distinct().Take(30).ToList(); } catch { }
             return new List<string>();
         }
-        public static void SaveRecentFiles(params string[] adlar)
+        public static void SaveRecentNames(params string[] adlar)
         {
             try
             {
@@ -508,10 +508,10 @@ namespace App
                 // New names go first and Distinct keeps the first occurrence, so names used again
                 // move to the front, and the oldest names drop past 30.
                 foreach (var name in adlar) if (!string.IsNullOrWhiteSpace(name)) liste.Add(name.Trim());
-                liste.AddRange(LoadRecentFiles());
+                liste.AddRange(LoadRecentNames());
                 // The file is written as UTF-8 with a byte order mark. Failures are logged and do
                 // not reach the caller.
-                Directory.CreateDirectory(Path.GetDirectoryName(GetStoragePath())); File.WriteAllLines(GetStoragePath(), liste.Distinct().Take(30), new UTF8Encoding(true));
+                Directory.CreateDirectory(Path.GetDirectoryName(GetRecentNamesPath())); File.WriteAllLines(GetRecentNamesPath(), liste.Distinct().Take(30), new UTF8Encoding(true));
             }
             catch (Exception ex) { Logger.LogMessage(StringTable.nS() + ex.Message); }
         }
@@ -601,7 +601,7 @@ namespace App
                     }
                 }
                 // The names are recorded only after a successful commit.
-                SaveRecentFiles(firstName, secondName);
+                SaveRecentNames(firstName, secondName);
                 Logger.LogInfo(StringTable.nv() + title + StringTable.NV() + filePath + StringTable.nW() + firstName + StringTable.Ct() + secondName + StringTable.o() + boardCount + StringTable.nw());
                 return true;
             }

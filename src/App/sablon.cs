@@ -262,7 +262,7 @@ namespace App
                 }
             };
 
-            List<string> oyuncular = StorageManager.LoadRecentFiles();
+            List<string> oyuncular = StorageManager.LoadRecentNames();
             Label lblKral = new Label { Text = StringTable.OE(), Left = 0, Top = 108, Width = 380 };
             KomboHazirla(firstPlayerBox, 130, oyuncular);
             Label lblDama = new Label { Text = StringTable.Oe(), Left = 0, Top = 166, Width = 380 };

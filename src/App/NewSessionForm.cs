@@ -28,7 +28,7 @@ namespace App
         private string strOTMateFileName = "";
         private readonly ComboBox cboMBRoundCount = new ComboBox();
         private readonly ComboBox cboSMatchPointsPerBoard = new ComboBox();
-        private readonly ComboBox cboBoardPerRound = new ComboBox();
+        private readonly ComboBox cboMovement = new ComboBox();
         /// <summary>
         /// Starts true so that events raised while the constructor fills the combos and sets
         /// default selections do nothing until every control exists.
@@ -112,10 +112,10 @@ namespace App
             // ---------- Movement ----------
             var lblLeg = new Label { Text = "Comparison Type", Left = 0, Top = 166, Width = 380 };
             lblComparisonType = lblLeg;
-            cboBoardPerRound.Left = 0; cboBoardPerRound.Top = 188; cboBoardPerRound.Width = 380;
-            cboBoardPerRound.DropDownStyle = ComboBoxStyle.DropDownList;
-            cboBoardPerRound.BackColor = clrCard; cboBoardPerRound.ForeColor = clrText;
-            cboBoardPerRound.SelectedIndexChanged += cboBoardPerRound_SelectedIndexChanged;
+            cboMovement.Left = 0; cboMovement.Top = 188; cboMovement.Width = 380;
+            cboMovement.DropDownStyle = ComboBoxStyle.DropDownList;
+            cboMovement.BackColor = clrCard; cboMovement.ForeColor = clrText;
+            cboMovement.SelectedIndexChanged += cboMovement_SelectedIndexChanged;
 
             // ---------- Bilgi ve opsiyonlar ----------
             lblInfoEquivFormula.Left = 0;
@@ -153,7 +153,7 @@ namespace App
 
             root.Controls.Add(lblFile); root.Controls.Add(lblName); root.Controls.Add(txtMBFileName);
             root.Controls.Add(lblLine); root.Controls.Add(cboMBRoundCount); root.Controls.Add(lblPts);
-            root.Controls.Add(cboSMatchPointsPerBoard); root.Controls.Add(lblLeg); root.Controls.Add(cboBoardPerRound);
+            root.Controls.Add(cboSMatchPointsPerBoard); root.Controls.Add(lblLeg); root.Controls.Add(cboMovement);
             root.Controls.Add(lblInfoEquivFormula);
             root.Controls.Add(chkOpenEditor); root.Controls.Add(chkPercentageDiff);
             root.Controls.Add(chkPercentageDiffAndCarried);
@@ -197,35 +197,35 @@ namespace App
             int tableCount = (int)cboMBRoundCount.SelectedItem;
             bool prev = _uiLoading;
             _uiLoading = true;
-            cboBoardPerRound.Items.Clear();
+            cboMovement.Items.Clear();
             if (TemplateMode)
             {
                 foreach (int v in SheetTemplate.GetSizeRange(tableCount))
-                    cboBoardPerRound.Items.Add(v);
-                cboBoardPerRound.SelectedItem = SheetTemplate.NormalizeGridSize(tableCount);
-                cboBoardPerRound.Enabled = true;
+                    cboMovement.Items.Add(v);
+                cboMovement.SelectedItem = SheetTemplate.NormalizeGridSize(tableCount);
+                cboMovement.Enabled = true;
             }
             else if (tableCount == 2)
             {
-                cboBoardPerRound.Items.Add("Two tables: fixed movement");
-                cboBoardPerRound.SelectedIndex = 0;
-                cboBoardPerRound.Enabled = false;
+                cboMovement.Items.Add("Two tables: fixed movement");
+                cboMovement.SelectedIndex = 0;
+                cboMovement.Enabled = false;
             }
             else
             {
                 List<FixtureCatalog.FixtureEntry> fixtures = FixtureCatalog.GetFixturesForTeams(tableCount);
                 foreach (var fixture in fixtures)
-                    cboBoardPerRound.Items.Add(fixture);
+                    cboMovement.Items.Add(fixture);
                 FixtureCatalog.FixtureEntry defaultFixture = FixtureCatalog.GetDefaultFixture(tableCount);
                 if (defaultFixture != null)
-                    cboBoardPerRound.SelectedItem = defaultFixture;
+                    cboMovement.SelectedItem = defaultFixture;
                 // Falls back to the first entry when there is no default or it is not in the list,
                 // so SelectedItem is non-null whenever the catalogue returned anything.
-                if (cboBoardPerRound.SelectedIndex < 0 && cboBoardPerRound.Items.Count > 0)
-                    cboBoardPerRound.SelectedIndex = 0;
+                if (cboMovement.SelectedIndex < 0 && cboMovement.Items.Count > 0)
+                    cboMovement.SelectedIndex = 0;
                 // With only one movement there is nothing to choose, so the combo is shown but
                 // locked.
-                cboBoardPerRound.Enabled = fixtures.Count > 1;
+                cboMovement.Enabled = fixtures.Count > 1;
             }
             _uiLoading = prev;
         }
@@ -236,9 +236,9 @@ namespace App
         /// </summary>
         private int SelectedGridSize()
         {
-            if (!(cboBoardPerRound.SelectedItem is int))
+            if (!(cboMovement.SelectedItem is int))
                 return SheetTemplate.NormalizeGridSize((int)cboMBRoundCount.SelectedItem);
-            return (int)cboBoardPerRound.SelectedItem;
+            return (int)cboMovement.SelectedItem;
         }
 
         /// <summary>
@@ -286,7 +286,7 @@ namespace App
 
         private FixtureCatalog.FixtureEntry SelectedFixture()
         {
-            return cboBoardPerRound.SelectedItem as FixtureCatalog.FixtureEntry;
+            return cboMovement.SelectedItem as FixtureCatalog.FixtureEntry;
         }
 
         private void UpdateMatchPointValuesForSelection()
@@ -517,7 +517,7 @@ namespace App
                 UpdateEquivFormulaLabel();
         }
 
-        private void cboBoardPerRound_SelectedIndexChanged(object sender, System.EventArgs e)
+        private void cboMovement_SelectedIndexChanged(object sender, System.EventArgs e)
         {
             if (_uiLoading) return;
             if (!_boardsChangedByUser)

@@ -27,7 +27,7 @@ namespace App
         private readonly TextBox txtMBFileName = new TextBox();
         private string strOTMateFileName = "";
         private readonly ComboBox cboMBRoundCount = new ComboBox();
-        private readonly ComboBox cboSMatchPointsPerBoard = new ComboBox();
+        private readonly ComboBox cboBoardsPerRound = new ComboBox();
         private readonly ComboBox cboMovement = new ComboBox();
         /// <summary>
         /// Starts true so that events raised while the constructor fills the combos and sets
@@ -100,14 +100,14 @@ namespace App
 
             // ---------- Boards ----------
             var lblPts = new Label { Text = "Board Count", Left = 200, Top = 108, Width = 180 };
-            cboSMatchPointsPerBoard.Left = 200; cboSMatchPointsPerBoard.Top = 130; cboSMatchPointsPerBoard.Width = 180;
-            cboSMatchPointsPerBoard.DropDownStyle = ComboBoxStyle.DropDownList;
-            cboSMatchPointsPerBoard.BackColor = clrCard; cboSMatchPointsPerBoard.ForeColor = clrText;
-            foreach (int mpp in new int[] { 1, 2, 3, 4, 5, 6, 7, 8 }) cboSMatchPointsPerBoard.Items.Add(mpp);
+            cboBoardsPerRound.Left = 200; cboBoardsPerRound.Top = 130; cboBoardsPerRound.Width = 180;
+            cboBoardsPerRound.DropDownStyle = ComboBoxStyle.DropDownList;
+            cboBoardsPerRound.BackColor = clrCard; cboBoardsPerRound.ForeColor = clrText;
+            foreach (int boards in new int[] { 1, 2, 3, 4, 5, 6, 7, 8 }) cboBoardsPerRound.Items.Add(boards);
             // Boxes the int 4 to match the boxed ints in Items, so the default of 4 boards is
             // selected.
-            cboSMatchPointsPerBoard.SelectedItem = 4;
-            cboSMatchPointsPerBoard.SelectedIndexChanged += cboSMatchPointsPerBoard_SelectedIndexChanged;
+            cboBoardsPerRound.SelectedItem = 4;
+            cboBoardsPerRound.SelectedIndexChanged += cboBoardsPerRound_SelectedIndexChanged;
 
             // ---------- Movement ----------
             var lblLeg = new Label { Text = "Comparison Type", Left = 0, Top = 166, Width = 380 };
@@ -153,7 +153,7 @@ namespace App
 
             root.Controls.Add(lblFile); root.Controls.Add(lblName); root.Controls.Add(txtMBFileName);
             root.Controls.Add(lblLine); root.Controls.Add(cboMBRoundCount); root.Controls.Add(lblPts);
-            root.Controls.Add(cboSMatchPointsPerBoard); root.Controls.Add(lblLeg); root.Controls.Add(cboMovement);
+            root.Controls.Add(cboBoardsPerRound); root.Controls.Add(lblLeg); root.Controls.Add(cboMovement);
             root.Controls.Add(lblInfoEquivFormula);
             root.Controls.Add(chkOpenEditor); root.Controls.Add(chkPercentageDiff);
             root.Controls.Add(chkPercentageDiffAndCarried);
@@ -303,8 +303,8 @@ namespace App
             try
             {
                 // A suggestion outside 1–8 leaves the current selection as it is.
-                if (cboSMatchPointsPerBoard.Items.Contains(boards))
-                    cboSMatchPointsPerBoard.SelectedItem = boards;
+                if (cboBoardsPerRound.Items.Contains(boards))
+                    cboBoardsPerRound.SelectedItem = boards;
             }
             finally { _settingBoards = false; }
         }
@@ -327,7 +327,7 @@ namespace App
         private void UpdateEquivFormulaLabel()
         {
             int tableCount = (int)cboMBRoundCount.SelectedItem;
-            int boardsPerRound = (int)cboSMatchPointsPerBoard.SelectedItem;
+            int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
             bool oddPairs = chkPercentageDiff.Checked;
             if (TemplateMode)
             {
@@ -384,7 +384,7 @@ namespace App
             }
 
             int tableCount = (int)cboMBRoundCount.SelectedItem;
-            int boardsPerRound = (int)cboSMatchPointsPerBoard.SelectedItem;
+            int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
             bool oddPairs = chkPercentageDiff.Checked;
             bool openInBridgemate = chkPercentageDiffAndCarried.Checked;
 
@@ -509,7 +509,7 @@ namespace App
             UpdateEquivFormulaLabel();
         }
 
-        private void cboSMatchPointsPerBoard_SelectedIndexChanged(object sender, EventArgs e)
+        private void cboBoardsPerRound_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (!_uiLoading && !_settingBoards)
                 _boardsChangedByUser = true;

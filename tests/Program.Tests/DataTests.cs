@@ -79,7 +79,7 @@ namespace Program.Tests
                 {
                     ((CheckBox)Field(form, "chkOpenEditor")).Checked = true;
                     ((ComboBox)Field(form, "cboMBRoundCount")).SelectedItem = 10;
-                    ((ComboBox)Field(form, "cboSMatchPointsPerBoard")).SelectedItem = 3;
+                    ((ComboBox)Field(form, "cboBoardsPerRound")).SelectedItem = 3;
                     ((TextBox)Field(form, "txtMBFileName")).Text = "sheet";
                     Call(form, "btnCreate_Click");
                 }

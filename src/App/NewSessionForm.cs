@@ -48,7 +48,7 @@ namespace App
         private Label lblComparisonType;
         private readonly CheckBox chkOpenEditor = new CheckBox();
         private readonly CheckBox chkPercentageDiff = new CheckBox();
-        private readonly CheckBox chkPercentageDiffAndCarried = new CheckBox();
+        private readonly CheckBox chkOpenInBridgemate = new CheckBox();
         private readonly Label lblInfo = new Label();
         private readonly Label lblInfoEquivFormula = new Label();
 
@@ -134,9 +134,9 @@ namespace App
             chkPercentageDiff.ForeColor = clrText;
             chkPercentageDiff.CheckedChanged += chkPercentageDiff_CheckedChanged;
 
-            chkPercentageDiffAndCarried.Left = 0; chkPercentageDiffAndCarried.Top = 344; chkPercentageDiffAndCarried.Width = 380; chkPercentageDiffAndCarried.Height = 24;
-            chkPercentageDiffAndCarried.Text = "Raw bridge scores before IMP conversion";
-            chkPercentageDiffAndCarried.ForeColor = clrText;
+            chkOpenInBridgemate.Left = 0; chkOpenInBridgemate.Top = 344; chkOpenInBridgemate.Width = 380; chkOpenInBridgemate.Height = 24;
+            chkOpenInBridgemate.Text = "Raw bridge scores before IMP conversion";
+            chkOpenInBridgemate.ForeColor = clrText;
 
             lblInfo.Left = 0; lblInfo.Top = 368; lblInfo.Width = 380; lblInfo.Height = 38; lblInfo.ForeColor = clrError;
 
@@ -156,7 +156,7 @@ namespace App
             root.Controls.Add(cboBoardsPerRound); root.Controls.Add(lblLeg); root.Controls.Add(cboMovement);
             root.Controls.Add(lblInfoEquivFormula);
             root.Controls.Add(chkOpenEditor); root.Controls.Add(chkPercentageDiff);
-            root.Controls.Add(chkPercentageDiffAndCarried);
+            root.Controls.Add(chkOpenInBridgemate);
             root.Controls.Add(lblInfo);
             root.Controls.Add(btnCreate); root.Controls.Add(btnCancel);
 
@@ -259,8 +259,8 @@ namespace App
                     cboMBRoundCount.Items.Add(size);
                 chkPercentageDiff.Checked = false;
                 chkPercentageDiff.Enabled = false;
-                chkPercentageDiffAndCarried.Checked = false;
-                chkPercentageDiffAndCarried.Enabled = false;
+                chkOpenInBridgemate.Checked = false;
+                chkOpenInBridgemate.Enabled = false;
             }
             else
             {
@@ -269,7 +269,7 @@ namespace App
                 foreach (int lc in Scoring.TableCounts)
                     cboMBRoundCount.Items.Add(lc);
                 chkPercentageDiff.Enabled = true;
-                chkPercentageDiffAndCarried.Enabled = true;
+                chkOpenInBridgemate.Enabled = true;
             }
             cboMBRoundCount.SelectedIndex = 0;
             _uiLoading = prev;
@@ -386,7 +386,7 @@ namespace App
             int tableCount = (int)cboMBRoundCount.SelectedItem;
             int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
             bool oddPairs = chkPercentageDiff.Checked;
-            bool openInBridgemate = chkPercentageDiffAndCarried.Checked;
+            bool openInBridgemate = chkOpenInBridgemate.Checked;
 
             // Characters that are not valid in a file name are made safe here, while the database
             // title keeps the name as typed.

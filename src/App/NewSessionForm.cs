@@ -47,7 +47,7 @@ namespace App
         private Label lblLegend;
         private Label lblComparisonType;
         private readonly CheckBox chkOpenEditor = new CheckBox();
-        private readonly CheckBox chkPercentageDiff = new CheckBox();
+        private readonly CheckBox chkOddPairs = new CheckBox();
         private readonly CheckBox chkOpenInBridgemate = new CheckBox();
         private readonly Label lblInfo = new Label();
         private readonly Label lblInfoEquivFormula = new Label();
@@ -129,10 +129,10 @@ namespace App
             chkOpenEditor.ForeColor = clrText;
             chkOpenEditor.CheckedChanged += chkOpenEditor_CheckedChanged;
 
-            chkPercentageDiff.Left = 0; chkPercentageDiff.Top = 320; chkPercentageDiff.Width = 380; chkPercentageDiff.Height = 24;
-            chkPercentageDiff.Text = "Match Points";
-            chkPercentageDiff.ForeColor = clrText;
-            chkPercentageDiff.CheckedChanged += chkPercentageDiff_CheckedChanged;
+            chkOddPairs.Left = 0; chkOddPairs.Top = 320; chkOddPairs.Width = 380; chkOddPairs.Height = 24;
+            chkOddPairs.Text = "Match Points";
+            chkOddPairs.ForeColor = clrText;
+            chkOddPairs.CheckedChanged += chkOddPairs_CheckedChanged;
 
             chkOpenInBridgemate.Left = 0; chkOpenInBridgemate.Top = 344; chkOpenInBridgemate.Width = 380; chkOpenInBridgemate.Height = 24;
             chkOpenInBridgemate.Text = "Raw bridge scores before IMP conversion";
@@ -155,7 +155,7 @@ namespace App
             root.Controls.Add(lblLine); root.Controls.Add(cboMBRoundCount); root.Controls.Add(lblPts);
             root.Controls.Add(cboBoardsPerRound); root.Controls.Add(lblLeg); root.Controls.Add(cboMovement);
             root.Controls.Add(lblInfoEquivFormula);
-            root.Controls.Add(chkOpenEditor); root.Controls.Add(chkPercentageDiff);
+            root.Controls.Add(chkOpenEditor); root.Controls.Add(chkOddPairs);
             root.Controls.Add(chkOpenInBridgemate);
             root.Controls.Add(lblInfo);
             root.Controls.Add(btnCreate); root.Controls.Add(btnCancel);
@@ -257,8 +257,8 @@ namespace App
                 lblComparisonType.Text = "Rounds played";
                 foreach (int size in SheetTemplate.ValidGridSizes)
                     cboMBRoundCount.Items.Add(size);
-                chkPercentageDiff.Checked = false;
-                chkPercentageDiff.Enabled = false;
+                chkOddPairs.Checked = false;
+                chkOddPairs.Enabled = false;
                 chkOpenInBridgemate.Checked = false;
                 chkOpenInBridgemate.Enabled = false;
             }
@@ -268,7 +268,7 @@ namespace App
                 lblComparisonType.Text = "Comparison Type";
                 foreach (int lc in Scoring.TableCounts)
                     cboMBRoundCount.Items.Add(lc);
-                chkPercentageDiff.Enabled = true;
+                chkOddPairs.Enabled = true;
                 chkOpenInBridgemate.Enabled = true;
             }
             cboMBRoundCount.SelectedIndex = 0;
@@ -328,7 +328,7 @@ namespace App
         {
             int tableCount = (int)cboMBRoundCount.SelectedItem;
             int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
-            bool oddPairs = chkPercentageDiff.Checked;
+            bool oddPairs = chkOddPairs.Checked;
             if (TemplateMode)
             {
                 int sheetSize = tableCount;
@@ -385,7 +385,7 @@ namespace App
 
             int tableCount = (int)cboMBRoundCount.SelectedItem;
             int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
-            bool oddPairs = chkPercentageDiff.Checked;
+            bool oddPairs = chkOddPairs.Checked;
             bool openInBridgemate = chkOpenInBridgemate.Checked;
 
             // Characters that are not valid in a file name are made safe here, while the database
@@ -494,9 +494,9 @@ namespace App
                 // Two tables use a fixed movement, so the odd-pairs option is cleared and
                 // disabled.
                 bool canHaveOddPairs = (int)cboMBRoundCount.SelectedItem != 2;
-                chkPercentageDiff.Enabled = canHaveOddPairs;
+                chkOddPairs.Enabled = canHaveOddPairs;
                 if (!canHaveOddPairs)
-                    chkPercentageDiff.Checked = false;
+                    chkOddPairs.Checked = false;
             }
 
             PopulateBoardPerRoundForCurrentRoundCount();
@@ -533,7 +533,7 @@ namespace App
                 ApplyModeSelection();
         }
 
-        private void chkPercentageDiff_CheckedChanged(object sender, EventArgs e)
+        private void chkOddPairs_CheckedChanged(object sender, EventArgs e)
         {
             if (_uiLoading) return;
             UpdateEquivFormulaLabel();

@@ -26,7 +26,7 @@ namespace App
 
         private readonly TextBox txtMBFileName = new TextBox();
         private string strOTMateFileName = "";
-        private readonly ComboBox cboMBRoundCount = new ComboBox();
+        private readonly ComboBox cboTableCount = new ComboBox();
         private readonly ComboBox cboBoardsPerRound = new ComboBox();
         private readonly ComboBox cboMovement = new ComboBox();
         /// <summary>
@@ -91,12 +91,12 @@ namespace App
             // ---------- Oyun line'ı ----------
             var lblLine = new Label { Text = "Rounds", Left = 0, Top = 108, Width = 180 };
             lblLegend = lblLine;
-            cboMBRoundCount.Left = 0; cboMBRoundCount.Top = 130; cboMBRoundCount.Width = 180;
-            cboMBRoundCount.DropDownStyle = ComboBoxStyle.DropDownList;
-            cboMBRoundCount.BackColor = clrCard; cboMBRoundCount.ForeColor = clrText;
-            foreach (int lc in Scoring.TableCounts) cboMBRoundCount.Items.Add(lc);
-            cboMBRoundCount.SelectedIndex = 0;
-            cboMBRoundCount.SelectedIndexChanged += cboMBRoundCount_SelectedIndexChanged;
+            cboTableCount.Left = 0; cboTableCount.Top = 130; cboTableCount.Width = 180;
+            cboTableCount.DropDownStyle = ComboBoxStyle.DropDownList;
+            cboTableCount.BackColor = clrCard; cboTableCount.ForeColor = clrText;
+            foreach (int tables in Scoring.TableCounts) cboTableCount.Items.Add(tables);
+            cboTableCount.SelectedIndex = 0;
+            cboTableCount.SelectedIndexChanged += cboTableCount_SelectedIndexChanged;
 
             // ---------- Boards ----------
             var lblPts = new Label { Text = "Board Count", Left = 200, Top = 108, Width = 180 };
@@ -152,7 +152,7 @@ namespace App
             btnCancel.DialogResult = DialogResult.Cancel;
 
             root.Controls.Add(lblFile); root.Controls.Add(lblName); root.Controls.Add(txtMBFileName);
-            root.Controls.Add(lblLine); root.Controls.Add(cboMBRoundCount); root.Controls.Add(lblPts);
+            root.Controls.Add(lblLine); root.Controls.Add(cboTableCount); root.Controls.Add(lblPts);
             root.Controls.Add(cboBoardsPerRound); root.Controls.Add(lblLeg); root.Controls.Add(cboMovement);
             root.Controls.Add(lblInfoEquivFormula);
             root.Controls.Add(chkOpenEditor); root.Controls.Add(chkOddPairs);
@@ -194,7 +194,7 @@ namespace App
         /// </summary>
         private void PopulateBoardPerRoundForCurrentRoundCount()
         {
-            int tableCount = (int)cboMBRoundCount.SelectedItem;
+            int tableCount = (int)cboTableCount.SelectedItem;
             bool prev = _uiLoading;
             _uiLoading = true;
             cboMovement.Items.Clear();
@@ -237,7 +237,7 @@ namespace App
         private int SelectedGridSize()
         {
             if (!(cboMovement.SelectedItem is int))
-                return SheetTemplate.NormalizeGridSize((int)cboMBRoundCount.SelectedItem);
+                return SheetTemplate.NormalizeGridSize((int)cboTableCount.SelectedItem);
             return (int)cboMovement.SelectedItem;
         }
 
@@ -250,13 +250,13 @@ namespace App
         {
             bool prev = _uiLoading;
             _uiLoading = true;
-            cboMBRoundCount.Items.Clear();
+            cboTableCount.Items.Clear();
             if (TemplateMode)
             {
                 lblLegend.Text = "Sheet size";
                 lblComparisonType.Text = "Rounds played";
                 foreach (int size in SheetTemplate.ValidGridSizes)
-                    cboMBRoundCount.Items.Add(size);
+                    cboTableCount.Items.Add(size);
                 chkOddPairs.Checked = false;
                 chkOddPairs.Enabled = false;
                 chkOpenInBridgemate.Checked = false;
@@ -266,12 +266,12 @@ namespace App
             {
                 lblLegend.Text = "Rounds";
                 lblComparisonType.Text = "Comparison Type";
-                foreach (int lc in Scoring.TableCounts)
-                    cboMBRoundCount.Items.Add(lc);
+                foreach (int tables in Scoring.TableCounts)
+                    cboTableCount.Items.Add(tables);
                 chkOddPairs.Enabled = true;
                 chkOpenInBridgemate.Enabled = true;
             }
-            cboMBRoundCount.SelectedIndex = 0;
+            cboTableCount.SelectedIndex = 0;
             _uiLoading = prev;
             PopulateBoardPerRoundForCurrentRoundCount();
             // Reset after repopulating so the suggested board count for the new mode is applied
@@ -316,7 +316,7 @@ namespace App
         /// </summary>
         private void UpdateSuggestedFileName()
         {
-            int tableCount = (int)cboMBRoundCount.SelectedItem;
+            int tableCount = (int)cboTableCount.SelectedItem;
             FixtureCatalog.FixtureEntry fixture = SelectedFixture();
             // Template mode always uses 'B'; with no movement selected the letter is 'H'.
             char grade = TemplateMode ? 'B' : fixture != null ? fixture.Grade : 'H';
@@ -326,7 +326,7 @@ namespace App
 
         private void UpdateEquivFormulaLabel()
         {
-            int tableCount = (int)cboMBRoundCount.SelectedItem;
+            int tableCount = (int)cboTableCount.SelectedItem;
             int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
             bool oddPairs = chkOddPairs.Checked;
             if (TemplateMode)
@@ -383,7 +383,7 @@ namespace App
                 return;
             }
 
-            int tableCount = (int)cboMBRoundCount.SelectedItem;
+            int tableCount = (int)cboTableCount.SelectedItem;
             int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
             bool oddPairs = chkOddPairs.Checked;
             bool openInBridgemate = chkOpenInBridgemate.Checked;
@@ -485,7 +485,7 @@ namespace App
             }
         }
 
-        private void cboMBRoundCount_SelectedIndexChanged(object sender, EventArgs e)
+        private void cboTableCount_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (_uiLoading) return;
 
@@ -493,7 +493,7 @@ namespace App
             {
                 // Two tables use a fixed movement, so the odd-pairs option is cleared and
                 // disabled.
-                bool canHaveOddPairs = (int)cboMBRoundCount.SelectedItem != 2;
+                bool canHaveOddPairs = (int)cboTableCount.SelectedItem != 2;
                 chkOddPairs.Enabled = canHaveOddPairs;
                 if (!canHaveOddPairs)
                     chkOddPairs.Checked = false;

@@ -49,7 +49,7 @@ namespace Program.Tests
                 main.GetSettings().DataFolder = folder;
                 using (var form = new NewSessionForm())
                 {
-                    ((ComboBox)Field(form, "cboMBRoundCount")).SelectedItem = 7;
+                    ((ComboBox)Field(form, "cboTableCount")).SelectedItem = 7;
                     ((TextBox)Field(form, "txtMBFileName")).Text = "club";
                     Call(form, "btnCreate_Click");
                     Assert.Equal("", ((Label)Field(form, "lblInfo")).Text);
@@ -69,7 +69,7 @@ namespace Program.Tests
 
                 using (var again = new NewSessionForm())
                 {
-                    ((ComboBox)Field(again, "cboMBRoundCount")).SelectedItem = 7;
+                    ((ComboBox)Field(again, "cboTableCount")).SelectedItem = 7;
                     ((TextBox)Field(again, "txtMBFileName")).Text = "club";
                     Call(again, "btnCreate_Click");
                     Assert.Contains("already exists", ((Label)Field(again, "lblInfo")).Text);
@@ -78,7 +78,7 @@ namespace Program.Tests
                 using (var form = new NewSessionForm())
                 {
                     ((CheckBox)Field(form, "chkOpenEditor")).Checked = true;
-                    ((ComboBox)Field(form, "cboMBRoundCount")).SelectedItem = 10;
+                    ((ComboBox)Field(form, "cboTableCount")).SelectedItem = 10;
                     ((ComboBox)Field(form, "cboBoardsPerRound")).SelectedItem = 3;
                     ((TextBox)Field(form, "txtMBFileName")).Text = "sheet";
                     Call(form, "btnCreate_Click");

@@ -172,7 +172,7 @@ namespace App
                 VisitedLinkColor = clrAccent,
                 TextAlign = System.Drawing.ContentAlignment.MiddleCenter
             };
-            toRuleLink.LinkClicked += new LinkLabelLinkClickedEventHandler(toQ3TrackboardLink_LinkClicked);
+            toRuleLink.LinkClicked += new LinkLabelLinkClickedEventHandler(toRuleLink_LinkClicked);
             root.Controls.Add(toRuleLink);
 
             Controls.Add(root);
@@ -543,7 +543,7 @@ namespace App
         /// Marks Saved and closes with Cancel so the caller can tell going back from a plain
         /// cancel.
         /// </summary>
-        private void toQ3TrackboardLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void toRuleLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             Saved = true;
             this.DialogResult = DialogResult.Cancel;

@@ -103,7 +103,7 @@ namespace Program.Tests
                 main.GetSettings().DataFolder = folder;
                 using (var form = new NewSessionForm())
                 {
-                    form.GetType().GetMethod("toQ3TrackboardLink_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, null });
+                    form.GetType().GetMethod("toRuleLink_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, null });
                     Assert.True(form.Saved);
                 }
                 using (var match = new CreateDatabaseForm())

@@ -25,7 +25,7 @@ namespace App
         private const string BridgemateProPath = "C:\\Program Files (x86)\\Bridgemate Pro\\BMPro.exe";
 
         private readonly TextBox txtMBFileName = new TextBox();
-        private string strOTMateFileName = "";
+        private string suggestedFileName = "";
         private readonly ComboBox cboTableCount = new ComboBox();
         private readonly ComboBox cboBoardsPerRound = new ComboBox();
         private readonly ComboBox cboMovement = new ComboBox();
@@ -279,7 +279,7 @@ namespace App
             _boardsChangedByUser = false;
             UpdateMatchPointValuesForSelection();
             // A name the user typed is kept, as on the other switches.
-            if (txtMBFileName.Text == strOTMateFileName)
+            if (txtMBFileName.Text == suggestedFileName)
                 UpdateSuggestedFileName();
             UpdateEquivFormulaLabel();
         }
@@ -311,7 +311,7 @@ namespace App
 
         /// <summary>
         /// Builds the default name as date, table count and grade letter, e.g. 20 tables with grade
-        /// 'H' on a day in March gives "yyyyMMdd_20H". It is also kept in strOTMateFileName so
+        /// 'H' on a day in March gives "yyyyMMdd_20H". It is also kept in suggestedFileName so
         /// later changes only replace the name while it still equals the suggestion.
         /// </summary>
         private void UpdateSuggestedFileName()
@@ -320,8 +320,8 @@ namespace App
             FixtureCatalog.FixtureEntry fixture = SelectedFixture();
             // Template mode always uses 'B'; with no movement selected the letter is 'H'.
             char grade = TemplateMode ? 'B' : fixture != null ? fixture.Grade : 'H';
-            strOTMateFileName = DateTime.Now.ToString("yyyyMMdd") + "_" + tableCount.ToString() + grade.ToString();
-            txtMBFileName.Text = strOTMateFileName;
+            suggestedFileName = DateTime.Now.ToString("yyyyMMdd") + "_" + tableCount.ToString() + grade.ToString();
+            txtMBFileName.Text = suggestedFileName;
         }
 
         private void UpdateEquivFormulaLabel()
@@ -504,7 +504,7 @@ namespace App
             UpdateMatchPointValuesForSelection();
             // Only a name that still equals the last suggestion is regenerated, so a name the user
             // typed is kept.
-            if (txtMBFileName.Text == strOTMateFileName)
+            if (txtMBFileName.Text == suggestedFileName)
                 UpdateSuggestedFileName();
             UpdateEquivFormulaLabel();
         }
@@ -522,7 +522,7 @@ namespace App
             if (_uiLoading) return;
             if (!_boardsChangedByUser)
                 UpdateMatchPointValuesForSelection();
-            if (txtMBFileName.Text == strOTMateFileName)
+            if (txtMBFileName.Text == suggestedFileName)
                 UpdateSuggestedFileName();
             UpdateEquivFormulaLabel();
         }

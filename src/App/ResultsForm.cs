@@ -90,8 +90,8 @@ namespace App
             };
             reloadButton.Text = StringTable.pg();
             closeButton.Text = StringTable.km();
-            Button[] array = new Button[3] { reloadButton, closeButton, proceedButton };
-            foreach (Button button in array)
+            Button[] buttons = new Button[3] { reloadButton, closeButton, proceedButton };
+            foreach (Button button in buttons)
             {
                 button.FlatStyle = FlatStyle.Flat;
                 button.BackColor = Color.FromArgb(51, 65, 85);
@@ -183,18 +183,18 @@ namespace App
             {
                 // Severity 0 is shown as an error, and every other value as a warning. Row, column
                 // and length values of zero or less are left blank.
-                int num = grid.Rows.Add(((int)item.Severity == 0) ? StringTable.ph() : StringTable.pH(), (item.Row > 0) ? item.Row.ToString() : StringTable.R(), (item.Column > 0) ? item.Column.ToString() : StringTable.R(), (item.Length > 0) ? item.Length.ToString() : StringTable.R(), item.Message);
-                grid.Rows[num].DefaultCellStyle.ForeColor = (((int)item.Severity == 0) ? Color.FromArgb(252, 165, 165) : Color.FromArgb(253, 224, 71));
+                int rowIndex = grid.Rows.Add(((int)item.Severity == 0) ? StringTable.ph() : StringTable.pH(), (item.Row > 0) ? item.Row.ToString() : StringTable.R(), (item.Column > 0) ? item.Column.ToString() : StringTable.R(), (item.Length > 0) ? item.Length.ToString() : StringTable.R(), item.Message);
+                grid.Rows[rowIndex].DefaultCellStyle.ForeColor = (((int)item.Severity == 0) ? Color.FromArgb(252, 165, 165) : Color.FromArgb(253, 224, 71));
             }
-            string text = report.RecordCount.ToString() + StringTable.EW() + report.ValidRowCount.ToString() + StringTable.pI();
+            string countsText = report.RecordCount.ToString() + StringTable.EW() + report.ValidRowCount.ToString() + StringTable.pI();
             if (report.Findings.Count == 0)
             {
                 statusLabel.ForeColor = Color.FromArgb(134, 239, 172);
-                statusLabel.Text = StringTable.pi() + text;
+                statusLabel.Text = StringTable.pi() + countsText;
                 return;
             }
             statusLabel.ForeColor = ((report.ErrorCount() > 0) ? Color.FromArgb(252, 165, 165) : Color.FromArgb(253, 224, 71));
-            statusLabel.Text = ((report.ErrorCount() > 0) ? StringTable.ht() : StringTable.q()) + report.ErrorCount() + StringTable.hU() + report.WarningCount + StringTable.pJ() + text;
+            statusLabel.Text = ((report.ErrorCount() > 0) ? StringTable.ht() : StringTable.q()) + report.ErrorCount() + StringTable.hU() + report.WarningCount + StringTable.pJ() + countsText;
         }
     }
 }

@@ -254,11 +254,11 @@ namespace App
             {
                 if (nameBox.Text.Contains(' '))
                 {
-                    int c = nameBox.SelectionStart;
+                    int caret = nameBox.SelectionStart;
                     nameBox.Text = nameBox.Text.Replace(' ', '_');
                     // Setting Text moves the caret to the start, so this puts it back, clamped to
                     // the new length.
-                    nameBox.SelectionStart = Math.Min(c, nameBox.Text.Length);
+                    nameBox.SelectionStart = Math.Min(caret, nameBox.Text.Length);
                 }
             };
 
@@ -272,7 +272,7 @@ namespace App
             sizeBox.Left = 0; sizeBox.Top = 246; sizeBox.Width = 180; sizeBox.DropDownStyle = ComboBoxStyle.DropDownList;
             sizeBox.BackColor = InputColor; sizeBox.ForeColor = TextColor;
             int[] acikBoyutlar = new int[] { 8, 12, 16, 20, 24, 28, 32, 36, 40, 48 };
-            foreach (int bq in acikBoyutlar) sizeBox.Items.Add(bq);
+            foreach (int size in acikBoyutlar) sizeBox.Items.Add(size);
             // This value must be one of the items listed above, or nothing is selected and the int
             // cast in OnCreateClick fails.
             sizeBox.SelectedItem = 24;
@@ -289,11 +289,11 @@ namespace App
             Controls.Add(kap);
         }
 
-        void KomboHazirla(ComboBox k, int top, List<string> ogeler)
+        void KomboHazirla(ComboBox box, int top, List<string> ogeler)
         {
-            k.Left = 0; k.Top = top; k.Width = 380; k.DropDownStyle = ComboBoxStyle.DropDown;
-            k.BackColor = InputColor; k.ForeColor = TextColor; k.MaxLength = 40;
-            foreach (string og in ogeler) k.Items.Add(og);
+            box.Left = 0; box.Top = top; box.Width = 380; box.DropDownStyle = ComboBoxStyle.DropDown;
+            box.BackColor = InputColor; box.ForeColor = TextColor; box.MaxLength = 40;
+            foreach (string og in ogeler) box.Items.Add(og);
         }
 
         void OnCreateClick(object s, EventArgs e)

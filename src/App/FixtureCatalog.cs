@@ -168,26 +168,26 @@ namespace App
 
                     // A file whose table fails the consistency checks gives null and is left out
                     // without logging.
-                    FixtureEntry f = AnalyzeSchedule(Scoring.ReadMovementFile(file, 1));
-                    if (f == null)
+                    FixtureEntry fixture = AnalyzeSchedule(Scoring.ReadMovementFile(file, 1));
+                    if (fixture == null)
                     {
                         continue;
                     }
 
-                    f.FilePath = file;
-                    f.FileKey = name;
-                    f.Category = containerName;
-                    f.Grade = containerType;
-                    f.Kind = subTab;
+                    fixture.FilePath = file;
+                    fixture.FileKey = name;
+                    fixture.Category = containerName;
+                    fixture.Grade = containerType;
+                    fixture.Kind = subTab;
 
                     // Mini için kaynak kişi sayısı; tur sayısının katı değilse yoksay.
-                    f.Interval = (containerName == StringTable.nI()) ? ParseSourceCount(name) : 0;
-                    if (f.Interval > 0 && f.Interval % f.RoundCount != 0)
+                    fixture.Interval = (containerName == StringTable.nI()) ? ParseSourceCount(name) : 0;
+                    if (fixture.Interval > 0 && fixture.Interval % fixture.RoundCount != 0)
                     {
-                        f.Interval = 0;
+                        fixture.Interval = 0;
                     }
 
-                    result.Add(f);
+                    result.Add(fixture);
                 }
                 catch (Exception ex)
                 {

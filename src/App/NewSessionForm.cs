@@ -25,10 +25,10 @@ namespace App
         private const string BridgemateProPath = "C:\\Program Files (x86)\\Bridgemate Pro\\BMPro.exe";
 
         private readonly TextBox txtMBFileName = new TextBox();
-        private string strOTMateFileName = "";
-        private readonly ComboBox cboMBRoundCount = new ComboBox();
-        private readonly ComboBox cboSMatchPointsPerBoard = new ComboBox();
-        private readonly ComboBox cboBoardPerRound = new ComboBox();
+        private string suggestedFileName = "";
+        private readonly ComboBox cboTableCount = new ComboBox();
+        private readonly ComboBox cboBoardsPerRound = new ComboBox();
+        private readonly ComboBox cboMovement = new ComboBox();
         /// <summary>
         /// Starts true so that events raised while the constructor fills the combos and sets
         /// default selections do nothing until every control exists.
@@ -47,8 +47,8 @@ namespace App
         private Label lblLegend;
         private Label lblComparisonType;
         private readonly CheckBox chkOpenEditor = new CheckBox();
-        private readonly CheckBox chkPercentageDiff = new CheckBox();
-        private readonly CheckBox chkPercentageDiffAndCarried = new CheckBox();
+        private readonly CheckBox chkOddPairs = new CheckBox();
+        private readonly CheckBox chkOpenInBridgemate = new CheckBox();
         private readonly Label lblInfo = new Label();
         private readonly Label lblInfoEquivFormula = new Label();
 
@@ -91,31 +91,31 @@ namespace App
             // ---------- Oyun line'ı ----------
             var lblLine = new Label { Text = "Rounds", Left = 0, Top = 108, Width = 180 };
             lblLegend = lblLine;
-            cboMBRoundCount.Left = 0; cboMBRoundCount.Top = 130; cboMBRoundCount.Width = 180;
-            cboMBRoundCount.DropDownStyle = ComboBoxStyle.DropDownList;
-            cboMBRoundCount.BackColor = clrCard; cboMBRoundCount.ForeColor = clrText;
-            foreach (int lc in Scoring.TableCounts) cboMBRoundCount.Items.Add(lc);
-            cboMBRoundCount.SelectedIndex = 0;
-            cboMBRoundCount.SelectedIndexChanged += cboMBRoundCount_SelectedIndexChanged;
+            cboTableCount.Left = 0; cboTableCount.Top = 130; cboTableCount.Width = 180;
+            cboTableCount.DropDownStyle = ComboBoxStyle.DropDownList;
+            cboTableCount.BackColor = clrCard; cboTableCount.ForeColor = clrText;
+            foreach (int tables in Scoring.TableCounts) cboTableCount.Items.Add(tables);
+            cboTableCount.SelectedIndex = 0;
+            cboTableCount.SelectedIndexChanged += cboTableCount_SelectedIndexChanged;
 
             // ---------- Boards ----------
             var lblPts = new Label { Text = "Board Count", Left = 200, Top = 108, Width = 180 };
-            cboSMatchPointsPerBoard.Left = 200; cboSMatchPointsPerBoard.Top = 130; cboSMatchPointsPerBoard.Width = 180;
-            cboSMatchPointsPerBoard.DropDownStyle = ComboBoxStyle.DropDownList;
-            cboSMatchPointsPerBoard.BackColor = clrCard; cboSMatchPointsPerBoard.ForeColor = clrText;
-            foreach (int mpp in new int[] { 1, 2, 3, 4, 5, 6, 7, 8 }) cboSMatchPointsPerBoard.Items.Add(mpp);
+            cboBoardsPerRound.Left = 200; cboBoardsPerRound.Top = 130; cboBoardsPerRound.Width = 180;
+            cboBoardsPerRound.DropDownStyle = ComboBoxStyle.DropDownList;
+            cboBoardsPerRound.BackColor = clrCard; cboBoardsPerRound.ForeColor = clrText;
+            foreach (int boards in new int[] { 1, 2, 3, 4, 5, 6, 7, 8 }) cboBoardsPerRound.Items.Add(boards);
             // Boxes the int 4 to match the boxed ints in Items, so the default of 4 boards is
             // selected.
-            cboSMatchPointsPerBoard.SelectedItem = 4;
-            cboSMatchPointsPerBoard.SelectedIndexChanged += cboSMatchPointsPerBoard_SelectedIndexChanged;
+            cboBoardsPerRound.SelectedItem = 4;
+            cboBoardsPerRound.SelectedIndexChanged += cboBoardsPerRound_SelectedIndexChanged;
 
             // ---------- Movement ----------
             var lblLeg = new Label { Text = "Comparison Type", Left = 0, Top = 166, Width = 380 };
             lblComparisonType = lblLeg;
-            cboBoardPerRound.Left = 0; cboBoardPerRound.Top = 188; cboBoardPerRound.Width = 380;
-            cboBoardPerRound.DropDownStyle = ComboBoxStyle.DropDownList;
-            cboBoardPerRound.BackColor = clrCard; cboBoardPerRound.ForeColor = clrText;
-            cboBoardPerRound.SelectedIndexChanged += cboBoardPerRound_SelectedIndexChanged;
+            cboMovement.Left = 0; cboMovement.Top = 188; cboMovement.Width = 380;
+            cboMovement.DropDownStyle = ComboBoxStyle.DropDownList;
+            cboMovement.BackColor = clrCard; cboMovement.ForeColor = clrText;
+            cboMovement.SelectedIndexChanged += cboMovement_SelectedIndexChanged;
 
             // ---------- Bilgi ve opsiyonlar ----------
             lblInfoEquivFormula.Left = 0;
@@ -129,14 +129,14 @@ namespace App
             chkOpenEditor.ForeColor = clrText;
             chkOpenEditor.CheckedChanged += chkOpenEditor_CheckedChanged;
 
-            chkPercentageDiff.Left = 0; chkPercentageDiff.Top = 320; chkPercentageDiff.Width = 380; chkPercentageDiff.Height = 24;
-            chkPercentageDiff.Text = "Match Points";
-            chkPercentageDiff.ForeColor = clrText;
-            chkPercentageDiff.CheckedChanged += chkPercentageDiff_CheckedChanged;
+            chkOddPairs.Left = 0; chkOddPairs.Top = 320; chkOddPairs.Width = 380; chkOddPairs.Height = 24;
+            chkOddPairs.Text = "Match Points";
+            chkOddPairs.ForeColor = clrText;
+            chkOddPairs.CheckedChanged += chkOddPairs_CheckedChanged;
 
-            chkPercentageDiffAndCarried.Left = 0; chkPercentageDiffAndCarried.Top = 344; chkPercentageDiffAndCarried.Width = 380; chkPercentageDiffAndCarried.Height = 24;
-            chkPercentageDiffAndCarried.Text = "Raw bridge scores before IMP conversion";
-            chkPercentageDiffAndCarried.ForeColor = clrText;
+            chkOpenInBridgemate.Left = 0; chkOpenInBridgemate.Top = 344; chkOpenInBridgemate.Width = 380; chkOpenInBridgemate.Height = 24;
+            chkOpenInBridgemate.Text = "Raw bridge scores before IMP conversion";
+            chkOpenInBridgemate.ForeColor = clrText;
 
             lblInfo.Left = 0; lblInfo.Top = 368; lblInfo.Width = 380; lblInfo.Height = 38; lblInfo.ForeColor = clrError;
 
@@ -152,11 +152,11 @@ namespace App
             btnCancel.DialogResult = DialogResult.Cancel;
 
             root.Controls.Add(lblFile); root.Controls.Add(lblName); root.Controls.Add(txtMBFileName);
-            root.Controls.Add(lblLine); root.Controls.Add(cboMBRoundCount); root.Controls.Add(lblPts);
-            root.Controls.Add(cboSMatchPointsPerBoard); root.Controls.Add(lblLeg); root.Controls.Add(cboBoardPerRound);
+            root.Controls.Add(lblLine); root.Controls.Add(cboTableCount); root.Controls.Add(lblPts);
+            root.Controls.Add(cboBoardsPerRound); root.Controls.Add(lblLeg); root.Controls.Add(cboMovement);
             root.Controls.Add(lblInfoEquivFormula);
-            root.Controls.Add(chkOpenEditor); root.Controls.Add(chkPercentageDiff);
-            root.Controls.Add(chkPercentageDiffAndCarried);
+            root.Controls.Add(chkOpenEditor); root.Controls.Add(chkOddPairs);
+            root.Controls.Add(chkOpenInBridgemate);
             root.Controls.Add(lblInfo);
             root.Controls.Add(btnCreate); root.Controls.Add(btnCancel);
 
@@ -172,7 +172,7 @@ namespace App
                 VisitedLinkColor = clrAccent,
                 TextAlign = System.Drawing.ContentAlignment.MiddleCenter
             };
-            toRuleLink.LinkClicked += new LinkLabelLinkClickedEventHandler(toQ3TrackboardLink_LinkClicked);
+            toRuleLink.LinkClicked += new LinkLabelLinkClickedEventHandler(toRuleLink_LinkClicked);
             root.Controls.Add(toRuleLink);
 
             Controls.Add(root);
@@ -194,38 +194,38 @@ namespace App
         /// </summary>
         private void PopulateBoardPerRoundForCurrentRoundCount()
         {
-            int tableCount = (int)cboMBRoundCount.SelectedItem;
+            int tableCount = (int)cboTableCount.SelectedItem;
             bool prev = _uiLoading;
             _uiLoading = true;
-            cboBoardPerRound.Items.Clear();
+            cboMovement.Items.Clear();
             if (TemplateMode)
             {
                 foreach (int v in SheetTemplate.GetSizeRange(tableCount))
-                    cboBoardPerRound.Items.Add(v);
-                cboBoardPerRound.SelectedItem = SheetTemplate.NormalizeGridSize(tableCount);
-                cboBoardPerRound.Enabled = true;
+                    cboMovement.Items.Add(v);
+                cboMovement.SelectedItem = SheetTemplate.NormalizeGridSize(tableCount);
+                cboMovement.Enabled = true;
             }
             else if (tableCount == 2)
             {
-                cboBoardPerRound.Items.Add("Two tables: fixed movement");
-                cboBoardPerRound.SelectedIndex = 0;
-                cboBoardPerRound.Enabled = false;
+                cboMovement.Items.Add("Two tables: fixed movement");
+                cboMovement.SelectedIndex = 0;
+                cboMovement.Enabled = false;
             }
             else
             {
                 List<FixtureCatalog.FixtureEntry> fixtures = FixtureCatalog.GetFixturesForTeams(tableCount);
                 foreach (var fixture in fixtures)
-                    cboBoardPerRound.Items.Add(fixture);
+                    cboMovement.Items.Add(fixture);
                 FixtureCatalog.FixtureEntry defaultFixture = FixtureCatalog.GetDefaultFixture(tableCount);
                 if (defaultFixture != null)
-                    cboBoardPerRound.SelectedItem = defaultFixture;
+                    cboMovement.SelectedItem = defaultFixture;
                 // Falls back to the first entry when there is no default or it is not in the list,
                 // so SelectedItem is non-null whenever the catalogue returned anything.
-                if (cboBoardPerRound.SelectedIndex < 0 && cboBoardPerRound.Items.Count > 0)
-                    cboBoardPerRound.SelectedIndex = 0;
+                if (cboMovement.SelectedIndex < 0 && cboMovement.Items.Count > 0)
+                    cboMovement.SelectedIndex = 0;
                 // With only one movement there is nothing to choose, so the combo is shown but
                 // locked.
-                cboBoardPerRound.Enabled = fixtures.Count > 1;
+                cboMovement.Enabled = fixtures.Count > 1;
             }
             _uiLoading = prev;
         }
@@ -236,9 +236,9 @@ namespace App
         /// </summary>
         private int SelectedGridSize()
         {
-            if (!(cboBoardPerRound.SelectedItem is int))
-                return SheetTemplate.NormalizeGridSize((int)cboMBRoundCount.SelectedItem);
-            return (int)cboBoardPerRound.SelectedItem;
+            if (!(cboMovement.SelectedItem is int))
+                return SheetTemplate.NormalizeGridSize((int)cboTableCount.SelectedItem);
+            return (int)cboMovement.SelectedItem;
         }
 
         /// <summary>
@@ -250,28 +250,28 @@ namespace App
         {
             bool prev = _uiLoading;
             _uiLoading = true;
-            cboMBRoundCount.Items.Clear();
+            cboTableCount.Items.Clear();
             if (TemplateMode)
             {
                 lblLegend.Text = "Sheet size";
                 lblComparisonType.Text = "Rounds played";
                 foreach (int size in SheetTemplate.ValidGridSizes)
-                    cboMBRoundCount.Items.Add(size);
-                chkPercentageDiff.Checked = false;
-                chkPercentageDiff.Enabled = false;
-                chkPercentageDiffAndCarried.Checked = false;
-                chkPercentageDiffAndCarried.Enabled = false;
+                    cboTableCount.Items.Add(size);
+                chkOddPairs.Checked = false;
+                chkOddPairs.Enabled = false;
+                chkOpenInBridgemate.Checked = false;
+                chkOpenInBridgemate.Enabled = false;
             }
             else
             {
                 lblLegend.Text = "Rounds";
                 lblComparisonType.Text = "Comparison Type";
-                foreach (int lc in Scoring.TableCounts)
-                    cboMBRoundCount.Items.Add(lc);
-                chkPercentageDiff.Enabled = true;
-                chkPercentageDiffAndCarried.Enabled = true;
+                foreach (int tables in Scoring.TableCounts)
+                    cboTableCount.Items.Add(tables);
+                chkOddPairs.Enabled = true;
+                chkOpenInBridgemate.Enabled = true;
             }
-            cboMBRoundCount.SelectedIndex = 0;
+            cboTableCount.SelectedIndex = 0;
             _uiLoading = prev;
             PopulateBoardPerRoundForCurrentRoundCount();
             // Reset after repopulating so the suggested board count for the new mode is applied
@@ -279,14 +279,14 @@ namespace App
             _boardsChangedByUser = false;
             UpdateMatchPointValuesForSelection();
             // A name the user typed is kept, as on the other switches.
-            if (txtMBFileName.Text == strOTMateFileName)
+            if (txtMBFileName.Text == suggestedFileName)
                 UpdateSuggestedFileName();
             UpdateEquivFormulaLabel();
         }
 
         private FixtureCatalog.FixtureEntry SelectedFixture()
         {
-            return cboBoardPerRound.SelectedItem as FixtureCatalog.FixtureEntry;
+            return cboMovement.SelectedItem as FixtureCatalog.FixtureEntry;
         }
 
         private void UpdateMatchPointValuesForSelection()
@@ -303,32 +303,32 @@ namespace App
             try
             {
                 // A suggestion outside 1–8 leaves the current selection as it is.
-                if (cboSMatchPointsPerBoard.Items.Contains(boards))
-                    cboSMatchPointsPerBoard.SelectedItem = boards;
+                if (cboBoardsPerRound.Items.Contains(boards))
+                    cboBoardsPerRound.SelectedItem = boards;
             }
             finally { _settingBoards = false; }
         }
 
         /// <summary>
         /// Builds the default name as date, table count and grade letter, e.g. 20 tables with grade
-        /// 'H' on a day in March gives "yyyyMMdd_20H". It is also kept in strOTMateFileName so
+        /// 'H' on a day in March gives "yyyyMMdd_20H". It is also kept in suggestedFileName so
         /// later changes only replace the name while it still equals the suggestion.
         /// </summary>
         private void UpdateSuggestedFileName()
         {
-            int tableCount = (int)cboMBRoundCount.SelectedItem;
+            int tableCount = (int)cboTableCount.SelectedItem;
             FixtureCatalog.FixtureEntry fixture = SelectedFixture();
             // Template mode always uses 'B'; with no movement selected the letter is 'H'.
             char grade = TemplateMode ? 'B' : fixture != null ? fixture.Grade : 'H';
-            strOTMateFileName = DateTime.Now.ToString("yyyyMMdd") + "_" + tableCount.ToString() + grade.ToString();
-            txtMBFileName.Text = strOTMateFileName;
+            suggestedFileName = DateTime.Now.ToString("yyyyMMdd") + "_" + tableCount.ToString() + grade.ToString();
+            txtMBFileName.Text = suggestedFileName;
         }
 
         private void UpdateEquivFormulaLabel()
         {
-            int tableCount = (int)cboMBRoundCount.SelectedItem;
-            int boardsPerRound = (int)cboSMatchPointsPerBoard.SelectedItem;
-            bool oddPairs = chkPercentageDiff.Checked;
+            int tableCount = (int)cboTableCount.SelectedItem;
+            int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
+            bool oddPairs = chkOddPairs.Checked;
             if (TemplateMode)
             {
                 int sheetSize = tableCount;
@@ -357,7 +357,7 @@ namespace App
 
             // The round count comes from the distinct rounds in the generated seating, not from
             // the movement entry.
-            int roundCount = seats.Select(s => s.a).Distinct().Count();
+            int roundCount = seats.Select(s => s.Round).Distinct().Count();
             // Each table seats two pairs; an odd count leaves one pair out, e.g. 5 tables gives 10
             // pairs, or 9 with odd pairs.
             int pairCount = tableCount * 2 - (oddPairs ? 1 : 0);
@@ -383,10 +383,10 @@ namespace App
                 return;
             }
 
-            int tableCount = (int)cboMBRoundCount.SelectedItem;
-            int boardsPerRound = (int)cboSMatchPointsPerBoard.SelectedItem;
-            bool oddPairs = chkPercentageDiff.Checked;
-            bool openInBridgemate = chkPercentageDiffAndCarried.Checked;
+            int tableCount = (int)cboTableCount.SelectedItem;
+            int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
+            bool oddPairs = chkOddPairs.Checked;
+            bool openInBridgemate = chkOpenInBridgemate.Checked;
 
             // Characters that are not valid in a file name are made safe here, while the database
             // title keeps the name as typed.
@@ -485,7 +485,7 @@ namespace App
             }
         }
 
-        private void cboMBRoundCount_SelectedIndexChanged(object sender, EventArgs e)
+        private void cboTableCount_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (_uiLoading) return;
 
@@ -493,10 +493,10 @@ namespace App
             {
                 // Two tables use a fixed movement, so the odd-pairs option is cleared and
                 // disabled.
-                bool canHaveOddPairs = (int)cboMBRoundCount.SelectedItem != 2;
-                chkPercentageDiff.Enabled = canHaveOddPairs;
+                bool canHaveOddPairs = (int)cboTableCount.SelectedItem != 2;
+                chkOddPairs.Enabled = canHaveOddPairs;
                 if (!canHaveOddPairs)
-                    chkPercentageDiff.Checked = false;
+                    chkOddPairs.Checked = false;
             }
 
             PopulateBoardPerRoundForCurrentRoundCount();
@@ -504,12 +504,12 @@ namespace App
             UpdateMatchPointValuesForSelection();
             // Only a name that still equals the last suggestion is regenerated, so a name the user
             // typed is kept.
-            if (txtMBFileName.Text == strOTMateFileName)
+            if (txtMBFileName.Text == suggestedFileName)
                 UpdateSuggestedFileName();
             UpdateEquivFormulaLabel();
         }
 
-        private void cboSMatchPointsPerBoard_SelectedIndexChanged(object sender, EventArgs e)
+        private void cboBoardsPerRound_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (!_uiLoading && !_settingBoards)
                 _boardsChangedByUser = true;
@@ -517,12 +517,12 @@ namespace App
                 UpdateEquivFormulaLabel();
         }
 
-        private void cboBoardPerRound_SelectedIndexChanged(object sender, System.EventArgs e)
+        private void cboMovement_SelectedIndexChanged(object sender, System.EventArgs e)
         {
             if (_uiLoading) return;
             if (!_boardsChangedByUser)
                 UpdateMatchPointValuesForSelection();
-            if (txtMBFileName.Text == strOTMateFileName)
+            if (txtMBFileName.Text == suggestedFileName)
                 UpdateSuggestedFileName();
             UpdateEquivFormulaLabel();
         }
@@ -533,7 +533,7 @@ namespace App
                 ApplyModeSelection();
         }
 
-        private void chkPercentageDiff_CheckedChanged(object sender, EventArgs e)
+        private void chkOddPairs_CheckedChanged(object sender, EventArgs e)
         {
             if (_uiLoading) return;
             UpdateEquivFormulaLabel();
@@ -543,7 +543,7 @@ namespace App
         /// Marks Saved and closes with Cancel so the caller can tell going back from a plain
         /// cancel.
         /// </summary>
-        private void toQ3TrackboardLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
+        private void toRuleLink_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
         {
             Saved = true;
             this.DialogResult = DialogResult.Cancel;

@@ -49,7 +49,7 @@ namespace Program.Tests
                 main.GetSettings().DataFolder = folder;
                 using (var form = new NewSessionForm())
                 {
-                    ((ComboBox)Field(form, "cboMBRoundCount")).SelectedItem = 7;
+                    ((ComboBox)Field(form, "cboTableCount")).SelectedItem = 7;
                     ((TextBox)Field(form, "txtMBFileName")).Text = "club";
                     Call(form, "btnCreate_Click");
                     Assert.Equal("", ((Label)Field(form, "lblInfo")).Text);
@@ -69,7 +69,7 @@ namespace Program.Tests
 
                 using (var again = new NewSessionForm())
                 {
-                    ((ComboBox)Field(again, "cboMBRoundCount")).SelectedItem = 7;
+                    ((ComboBox)Field(again, "cboTableCount")).SelectedItem = 7;
                     ((TextBox)Field(again, "txtMBFileName")).Text = "club";
                     Call(again, "btnCreate_Click");
                     Assert.Contains("already exists", ((Label)Field(again, "lblInfo")).Text);
@@ -78,8 +78,8 @@ namespace Program.Tests
                 using (var form = new NewSessionForm())
                 {
                     ((CheckBox)Field(form, "chkOpenEditor")).Checked = true;
-                    ((ComboBox)Field(form, "cboMBRoundCount")).SelectedItem = 10;
-                    ((ComboBox)Field(form, "cboSMatchPointsPerBoard")).SelectedItem = 3;
+                    ((ComboBox)Field(form, "cboTableCount")).SelectedItem = 10;
+                    ((ComboBox)Field(form, "cboBoardsPerRound")).SelectedItem = 3;
                     ((TextBox)Field(form, "txtMBFileName")).Text = "sheet";
                     Call(form, "btnCreate_Click");
                 }
@@ -103,7 +103,7 @@ namespace Program.Tests
                 main.GetSettings().DataFolder = folder;
                 using (var form = new NewSessionForm())
                 {
-                    form.GetType().GetMethod("toQ3TrackboardLink_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, null });
+                    form.GetType().GetMethod("toRuleLink_LinkClicked", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { form, null });
                     Assert.True(form.Saved);
                 }
                 using (var match = new CreateDatabaseForm())
@@ -130,12 +130,12 @@ namespace Program.Tests
         {
             List<Scoring.Seat> two = Scoring.BuildMovement(2, 2, false, null);
             Assert.NotNull(FixtureCatalog.AnalyzeSchedule(two));
-            Assert.Equal(6, two.Select(s => Math.Min(s.B, s.b) + "-" + Math.Max(s.B, s.b)).Distinct().Count());
+            Assert.Equal(6, two.Select(s => Math.Min(s.PairNS, s.PairEW) + "-" + Math.Max(s.PairNS, s.PairEW)).Distinct().Count());
 
             List<Scoring.Seat> odd = Scoring.BuildMovement(5, 3, true, null);
-            foreach (var round in odd.GroupBy(s => s.a))
-                Assert.Equal(1, round.Count(s => s.B == 0 || s.b == 0));
-            Assert.Equal(9, odd.SelectMany(s => new[] { s.B, s.b }).Where(p => p != 0).Distinct().Count());
+            foreach (var round in odd.GroupBy(s => s.Round))
+                Assert.Equal(1, round.Count(s => s.PairNS == 0 || s.PairEW == 0));
+            Assert.Equal(9, odd.SelectMany(s => new[] { s.PairNS, s.PairEW }).Where(p => p != 0).Distinct().Count());
 
             Assert.Null(Scoring.BuildMovement(3, 2, false, null));
 

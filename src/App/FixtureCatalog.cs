@@ -168,26 +168,26 @@ namespace App
 
                     // A file whose table fails the consistency checks gives null and is left out
                     // without logging.
-                    FixtureEntry f = AnalyzeSchedule(Scoring.A(file, 1));
-                    if (f == null)
+                    FixtureEntry fixture = AnalyzeSchedule(Scoring.ReadMovementFile(file, 1));
+                    if (fixture == null)
                     {
                         continue;
                     }
 
-                    f.FilePath = file;
-                    f.FileKey = name;
-                    f.Category = containerName;
-                    f.Grade = containerType;
-                    f.Kind = subTab;
+                    fixture.FilePath = file;
+                    fixture.FileKey = name;
+                    fixture.Category = containerName;
+                    fixture.Grade = containerType;
+                    fixture.Kind = subTab;
 
                     // Mini için kaynak kişi sayısı; tur sayısının katı değilse yoksay.
-                    f.Interval = (containerName == StringTable.nI()) ? ParseSourceCount(name) : 0;
-                    if (f.Interval > 0 && f.Interval % f.RoundCount != 0)
+                    fixture.Interval = (containerName == StringTable.nI()) ? ParseSourceCount(name) : 0;
+                    if (fixture.Interval > 0 && fixture.Interval % fixture.RoundCount != 0)
                     {
-                        f.Interval = 0;
+                        fixture.Interval = 0;
                     }
 
-                    result.Add(f);
+                    result.Add(fixture);
                 }
                 catch (Exception ex)
                 {
@@ -218,10 +218,9 @@ namespace App
         public static List<Scoring.Seat> BuildCircleSchedule(int teamCount, int boardsPerRound)
         {
             bool isEven = (teamCount % 2 == 0);
-            int m = teamCount;
             int dummyStart = ComputeSlotBase(teamCount);
             List<Scoring.Seat> result = new List<Scoring.Seat>();
-            for (int round = 1; round <= m; round++)
+            for (int round = 1; round <= teamCount; round++)
             {
                 // With an even team count, the rotation skips one extra step in the second half of
                 // the rounds.
@@ -237,7 +236,7 @@ namespace App
                 for (int table = 1; table <= teamCount; table++)
                 {
                     int gameIdx = (((((table - 1) + (round - 1)) % teamCount) + 1));
-                    result.Add(new Scoring.Seat { A = table, a = round, B = table, b = rotation[table], C = (((gameIdx - 1) * boardsPerRound) + 1), c = gameIdx * boardsPerRound });
+                    result.Add(new Scoring.Seat { Table = table, Round = round, PairNS = table, PairEW = rotation[table], LowBoard = (((gameIdx - 1) * boardsPerRound) + 1), HighBoard = gameIdx * boardsPerRound });
                 }
             }
             return result;
@@ -261,7 +260,7 @@ namespace App
                 for (int table = 1; table <= teamCount; table++)
                 {
                     int gameIdx = (((((table - 1) + (round - 1)) + ((table > (teamCount / 2)) ? 1 : 0)) % teamCount) + 1);
-                    result.Add(new Scoring.Seat { A = table, a = round, B = table, b = rotation[table], C = (((gameIdx - 1) * boardsPerRound) + 1), c = gameIdx * boardsPerRound });
+                    result.Add(new Scoring.Seat { Table = table, Round = round, PairNS = table, PairEW = rotation[table], LowBoard = (((gameIdx - 1) * boardsPerRound) + 1), HighBoard = gameIdx * boardsPerRound });
                 }
             }
             return result;
@@ -327,48 +326,48 @@ namespace App
                 return null;
             }
 
-            int dataCount = seats.Max(x => x.A);
-            List<int> tabLinks = seats.Select(x => x.a).Distinct().OrderBy(x => x).ToList();
-            HashSet<int> roundlar = new HashSet<int>();
-            foreach (Scoring.Seat oo in seats)
+            int teamCount = seats.Max(x => x.Table);
+            List<int> rounds = seats.Select(x => x.Round).Distinct().OrderBy(x => x).ToList();
+            HashSet<int> ids = new HashSet<int>();
+            foreach (Scoring.Seat seat in seats)
             {
-                roundlar.Add(oo.B);
-                roundlar.Add(oo.b);
+                ids.Add(seat.PairNS);
+                ids.Add(seat.PairEW);
             }
 
             // Zero is treated as an empty seat, not an id.
-            roundlar.Remove(0);
+            ids.Remove(0);
             // Each table contributes two distinct ids, so the total must be exactly twice the
             // table count. The lowest id must be 1.
-            if (roundlar.Count != 2 * dataCount)
+            if (ids.Count != 2 * teamCount)
             {
                 return null;
             }
 
-            if (roundlar.Min() != 1)
+            if (ids.Min() != 1)
             {
                 return null;
             }
 
-            foreach (int day in tabLinks)
+            foreach (int round in rounds)
             {
-                List<Scoring.Seat> dayGames = seats.Where(x => x.a == day).ToList();
+                List<Scoring.Seat> roundSeats = seats.Where(x => x.Round == round).ToList();
                 // Every round must fill every table exactly once.
-                if (dayGames.Count != dataCount)
+                if (roundSeats.Count != teamCount)
                 {
                     return null;
                 }
 
-                HashSet<int> seenInDay = new HashSet<int>();
-                foreach (var oo in dayGames)
+                HashSet<int> seenInRound = new HashSet<int>();
+                foreach (var seat in roundSeats)
                 {
-                    if (oo.B == oo.b)
+                    if (seat.PairNS == seat.PairEW)
                     {
                         return null;
                     }
 
                     // No id may appear twice within a round, and no id may face itself.
-                    if (!seenInDay.Add(oo.B) || !seenInDay.Add(oo.b))
+                    if (!seenInRound.Add(seat.PairNS) || !seenInRound.Add(seat.PairEW))
                     {
                         return null;
                     }
@@ -376,25 +375,25 @@ namespace App
             }
 
             var roundPartners = new Dictionary<int, HashSet<int>>();
-            var m = new HashSet<string>();
-            foreach (Scoring.Seat oo in seats)
+            var playedBlocks = new HashSet<string>();
+            foreach (Scoring.Seat seat in seats)
             {
-                if (!roundPartners.ContainsKey(oo.B))
+                if (!roundPartners.ContainsKey(seat.PairNS))
                 {
-                    roundPartners[oo.B] = new HashSet<int>();
+                    roundPartners[seat.PairNS] = new HashSet<int>();
                 }
 
-                if (!roundPartners.ContainsKey(oo.b))
+                if (!roundPartners.ContainsKey(seat.PairEW))
                 {
-                    roundPartners[oo.b] = new HashSet<int>();
+                    roundPartners[seat.PairEW] = new HashSet<int>();
                 }
 
-                roundPartners[oo.B].Add(oo.b);
-                roundPartners[oo.b].Add(oo.B);
-                foreach (int num in new int[2] { oo.B, oo.b })
+                roundPartners[seat.PairNS].Add(seat.PairEW);
+                roundPartners[seat.PairEW].Add(seat.PairNS);
+                foreach (int id in new int[2] { seat.PairNS, seat.PairEW })
                 {
                     // Each id may play a given board block only once across the whole schedule.
-                    if (!m.Add(num.ToString() + StringTable.Js() + oo.C.ToString()))
+                    if (!playedBlocks.Add(id.ToString() + StringTable.Js() + seat.LowBoard.ToString()))
                     {
                         return null;
                     }
@@ -403,11 +402,11 @@ namespace App
 
             return new FixtureEntry
             {
-                TeamCount = dataCount,
-                RoundCount = tabLinks.Count,
-                DistinctSlotCount = seats.Select(x => x.C).Distinct().Count(),
-                SlotCount = roundlar.Count,
-                MaxSlot = roundlar.Max(),
+                TeamCount = teamCount,
+                RoundCount = rounds.Count,
+                DistinctSlotCount = seats.Select(x => x.LowBoard).Distinct().Count(),
+                SlotCount = ids.Count,
+                MaxSlot = ids.Max(),
                 MinDegree = roundPartners.Values.Min(x => x.Count),
                 MaxDegree = roundPartners.Values.Max(x => x.Count)
             };
@@ -419,19 +418,19 @@ namespace App
         /// </summary>
         private static int ParseSourceCount(string name)
         {
-            int num = name.IndexOf(StringTable.nR(), StringComparison.Ordinal);
-            if (num <= 0)
+            int markerIndex = name.IndexOf(StringTable.nR(), StringComparison.Ordinal);
+            if (markerIndex <= 0)
             {
                 return 0;
             }
 
-            int num2 = num;
-            while (num2 > 0 && char.IsDigit(name[num2 - 1]))
+            int digitStart = markerIndex;
+            while (digitStart > 0 && char.IsDigit(name[digitStart - 1]))
             {
-                num2--;
+                digitStart--;
             }
 
-            if (!int.TryParse(name.Substring(num2, num - num2), out var result))
+            if (!int.TryParse(name.Substring(digitStart, markerIndex - digitStart), out var result))
             {
                 return 0;
             }
@@ -462,8 +461,8 @@ namespace App
             public string Describe()
             {
                 // The interval text is added only when a source count was kept.
-                string string_ = (Interval > 0) ? StringTable.o() + Interval.ToString() + StringTable.Sy() : StringTable.R();
-                return Category + StringTable.Ct() + this.RoundCount.ToString() + StringTable.SZ() + string_;
+                string intervalText = (Interval > 0) ? StringTable.o() + Interval.ToString() + StringTable.Sy() : StringTable.R();
+                return Category + StringTable.Ct() + this.RoundCount.ToString() + StringTable.SZ() + intervalText;
             }
 
             public override string ToString()
@@ -474,12 +473,12 @@ namespace App
             public string Label()
             {
                 if (!string.IsNullOrEmpty(CustomLabel)) return CustomLabel;
-                string string_ = (MinDegree == MaxDegree) ? MinDegree.ToString() : (MinDegree.ToString() + StringTable.Dj() + MaxDegree.ToString());
+                string degreeText = (MinDegree == MaxDegree) ? MinDegree.ToString() : (MinDegree.ToString() + StringTable.Dj() + MaxDegree.ToString());
                 // When every id meets all the others (MinDegree is at least SlotCount-1), the
                 // short label is used. Otherwise the label shows the possible opponent count and
                 // the actual degree range.
-                int num = SlotCount - 1;
-                return ((MinDegree >= num) ? StringTable.sB() : (StringTable.Sz() + num.ToString() + StringTable.sA() + string_ + StringTable.sa())) + StringTable.gm();
+                int opponentCount = SlotCount - 1;
+                return ((MinDegree >= opponentCount) ? StringTable.sB() : (StringTable.Sz() + opponentCount.ToString() + StringTable.sA() + degreeText + StringTable.sa())) + StringTable.gm();
             }
         }
     }
@@ -489,19 +488,19 @@ namespace App
     // ------------------------------------------------------------------
     public static class StorageManager
     {
-        public static string GetStoragePath()
+        public static string GetRecentNamesPath()
         {
             return Path.Combine(AppPaths.DataRoot, StringTable.nr());
         }
 
-        public static List<string> LoadRecentFiles()
+        public static List<string> LoadRecentNames()
         {
             // Blank lines and duplicates are dropped and at most 30 entries are kept. Any read
             // error gives an empty list.
-            try { if (File.Exists(GetStoragePath())) return File.ReadAllLines(GetStoragePath(), Encoding.UTF8).Select(x => x.Trim()).Where(x => x.Length > 0).Distinct().Take(30).ToList(); } catch { }
+            try { if (File.Exists(GetRecentNamesPath())) return File.ReadAllLines(GetRecentNamesPath(), Encoding.UTF8).Select(x => x.Trim()).Where(x => x.Length > 0).Distinct().Take(30).ToList(); } catch { }
             return new List<string>();
         }
-        public static void SaveRecentFiles(params string[] adlar)
+        public static void SaveRecentNames(params string[] adlar)
         {
             try
             {
@@ -509,17 +508,17 @@ namespace App
                 // New names go first and Distinct keeps the first occurrence, so names used again
                 // move to the front, and the oldest names drop past 30.
                 foreach (var name in adlar) if (!string.IsNullOrWhiteSpace(name)) liste.Add(name.Trim());
-                liste.AddRange(LoadRecentFiles());
+                liste.AddRange(LoadRecentNames());
                 // The file is written as UTF-8 with a byte order mark. Failures are logged and do
                 // not reach the caller.
-                Directory.CreateDirectory(Path.GetDirectoryName(GetStoragePath())); File.WriteAllLines(GetStoragePath(), liste.Distinct().Take(30), new UTF8Encoding(true));
+                Directory.CreateDirectory(Path.GetDirectoryName(GetRecentNamesPath())); File.WriteAllLines(GetRecentNamesPath(), liste.Distinct().Take(30), new UTF8Encoding(true));
             }
             catch (Exception ex) { Logger.LogMessage(StringTable.nS() + ex.Message); }
         }
-        public const int ProfileKey = 1;
-        public const int TitleKey = 201;
-        public const int MinKey = 101;
-        public const int MaxKey = 301;
+        public const int Section1NSPair = 1;
+        public const int Section1EWPair = 201;
+        public const int Section2NSPair = 101;
+        public const int Section2EWPair = 301;
 
         public static bool TryCreateDatabase(string filePath, string title, string firstName, string secondName, int boardCount, out string error)
         {
@@ -582,16 +581,16 @@ namespace App
                             // The two rows define key ranges per side: side 1 uses 1 and 201, and
                             // side 2 uses 101 and 301. The labels below must use keys from their
                             // own side's range.
-                            Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 1, 1, 1, 1, 201, 1, boardCount);
-                            Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 2, 1, 1, MinKey, MaxKey, 1, boardCount);
-                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cE(), 1, StringTable.nu());
-                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.ce(), 1, firstName);
-                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cF(), 201, StringTable.nV());
-                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cT(), 201, secondName);
-                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cE(), 101, StringTable.nV());
-                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.ce(), 101, secondName);
-                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cF(), 301, StringTable.nu());
-                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cT(), 301, firstName);
+                            Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 1, 1, 1, Section1NSPair, Section1EWPair, 1, boardCount);
+                            Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 2, 1, 1, Section2NSPair, Section2EWPair, 1, boardCount);
+                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cE(), Section1NSPair, StringTable.nu());
+                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.ce(), Section1NSPair, firstName);
+                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cF(), Section1EWPair, StringTable.nV());
+                            InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cT(), Section1EWPair, secondName);
+                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cE(), Section2NSPair, StringTable.nV());
+                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.ce(), Section2NSPair, secondName);
+                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cF(), Section2EWPair, StringTable.nu());
+                            InsertLabel(oleDbConnection, oleDbTransaction, 2, StringTable.cT(), Section2EWPair, firstName);
                             oleDbTransaction.Commit();
                         }
                         catch
@@ -602,7 +601,7 @@ namespace App
                     }
                 }
                 // The names are recorded only after a successful commit.
-                SaveRecentFiles(firstName, secondName);
+                SaveRecentNames(firstName, secondName);
                 Logger.LogInfo(StringTable.nv() + title + StringTable.NV() + filePath + StringTable.nW() + firstName + StringTable.Ct() + secondName + StringTable.o() + boardCount + StringTable.nw());
                 return true;
             }

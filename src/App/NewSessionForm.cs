@@ -24,7 +24,7 @@ namespace App
 
         private const string BridgemateProPath = "C:\\Program Files (x86)\\Bridgemate Pro\\BMPro.exe";
 
-        private readonly TextBox txtMBFileName = new TextBox();
+        private readonly TextBox txtFileName = new TextBox();
         private string suggestedFileName = "";
         private readonly ComboBox cboTableCount = new ComboBox();
         private readonly ComboBox cboBoardsPerRound = new ComboBox();
@@ -50,7 +50,7 @@ namespace App
         private readonly CheckBox chkOddPairs = new CheckBox();
         private readonly CheckBox chkOpenInBridgemate = new CheckBox();
         private readonly Label lblInfo = new Label();
-        private readonly Label lblInfoEquivFormula = new Label();
+        private readonly Label lblSummary = new Label();
 
         public bool Saved { get; private set; }
 
@@ -81,12 +81,12 @@ namespace App
             var lblFile = new Label { Text = "Enter a file name to proceed. No .txt or .otm extension please:", Left = 0, Top = 0, Width = 380, Height = 40, ForeColor = System.Drawing.Color.FromArgb(148, 163, 184) };
 
             var lblName = new Label { Text = "Title (preview):", Left = 0, Top = 50, Width = 380 };
-            txtMBFileName.Left = 0; txtMBFileName.Top = 72; txtMBFileName.Width = 380;
-            txtMBFileName.BackColor = clrCard; txtMBFileName.ForeColor = clrText; txtMBFileName.BorderStyle = BorderStyle.FixedSingle;
+            txtFileName.Left = 0; txtFileName.Top = 72; txtFileName.Width = 380;
+            txtFileName.BackColor = clrCard; txtFileName.ForeColor = clrText; txtFileName.BorderStyle = BorderStyle.FixedSingle;
             // Spaces are blocked at typing time; pasted spaces still reach the text and are
             // replaced in the TextChanged handler.
-            txtMBFileName.KeyPress += (s, e) => { if (e.KeyChar == ' ') e.Handled = true; };
-            txtMBFileName.TextChanged += txtMBFileName_TextChanged;
+            txtFileName.KeyPress += (s, e) => { if (e.KeyChar == ' ') e.Handled = true; };
+            txtFileName.TextChanged += txtFileName_TextChanged;
 
             // ---------- Oyun line'ı ----------
             var lblLine = new Label { Text = "Rounds", Left = 0, Top = 108, Width = 180 };
@@ -118,11 +118,11 @@ namespace App
             cboMovement.SelectedIndexChanged += cboMovement_SelectedIndexChanged;
 
             // ---------- Bilgi ve opsiyonlar ----------
-            lblInfoEquivFormula.Left = 0;
-            lblInfoEquivFormula.Top = 228;
-            lblInfoEquivFormula.Width = 380;
-            lblInfoEquivFormula.Height = 64;
-            lblInfoEquivFormula.ForeColor = clrAccent;
+            lblSummary.Left = 0;
+            lblSummary.Top = 228;
+            lblSummary.Width = 380;
+            lblSummary.Height = 64;
+            lblSummary.ForeColor = clrAccent;
 
             chkOpenEditor.Left = 0; chkOpenEditor.Top = 296; chkOpenEditor.Width = 380; chkOpenEditor.Height = 24;
             chkOpenEditor.Text = "Open Edit Match after success";
@@ -151,10 +151,10 @@ namespace App
             btnCancel.BackColor = System.Drawing.Color.FromArgb(51, 65, 85); btnCancel.ForeColor = clrText; btnCancel.UseVisualStyleBackColor = false;
             btnCancel.DialogResult = DialogResult.Cancel;
 
-            root.Controls.Add(lblFile); root.Controls.Add(lblName); root.Controls.Add(txtMBFileName);
+            root.Controls.Add(lblFile); root.Controls.Add(lblName); root.Controls.Add(txtFileName);
             root.Controls.Add(lblLine); root.Controls.Add(cboTableCount); root.Controls.Add(lblPts);
             root.Controls.Add(cboBoardsPerRound); root.Controls.Add(lblLeg); root.Controls.Add(cboMovement);
-            root.Controls.Add(lblInfoEquivFormula);
+            root.Controls.Add(lblSummary);
             root.Controls.Add(chkOpenEditor); root.Controls.Add(chkOddPairs);
             root.Controls.Add(chkOpenInBridgemate);
             root.Controls.Add(lblInfo);
@@ -180,10 +180,10 @@ namespace App
             // Loading ends before the first population so the update calls below run, while their
             // own guards keep the combo events quiet during population.
             _uiLoading = false;
-            PopulateBoardPerRoundForCurrentRoundCount();
-            UpdateMatchPointValuesForSelection();
+            PopulateMovementsForTableCount();
+            UpdateSuggestedBoardsPerRound();
             UpdateSuggestedFileName();
-            UpdateEquivFormulaLabel();
+            UpdateSummaryLabel();
         }
 
         /// <summary>
@@ -192,7 +192,7 @@ namespace App
         /// restores the loading flag so the change events raised by Clear and selection are
         /// ignored.
         /// </summary>
-        private void PopulateBoardPerRoundForCurrentRoundCount()
+        private void PopulateMovementsForTableCount()
         {
             int tableCount = (int)cboTableCount.SelectedItem;
             bool prev = _uiLoading;
@@ -273,15 +273,15 @@ namespace App
             }
             cboTableCount.SelectedIndex = 0;
             _uiLoading = prev;
-            PopulateBoardPerRoundForCurrentRoundCount();
+            PopulateMovementsForTableCount();
             // Reset after repopulating so the suggested board count for the new mode is applied
             // below.
             _boardsChangedByUser = false;
-            UpdateMatchPointValuesForSelection();
+            UpdateSuggestedBoardsPerRound();
             // A name the user typed is kept, as on the other switches.
-            if (txtMBFileName.Text == suggestedFileName)
+            if (txtFileName.Text == suggestedFileName)
                 UpdateSuggestedFileName();
-            UpdateEquivFormulaLabel();
+            UpdateSummaryLabel();
         }
 
         private FixtureCatalog.FixtureEntry SelectedFixture()
@@ -289,7 +289,7 @@ namespace App
             return cboMovement.SelectedItem as FixtureCatalog.FixtureEntry;
         }
 
-        private void UpdateMatchPointValuesForSelection()
+        private void UpdateSuggestedBoardsPerRound()
         {
             // Never overrides a board count the user chose.
             if (_boardsChangedByUser) return;
@@ -321,10 +321,10 @@ namespace App
             // Template mode always uses 'B'; with no movement selected the letter is 'H'.
             char grade = TemplateMode ? 'B' : fixture != null ? fixture.Grade : 'H';
             suggestedFileName = DateTime.Now.ToString("yyyyMMdd") + "_" + tableCount.ToString() + grade.ToString();
-            txtMBFileName.Text = suggestedFileName;
+            txtFileName.Text = suggestedFileName;
         }
 
-        private void UpdateEquivFormulaLabel()
+        private void UpdateSummaryLabel()
         {
             int tableCount = (int)cboTableCount.SelectedItem;
             int boardsPerRound = (int)cboBoardsPerRound.SelectedItem;
@@ -339,7 +339,7 @@ namespace App
                 // 28.
                 string limitInfo = Scoring.IsWithinBoardLimit(totalBoards) ? "" : " More boards than one set holds.";
                 string layoutInfo = sheetSize == 8 ? "largest layout" : "standard layout";
-                lblInfoEquivFormula.Text = string.Format(
+                lblSummary.Text = string.Format(
                     "Sheet size {0}: {1} page(s), {2} rounds, {3} boards.",
                     sheetSize, SheetTemplate.CalcPageCount(sheetSize), rounds, totalBoards)
                     + limitInfo + " (" + layoutInfo + ")";
@@ -351,7 +351,7 @@ namespace App
             List<Scoring.Seat> seats = Scoring.BuildMovement(tableCount, boardsPerRound, oddPairs, fileKey);
             if (seats == null)
             {
-                lblInfoEquivFormula.Text = tableCount.ToString() + " tables" + (oddPairs ? ", odd number of pairs" : "") + ": no movement available.";
+                lblSummary.Text = tableCount.ToString() + " tables" + (oddPairs ? ", odd number of pairs" : "") + ": no movement available.";
                 return;
             }
 
@@ -367,7 +367,7 @@ namespace App
             // Non-short-circuit OR: the warning is dropped when the boards fit in one set or the
             // movement has a positive interval.
             string boardInfo = Scoring.IsWithinBoardLimit(boardCount) | hasInterval ? "" : " More boards than one set holds.";
-            lblInfoEquivFormula.Text = string.Format("{0} pairs, {1} rounds, {2} boards.", pairCount, roundCount, boardCount)
+            lblSummary.Text = string.Format("{0} pairs, {1} rounds, {2} boards.", pairCount, roundCount, boardCount)
                 + boardInfo
                 + (oddPairs ? " One pair sits out each round." : "")
                 + Environment.NewLine + fixtureLabel;
@@ -376,7 +376,7 @@ namespace App
         private void btnCreate_Click(object sender, EventArgs e)
         {
             lblInfo.Text = "";
-            string name = txtMBFileName.Text.Trim();
+            string name = txtFileName.Text.Trim();
             if (string.IsNullOrEmpty(name))
             {
                 lblInfo.Text = "Please enter a file name.";
@@ -473,15 +473,15 @@ namespace App
             return s;
         }
 
-        private void txtMBFileName_TextChanged(object sender, EventArgs e)
+        private void txtFileName_TextChanged(object sender, EventArgs e)
         {
-            if (txtMBFileName.Text.Contains(' '))
+            if (txtFileName.Text.Contains(' '))
             {
                 // The caret is kept where it was, clamped to the new length, because setting Text
                 // moves it to the start.
-                int pos = txtMBFileName.SelectionStart;
-                txtMBFileName.Text = txtMBFileName.Text.Replace(' ', '_');
-                txtMBFileName.SelectionStart = Math.Min(pos, txtMBFileName.Text.Length);
+                int pos = txtFileName.SelectionStart;
+                txtFileName.Text = txtFileName.Text.Replace(' ', '_');
+                txtFileName.SelectionStart = Math.Min(pos, txtFileName.Text.Length);
             }
         }
 
@@ -499,14 +499,14 @@ namespace App
                     chkOddPairs.Checked = false;
             }
 
-            PopulateBoardPerRoundForCurrentRoundCount();
+            PopulateMovementsForTableCount();
             _boardsChangedByUser = false;
-            UpdateMatchPointValuesForSelection();
+            UpdateSuggestedBoardsPerRound();
             // Only a name that still equals the last suggestion is regenerated, so a name the user
             // typed is kept.
-            if (txtMBFileName.Text == suggestedFileName)
+            if (txtFileName.Text == suggestedFileName)
                 UpdateSuggestedFileName();
-            UpdateEquivFormulaLabel();
+            UpdateSummaryLabel();
         }
 
         private void cboBoardsPerRound_SelectedIndexChanged(object sender, EventArgs e)
@@ -514,17 +514,17 @@ namespace App
             if (!_uiLoading && !_settingBoards)
                 _boardsChangedByUser = true;
             if (!_uiLoading)
-                UpdateEquivFormulaLabel();
+                UpdateSummaryLabel();
         }
 
         private void cboMovement_SelectedIndexChanged(object sender, System.EventArgs e)
         {
             if (_uiLoading) return;
             if (!_boardsChangedByUser)
-                UpdateMatchPointValuesForSelection();
-            if (txtMBFileName.Text == suggestedFileName)
+                UpdateSuggestedBoardsPerRound();
+            if (txtFileName.Text == suggestedFileName)
                 UpdateSuggestedFileName();
-            UpdateEquivFormulaLabel();
+            UpdateSummaryLabel();
         }
 
         private void chkOpenEditor_CheckedChanged(object sender, EventArgs e)
@@ -536,7 +536,7 @@ namespace App
         private void chkOddPairs_CheckedChanged(object sender, EventArgs e)
         {
             if (_uiLoading) return;
-            UpdateEquivFormulaLabel();
+            UpdateSummaryLabel();
         }
 
         /// <summary>

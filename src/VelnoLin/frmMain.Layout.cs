@@ -16,10 +16,10 @@ namespace VelnoLin
         /// </summary>
         public static DateTime? SessionStart = null;
         public static int SessionSeconds = 900;
-        public static int BoardsPerRound = 7;
+        public static int MinutesPerBoard = 7;
         public static int BoardOffset = 30;
         public static bool AutoRun = true;
-        public static string ExportPath = StringTables.StringTable.R();
+        public static string ClubCode = StringTables.StringTable.R();
         public static bool AutoStartEnabled = true;
         public static bool IsStopped = false;
         public static bool IsOvertime = false;

@@ -583,7 +583,7 @@ namespace VelnoLin
             if (boardCount <= 0) return 2100;
             // For boardCount above 2, BoardOffset is subtracted for every board beyond the second.
             // The result never drops below 60 seconds.
-            int baseTime = boardCount * BoardsPerRound * 60;
+            int baseTime = boardCount * MinutesPerBoard * 60;
             if (boardCount > 2) baseTime -= (boardCount - 2) * BoardOffset;
 
             return (baseTime <= 60) ? 60 : baseTime;

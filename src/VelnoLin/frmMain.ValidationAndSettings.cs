@@ -26,7 +26,7 @@ namespace VelnoLin
                 // A null result means there is no newer version to announce, and nothing below
                 // runs.
                 UpdateChecker.UpdateInfo update = await UpdateChecker.CheckForUpdateAsync();
-                UpdateChecker.ReportStartupAsync(ExportPath);
+                UpdateChecker.ReportStartupAsync(ClubCode);
                 // The form may have been closed while the check was awaited, so controls are
                 // touched only if it still exists.
                 if (update != null && !IsDisposed)
@@ -260,7 +260,7 @@ namespace VelnoLin
                 Color inputBackColor = Color.FromArgb(23, 37, 84);
                 Color inputForeColor = Color.White;
                 Font inputFont = new Font(StringTable.DL(), 11f, FontStyle.Regular);
-                // First spinner: range 40 to 1000, starting at 40. It feeds BoardsPerRound in the
+                // First spinner: range 40 to 1000, starting at 40. It feeds MinutesPerBoard in the
                 // preview and on save.
                 NumericUpDown minutesSpinner = new NumericUpDown
                 {
@@ -330,7 +330,7 @@ namespace VelnoLin
                 licenceBox.BackColor = inputBackColor;
                 licenceBox.ForeColor = Color.FromArgb(250, 204, 21);
                 licenceBox.Font = inputFont;
-                clubCodeBox.Text = ExportPath;
+                clubCodeBox.Text = ClubCode;
                 clubCodeBox.ReadOnly = true;
                 clubCodeBox.Location = new Point(10, 48);
                 clubCodeBox.Size = new Size(390, 24);
@@ -504,19 +504,19 @@ namespace VelnoLin
                 databasePanel.Controls.Add(databaseLabel);
                 databasePanel.Controls.Add(databaseBox);
                 Action refreshAction = UpdateTimeLabel;
-                // GetSessionSeconds reads BoardsPerRound and BoardOffset, so the spinner values
+                // GetSessionSeconds reads MinutesPerBoard and BoardOffset, so the spinner values
                 // are written in temporarily and the saved values are restored afterwards. The
                 // preview does not change the live settings before save.
                 void UpdateTimeLabel()
                 {
-                    int savedBoardsPerRound = BoardsPerRound;
+                    int savedMinutesPerBoard = MinutesPerBoard;
                     int savedBoardOffset = BoardOffset;
-                    BoardsPerRound = (int)minutesSpinner.Value;
+                    MinutesPerBoard = (int)minutesSpinner.Value;
                     BoardOffset = (int)offsetSpinner.Value;
                     int twoBoardSeconds = GetSessionSeconds(2);
                     int threeBoardSeconds = GetSessionSeconds(3);
                     int fourBoardSeconds = GetSessionSeconds(4);
-                    BoardsPerRound = savedBoardsPerRound;
+                    MinutesPerBoard = savedMinutesPerBoard;
                     BoardOffset = savedBoardOffset;
                     // Each total is split into minutes and seconds for the results of arguments 2,
                     // 3 and 4. For example, 2725 seconds shows as 45 and 25.

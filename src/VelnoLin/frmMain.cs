@@ -276,7 +276,7 @@ namespace VelnoLin
                         Logger.LogMessage(StringTable.SetupCancelledMessage());
                         return;
                     }
-                    SaveSettings(dialog.DataFolder, dialog.SettingsFile, dialog.LogFolder, settings.TemplateFolder, settings.IsServerEnabled, settings.IsAutoUpdateEnabled, settings.IsLoggingEnabled, AutoStartEnabled, BoardsPerRound, BoardOffset, dialog.AcknowledgeRisk, true, StringTable.DefaultValue());
+                    SaveSettings(dialog.DataFolder, dialog.SettingsFile, dialog.LogFolder, settings.TemplateFolder, settings.IsServerEnabled, settings.IsAutoUpdateEnabled, settings.IsLoggingEnabled, AutoStartEnabled, MinutesPerBoard, BoardOffset, dialog.AcknowledgeRisk, true, StringTable.DefaultValue());
                     Logger.LogInfo(StringTable.SetupSavedPrefix() + dialog.DataFolder);
                 }
             }
@@ -321,10 +321,10 @@ namespace VelnoLin
                 {
                     AutoStartEnabled = lines[7] != StringTable.FalseFlag();
                 }
-                int boards;
-                if (lines.Length >= 9 && int.TryParse(lines[8], out boards) && boards > 0)
+                int minutes;
+                if (lines.Length >= 9 && int.TryParse(lines[8], out minutes) && minutes > 0)
                 {
-                    BoardsPerRound = boards;
+                    MinutesPerBoard = minutes;
                 }
                 int offset;
                 if (lines.Length >= 10 && int.TryParse(lines[9], out offset) && offset >= 0)
@@ -341,17 +341,17 @@ namespace VelnoLin
                 }
                 if (lines.Length >= 13)
                 {
-                    ExportPath = UpdateChecker.NormalizeCode(lines[12]);
+                    ClubCode = UpdateChecker.NormalizeCode(lines[12]);
                 }
                 Logger.LogInfo(StringTable.SettingsLoadedPrefix() + OleDbProvider.BuildDiagnosticsReport());
             }
         }
 
-        private void SaveSettings(string dataFolder, string databaseFile, string archiveFolder, string templateFolder, bool serverEnabled, bool autoUpdate, bool logging, bool autoStart, int boardsPerRound, int boardOffset, bool diagnostics = false, bool autoRun = true, string exportPath = "")
+        private void SaveSettings(string dataFolder, string databaseFile, string archiveFolder, string templateFolder, bool serverEnabled, bool autoUpdate, bool logging, bool autoStart, int minutesPerBoard, int boardOffset, bool diagnostics = false, bool autoRun = true, string clubCode = "")
         {
             OleDbProvider.DiagnosticsEnabled = diagnostics;
             AutoRun = autoRun;
-            ExportPath = UpdateChecker.NormalizeCode(exportPath);
+            ClubCode = UpdateChecker.NormalizeCode(clubCode);
             Logger.LogInfo(StringTable.DiagnosticsPrefix() + (diagnostics ? StringTable.EnabledText() : StringTable.DisabledText()));
             WriteLinesWithRetry(settingsPath, new string[]
             {
@@ -363,14 +363,14 @@ namespace VelnoLin
                 autoUpdate ? StringTable.TrueFlag() : StringTable.FalseFlag(),
                 logging ? StringTable.TrueFlag() : StringTable.FalseFlag(),
                 autoStart ? StringTable.TrueFlag() : StringTable.FalseFlag(),
-                boardsPerRound.ToString(),
+                minutesPerBoard.ToString(),
                 boardOffset.ToString(),
                 diagnostics ? StringTable.TrueFlag() : StringTable.FalseFlag(),
                 autoRun ? StringTable.TrueFlag() : StringTable.FalseFlag(),
-                ExportPath
+                ClubCode
             }, 3, 300);
             AutoStartEnabled = autoStart;
-            BoardsPerRound = boardsPerRound;
+            MinutesPerBoard = minutesPerBoard;
             BoardOffset = boardOffset;
             settings.DataFolder = dataFolder;
             settings.ScoreDatabaseFile = databaseFile;

@@ -94,10 +94,10 @@ namespace Program.Tests
         [Fact]
         public void RoundTimerStartsAndPausesAsCommented()
         {
-            int boardsPerRound = frmMain.BoardsPerRound, boardOffset = frmMain.BoardOffset;
+            int boardsPerRound = frmMain.MinutesPerBoard, boardOffset = frmMain.BoardOffset;
             try
             {
-                frmMain.BoardsPerRound = 7;
+                frmMain.MinutesPerBoard = 7;
                 frmMain.BoardOffset = 30;
                 Assert.Equal(2100, frmMain.GetSessionSeconds(0));
                 Assert.Equal(840, frmMain.GetSessionSeconds(2));
@@ -128,7 +128,7 @@ namespace Program.Tests
             }
             finally
             {
-                frmMain.BoardsPerRound = boardsPerRound;
+                frmMain.MinutesPerBoard = boardsPerRound;
                 frmMain.BoardOffset = boardOffset;
                 frmMain.SessionStart = null;
                 frmMain.IsStopped = false;

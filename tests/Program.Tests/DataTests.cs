@@ -50,7 +50,7 @@ namespace Program.Tests
                 using (var form = new NewSessionForm())
                 {
                     ((ComboBox)Field(form, "cboTableCount")).SelectedItem = 7;
-                    ((TextBox)Field(form, "txtMBFileName")).Text = "club";
+                    ((TextBox)Field(form, "txtFileName")).Text = "club";
                     Call(form, "btnCreate_Click");
                     Assert.Equal("", ((Label)Field(form, "lblInfo")).Text);
                 }
@@ -70,7 +70,7 @@ namespace Program.Tests
                 using (var again = new NewSessionForm())
                 {
                     ((ComboBox)Field(again, "cboTableCount")).SelectedItem = 7;
-                    ((TextBox)Field(again, "txtMBFileName")).Text = "club";
+                    ((TextBox)Field(again, "txtFileName")).Text = "club";
                     Call(again, "btnCreate_Click");
                     Assert.Contains("already exists", ((Label)Field(again, "lblInfo")).Text);
                 }
@@ -80,7 +80,7 @@ namespace Program.Tests
                     ((CheckBox)Field(form, "chkOpenEditor")).Checked = true;
                     ((ComboBox)Field(form, "cboTableCount")).SelectedItem = 10;
                     ((ComboBox)Field(form, "cboBoardsPerRound")).SelectedItem = 3;
-                    ((TextBox)Field(form, "txtMBFileName")).Text = "sheet";
+                    ((TextBox)Field(form, "txtFileName")).Text = "sheet";
                     Call(form, "btnCreate_Click");
                 }
                 string sheet = Path.Combine(folder, "sheet.bws");

@@ -58,7 +58,7 @@ namespace Program.Tests
         internal static frmMain StartMainWindow(string settingsFile, string dataFolder, bool autoUpdate)
         {
             string Flag(bool on) => on ? "1" : "0";
-            File.WriteAllLines(settingsFile, new[] { dataFolder, "", dataFolder, "", "1", Flag(autoUpdate), "1", Flag(frmMain.AutoStartEnabled), frmMain.BoardsPerRound.ToString(), frmMain.BoardOffset.ToString(), "0", Flag(frmMain.AutoRun), "" });
+            File.WriteAllLines(settingsFile, new[] { dataFolder, "", dataFolder, "", "1", Flag(autoUpdate), "1", Flag(frmMain.AutoStartEnabled), frmMain.MinutesPerBoard.ToString(), frmMain.BoardOffset.ToString(), "0", Flag(frmMain.AutoRun), "" });
             FieldInfo listener = typeof(ScoreHttpServer).GetField("listener", BindingFlags.NonPublic | BindingFlags.Static);
             ((HttpListener)listener.GetValue(null))?.Close();
             listener.SetValue(null, null);

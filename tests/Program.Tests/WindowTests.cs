@@ -59,15 +59,15 @@ namespace Program.Tests
         public void SettingsDialogSavesFileTheNextStartReads()
         {
             string folder = NewFolder(), settingsFile = Path.Combine(folder, "settings.txt");
-            int boards = frmMain.BoardsPerRound, offset = frmMain.BoardOffset;
+            int boards = frmMain.MinutesPerBoard, offset = frmMain.BoardOffset;
             bool autoRun = frmMain.AutoRun, autoStart = frmMain.AutoStartEnabled;
-            string preview = null, saved = null, clubCode = frmMain.ExportPath;
+            string preview = null, saved = null, clubCode = frmMain.ClubCode;
             try
             {
                 using (var main = new frmMain())
                 {
                     typeof(frmMain).GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settingsFile);
-                    frmMain.ExportPath = "CLUB7";
+                    frmMain.ClubCode = "CLUB7";
                     main.GetSettings().TemplateFolder = folder;
                     using (WhileModal(form =>
                     {
@@ -111,17 +111,17 @@ namespace Program.Tests
                     Assert.Equal(folder, next.GetSettings().DataFolder);
                     Assert.False(next.GetSettings().IsAutoUpdateEnabled);
                     Assert.False(frmMain.AutoRun);
-                    Assert.Equal(45, frmMain.BoardsPerRound);
+                    Assert.Equal(45, frmMain.MinutesPerBoard);
                 }
             }
             finally
             {
-                frmMain.BoardsPerRound = boards;
+                frmMain.MinutesPerBoard = boards;
                 frmMain.BoardOffset = offset;
                 frmMain.AutoRun = autoRun;
                 frmMain.AutoStartEnabled = autoStart;
                 DashboardForm.useWideLayout = false;
-                frmMain.ExportPath = clubCode;
+                frmMain.ClubCode = clubCode;
             }
         }
 

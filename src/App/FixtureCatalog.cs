@@ -578,9 +578,9 @@ namespace App
                                 Execute(oleDbConnection, oleDbTransaction, StringTable.NT(), num, 1, 1, 0, 2, 0, 0, 0, 1, DBNull.Value, DBNull.Value, false);
                             }
 
-                            // The two rows define key ranges per side: side 1 uses 1 and 201, and
-                            // side 2 uses 101 and 301. The labels below must use keys from their
-                            // own side's range.
+                            // The two rows seat pairs 1 (NS) and 201 (EW) in section 1, and 101 and
+                            // 301 in section 2. The labels below must use the pair numbers of their
+                            // own section.
                             Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 1, 1, 1, Section1NSPair, Section1EWPair, 1, boardCount);
                             Execute(oleDbConnection, oleDbTransaction, StringTable.Nt(), 2, 1, 1, Section2NSPair, Section2EWPair, 1, boardCount);
                             InsertLabel(oleDbConnection, oleDbTransaction, 1, StringTable.cE(), Section1NSPair, StringTable.nu());

@@ -40,12 +40,10 @@ namespace VelnoLin
 
         private void OnBackupClick(object sender, EventArgs e)
         {
-            // The log box name doubles as an argument here, so renaming that table entry also
-            // changes what the backup call receives.
             global::App.FileBackup.BackupFile(filePathBox.Text, settings.ArchiveFolder, StringTables.StringTable.iT(), true);
         }
 
-        private void OnShowResultsClick(object sender, EventArgs e)
+        private void OnMergedResultsClick(object sender, EventArgs e)
         {
             // The refresh itself happens in RefreshResults; this handler adds nothing of its own.
             RefreshResults();
@@ -530,7 +528,7 @@ namespace VelnoLin
             mergedResultsButton.TabIndex = 20;
             mergedResultsButton.Text = StringTables.StringTable.iK();
             mergedResultsButton.UseVisualStyleBackColor = false;
-            mergedResultsButton.Click += new EventHandler(OnShowResultsClick);
+            mergedResultsButton.Click += new EventHandler(OnMergedResultsClick);
             boardFilesButton.BackColor = System.Drawing.Color.FromArgb(51, 65, 85);
             boardFilesButton.FlatAppearance.BorderSize = 0;
             boardFilesButton.FlatStyle = FlatStyle.Flat;

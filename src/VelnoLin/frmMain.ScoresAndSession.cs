@@ -160,7 +160,7 @@ namespace VelnoLin
                 contract.ToUpper() == StringTable.CorrectNull())
                 return 0;
 
-            // XMark is replaced in both answers before any matching. result is dereferenced
+            // XMark is replaced in the contract and the result before any matching. result is dereferenced
             // here without a null check, so a null result throws. A null side throws on
             // the line below.
             contract = contract.ToUpper().Replace(StringTable.XMark(), StringTable.DefaultText());

@@ -94,7 +94,7 @@ namespace Program.Tests
         [Fact]
         public void RoundTimerStartsAndPausesAsCommented()
         {
-            int boardsPerRound = frmMain.MinutesPerBoard, boardOffset = frmMain.BoardOffset;
+            int savedMinutesPerBoard = frmMain.MinutesPerBoard, boardOffset = frmMain.BoardOffset;
             try
             {
                 frmMain.MinutesPerBoard = 7;
@@ -128,7 +128,7 @@ namespace Program.Tests
             }
             finally
             {
-                frmMain.MinutesPerBoard = boardsPerRound;
+                frmMain.MinutesPerBoard = savedMinutesPerBoard;
                 frmMain.BoardOffset = boardOffset;
                 frmMain.SessionStart = null;
                 frmMain.IsStopped = false;

@@ -59,7 +59,7 @@ namespace Program.Tests
         public void SettingsDialogSavesFileTheNextStartReads()
         {
             string folder = NewFolder(), settingsFile = Path.Combine(folder, "settings.txt");
-            int boards = frmMain.MinutesPerBoard, offset = frmMain.BoardOffset;
+            int minutes = frmMain.MinutesPerBoard, offset = frmMain.BoardOffset;
             bool autoRun = frmMain.AutoRun, autoStart = frmMain.AutoStartEnabled;
             string preview = null, saved = null, clubCode = frmMain.ClubCode;
             try
@@ -116,7 +116,7 @@ namespace Program.Tests
             }
             finally
             {
-                frmMain.MinutesPerBoard = boards;
+                frmMain.MinutesPerBoard = minutes;
                 frmMain.BoardOffset = offset;
                 frmMain.AutoRun = autoRun;
                 frmMain.AutoStartEnabled = autoStart;

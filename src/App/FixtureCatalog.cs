@@ -573,9 +573,9 @@ namespace App
                         {
                             Execute(oleDbConnection, oleDbTransaction, StringTable.Ns(), 1, StringTable.aG(), 1, 0, 0, 1, 4, 1, DBNull.Value, 0);
                             Execute(oleDbConnection, oleDbTransaction, StringTable.Ns(), 2, StringTable.ag(), 1, 0, 0, 1, 4, 1, DBNull.Value, 0);
-                            foreach (int num in new int[] { 1, 2 })
+                            foreach (int section in new int[] { 1, 2 })
                             {
-                                Execute(oleDbConnection, oleDbTransaction, StringTable.NT(), num, 1, 1, 0, 2, 0, 0, 0, 1, DBNull.Value, DBNull.Value, false);
+                                Execute(oleDbConnection, oleDbTransaction, StringTable.NT(), section, 1, 1, 0, 2, 0, 0, 0, 1, DBNull.Value, DBNull.Value, false);
                             }
 
                             // The two rows seat pairs 1 (NS) and 201 (EW) in section 1, and 101 and
@@ -624,9 +624,9 @@ namespace App
             }
         }
 
-        private static void InsertLabel(OleDbConnection connection, OleDbTransaction transaction, int side, string field, int key, string text)
+        private static void InsertLabel(OleDbConnection connection, OleDbTransaction transaction, int section, string field, int key, string text)
         {
-            Execute(connection, transaction, StringTable.nx(), side, 1, field, text, key);
+            Execute(connection, transaction, StringTable.nx(), section, 1, field, text, key);
         }
 
         /// <summary>

@@ -236,16 +236,17 @@ namespace VelnoLin
                 string logoPath = Path.Combine(settings.DataFolder ?? StringTable.R(), StringTable.ClubLogoFile());
                 if (File.Exists(logoPath))
                 {
+                    Image logo = Image.FromFile(logoPath);
                     PictureBox pictureBox = new PictureBox
                     {
-                        Image = Image.FromFile(logoPath),
+                        Image = logo,
                         SizeMode = PictureBoxSizeMode.Zoom,
                         Size = new Size(60, 60),
                         Location = new Point(20, 15),
                         BackColor = Color.Transparent
                     };
                     dialog.Controls.Add(pictureBox);
-                    dialog.Disposed += delegate { pictureBox.Image.Dispose(); };
+                    dialog.Disposed += delegate { logo.Dispose(); };
                 }
                 Label minutesLabel = new Label
                 {

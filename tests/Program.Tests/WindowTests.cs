@@ -69,6 +69,9 @@ namespace Program.Tests
                     typeof(frmMain).GetField("settingsPath", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settingsFile);
                     frmMain.ClubCode = "CLUB7";
                     main.GetSettings().TemplateFolder = folder;
+                    // A club logo in the data folder: the dialog shows it and releases it when disposed.
+                    main.GetSettings().DataFolder = folder;
+                    using (var logo = new System.Drawing.Bitmap(60, 60)) logo.Save(Path.Combine(folder, StringTable.ClubLogoFile()), System.Drawing.Imaging.ImageFormat.Png);
                     using (WhileModal(form =>
                     {
                         if (MessageText(form) != null)
